@@ -1,0 +1,9 @@
+namespace AssemblyCSharp
+{
+	public class KeyValueDataParser
+	{
+		public KeyValueDataParser ()
+		{
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+using Server;
+
+/// <summary>
+/// Holds no state.
+/// </summary>
+public class ClanMgr
+{
+    public ClanMgr()
+    {
+    }
+}

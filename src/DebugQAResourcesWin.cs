@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty subclass of DebugQAWinController.
+/// </summary>
+public class DebugQAResourcesWin : DebugQAWinController
+{
+}

@@ -1,0 +1,12 @@
+using Zalririo;
+using Pathfinding.Serialization.JsonFx;
+
+/// <summary>
+/// No settings; the constructor reads nothing.
+/// </summary>
+public class EmissaryGuardHelperConfig
+{ 
+	public EmissaryGuardHelperConfig()
+	{
+	}
+}

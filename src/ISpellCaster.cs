@@ -1,0 +1,7 @@
+public interface ISpellCaster
+{
+    /// <summary>
+    /// Returns the caster's spell button setup.
+    /// </summary>
+    SpellButtonConfig GetSpellButtonConfig();
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public interface IUIWindow
+{
+    /// <summary>
+    /// Shows the window.
+    /// </summary>
+    void Show();
+
+	GameObject GetGameObject();
+}

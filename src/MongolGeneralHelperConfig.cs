@@ -1,0 +1,10 @@
+public class MongolGeneralHelperConfig {
+    public double initialDelay;
+    public int aggroRange;
+
+    public MongolGeneralHelperConfig(System.Xml.XmlNode config) {
+        // Both values come straight from the XML, and no range is checked here.
+        initialDelay = Util.XmlDouble(config, "initialDelay");
+        aggroRange = Util.XmlInt(config, "aggroRange");
+    }
+}

@@ -1,0 +1,19 @@
+/// <summary>
+/// A mutable pair of two values.
+/// </summary>
+public class Pair<T, U>
+{
+	public Pair()
+	{
+	}
+
+	public Pair(T first, U second)
+	{
+		this.First = first;
+		this.Second = second;
+	}
+
+	public T First { get; set; }
+
+	public U Second { get; set; }
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// One is the default value at zero.
+/// </summary>
+public enum Quadrant
+{
+	One,
+	Two,
+	Three,
+	Four
+}

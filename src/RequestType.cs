@@ -1,0 +1,9 @@
+/// <summary>
+/// NULL comes first, so a default RequestType is NULL.
+/// </summary>
+public enum RequestType {
+	NULL,
+	POST,
+	GET,
+	MULTIFORMPOST
+}

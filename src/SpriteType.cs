@@ -1,0 +1,7 @@
+/// <summary>
+/// Fixed is the default.
+/// </summary>
+public enum SpriteType {
+	Fixed,
+	Animated
+}
