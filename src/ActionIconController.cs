@@ -1,6 +1,6 @@
 using UnityEngine;
 using MiniJSON;
-using Analytics;
+using static Analytics;
 
 public class ActionIconController : MonoBehaviour
 {	

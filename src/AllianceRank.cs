@@ -5,5 +5,7 @@ public enum AllianceRank
 {
 	ALLY,
 	COUNCIL,
-	LEADER
+	LEADER,
+	RECRUIT = ALLY,
+	ELDER = COUNCIL
 }

@@ -5,6 +5,7 @@ public static class Analytics
 	static Dictionary<ulong, AnalyticsEvent> Events = new Dictionary<ulong, AnalyticsEvent>();
 	
 	public static IAnalyticsPlatform Platform { get { return Omniata.Instance; } }
+	public enum Category { huntable, animal, economy }
 	
 	/// <summary>
 	/// Gets the event of type T, caching if necessary, Events are uniquely defined by event type and key

@@ -104,7 +104,7 @@ public class AndroidWhitelist
         }
     }
 
-    public void GetKey(bool retryEntry)
+    public void GetKey(bool retryEntry = false)
     {
         //Check from the local cache for what key to check
         if (File.Exists(KEYFILE))

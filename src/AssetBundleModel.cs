@@ -117,7 +117,7 @@ public class AssetBundleModel : IComparable<AssetBundleModel>, IComparer<AssetBu
         {
             try
             {
-                byte[] data = Util.Decompress(resp.Data, asGzip: true);
+                byte[] data = Util.DecompressGZIP(resp.Data);
                 string parentDir = System.IO.Path.GetDirectoryName(LocalPath);
                 
                 if (!string.IsNullOrEmpty(parentDir) && !Directory.Exists(parentDir))

@@ -8,4 +8,5 @@ public enum AssetQuality
 	Auto,
 	HD,
 	SD,
+	AUTO = Auto,
 }

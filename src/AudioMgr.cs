@@ -169,7 +169,7 @@ public static class AudioMgr
         return Play(tag, 0, action, null);
     }
 
-    public static bool Play(TagEnum tag, int level, AudioClipAction action, Action OnComplete)
+    public static bool Play(TagEnum tag, int level, AudioClipAction action, Action OnComplete = null)
     {
         if (!SoundEnabled || !initialized)
             return false;

@@ -580,7 +580,7 @@ public class BattleMgr
 		if (m_shouldGoToBattleVictoryScreen && !m_finishingBattle)
 		{
 			// give the player some buffer time between the troops being gone and the victory screen
-			Util.WaitSeconds(WinMgr.GetInstance().battleWin, 4, FinishBattle);
+			Util.WaitSeconds(WinMgr.GetInstance().battleWin, 4, () => FinishBattle());
 			m_finishingBattle = true; // guard against repeated calls during wait
 			GlobalVars.isInBattleCompletion = true;
 		}

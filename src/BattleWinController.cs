@@ -320,7 +320,7 @@ public class BattleWinController : MonoBehaviour
 			}
 
 			WinMgr.GetInstance ().ShowYesNoPopup (popupTitle, popupBody, 
-				delegate {
+				delegate() {
 					// The battle is marked ended first, so the raging check below reads the state
 					// after the mark.
 					Main.GetInstance ().battleMgr.MarkBattleEnd ();

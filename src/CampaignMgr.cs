@@ -1,5 +1,4 @@
 using System;
-using Analytics;
 using System.Collections.Generic;
 using Pathfinding.Serialization.JsonFx;
 using UnityEngine;

@@ -15,7 +15,8 @@ public class CoreMessage
         KICKED_MESSAGE,
         PROMOTE_MESSAGE,
         DEMOTE_MESSAGE,
-        JOIN_ACCEPTED
+        JOIN_ACCEPTED,
+        NONE
 
     }
 

@@ -107,6 +107,24 @@ public partial class DebrisSpawnerHelper
         int chosenIndex = Util.RandomRange(0, potentialPool.Count);
         return potentialPool[chosenIndex];
     }
+
+    /// <summary>
+    /// Tries up to 30 random cells inside the playable square (-21 to 21) and takes the first one
+    /// that is completely open.
+    /// </summary>
+    private bool TryToGetDestination(out Vector3 pos)
+    {
+        for (int tries = 0; tries < 30; tries++)
+        {
+            pos = new Vector3(Util.RandomRangeInclusive(-20, 20), Util.RandomRangeInclusive(-20, 20), 0);
+            if (Util.IsInPlayableArea(0f, pos) && Util.IsCompletelyOpenGridSquare(pos))
+            {
+                return true;
+            }
+        }
+        pos = Vector3.zero;
+        return false;
+    }
     
     public object GetSaveObject()
     {

@@ -1219,7 +1219,7 @@ public partial class EntityController : MonoBehaviour
 			return;
 		}
 
-		if (currentDisplayAction != Display.ActionType.NONE)
+		if (currentDisplayAction != TagEnum.NONE)
 		{
 			display.DoUpdate2();
 		}

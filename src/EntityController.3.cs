@@ -975,7 +975,7 @@ public partial class EntityController : MonoBehaviour
 			if (RailsMgr.Instance.RailId == null)
 				RailsMgr.Instance.Go("peace_treaty");
 
-			this.m_scheduleMapEditorFTUE = true;
+			m_scheduleMapEditorFTUE = true;
 		}
 
 		Main.GetInstance().pm.EnableAllStoreNotifications();
@@ -1247,7 +1247,7 @@ public partial class EntityController : MonoBehaviour
 		return damageDealt;
 	}
 
-	public void DoInteruptingAnimation(TagEnum action, float time)
+	public void DoInteruptingAnimation(TagEnum action, float time = 1f)
 	{
 		display.DoInteruptingAnimation(action, time);
 	}

@@ -7,6 +7,10 @@ using System.Xml;
 
 public static class Extensions
 {
+	public static void MakePixelPerfectTimesPercent(this UISprite sprite, float percent) { WinMgr.MakePixelPerfectTimesPercent(sprite, percent); }
+	public static string GetStringFromTag(this TagEnum tag) { return Tag.GetStringFromTag(tag); }
+	public static TagEnum GetTagFromString(this string strtag) { return Tag.GetTagFromString(strtag); }
+
 	public static bool IsColorEqual(this Color color, Color color2)
 	{
 		// Alpha is ignored.

@@ -18,7 +18,7 @@ public class FuzzedInt
 
     public int checksum;
 
-    public static FuzzedInt Create(ref FuzzingCoefficients fc, int initialAmount)
+    public static FuzzedInt Create(ref FuzzingCoefficients fc, int initialAmount = 0)
     {
         FuzzedInt fuzzed = new FuzzedInt();
         fuzzed.Set(ref fc, initialAmount);

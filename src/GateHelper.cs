@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 
-public enum WallType { NW, NE};
+public enum WallType { NW, NE, NONE, N, S, E, W, X, NE_T, NW_T, SE_T, SW_T };
 
 /// <summary>
 /// Drives a gate set into a wall: its orientation from neighbouring walls, a counted open state,

@@ -737,7 +737,7 @@ public class GatherableHelper
 
 		string subtitle = Main.GetInstance().miscMessagesMgr.GetWithLoc("gatherable_reward_label");
 		string value = NumericFormatter.ToDelimitedString(m_amount);
-		InfoBarData infoBar = null;;
+		InfoBarData infoBar;
 
 		infoBar = new InfoBarData();
 		// The "~" marks that the real payout adds random variance to this base.

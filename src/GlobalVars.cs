@@ -34,6 +34,11 @@ public static class GlobalVars
     public const float UNCLEAR_PATH_TARGET_DISTANCE_MODIFIER = 4f;
     public const float TROOP_TRAIN_MAX_PERSIST_COOLDOWN = 1f;
     public const int MAX_DEBUG_EVENT_HISTORY = 20;
+    public const int TIME_ONE_MIN = 60, SECONDS_IN_MIN = TIME_ONE_MIN, TIME_TEN_MIN = 10 * TIME_ONE_MIN, TIME_ONE_HOUR = 3600, TIME_ONE_DAY = 24 * TIME_ONE_HOUR;
+    public const int TIME_ONE_WEEK = 7 * TIME_ONE_DAY, TIME_TWO_WEEK = 2 * TIME_ONE_WEEK, TIME_THREE_WEEK = 3 * TIME_ONE_WEEK, TIME_FOUR_WEEK = 4 * TIME_ONE_WEEK;
+    public const int RES_ONE_HUNDRED = 100, RES_ONE_THOUSAND = 1000, RES_TEN_THOUSAND = 10000, RES_ONE_HUNDRED_THOUSAND = 100000;
+    public const int RES_ONE_MILLION = 1000000, RES_TEN_MILLION = 10000000, RES_ONE_HUNDRED_MILLION = 100000000, RES_ONE_BILLION = 1000000000;
+    public const string EMPTY = "";
 
     public static bool timedQuestsOnly = false;
 

@@ -29,7 +29,7 @@ public interface IAnalyticsPlatform
     /// alternatePlayer defaults to null and is optional.
     /// </summary>
     void SpendEvent(string action, string category, string classification, TagEnum currency,
-        int cost, string objectName, int objectLevel, int quantity, int wallet_size, int cap, PlayerModel alternatePlayer = null);
+        int cost, string objectName, int objectLevel, int quantity, int wallet_size, int cap = 0, PlayerModel alternatePlayer = null);
     void UserEvent(TagEnum eventType);
     void GiftEvent(TagEnum currency, int free_amount, int wallet_size);
     string GetAPIKey();
@@ -37,7 +37,7 @@ public interface IAnalyticsPlatform
     /// sequence defaults to -1 when left out.
     /// </summary>
     void BattleLoadEvent(string step, string elapsed_time, string defender_uid, int sequence = -1);
-    void BattleFunnelPvpEvent(string step, int defenderId);
+    void BattleFunnelPvpEvent(string step, int defenderId = -1);
     /// <summary>
     /// name defaults to an empty string.
     /// </summary>

@@ -51,18 +51,18 @@ public interface IServer
 	void LoginPlayer(int playerId, DataTransferCallback callback);
 
 	/// <summary>
-	/// overwrite defaults to false; there is no completion callback.
+	/// overwrite defaults to false.
 	/// </summary>
-	void NetworkLoginPlayer(int playerId, SocialNetwork network, string networkId, string networkUsername, bool overwrite = false);
+	void NetworkLoginPlayer(int playerId, SocialNetwork network, string networkId, string networkUsername, Action<bool> OnComplete, bool overwrite = false);
 
-	void NetworkGetFriends(int playerId, Action<List<SocialFriend>> callback);
+	void NetworkGetFriends(int playerId, string search, bool ordered, bool social, Dictionary<string, List<string>> networkFriends, Action<List<SocialFriend>> OnComplete);
 
 	void LogoutPlayer(DataTransferCallback callback);
 
 	/// <summary>
 	/// networks is optional and defaults to null.
 	/// </summary>
-	void SyncPlayer(int playerId, DataTransferCallback callback, Dictionary<string, string> networks = null);
+	void SyncPlayer(int playerId, Action<Dictionary<string, object>> callback, Dictionary<string, string> networks = null);
 
 	void ApproveNotifications(int playerId);
 	void SendNotification(int playerId);
@@ -89,7 +89,7 @@ public interface IServer
 	/// <summary>
 	/// excludedPlayers lists the ids that should be left out of the results.
 	/// </summary>
-	void FindPeopleToAttack(List<int> excludedPlayers, Action<List<PlayerStatusModel>> OnComplete);
+	void FindPeopleToAttack(List<int> excludedPlayers, int lowerStep, int upperStep, Action<List<PlayerStatusModel>> OnComplete);
 	/// <summary>
 	/// Replay is fetched in two steps: the metadata first, then its data blob through
 	/// GetReplayDataBlob.
@@ -107,7 +107,7 @@ public interface IServer
 	/// <summary>
 	/// SaveReplay and SaveReplayDataBlob are separate calls, the same split as on the get side.
 	/// </summary>
-	void SaveReplay(Replay replay, Action OnComplete);
+	void SaveReplay(Replay replay, Action<string> OnComplete);
 	void SaveReplayDataBlob(Replay replay, Action OnComplete);
 	void PurgeReplays(PlayerID id, Action OnComplete);
 
@@ -118,19 +118,19 @@ public interface IServer
 	void DeleteSpeedUpRequestFulfillments(SpeedUpRequestMessage message, Action OnComplete);
 	
 	void DeleteMessage(IMessage message, Action OnComplete);
-	void SaveMessage(IMessage message, Action OnComplete);
+	void SaveMessage(IMessage message, Action<bool> OnComplete);
 	void UpdateMessage(IMessage message, Action OnComplete);
 	void GetMessage(string roomName, int id, Action<IMessage> OnComplete);
 	/// <summary>
 	/// Moves a message in a channel from oldTime to newTime, both given as doubles.
 	/// </summary>
-	void BumpMessage(string channelId, double oldTime, double newTime, Action OnComplete);
+	void BumpMessage(string channelId, string messageType, double oldTime, double newTime, Action<bool> OnComplete);
 	/// <summary>
-	/// latestTime bounds the fetch; GetAllMessages has no time bound.
+	/// GetAllMessages has no time bound.
 	/// </summary>
-	void GetMessages(string roomName, double latestTime, Action<List<IMessage>> OnComplete);
+	void GetMessages(string roomName, Action<AllNewMessages> OnComplete);
 	void GetAllMessages(string roomName, Action<List<IMessage>> OnComplete);
-	void InitChat(PlayerModel pm, Action OnComplete);
+	void InitChat(PlayerModel pm, Action<List<IMessage>> OnComplete);
 	void CloseChat();
 	/// <summary>
 	/// Credentials are passed per call along with the base URL.
@@ -167,8 +167,8 @@ public interface IServer
 	/// OnComplete receives the new alliance id as an int.
 	/// </summary>
 	void SaveNewAlliance(Clan2 alliance, Action<int> OnComplete);
-	void GetAllianceMembers(int allianceId, Action<List<ClanMember>> OnComplete);
-	void AddAllianceMember(ClanMember member, Action OnComplete);
+	void GetAllianceMembers(int allianceId, Action<Alliance> OnComplete);
+	void AddAllianceMember(int allianceId, string message, Action<bool> OnComplete);
 	void UpdateAllianceMember(ClanMember member, Action OnComplete);
 	void RemoveAllianceMember(int allianceId, PlayerID playerId, Action OnComplete);
 	
@@ -176,7 +176,7 @@ public interface IServer
 
 	void LoadFullAttackHistory(PlayerID id, Action<List<AttackHistoryData>> OnComplete);
 
-	void InsertAttackHistory(PlayerID id, AttackHistoryData data, Replay replay, Action OnComplete);
+	void InsertAttackHistory(PlayerID id, AttackHistoryData data, Replay replay, Action<Dictionary<string, object>> OnComplete);
 	void UpdateAttackHistory(PlayerID id, AttackHistoryData data, Action OnComplete);
 
     /* these are all done using the Generic Blob System */
@@ -205,7 +205,7 @@ public interface IServer
 
 	void UpdatePlayerCampaignBlob(PlayerID playerID, Action OnComplete);
 
-	void EntitySpeedUpFulfillmentSave(EntitySpeedUpFulfillmentModel model, Action<bool> OnComplete);
+	void EntitySpeedUpFulfillmentSave(EntitySpeedUpFulfillmentModel model, PlayerModel pm, Action<Dictionary<string, object>> OnComplete);
 	void EntitySpeedUpFulfillmentUpdate(EntitySpeedUpFulfillmentModel model, Action OnComplete);
 	/// <summary>
 	/// fromTime bounds which fulfillments are fetched.

@@ -1001,7 +1001,7 @@ public class InfoWinController : MonoBehaviour {
 
                         // This path uses the effect's duration field, not amount, scaled by
                         // TACTIC_DURATION.
-                        float totalDuration = spellEffectConfig.duration * ((100f + Main.GetInstance().pm.GetTotalStat(TagEnum.TECH_TACTIC_DURATION)) / 100f);
+                        float totalDuration = (float)spellEffectConfig.duration * ((100f + Main.GetInstance().pm.GetTotalStat(TagEnum.TECH_TACTIC_DURATION)) / 100f);
                         InfoBarData convertEntry2;
                         convertEntry2 = new InfoBarData();
                         convertEntry2.max = 1;
@@ -1397,7 +1397,7 @@ public class InfoWinController : MonoBehaviour {
     /// army marker window and an entity reopens an entity info window. If both are set, both calls
     /// run, marker first.
     /// </summary>
-    public void SetInfoWinCloseOverride(TagEnum overrideTag, EntityController overrideEC)
+    public void SetInfoWinCloseOverride(TagEnum overrideTag, EntityController overrideEC = null)
     {
         m_overrideTag = overrideTag;
         m_overrideEC = overrideEC;

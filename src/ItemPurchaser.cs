@@ -280,7 +280,7 @@ public class ItemPurchaser
 	}
 
 	// fill in all open spots with multidrop previews
-	public void AdjustMultidropHelpers(bool newOverlay)
+	public void AdjustMultidropHelpers(bool newOverlay = false)
 	{
 		List<Vector3> openPositions = GetOpenPositions(m_lastPurchased.isobody.position);
 

@@ -367,7 +367,7 @@ public class LibraryHelper {
       if (Main.GetInstance().IsAtPeacefulHome()) {
         EnsureGuitarPick();
         Util.EnableGameObject(m_guitarPick.gameObject);
-        WinController wc = WinMgr.GetInstance().libraryWin;
+        LibraryTreeWinController wc = WinMgr.GetInstance().libraryWin;
         if (wc.gameObject.activeSelf) {
           WinMgr.GetInstance().ToggleLibrary();
           ec.DoHarvest();

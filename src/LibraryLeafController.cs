@@ -418,7 +418,7 @@ public class LibraryLeafController : MonoBehaviour
 	/// </summary>
 	private bool StorageCheck(int needAmount, TagEnum resourceKey)
 	{
-		PlayerMap pm = m_library.pm;
+		PlayerModel pm = m_library.pm;
 
 		int currentAmount = pm.GetTotalStat(resourceKey);
 		

@@ -1026,7 +1026,7 @@ public partial class Main : MonoBehaviour
     /// Only one cast can be queued at a time. Later calls are ignored until the queued flag is
     /// cleared; ec and ignoreCooldown are not stored.
     /// </summary>
-    public void QueueSpellCast( TagEnum spell, Vector3 isoPosToUse, EntityController ec, bool ignoreCooldown )
+    public void QueueSpellCast( TagEnum spell, Vector3 isoPosToUse, EntityController ec, bool ignoreCooldown = false )
     {
         if( m_hasQueuedSpellCast == false )
         {

@@ -2,10 +2,8 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Achievement;
 using Pathfinding.Serialization.JsonFx;
 using System.Reflection;
-using Status = JobBatch.Status;
 using System.Linq;
 using System.Security.Cryptography;
 using TcpClientImplementation;
@@ -556,7 +554,7 @@ public partial class Main : MonoBehaviour {
     }
   }
 
-  public void StartTrackingLoadTime( string eventType, bool isPvpBattle, bool useSequence ) {
+  public void StartTrackingLoadTime( string eventType, bool isPvpBattle, bool useSequence = false ) {
     currentLoadTimeStat = eventType;
     currentLoadTimeStart = GetUnwarpedTimeMilliseconds();
     trackingPvpLoadTime = isPvpBattle;
@@ -780,7 +778,7 @@ public partial class Main : MonoBehaviour {
       if ( GlobalVars.isInReplayTestMode ) {
         replayTester.Tick();
       }
-      GlobalVars.lastInputTime = Main.GetInstance().GetLocalTime();
+      GlobalVars.lastInputTime = Main.GetLocalTime();
     } else if ( !IsAtPeacefulHome() ) {
       if ( GlobalVars.isInReplayTestMode && GlobalVars.isWorldFinishedPopulating && !GlobalVars.isInBattleCompletion && !GlobalVars.isInReplayInitialization ) {
         replayTester.Tick();

@@ -236,12 +236,14 @@ public partial class Main : MonoBehaviour
 
     public enum GamePlayState
     {
+        None,
         Home,
         Attack_Multi_Player,
         Attack_Single_Player,
         Home_Defense,
         Visit,
-        Replay
+        Replay,
+        Plain
     }
 
     public void JoinRandomClan(Player player)

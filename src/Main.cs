@@ -142,7 +142,7 @@ public partial class Main : MonoBehaviour
 
     public static double PENDING_ATTACK_WAIT_TIME = 300.0;
 
-    public static double ACTIVE_HEARTBEAT_TIME = 30.0;
+    public static float ACTIVE_HEARTBEAT_TIME = 30.0f;
 
     public static object inPersistenceErrorLock = new object();
 
@@ -262,7 +262,6 @@ public partial class Main : MonoBehaviour
     public World m_world;
 
     // world state - initialize next to loading screen, then world view or village view
-    public enum GamePlayState { None, InAssetBundleGettingReady, Debug, World, InWorld, Village, Combat, DoMonitor, DoSwap };
     private GamePlayState m_currentPlayState = GamePlayState.None;
 
     // player
@@ -668,7 +667,7 @@ public partial class Main : MonoBehaviour
         // We want to make sure the loading screens there on hard reset if the world 
         // isn't done populating, but we don't need to do this on soft reset. 
         if(!GlobalVars.isWorldFinishedPopulating) {
-            (WinMgr.GetInstance().loadinGlobeWin as LoadingGlobeWin).OnHardReset();
+            (WinMgr.GetInstance().loadinGlobeWin as LoadingGlobeWinController).OnHardReset();
             WinMgr.GetInstance().SetLoadingWinActiveGameStart(true);
             WinMgr.GetInstance().SetLoadingGlobeWinActive(true);
         }  

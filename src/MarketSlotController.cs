@@ -397,7 +397,7 @@ public class MarketSlotController : MonoBehaviour {
                     BeginCashPurchase();
                     // For cash packages the analytics step is logged after the store flow starts,
                     // and success is reported later through OnPurchaseSuccess.
-                    Analytics.GetEvent<AnalyticsEvents.PaymentEvent>().ProductStep(m_name, "click_package");
+                    Analytics.GetEvent<PaymentEvent>().ProductStep(m_name, "click_package");
                     break;
                 case UPGRADEABLE_BUILDING:
                     BeginUpgradeableBuildingPurchase(firstPlacement);
@@ -581,7 +581,7 @@ public class MarketSlotController : MonoBehaviour {
 			{
 				if (interactive)
 				{
-					Analytics.GetEvent<AnalyticsEvents.DialogEvent>().View("worker_finish_popup", Tag.GetStringFromTag(m_type));
+					Analytics.GetEvent<DialogEvent>().View("worker_finish_popup", Tag.GetStringFromTag(m_type), 0);
 					WinMgr.GetInstance().ShowWorkerFinishPopup(main.citizenManager.GetNumCitizensAvailable(), m_numCitizensRequired);
 				}				
                 // POE-180 bypass building point weirdness for rails test

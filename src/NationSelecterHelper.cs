@@ -71,7 +71,7 @@ public class NationSelecterHelper
 				// and saved; this repeats on every idle tick while the conditions hold.
 				if (ec.pm.HasSelectedDesiredNation() && ec.IsUpgrading() == false && ec.GetAge() > 3)
 				{
-					ec.pm.SetNation(m_playerModel.GetDesiredNation(), forced: true);
+					ec.pm.SetNation(m_playerModel.GetDesiredNation(), true);
 					Main.GetInstance().pm.GetPID().GeneratePlayerInfo();
 					Main.GetInstance().SavePlayerModel();
 				}
@@ -298,7 +298,7 @@ public class NationSelecterHelper
 					Analytics.Platform.SpendEvent("change", "nation", "", costType, costAmount, Tag.GetStringFromTag(desiredNation), 1, 1, total, purchased);
 					ec.pm.SimSubtract(costType, costAmount);
 					ec.pm.SimAdd(TagEnum.STAT_NATION_CHANGE_COUNT, 1);
-					ec.pm.SetNation(desiredNation, forced: true);
+					ec.pm.SetNation(desiredNation, true);
 					ec.pm.GetPID().GeneratePlayerInfo();
 
 					if (oldNation == TagEnum.CHINA)

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MiniJSON;
-using TELRILIOPurchasing;
+using static TELRILIOPurchasing;
 
 /// <summary>
 /// Wraps the store billing plugin: queries products, starts one purchase at a time, has the game

@@ -260,7 +260,7 @@ public class QuestMgr
 		Main.GetInstance().gemModifier -= amount;
 	}
 
-	public static void AddLifetimeStat(TagEnum stat, int amount)
+	public static void AddLifetimeStat(TagEnum stat, int amount = 1)
 	{
 		// Stat gains during a replay are ignored, so lifetime quests do not progress twice.
 		if(Main.GetInstance().IsInReplay()) return;

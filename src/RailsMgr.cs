@@ -1608,7 +1608,7 @@ public class RailsMgr : MonoBehaviour
         return false;
 	}
 
-    public void OnPurchase(TagEnum itemName, int amount)
+    public void OnPurchase(TagEnum itemName, int amount = 1)
     {
         if (m_currentStep != null && m_currentStep.config.tags.Contains(TagEnum.purchase))
         {
@@ -1640,7 +1640,7 @@ public class RailsMgr : MonoBehaviour
         }
     }
 
-    public void OnFinishClear(int amount)
+    public void OnFinishClear(int amount = 1)
     {
         if (m_currentStep != null && m_currentStep.config.tags.Contains(TagEnum.finish_clear))
         {

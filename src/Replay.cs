@@ -148,7 +148,7 @@ public class Replay
     this.m_lastCommandTime = this.m_playbackCommandTimes[this.m_playbackCommandTimes.Count - 1];
     this.m_lastIdx = 0;
 
-    int time = this.data.GetReplayStartTime();
+    double time = this.data.GetReplayStartTime();
 
     Main.GetInstance().SetReplayStartTime(time);
 

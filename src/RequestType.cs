@@ -5,5 +5,6 @@ public enum RequestType {
 	NULL,
 	POST,
 	GET,
-	MULTIFORMPOST
+	MULTIFORMPOST,
+	NONE = NULL
 }

@@ -11,7 +11,7 @@ using JsonFx.Json;
 
 using Cyletix.Chat;
 
-public class ServerNXMREST 
+public class ServerNXMREST : IServer
 {
 		 /* ERROR CODES
 		 * 100-199 - Facebook errors
@@ -353,6 +353,34 @@ public class ServerNXMREST
 		public void GetMOTD(DataTransferCallback callback)
 		{
 			//motd - lol nothing seems to use its return value on the client
+		}
+
+		// IServer calls that this server does without: SingleLogin creates and logs in players,
+		// and there is no file download, member update or attack history update call.
+		public void CreatePlayer(string name, DataTransferCallback CreatePlayerDataCallback) {}
+		public void LoginPlayer(int playerId, DataTransferCallback callback) {}
+		public void LogoutPlayer(DataTransferCallback callback) {}
+		public void FileSystemDownload(string filename, string destSubdir, DataTransferCallback callback) {}
+		public void UpdateAllianceMember(ClanMember member, Action OnComplete) {}
+		public void UpdateAttackHistory(PlayerID id, AttackHistoryData data, Action OnComplete) {}
+		public void GetAllMessages(string roomName, Action<List<IMessage>> OnComplete) { OnComplete(null); }
+		public void GetFulfillments(Action<PlayerModel.FulfillmentLists> OnComplete) { OnComplete(null); }
+		public void GetFulfillmentUpdates(List<IMessage> fulfillmentMessages, Action<Dictionary<int, ChatWinController.FulfillmentUpdate>> OnComplete) { OnComplete(null); }
+		public void GetAllPlayerBlobTypes(Player.PlayerBlobType blobType, Action<List<Dictionary<string, object>>> blobDatas) { blobDatas(null); }
+
+		public bool IsExperiencingNetworkIssues()
+		{
+			return ConnectionFailed();
+		}
+
+		public void RemoveAllianceMember(int allianceId, PlayerID playerId, Action OnComplete)
+		{
+			LeaveAlliance(allianceId, playerId, (bool success) => OnComplete());
+		}
+
+		public void TroopRequestFullfilmentSave(TroopRequestFulfillmentModel model, Action<bool> OnComplete)
+		{
+			TroopRequestFulfillmentSave2(model, Main.GetInstance().pm, (Dictionary<string, object> json) => OnComplete(json != null));
 		}
 
 		public void SingleLogin(int playerId
@@ -2781,7 +2809,7 @@ public class ServerNXMREST
 		private List<Action<Dictionary<string, object>>> batchDictCallbacks = new List<Action<Dictionary<string, object>>>();
 		private BatchType m_batchType = BatchType.NONE;
 
-		public void FlushBatch(BatchType batchType)
+		public void FlushBatch(BatchType batchType = BatchType.NONE)
 		{
 			if((RailsMgr.Instance != null) && RailsMgr.Instance.IsEnabled() && !RailsMgr.Instance.persistenceEnabledThisStep && m_batchType != BatchType.NONE && batchType != BatchType.NONE)
 			{

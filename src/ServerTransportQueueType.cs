@@ -5,5 +5,6 @@ public enum ServerTransportQueueType {
 	NULL,
 	CHAT,
 	SYNC,
-	GAME_ACTIONS
+	GAME_ACTIONS,
+	NONE = NULL
 }

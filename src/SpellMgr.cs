@@ -259,7 +259,7 @@ public class SpellMgr
 		return false;
 	}
 
-	public bool CastSpell(TagEnum spellName, Vector3 targetLocation, EntityController caster, bool ignoreCooldown = false)
+	public bool CastSpell(TagEnum spellName, Vector3 targetLocation, EntityController caster = null, bool ignoreCooldown = false)
 	{
 		return CastSpell(spellName, targetLocation, null, caster, false, ignoreCooldown);
 	}
@@ -273,7 +273,7 @@ public class SpellMgr
 			return false;
 		}
 
-		if (Util.CanCastSpell(targetLocation) != Util.CanCastSpellStatusResult.ALLOW)
+		if (Util.CanCastSpell(targetLocation) != Util.TroopDropResult.CanPlace)
 		{
 			if (!Main.GetInstance().IsInReplay())
 				GlobalMessage.Add(Main.GetInstance().miscMessagesMgr.GetWithLoc("invalid_cast_location"));

@@ -3,5 +3,7 @@
 /// </summary>
 public enum SpriteType {
 	Fixed,
-	Animated
+	Animated,
+	Static = Fixed,
+	StaticFlipBook
 }

@@ -80,7 +80,7 @@ public class SummonArmyMarkerHelper
                                     Util.RandomFloatBetween (markerPos.y - 1f, markerPos.y + 1f),
                                     markerPos.z);
                 Main.GetInstance ().QueueTroopRequest (new TroopRequest (curTrp, rndPos, 
-                    isHero:false, from:TagEnum.summon_army_marker));
+                    isDonated:false, summoningEntity:TagEnum.summon_army_marker));
 
                 // Removes from the front so units deploy in the order the keys were given.
                 m_troops.RemoveAt (0);

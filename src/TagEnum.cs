@@ -2149,4 +2149,9 @@ public enum TagEnum
 		player_info_defense,
 		recover_broken_ftue,
 		none,
+		attacker, death_big, effect_buff_lvl1, effect_buff_lvl2, MAX_TROOP_STATE,
+		main_theme_1, main_theme_2, menu_music, BG_ingame_01, audio_stream_overworld_2, audio_stream_player_home,
+		vip_past_due_1, vip_past_due_2, vip_past_due_3, STAT_RATE_PER_HOUR_GOLD_PERCENT, STAT_RATE_PER_HOUR_FARM_BONUS_PERCENT,
+		LAST_ELEMENT,
+		NONE = NULL, INVALID = NULL, INVALIDE_ID = NULL, BLANK = NULL, Empty = NULL, __unknown = NULL, nothing = NULL,
 }

@@ -200,7 +200,7 @@ public class TollHelper
 	private int GetAllMaxLevelAmount(TagEnum key)
 	{
 		int maxLevelAmount = 0;
-		HashSet <EntityController> listOfRoads = Main.GetInstance().tagQuery.Get(TagEnum.road);
+		List <EntityController> listOfRoads = Main.GetInstance().tagQuery.Get(TagEnum.road);
 		foreach (EntityController road in listOfRoads)
 		{
 			maxLevelAmount += road.GetMaxLevelAmount(key);

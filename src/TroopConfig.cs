@@ -317,6 +317,10 @@ public class TroopConfig {
 		return GetLevelConfig( troopType, nation, level ).buildTime;
 	}
 	
+	public static double GetBuildTime ( TagEnum troopType, TagEnum nation ) {
+		return GetBuildTime( troopType, nation, GetUpgradeLevel( troopType ) );
+	}
+
 	public static double GetBuildTime ( TagEnum troopType, int level )
 	{
 		return GetLevelConfig( troopType, level ).buildTime;

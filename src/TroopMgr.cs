@@ -339,12 +339,12 @@ public class TroopMgr
 		return numTroops;
 	}
 	
-	public IEnumerable<TroopModel> GetTroops()
+	public List<TroopModel> GetTroops()
 	{
 		return m_troopModels;
 	}
 
-	public IEnumerable<TagEnum> GetGenerals()
+	public List<TagEnum> GetGenerals()
 	{
 		return m_generals;
 	}

@@ -1,4 +1,3 @@
-using Analytics;
 
 public class TroopZoneHelper
 {

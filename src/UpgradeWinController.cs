@@ -1354,8 +1354,8 @@ public class UpgradeWinController : MonoBehaviour
                     multiplierChange = damageChangeFloat < 1 ? string.Empty : NumericFormatter.ToDelimitedString(damageChangeFloat);
 
                     // used for spells
-                    curDuration = (curEffect.duration) * ((100f + Main.GetInstance().pm.GetTotalStat(TagEnum.TECH_TACTIC_DURATION)) / 100f);
-                    newDuration = (effect.duration) * ((100f + Main.GetInstance().pm.GetTotalStat(TagEnum.TECH_TACTIC_DURATION)) / 100f);
+                    curDuration = (float)(curEffect.duration) * ((100f + Main.GetInstance().pm.GetTotalStat(TagEnum.TECH_TACTIC_DURATION)) / 100f);
+                    newDuration = (float)(effect.duration) * ((100f + Main.GetInstance().pm.GetTotalStat(TagEnum.TECH_TACTIC_DURATION)) / 100f);
                     damageChangeFloat = newDuration - curDuration;
                     durationString = UIMarkup.GetTimeString(curDuration);
                     durationStringChange = damageChangeFloat < 1 ? string.Empty : UIMarkup.GetTimeString(damageChangeFloat);

@@ -460,7 +460,7 @@ public static partial class Util
 	/// the wall it started on. It returns false only for a step that would cross a blocking arm. A
 	/// dead wall never blocks, and a gate blocks only when gatesAsWalls is set.
 	/// </summary>
-	public static bool CanMoveThroughWall( Vector3 position, Vector3 nextLocation, EntityController wall, bool gatesAsWalls )
+	public static bool CanMoveThroughWall( Vector3 position, Vector3 nextLocation, EntityController wall, bool gatesAsWalls = false )
 	{
 		if( wall.IsDead() )
 		{ return true; }
@@ -933,7 +933,7 @@ public static partial class Util
 	/*
 		It's possible for the battle location to intersect with the wall so adding in a factor for how much distance we want to spread out the battle location
 	*/
-	public static Vector3 SquareIntersectForBattle( Vector3 srcPosition, Bounds bounds, float pad, float randomPercentDistribution )
+	public static Vector3 SquareIntersectForBattle( Vector3 srcPosition, Bounds bounds, float pad = 0, float randomPercentDistribution = 0 )
 	{
 		Vector3 center = bounds.center;
 		Vector3 srcPos = srcPosition;
@@ -966,7 +966,7 @@ public static partial class Util
 	/// Identical to SquareIntersectForBattle except that it draws from the general generator. This
 	/// keeps non-battle callers from advancing the battle sequence.
 	/// </summary>
-	public static Vector3 SquareIntersect( Vector3 srcPosition, Bounds bounds, float pad, float randomPercentDistribution )
+	public static Vector3 SquareIntersect( Vector3 srcPosition, Bounds bounds, float pad = 0, float randomPercentDistribution = 0 )
 	{
 		Vector3 center = bounds.center;
 		Vector3 srcPos = srcPosition;
@@ -1021,7 +1021,7 @@ public static partial class Util
 		FlashImage( location, "moveToImage" );
 	}
 	
-	public static List<EntityController> GetBuildsByTagByLocation(TagEnum tag, Vector3 location, float radius)
+	public static List<EntityController> GetBuildsByTagByLocation(TagEnum tag, Vector3 location, float radius = 0)
 	{
 		int x = m_world.GamePosToWorldPosX(location);
 		int y = m_world.GamePosToWorldPosY(location);

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Text;
 using Pathfinding.Serialization.JsonFx;
 using UnityEngine;
+using GridCode = World.GridCode;
 
 /// <summary>
 /// 
@@ -71,7 +72,7 @@ public static partial class Util
 		}
 	}
 
-	[System.Obsolete("DO NOT USE. This should never called. If it was called unintentional that would be very bad",true)]
+	[System.Obsolete("DO NOT USE. This should never called. If it was called unintentional that would be very bad",false)]
 	public static void saveToFile (string data, string fileName)
 	{
 		StreamWriter sw;

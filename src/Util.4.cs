@@ -934,7 +934,7 @@ public static partial class Util
 		return new Vector3(x, y, z);
 	}
 
-	public static Vector3 GetRandomInBounds(Bounds bounds)
+	public static Vector3 GetRandomInBounds(this Bounds bounds)
 	{
 		float x = RandomFloatBetween(bounds.min.x, bounds.max.x);
 		float y = RandomFloatBetween(bounds.min.y, bounds.max.y);

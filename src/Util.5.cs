@@ -676,7 +676,7 @@ public static partial class Util
         }
     }
 
-    public static void PlayParticleResourceAudio(TagEnum effectName, int amount)
+    public static void PlayParticleResourceAudio(TagEnum effectName, int amount = -1)
     {
         TagEnum resourceType = TagEnum.NULL;
 
@@ -749,7 +749,7 @@ public static partial class Util
         return GlobalVars.generalTypes.Contains(troop);
     }
 
-    public static EntityController AddTroopToSimulation(EntityController barracks, TagEnum troop, TroopCampHelper.MethodToFormation methodToFormation, bool addToTroopCamp = false, EntityController spawnPoint = null)
+    public static EntityController AddTroopToSimulation(EntityController barracks, TagEnum troop, TroopCampHelper.MethodToFormation methodToFormation = TroopCampHelper.MethodToFormation.MOVE, bool addToTroopCamp = false, EntityController spawnPoint = null)
     {
         if (addToTroopCamp)
         {

@@ -451,7 +451,22 @@ public static partial class Util
 		CanPlace,
 		NoTroopZone,
 		InvalidLocation,
+		OK = CanPlace,
 	};
+
+    public static void SplunkLog(List<SplunkData> batch)
+    {
+        if (!GlobalVars.WriteToSplunk)
+        {
+            return;
+        }
+        System.Text.StringBuilder sb = new System.Text.StringBuilder();
+        foreach (SplunkData entry in batch)
+        {
+            sb.Append(entry.timestamp.ToString("o")).Append(' ').Append(entry.log).Append('\n');
+        }
+        Main.GetInstance().GetServer().SplunkLog(sb.ToString(), EmptyHook, LogSplunkError);
+    }
 
     private static void EmptyHook()
     {

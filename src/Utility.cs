@@ -134,7 +134,7 @@ public static partial class Util
     /// Reparents while reusing the world position and rotation as local values, so the child's
     /// final placement depends on the parent's transform, not on where it was before.
     /// </summary>
-    public static void Parent(GameObject child, GameObject parent)
+    public static void Parent(this GameObject child, GameObject parent)
     {
         child.transform.parent = parent.transform;
         child.transform.localPosition = child.transform.position;
@@ -763,7 +763,7 @@ public static partial class Util
         FadeOut(spr, time, () => { });
     }
 
-    public static void FadeIn(UIWidget widget, float time)
+    public static void FadeIn(this UIWidget widget, float time = 0.25f)
     {
         // Alpha is reset to 0 before the tween, so fading in always starts from invisible even if
         // it was partly visible.
@@ -772,14 +772,14 @@ public static partial class Util
         HOTween.To(widget, time, new TweenParms().Prop("alpha", 1));
     }
 
-    public static void FadeInSpecific(UIWidget widget, float measure, float time)
+    public static void FadeInSpecific(this UIWidget widget, float measure, float time)
     {
         widget.alpha = 0;
         HOTween.Kill(widget);
         HOTween.To(widget, time, new TweenParms().Prop("alpha", measure));
     }
 
-    public static void FadeOut(UIWidget widget, float time, System.Action OnComplete)
+    public static void FadeOut(this UIWidget widget, float time, System.Action OnComplete)
     {
         HOTween.Kill(widget);
         HOTween.To(widget, time, new TweenParms().Prop("alpha", 0).OnComplete(() =>
@@ -788,7 +788,7 @@ public static partial class Util
         }));
     }
 
-    public static void FadeIn(UIPanel widget, float time)
+    public static void FadeIn(UIPanel widget, float time = 0.25f)
     {
         widget.alpha = 0;
         HOTween.Kill(widget);

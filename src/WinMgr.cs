@@ -1448,7 +1448,7 @@ public class WinMgr : MonoBehaviour
 		AddOpenedWindowWithAction(pWindow, closeAction);
 	}
 
-	public void AddOpenedWindowWithAction(GameObject pWindow, Action removeAction)
+	public void AddOpenedWindowWithAction(GameObject pWindow, Action removeAction = null)
 	{
 		// A null window is ignored, so nothing null ever reaches the stack that Update reads.
 		if (pWindow == null)
@@ -3007,7 +3007,7 @@ public class WinMgr : MonoBehaviour
 	/// Despite the name, this does not animate. The object is switched at once and onFinished runs
 	/// synchronously, in both directions.
 	/// </summary>
-	public void SetActiveAnimated(GameObject go, bool active, Action onFinished = null)
+	public void SetActiveAnimated(GameObject go, bool active = true, Action onFinished = null)
 	{
 		// Opening any other window also closes an open quest window. If the quest window refuses
 		// to close, or FTUE is running, it is only asked to close through RequestClose.
@@ -3818,7 +3818,7 @@ public class WinMgr : MonoBehaviour
 	/// Scales from the sprite's native pixel size. For example, a 64x64 sprite at 0.75 ends at
 	/// 48x48.
 	/// </summary>
-	public static void MakePixelPerfectTimesPercent(UISprite sprite, float percent)
+	public static void MakePixelPerfectTimesPercent(UISprite sprite, float percent = 1f)
 	{
 		sprite.MakePixelPerfect();
 		Vector3 oldScale = sprite.transform.localScale;

@@ -2139,7 +2139,7 @@ public class WonderHelper
             m_overlay.SetProgressBarActive( false );
             m_overlay.SetProgressBarActive( false, TagEnum.progress_bar_wonder );
             Main.GetInstance().citizenManager.StopCitizenJob( ec );
-            ec.CompleteResearch();
+            ec.CompleteResearch(true);
             UpdateDisplay();
         }
     }

@@ -37,7 +37,11 @@ public class World {
 		PartialMask			= PartialBlocked | PartialPosX | PartialPosY | PartialNegX | PartialNegY,	//mask for ridding offset direction codes
         Traced              = 1 << 16,
 		BufferTroopZone		= 1 << 17,
-		AoeZone				= 1 << 18
+		AoeZone				= 1 << 18,
+		Plain				= 1 << 19,
+		Permanent			= 1 << 20,
+		STATIC_HP			= 1 << 21,
+		DECORATION_COLLISION = 1 << 22
 	}
 
 	private int m_width;
@@ -743,7 +747,7 @@ public class World {
     /// <summary>
     /// Returns all buildings within a grid of the specified type
     /// </summary>
-    public List<EntityController> GetBuildsInEntityOfType(EntityController entity, TagEnum tagtype)
+    public List<EntityController> GetBuildsInEntityOfType(EntityController entity, TagEnum tagtype = TagEnum.NULL)
     {
         m_tempHashSet.Clear();
         int startx, endx, starty, endy;

@@ -1,0 +1,23 @@
+// Stand-in for BestHTTP.Authentication's Credentials and AuthenticationTypes: Basic credentials, sent by the
+// HTTPRequest stand-in as an Authorization header.
+namespace BestHTTP.Authentication
+{
+    public enum AuthenticationTypes
+    {
+        Basic
+    }
+
+    public class Credentials
+    {
+        public AuthenticationTypes Type { get; private set; }
+        public string UserName { get; private set; }
+        public string Password { get; private set; }
+
+        public Credentials(AuthenticationTypes type, string userName, string password)
+        {
+            Type = type;
+            UserName = userName;
+            Password = password;
+        }
+    }
+}

@@ -1,0 +1,45 @@
+// Stand-in for the UI toolkit's UIEventListener (per-object touch delegates) and EventDelegate (callback lists):
+// the delegates fire when the object receives OnClick/OnPress/OnSelect/OnDrag (see UICamera.Notify).
+using System.Collections.Generic;
+using UnityEngine;
+
+public class UIEventListener : MonoBehaviour
+{
+	public delegate void VoidDelegate(GameObject go);
+	public delegate void BoolDelegate(GameObject go, bool state);
+	public delegate void VectorDelegate(GameObject go, Vector2 delta);
+
+	public VoidDelegate onClick;
+	public BoolDelegate onPress;
+	public BoolDelegate onSelect;
+	public VectorDelegate onDrag;
+
+	void OnClick() { if (onClick != null) onClick(gameObject); }
+	void OnPress(bool isPressed) { if (onPress != null) onPress(gameObject, isPressed); }
+	void OnSelect(bool selected) { if (onSelect != null) onSelect(gameObject, selected); }
+	void OnDrag(Vector2 delta) { if (onDrag != null) onDrag(gameObject, delta); }
+
+	// The object's listener, added on first use.
+	public static UIEventListener Get(GameObject go)
+	{
+		UIEventListener listener = go.GetComponent<UIEventListener>();
+		return listener != null ? listener : go.AddComponent<UIEventListener>();
+	}
+}
+
+public class EventDelegate
+{
+	public delegate void Callback();
+
+	readonly Callback mCallback;
+
+	public EventDelegate(Callback call) { mCallback = call; }
+
+	// Runs every callback of the list, in order; the list may change while it runs.
+	internal static void Execute(List<EventDelegate> list)
+	{
+		if (list == null) return;
+		foreach (EventDelegate d in list.ToArray())
+			if (d != null && d.mCallback != null) d.mCallback();
+	}
+}
