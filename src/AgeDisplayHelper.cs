@@ -6,7 +6,6 @@
 public class AgeDisplayHelper
 {
 	private EntityController ec;
-	private int m_assetNumber;
 
 	public AgeDisplayHelper(EntityController ec)
 	{
@@ -20,8 +19,6 @@ public class AgeDisplayHelper
 
 	public void OnAddedToSimulation()
 	{
-		int count = Config().randomAssetNumber;
-		m_assetNumber = count > 0 ? System.Math.Abs(ec.uniqueId % count) + 1 : 0;
 		UpdateAgeDisplay();
 	}
 
@@ -37,9 +34,10 @@ public class AgeDisplayHelper
 				state = prefix + "_" + state;
 			}
 		}
-		if (m_assetNumber > 0)
+		int count = Config().randomAssetNumber;
+		if (count > 0)
 		{
-			state += "_" + m_assetNumber;
+			state += "_" + (System.Math.Abs(ec.uniqueId % count) + 1);
 		}
 		return state;
 	}

@@ -34,9 +34,9 @@ public class BatteringRamTroopAI : SoldierTroopAI
 
     public override void FixedUpdate()
     {
-        // A ram whose wall fell before it struck goes for the next wall.
+        // A ram whose wall fell before it struck goes for the next wall, unless sent elsewhere.
         EntityController target = GetCurrentTarget();
-        if ((target == null || target.IsDead()) && !ec.IsDead() && IsSeekingWalls())
+        if ((target == null || target.IsDead()) && !IsRallying() && !ec.IsDead() && IsSeekingWalls())
         {
             AttackType(TagEnum.wall);
         }

@@ -56,7 +56,8 @@ public class TerraCottaArmyMarkerHelper
         {
             m_hasDeployedTroops = true;
 
-            PlayerModel attacker = Main.GetInstance().battleMgr.GetAttackerModel();
+            BattleMgr battleMgr = Main.GetInstance().battleMgr;
+            PlayerModel attacker = battleMgr.HasBattleConfig() ? battleMgr.GetAttackerModel() : null;
             if (attacker == null)
             {
                 attacker = Main.GetInstance().pm;

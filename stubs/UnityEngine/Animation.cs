@@ -5,40 +5,30 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public sealed class AnimationClip : Object
-	{
-		public float length { get; set; }
-	}
+	public sealed class AnimationClip : Object { }
 
 	public sealed class AnimationState
 	{
-		internal AnimationState(AnimationClip clip, string name) { this.clip = clip; this.name = name; speed = 1f; }
+		internal AnimationState(AnimationClip clip, string name) { this.clip = clip; this.name = name; }
 		public AnimationClip clip { get; private set; }
 		public string name { get; private set; }
 		public bool enabled { get; set; }
 		public float time { get; set; }
-		public float speed { get; set; }
-		public float length { get { return clip != null ? clip.length : 0f; } }
-		public float normalizedTime { get { return length > 0f ? time / length : 0f; } set { time = value * length; } }
 	}
 
-	public sealed class Animation : Behaviour, System.Collections.IEnumerable
+	public sealed class Animation : Behaviour
 	{
 		readonly List<AnimationState> m_States = new List<AnimationState>();
 
 		public AnimationClip clip { get; set; }
-		public bool playAutomatically { get; set; } = true;
 
 		public AnimationState this[string name] { get { return m_States.Find(s => s.name == name); } }
-		public System.Collections.IEnumerator GetEnumerator() { return m_States.GetEnumerator(); }
-		public int GetClipCount() { return m_States.Count; }
 		public AnimationClip GetClip(string name) { AnimationState s = this[name]; return s != null ? s.clip : null; }
 		public void AddClip(AnimationClip clip, string newName)
 		{
-			RemoveClip(newName);
+			m_States.RemoveAll(s => s.name == newName);
 			m_States.Add(new AnimationState(clip, newName));
 		}
-		public void RemoveClip(string clipName) { m_States.RemoveAll(s => s.name == clipName); }
 
 		public bool isPlaying { get { return m_States.Exists(s => s.enabled); } }
 		public bool IsPlaying(string name) { AnimationState s = this[name]; return s != null && s.enabled; }
@@ -59,10 +49,7 @@ namespace UnityEngine
 			return true;
 		}
 		public void Stop() { foreach (AnimationState s in m_States) { s.enabled = false; s.time = 0f; } }
-		public void Stop(string name) { AnimationState s = this[name]; if (s != null) { s.enabled = false; s.time = 0f; } }
 		public void Rewind() { foreach (AnimationState s in m_States) s.time = 0f; }
-		public void Rewind(string name) { AnimationState s = this[name]; if (s != null) s.time = 0f; }
-		public void Sample() { }
 	}
 
 	public sealed class ParticleSystem : Component
@@ -73,32 +60,25 @@ namespace UnityEngine
 		public float duration { get; set; } = 5f;
 		public bool loop { get; set; } = true;
 		public float startSize { get; set; } = 1f;
-		public bool playOnAwake { get; set; } = true;
 		public int particleCount { get; private set; }
 		public bool isPlaying { get { return m_Playing && !m_Paused; } }
-		public bool isPaused { get { return m_Paused; } }
-		public bool isStopped { get { return !m_Playing && !m_Paused; } }
 		public float time { get { return m_Time; } set { m_Time = Math.Max(0f, value); } }
 
 		// The withChildren forms act on the ParticleSystems below this one as well, as in the engine.
-		public void Play() { Play(true); }
-		public void Play(bool withChildren) { Each(withChildren, p => { p.m_Playing = true; p.m_Paused = false; }); }
+		public void Play() { Each(true, p => { p.m_Playing = true; p.m_Paused = false; }); }
 		public void Stop() { Stop(true); }
 		public void Stop(bool withChildren) { Each(withChildren, p => { p.m_Playing = false; p.m_Paused = false; }); }
-		public void Pause() { Each(true, p => { if (p.m_Playing) p.m_Paused = true; }); }
 		public void Clear() { Clear(true); }
 		public void Clear(bool withChildren) { Each(withChildren, p => p.particleCount = 0); }
 		public void Emit(int count) { particleCount += Math.Max(0, count); }
-		public bool IsAlive() { return m_Playing || particleCount > 0; }
 
-		// Advances the system's time by t (from 0 when restart), leaving it paused as in the engine.
-		public void Simulate(float t) { Simulate(t, true, true); }
-		public void Simulate(float t, bool withChildren) { Simulate(t, withChildren, true); }
-		public void Simulate(float t, bool withChildren, bool restart)
+		// Restarts the system and advances its time by t, leaving it paused as in the engine.
+		public void Simulate(float t) { Simulate(t, true); }
+		public void Simulate(float t, bool withChildren)
 		{
 			Each(withChildren, p =>
 			{
-				float nt = (restart ? 0f : p.m_Time) + t;
+				float nt = t;
 				p.m_Time = p.loop && p.duration > 0f ? nt % p.duration : Math.Min(nt, p.duration);
 				p.m_Playing = true; p.m_Paused = true;
 			});

@@ -18,7 +18,6 @@ namespace UnityEngine
 		public float volume { get; set; } = 1f;
 		public float pitch { get; set; } = 1f;
 		public bool loop { get; set; }
-		public bool mute { get; set; }
 		public float dopplerLevel { get; set; } = 1f;
 		public float panLevel { get; set; } = 1f;
 

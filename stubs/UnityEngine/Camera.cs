@@ -12,8 +12,6 @@ namespace UnityEngine
 		public float nearClipPlane { get; set; } = 0.3f;
 		public float farClipPlane { get; set; } = 1000f;
 		public int cullingMask { get; set; } = -1;
-		public float depth { get; set; }
-		public Color backgroundColor { get; set; }
 		public int pixelWidth { get { return Screen.width; } }
 		public int pixelHeight { get { return Screen.height; } }
 		public float aspect { get { return pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f; } }
@@ -64,6 +62,5 @@ namespace UnityEngine
 			Vector3 dir = orthographic ? transform.rotation * Vector3.forward : start - transform.position;
 			return new Ray(start, dir);
 		}
-		public Ray ViewportPointToRay(Vector3 p) { return ScreenPointToRay(ViewportToScreenPoint(p)); }
 	}
 }

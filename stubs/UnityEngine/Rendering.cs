@@ -8,22 +8,16 @@ namespace UnityEngine
 	public class Texture : Object
 	{
 		internal int m_Width, m_Height;
-		public virtual int width { get { return m_Width; } set { m_Width = value; } }
-		public virtual int height { get { return m_Height; } set { m_Height = value; } }
+		public int width { get { return m_Width; } }
+		public int height { get { return m_Height; } }
 	}
 
 	public class Texture2D : Texture
 	{
-		public Texture2D(int width, int height) : this(width, height, TextureFormat.ARGB32, true) { }
-		public Texture2D(int width, int height, TextureFormat format, bool mipmap)
-		{
-			m_Width = width; m_Height = height; this.format = format;
-			int m = 1;
-			if (mipmap) for (int s = Math.Max(width, height); s > 1; s >>= 1) m++;
-			mipmapCount = m;
-		}
+		public Texture2D(int width, int height) { m_Width = width; m_Height = height; format = TextureFormat.ARGB32; }
 		public TextureFormat format { get; private set; }
-		public int mipmapCount { get; private set; }
+		// A full mip chain, as the engine makes by default.
+		public int mipmapCount { get { int m = 1; for (int s = Math.Max(m_Width, m_Height); s > 1; s >>= 1) m++; return m; } }
 
 		// Reads the size from a PNG or JPEG header; the pixels themselves are not kept.
 		public bool LoadImage(byte[] data)
@@ -172,7 +166,6 @@ namespace UnityEngine
 		public bool enabled { get; set; } = true;
 		public bool castShadows { get; set; } = true;
 		public bool receiveShadows { get; set; } = true;
-		public int sortingOrder { get; set; }
 
 		public Material sharedMaterial
 		{
