@@ -125,7 +125,7 @@ public class Achievement
 			|| (m_config.isStreak && (stat == m_config.streakTempCounter || stat == m_config.streakPermanentCounter));
 	}
 
-	public int GetProgress()
+	private int GetProgress()
 	{
 		PlayerModel pm = Main.GetInstance().pm;
 		if (pm == null)

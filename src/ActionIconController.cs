@@ -58,7 +58,7 @@ public class ActionIconController : MonoBehaviour
 
 		string amount = string.Empty;
 		costbackSprite.alpha = 0f;
-		if(m_data.costType != TagEnum.nothing)
+		if(m_data.costType != TagEnum.NULL)
 		{
 			if(Main.GetInstance().pm.GetTotalStat(m_data.costType) < m_data.cost)
 			{

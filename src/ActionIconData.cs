@@ -7,15 +7,15 @@ using System;
 /// </summary>
 public class ActionIconData
 {
-    public string id = string.Empty;
-    public string title = string.Empty;
-    public string icon = string.Empty;
-    public Action action;
-    public int cost;
-    public TagEnum costType = TagEnum.nothing;
-    public int citizensConsumed;
-    public Func<bool> canDo;
-    public EntityController ent;
-    public float time;
-    public bool showOnMove;
+	public string id = string.Empty;
+	public string title = string.Empty;
+	public string icon = string.Empty;
+	public Action action;
+	public int cost;
+	public TagEnum costType = TagEnum.NULL;
+	public int citizensConsumed;
+	public Func<bool> canDo;
+	public EntityController ent;
+	public float time;
+	public bool showOnMove;
 }

@@ -19,14 +19,14 @@ public class AttackHistoryInfiniteScrollController : MonoBehaviour
 
 	public GameObject slotPrefab;
 	public UIGrid grid;
-	public UIPanel panel;
 
+	private UIPanel m_panel;
 	private Stack<Transform> m_slotPool = new Stack<Transform>();
 
 	/// <summary>
 	/// The lists come newest first, so rows are laid out by descending attack time.
 	/// </summary>
-	public static int SortByTime(Transform a, Transform b)
+	private static int SortByTime(Transform a, Transform b)
 	{
 		return b.GetComponent<AttackHistorySlotController>().GetAttackTime().CompareTo(a.GetComponent<AttackHistorySlotController>().GetAttackTime());
 	}
@@ -43,6 +43,8 @@ public class AttackHistoryInfiniteScrollController : MonoBehaviour
 		m_slotPool.Clear();
 		m_historyList = inData;
 		m_isDefenseLog = isDefenseLog;
+		m_TopIndex = 0;
+		m_BottomIndex = -1;
 		if (inData.Count == 0)
 		{
 			return;
@@ -71,7 +73,7 @@ public class AttackHistoryInfiniteScrollController : MonoBehaviour
 		}
 
 		grid.Reposition();
-		panel = grid.GetComponent<UIScrollView>().panel;
+		m_panel = grid.GetComponent<UIScrollView>().panel;
 		grid.GetComponent<UIScrollView>().ResetPosition();
 	}
 
@@ -96,7 +98,7 @@ public class AttackHistoryInfiniteScrollController : MonoBehaviour
 	/// Moves up to one buffer of rows from the far end of the list to the end being scrolled to,
 	/// and shifts the view so the rows on screen do not jump.
 	/// </summary>
-	public void LoadItemsIntoList(bool scrollToTop)
+	private void LoadItemsIntoList(bool scrollToTop)
 	{
 		int itemsToSwap;
 		int gradient = 1;
@@ -135,8 +137,8 @@ public class AttackHistoryInfiniteScrollController : MonoBehaviour
 		Vector3 newPositionDelta = new Vector3(0, grid.cellHeight * itemsToSwap * gradient, 0);
 		transform.localPosition -= newPositionDelta;
 
-		Vector2 clipOffset = panel.clipOffset;
+		Vector2 clipOffset = m_panel.clipOffset;
 		clipOffset.y += newPositionDelta.y;
-		panel.clipOffset = clipOffset;
+		m_panel.clipOffset = clipOffset;
 	}
 }

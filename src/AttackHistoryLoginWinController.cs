@@ -20,13 +20,7 @@ public class AttackHistoryLoginWinController : MonoBehaviour
 		WinMgr.ModalInitHelper(gameObject, closeButton, OnClosed);
 		if (okButton != null)
 		{
-			InputHandler okInput = okButton.AddComponent<InputHandler>();
-			okInput.OnClickEventCallback += delegate()
-			{
-				DBG.AddEventHistory("attack_history_login_ok");
-				WinMgr.GetInstance().HideAttackHistoryLoginWin();
-				OnClosed();
-			};
+			WinMgr.WireUpCloseButton(gameObject, okButton, OnClosed);
 		}
 	}
 

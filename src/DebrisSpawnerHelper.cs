@@ -109,7 +109,7 @@ public partial class DebrisSpawnerHelper
     }
 
     /// <summary>
-    /// Tries up to 30 random cells inside the playable square (-21 to 21) and takes the first one
+    /// Tries up to 30 random cells inside the playable square (-20 to 20) and takes the first one
     /// that is completely open.
     /// </summary>
     private bool TryToGetDestination(out Vector3 pos)

@@ -75,7 +75,7 @@ public class DonateTroopsWinController : MonoBehaviour
 		return donatable;
 	}
 
-	public void UpdateUI()
+	private void UpdateUI()
 	{
 		Util.DestroyChildren(troopsGrid.gameObject, true);
 		if (m_request == null)

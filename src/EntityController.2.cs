@@ -1219,7 +1219,7 @@ public partial class EntityController : MonoBehaviour
 			return;
 		}
 
-		if (currentDisplayAction != TagEnum.NONE)
+		if (currentDisplayAction != TagEnum.NULL)
 		{
 			display.DoUpdate2();
 		}

@@ -281,7 +281,7 @@ public class TechConfig
         // troop's name as {1}.
         if (npd.Count > 1)
         {
-            if (troop == TagEnum.NONE)
+            if (troop == TagEnum.NULL)
             {
                 formattedDescription = string.Format(desc, npd[1].GetAmount());
             }
@@ -493,7 +493,7 @@ public class NationConfig
     public DeltaConfig bonusTroops;
 
     /// <summary>
-    /// Returns the first match, or null. That includes NONE, because only DEFAULT is appended by
+    /// Returns the first match, or null. That includes NULL, because only DEFAULT is appended by
     /// Initialize.
     /// </summary>
     public static NationConfig Get(TagEnum nationId)
@@ -543,11 +543,11 @@ public class NationConfig
         }
 
         // From age 4 on, the nationless and DEFAULT players use the shared "m" art set. Below age
-        // 4, the DEFAULT nation returns its null prefix. NONE has no config entry, so Get returns
+        // 4, the DEFAULT nation returns its null prefix. NULL has no config entry, so Get returns
         // null and this line throws NullReferenceException.
         if (age >= 4)
         {
-            if (nation == TagEnum.DEFAULT || nation == TagEnum.NONE)
+            if (nation == TagEnum.DEFAULT || nation == TagEnum.NULL)
             {
                 return "m";
             }
@@ -573,7 +573,7 @@ public class NationConfig
         // Same age and nation rule as GetArtSetPrefix, applied to the building art prefix.
         if (age >= 4)
         {
-            if (nation == TagEnum.DEFAULT || nation == TagEnum.NONE)
+            if (nation == TagEnum.DEFAULT || nation == TagEnum.NULL)
             {
                 return "m";
             }

@@ -599,7 +599,7 @@ public class GameInputArbitrator {
 		Util.TroopDropResult troopResult = Util.CanPlaceTroops(newIsoPos);
 		// A failed drop spot is only tried nearby for troops; spells are not moved, so they go on
 		// to the cast branch at the tapped spot.
-		if (troopResult != Util.TroopDropResult.OK && SpellMgr.instance.ActiveSpell == TagEnum.NONE && !Util.CanPlaceTroopsNearby(isoPos, ref newIsoPos)) {
+		if (troopResult != Util.TroopDropResult.OK && SpellMgr.instance.ActiveSpell == TagEnum.NULL && !Util.CanPlaceTroopsNearby(isoPos, ref newIsoPos)) {
 			if (troopResult == Util.TroopDropResult.NoTroopZone) {
 				Main.GetInstance().noTroopsZoneManager.GetComponent<NoTroopsZoneManager>().Pulse();
 				GlobalMessage.Add(Main.GetInstance().miscMessagesMgr.GetWithLoc("input_troop_zone"));
@@ -609,7 +609,7 @@ public class GameInputArbitrator {
 			return;
 		}
 		
-		if (SpellMgr.instance.ActiveSpell == TagEnum.NONE) {
+		if (SpellMgr.instance.ActiveSpell == TagEnum.NULL) {
 			if (tm.HasActiveTroop()) {
 				TroopRequest request = new TroopRequest();;
 				request.model = tm.RequestActiveTroop();
@@ -693,7 +693,7 @@ public class GameInputArbitrator {
 			TagEnum res = picked.GetHarvestResourceType();
 			if(res == TagEnum.TROOPS) {
 				picked.AddBubbleText(Main.GetInstance().miscMessagesMgr.GetWithLoc("troop_over_cap"));
-			} else if(res != TagEnum.INVALID) {
+			} else if(res != TagEnum.NULL) {
 				// The tutorial flow for a full store runs only the first time, because the stat is
 				// raised to 1 afterwards.
 				if(Main.GetInstance().pm.GetTotalStat(TagEnum.STAT_FTUE_RESOURCES) < 1) {
@@ -839,7 +839,7 @@ public class GameInputArbitrator {
 		if (m_spellSelectedMode) {
 			OnAwayTerrainTap();
 		} else {
-			if (SpellMgr.instance.ActiveSpell == TagEnum.NONE) {
+			if (SpellMgr.instance.ActiveSpell == TagEnum.NULL) {
 				if (picked != null) {
 					OnAwayObjectTap(picked);
 				} else {
@@ -911,7 +911,7 @@ public class GameInputArbitrator {
 			// battle action
 			Vector3 onTapIso = m_onTapIsoPos;
 			// The spell state is saved before the cast when logged in.
-			if (SpellMgr.instance.ActiveSpell != TagEnum.NONE && Main.GetInstance().IsLoggedIn()) {
+			if (SpellMgr.instance.ActiveSpell != TagEnum.NULL && Main.GetInstance().IsLoggedIn()) {
 				SpellMgr.instance.ForceSave();
 			}
 			DoBattleAction(onTapIso);

@@ -804,7 +804,7 @@ public class GatherableHelper
 		infoBarDataList.Add(infoBar);
 		
 		TagEnum tradeGoodType = Collectible.GetTradeGoodKey (ec);
-		if (tradeGoodType != TagEnum.NONE)
+		if (tradeGoodType != TagEnum.NULL)
 		{
 			int numMarbles = Collectible.GetLuckyMarbles(ec.entityId);
 			int totalMarbles = Collectible.GetTotalMarbles(ec.entityId);

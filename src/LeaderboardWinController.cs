@@ -140,10 +140,12 @@ public class LeaderboardWinController : MonoBehaviour
 			case Tab.Friends:
 				SocialNetworkMgr.instance.RequestFriendList(string.Empty, true, (List<SocialFriend> friends) => {
 					if (requestId != m_requestId) return;
+					if (friends != null)
+					{
+						friends.Sort((SocialFriend a, SocialFriend b) => b.rating.CompareTo(a.rating));
+						scrollController.TopFriendsListInit(friends, 0, 20, 10);
+					}
 					Loaded(friends == null ? 0 : friends.Count);
-					if (friends == null) return;
-					friends.Sort((SocialFriend a, SocialFriend b) => b.rating.CompareTo(a.rating));
-					scrollController.TopFriendsListInit(friends, 0, 20, 10);
 				});
 				break;
 			case Tab.Alliances:
@@ -151,10 +153,12 @@ public class LeaderboardWinController : MonoBehaviour
 				parameters.SetReturnSize(ALLIANCE_LIST_SIZE);
 				Main.GetInstance().GetServer().GetAlliancesList(parameters, (List<Clan2> clans) => {
 					if (requestId != m_requestId) return;
+					if (clans != null)
+					{
+						clans.Sort((Clan2 a, Clan2 b) => b.rating.CompareTo(a.rating));
+						scrollController.TopAllianceListInit(clans, 0, 20, 10);
+					}
 					Loaded(clans == null ? 0 : clans.Count);
-					if (clans == null) return;
-					clans.Sort((Clan2 a, Clan2 b) => b.rating.CompareTo(a.rating));
-					scrollController.TopAllianceListInit(clans, 0, 20, 10);
 				});
 				break;
 		}
@@ -171,12 +175,11 @@ public class LeaderboardWinController : MonoBehaviour
 		}
 		// Highest rating first, so the 1-based row number is the rank.
 		list.Sort((LeaderboardData a, LeaderboardData b) => b.trophies.CompareTo(a.trophies));
-		Loaded(list.Count);
-
 		if (isLeague)
 			scrollController.LeaguesListInit(list, 0, 20, 10);
 		else
 			scrollController.TopPlayerListInit(list, 0, 20, 10);
+		Loaded(list.Count);
 	}
 
 	private void Loaded(int count)

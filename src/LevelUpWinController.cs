@@ -21,12 +21,7 @@ public class LevelUpWinController : MonoBehaviour
 			WinMgr.ModalInitHelper(gameObject, closeButton);
 			if (okButton != null)
 			{
-				InputHandler okInput = okButton.AddComponent<InputHandler>();
-				okInput.OnClickEventCallback += delegate()
-				{
-					DBG.AddEventHistory("level_up_ok");
-					WinMgr.GetInstance().SetActiveAnimated(this.gameObject, false);
-				};
+				WinMgr.WireUpCloseButton(gameObject, okButton);
 			}
 		}
 
@@ -40,7 +35,7 @@ public class LevelUpWinController : MonoBehaviour
 
 	private void OnEnable()
 	{
-		WinMgr.GetInstance().AddOpenedWindowWithAction(this.gameObject, null);
+		WinMgr.GetInstance().AddOpenedWindow(this.gameObject);
 	}
 
 	private void OnDisable()

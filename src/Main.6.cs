@@ -808,7 +808,7 @@ public partial class Main : MonoBehaviour {
 
         // Donated, summoned, general and mercenary troops are flagged as unable to survive. Only
         // plain player-trained troops can.
-        bool canSurvive = !tr.isDonated && tr.summoningEntity == TagEnum.NONE && !troop.IsGeneral() && !troop.IsMercenary();
+        bool canSurvive = !tr.isDonated && tr.summoningEntity == TagEnum.NULL && !troop.IsGeneral() && !troop.IsMercenary();
         troop.SetCanSurvive( canSurvive );
 
         RailsMgr.Instance.OnSummonTroops( troop.entityId, 1 );

@@ -243,7 +243,7 @@ public partial class Main : MonoBehaviour
         Home_Defense,
         Visit,
         Replay,
-        Plain
+        Plain = Home
     }
 
     public void JoinRandomClan(Player player)

@@ -457,7 +457,7 @@ public class MarketSlotController : MonoBehaviour {
             // Packages that grant a building need free ground for it. The temporary entities are
             // created only to test placement and are then destroyed.
             EntityController purchasedResource = GameObjectFactory.CreateEntityByConfig(m_type, Main.GetInstance().pm, false);
-            if (purchasedResource.GetBuildingType() != TagEnum.__unknown)
+            if (purchasedResource.GetBuildingType() != TagEnum.NULL)
             {
                 EntityController building = GameObjectFactory.CreateEntityByConfig(purchasedResource.GetBuildingType(), Main.GetInstance().pm);
 
@@ -1074,7 +1074,7 @@ public class MarketSlotController : MonoBehaviour {
 			SetEnabled(true);
 		}
 
-        if(MarketItemConfig.GetByName(m_type).purchaseType == RESOURCE_PACKAGE && m_fillResourceKey != TagEnum.__unknown) {
+        if(MarketItemConfig.GetByName(m_type).purchaseType == RESOURCE_PACKAGE && m_fillResourceKey != TagEnum.NULL) {
 			int amountToFill = (int)((main.pm.GetMaxResourceQuantity(m_fillResourceKey) - main.pm.GetTotalStat(m_fillResourceKey)) * m_fillResourcePercent);
 
 			m_costAmount.Set(ref costAmountCoefficients, BuyoutCalculator.ConvertResourcesToGems(amountToFill));

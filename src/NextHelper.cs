@@ -19,8 +19,8 @@ public class NextHelper
 
 	public void FillActionIconDataList(List<ActionIconData> actionIconDataList)
 	{
-		// A non-Empty tagOverride in the config replaces the entity's own id as the lookup tag.
-		TagEnum tagEnum = (this.Config().tagOverride != TagEnum.Empty) ? this.Config().tagOverride : this.ec.entityId;
+		// A non-NULL tagOverride in the config replaces the entity's own id as the lookup tag.
+		TagEnum tagEnum = (this.Config().tagOverride != TagEnum.NULL) ? this.Config().tagOverride : this.ec.entityId;
 		IList<EntityController> list = Main.GetInstance().tagQuery.Get(tagEnum);
 		// With zero or one match there is nothing to cycle to, so no action is added.
 		if (list.Count <= 1)

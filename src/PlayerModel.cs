@@ -1838,9 +1838,9 @@ public class PlayerModel
 	{
 		TagEnum nation = this.GetDesiredNation();
 		TagEnum typedNation = this.GetNation();
-		// The desired nation's bonuses take precedence. INVALIDE_ID (no desired nation saved) and
+		// The desired nation's bonuses take precedence. NULL (no desired nation saved) and
 		// DEFAULT both fall back to the actual nation.
-		if (nation != TagEnum.INVALIDE_ID && nation != TagEnum.DEFAULT)
+		if (nation != TagEnum.NULL && nation != TagEnum.DEFAULT)
 		{
 			this.ProcessNonPersistentNationDelta(nation);
 		}
@@ -2308,16 +2308,16 @@ public class PlayerModel
 		// Nation tags are looked up upper-cased. An unknown tag falls back to DEFAULT, and a
 		// missing nation attribute throws here.
 		m_nation = Tag.GetTagFromString(nation.ToUpper());
-		if (m_nation == TagEnum.INVALIDE_ID)
+		if (m_nation == TagEnum.NULL)
 		{
 			m_nation = TagEnum.DEFAULT;
 		}
 
 		string desiredNation;
 		attribs.attribs.TryGetValue(ATTRIB_DESIRED_NATION, out desiredNation);
-		// A missing desired nation becomes INVALIDE_ID, which is distinct from DEFAULT.
+		// A missing desired nation becomes NULL, which is distinct from DEFAULT.
 		// LoadNonPersistentNationBonuses treats both as "use the actual nation".
-		m_desiredNation = desiredNation == null ? TagEnum.INVALIDE_ID : Tag.GetTagFromString(desiredNation);
+		m_desiredNation = desiredNation == null ? TagEnum.NULL : Tag.GetTagFromString(desiredNation);
 
 		LoadSpellData(data);
 		if (data.ContainsKey("m_tollCollectTimes") && data["m_tollCollectTimes"] != null 

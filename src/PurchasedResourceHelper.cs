@@ -145,7 +145,7 @@ public class PurchasedResourceHelper
                 UIMarkup.GetResourceTextIcon(b.resourceKey)) );           
         }
         
-        if( b.building != TagEnum.BLANK && !bFreeGift )
+        if( b.building != TagEnum.NULL && !bFreeGift )
         {
             // Shadows the field; this.ec.pm refers to the helper's own entity.
             EntityController ec = GameObjectFactory.CreateEntityByConfig( b.building, this.ec.pm );

@@ -630,7 +630,7 @@ public class QuestMgr
             {
                 TagEnum questName = Tag.GetTagFromString((string)questItem["name"]);
 				
-				if(questName != TagEnum.NONE)
+				if(questName != TagEnum.NULL)
 				{
 	                if(IsQuestValid(questName))
 	                {
@@ -666,7 +666,7 @@ public class QuestMgr
 			foreach (string questNameStr in (data["completedQuests"] as string[]))
 			{ 
                 TagEnum questName = Tag.GetTagFromString(questNameStr);
-                if (questName == TagEnum.NONE)
+                if (questName == TagEnum.NULL)
                 {
                     continue;
                 }
@@ -742,7 +742,7 @@ public class QuestMgr
                 {
                     TagEnum questName = Tag.GetTagFromString((string)questItem["name"]);
 					
-					if(questName != TagEnum.NONE)
+					if(questName != TagEnum.NULL)
 					{
 		                if(IsQuestValid(questName))
 		                {
@@ -775,7 +775,7 @@ public class QuestMgr
 				foreach (string questNameStr in (data["completedQuests"] as string[]))
 				{ 
                     TagEnum questName = Tag.GetTagFromString(questNameStr);
-                    if (questName == TagEnum.NONE)
+                    if (questName == TagEnum.NULL)
                     {
                         continue;
                     }

@@ -1003,7 +1003,7 @@ public class RandomLevelBuilder : MonoBehaviour
 		List<EntityController> replacementBuildings = new List<EntityController>();
 		List<EntityController> validTowers = new List<EntityController>();
 		
-		if (oldBldg != TagEnum.NONE)
+		if (oldBldg != TagEnum.NULL)
 		{
 			existingBuildings = new List<EntityController>(Main.GetInstance().tagQuery.Get(oldBldg));
 			for (int i = existingBuildings.Count - 1; i >= 0; i--) {
@@ -1419,7 +1419,7 @@ public class RandomLevelBuilder : MonoBehaviour
 					DBG.Log("Wrong resource tag: " + config.tag.ToString(), DBG.LogSeverity.WARN);
 					break;
 			}
-			if( config.tag != TagEnum.NONE && amount != 0 )
+			if( config.tag != TagEnum.NULL && amount != 0 )
 				Main.GetInstance().pm.DebugSetResource(config.tag, amount);
 		}
 		Main.GetInstance().SavePlayerState();

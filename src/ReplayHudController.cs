@@ -138,12 +138,12 @@ public class ReplayHudController : MonoBehaviour
 
 
     /// <summary>
-    /// NONE entries are skipped, so they never produce an empty slot. The icon sprite is looked up
+    /// NULL entries are skipped, so they never produce an empty slot. The icon sprite is looked up
     /// by the name "icon_action_" followed by the tag name.
     /// </summary>
     void CreateTradeGoodSlot(TagEnum collectible)
     {
-        if (collectible != TagEnum.NONE)
+        if (collectible != TagEnum.NULL)
         {
             GameObject newSlot = NGUITools.AddChild(rareItemsGrid.gameObject, rareItemsSlot);
             newSlot.SetActive(true);

@@ -210,11 +210,11 @@ public class ReplayResultWinController : MonoBehaviour
             availableLabel.text = availableLabel.text + " " + UIMarkup.GetResourceTextIcon(goodType);
         }
         this.stolenResources.text = string.Empty;
-        // Entries keyed NONE are skipped. Each entry is appended as its icon followed by its
+        // Entries keyed NULL are skipped. Each entry is appended as its icon followed by its
         // amount and a trailing space.
         foreach (KeyValuePair<TagEnum, int> current in bm.GetLootedCollectibles())
         {
-            if (current.Key != TagEnum.NONE)
+            if (current.Key != TagEnum.NULL)
             {
                 UILabel stolenLabel = this.stolenResources;
                 stolenLabel.text = string.Concat(new object[]

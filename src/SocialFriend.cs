@@ -15,37 +15,18 @@ public class SocialFriend
 	public string allianceName = string.Empty;
 	public int allianceId = -1;
 
+	/// <summary>
+	/// Keys are the field names; a missing or null value keeps the default.
+	/// </summary>
 	public SocialFriend(Dictionary<string, object> data)
 	{
-		userId = GetInt(data, -1, "userId", "user_id", "id");
-		name = GetString(data, "name");
-		rating = GetInt(data, 0, "rating");
-		level = GetInt(data, 0, "level", "xp");
-		pictureURL = GetString(data, "pictureURL", "picture_url");
-		allianceName = GetString(data, "allianceName", "alliance_name");
-		allianceId = GetInt(data, -1, "allianceId", "alliance_id", "clanId");
-	}
-
-	private static object Find(Dictionary<string, object> data, string[] keys)
-	{
-		foreach (string key in keys)
-		{
-			object value;
-			if (data.TryGetValue(key, out value) && value != null)
-				return value;
-		}
-		return null;
-	}
-
-	private static int GetInt(Dictionary<string, object> data, int fallback, params string[] keys)
-	{
-		object value = Find(data, keys);
-		return value == null ? fallback : Convert.ToInt32(value);
-	}
-
-	private static string GetString(Dictionary<string, object> data, params string[] keys)
-	{
-		object value = Find(data, keys);
-		return value == null ? string.Empty : Convert.ToString(value);
+		object value;
+		if (data.TryGetValue("userId", out value) && value != null) userId = Convert.ToInt32(value);
+		if (data.TryGetValue("name", out value) && value != null) name = Convert.ToString(value);
+		if (data.TryGetValue("rating", out value) && value != null) rating = Convert.ToInt32(value);
+		if (data.TryGetValue("level", out value) && value != null) level = Convert.ToInt32(value);
+		if (data.TryGetValue("pictureURL", out value) && value != null) pictureURL = Convert.ToString(value);
+		if (data.TryGetValue("allianceName", out value) && value != null) allianceName = Convert.ToString(value);
+		if (data.TryGetValue("allianceId", out value) && value != null) allianceId = Convert.ToInt32(value);
 	}
 }

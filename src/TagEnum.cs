@@ -2153,5 +2153,4 @@ public enum TagEnum
 		main_theme_1, main_theme_2, menu_music, BG_ingame_01, audio_stream_overworld_2, audio_stream_player_home,
 		vip_past_due_1, vip_past_due_2, vip_past_due_3, STAT_RATE_PER_HOUR_GOLD_PERCENT, STAT_RATE_PER_HOUR_FARM_BONUS_PERCENT,
 		LAST_ELEMENT,
-		NONE = NULL, INVALID = NULL, INVALIDE_ID = NULL, BLANK = NULL, Empty = NULL, __unknown = NULL, nothing = NULL,
 }

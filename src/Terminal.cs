@@ -14,7 +14,8 @@ public class Terminal : MonoBehaviour
 	public GameObject window;
 	public UILabel outputLabel;
 	public UIInput commandInput;
-	public int maxLines = 40;
+
+	private const int MAX_LINES = 40;
 
 	private List<string> m_lines = new List<string>();
 	private bool m_isOpen = false;
@@ -68,7 +69,7 @@ public class Terminal : MonoBehaviour
 	{
 		string line = string.IsNullOrEmpty(colour) ? text : "[" + colour + "]" + text + "[-]";
 		m_lines.Add(line);
-		while (m_lines.Count > maxLines)
+		while (m_lines.Count > MAX_LINES)
 			m_lines.RemoveAt(0);
 		Debug.Log("Terminal: " + text);
 		UpdateOutput();

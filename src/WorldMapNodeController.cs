@@ -64,7 +64,7 @@ public class WorldMapNodeController : MonoBehaviour
 		claimTitleLabel.text = Main.GetInstance().miscMessagesMgr.GetWithLoc("world_map_completed");
 		claimButtonLabel.text = Main.GetInstance().miscMessagesMgr.GetWithLoc("world_map_claim");
 		m_age = m_campaignMgr.GetCampaignAgeRequirement(m_campaignName);
-		// A requiredCampaign of NONE means there is no dot prerequisite.
+		// A requiredCampaign of NULL means there is no dot prerequisite.
 		CampaignLevelConfig dotClearance = m_campaignMgr.GetCampaignDotRequirement(m_campaignName);
 		m_reqCampaign = dotClearance.requiredCampaign;
 		m_reqDot = dotClearance.requiredDot;
@@ -133,7 +133,7 @@ public class WorldMapNodeController : MonoBehaviour
 			{
 				ageLabel.text = string.Format(Main.GetInstance().miscMessagesMgr.GetWithLoc("global_requires_age"), new object[]{Age.GetAgeName(m_age)});
 			}
-			else if (m_reqCampaign != TagEnum.NONE)
+			else if (m_reqCampaign != TagEnum.NULL)
 			{
 				ageLabel.text = string.Format(
 					Main.GetInstance().miscMessagesMgr.GetWithLoc("global_requires_dot"),
@@ -253,7 +253,7 @@ public class WorldMapNodeController : MonoBehaviour
 		{
 			return m_age <= Main.GetInstance().pm.GetAge();
 		}
-		else if (m_reqCampaign != TagEnum.NONE)
+		else if (m_reqCampaign != TagEnum.NULL)
 		{
 			return m_campaignMgr.IsConquered(m_reqDot, m_reqCampaign);
 		}

@@ -9,13 +9,11 @@ namespace BestHTTP.Authentication
 
     public class Credentials
     {
-        public AuthenticationTypes Type { get; private set; }
         public string UserName { get; private set; }
         public string Password { get; private set; }
 
         public Credentials(AuthenticationTypes type, string userName, string password)
         {
-            Type = type;
             UserName = userName;
             Password = password;
         }

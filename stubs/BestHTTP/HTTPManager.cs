@@ -67,7 +67,6 @@ namespace BestHTTP
         }
     }
 
-    // The engine stand-in's frame loop calls Update on every live MonoBehaviour, so the callbacks run on the main thread.
     public class HTTPUpdateDelegator : MonoBehaviour
     {
         void Update()

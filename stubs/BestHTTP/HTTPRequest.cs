@@ -19,8 +19,7 @@ namespace BestHTTP
 
     public enum HTTPRequestStates
     {
-        Initial,
-        Processing,
+        Processing = 1,
         Finished,
         Error,
         ConnectionTimedOut,

@@ -1,5 +1,4 @@
-// Stand-in for the HOTween v1 tweening library: tweens move named public properties or fields of their target
-// (float, int, Vector2, Vector3, Color; Quaternion from Euler angles) with HOTween's default ease-out-quad,
+// Stand-in for the HOTween v1 tweening library: tweens move named float, Vector3 or Color members of their target with ease-out-quad,
 // stepped by Time.deltaTime in the engine's frame loop; sequences run their parts in order.
 using System;
 using System.Collections.Generic;
@@ -236,7 +235,7 @@ namespace Holoville.HOTween
 		public TweenParms OnComplete(TweenDelegate.TweenCallback function) { m_onComplete = function; return this; }
 		public TweenParms OnComplete(TweenDelegate.TweenCallbackWParms function, params object[] funcParms)
 		{
-			m_onComplete = () => function(new TweenEvent(funcParms));
+			m_onComplete = () => function(new TweenEvent());
 			return this;
 		}
 
@@ -276,25 +275,14 @@ namespace Holoville.HOTween
 
 			internal object End(object from)
 			{
-				if (from is Quaternion && m_end is Vector3) return Quaternion.Euler((Vector3)m_end);
-				if (from is float) return Convert.ToSingle(m_end);
-				if (from is int) return Convert.ToInt32(m_end);
-				return m_end;
+				return from is float ? Convert.ToSingle(m_end) : m_end;
 			}
 
 			internal object Lerp(object from, float t)
 			{
 				if (from is float) { float a = (float)from; return a + (Convert.ToSingle(m_end) - a) * t; }
-				if (from is int) { int a = (int)from; return (int)Math.Round(a + (Convert.ToInt32(m_end) - a) * t); }
 				if (from is Vector3) { Vector3 a = (Vector3)from, b = (Vector3)m_end; return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t); }
-				if (from is Vector2) { Vector2 a = (Vector2)from, b = (Vector2)m_end; return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
 				if (from is Color) { Color a = (Color)from, b = (Color)m_end; return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
-				if (from is Quaternion)
-				{
-					if (m_end is Quaternion) return Quaternion.Slerp((Quaternion)from, (Quaternion)m_end, t);
-					Vector3 a = ((Quaternion)from).eulerAngles, b = (Vector3)m_end;
-					return Quaternion.Euler(new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t));
-				}
 				throw new NotSupportedException("HOTween stand-in cannot tween a " + from.GetType().Name + " (\"" + m_name + "\")");
 			}
 		}
@@ -313,9 +301,5 @@ namespace Holoville.HOTween
 		public delegate void TweenCallbackWParms(TweenEvent p_callbackData);
 	}
 
-	public class TweenEvent
-	{
-		public readonly object[] parms;
-		internal TweenEvent(object[] parms) { this.parms = parms; }
-	}
+	public class TweenEvent { }
 }

@@ -58,7 +58,7 @@ namespace HTTP
                         msg.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     using (HttpResponseMessage res = await BestHTTP.HTTPManager.Client.SendAsync(msg, cts.Token))
                     {
-                        Response r = new Response { status = (int)res.StatusCode, message = res.ReasonPhrase };
+                        Response r = new Response { status = (int)res.StatusCode };
                         foreach (KeyValuePair<string, IEnumerable<string>> h in res.Headers)
                             r.headers.m_values[h.Key] = new List<string>(h.Value);
                         foreach (KeyValuePair<string, IEnumerable<string>> h in res.Content.Headers)

@@ -1,5 +1,5 @@
 // Stand-in for the UI toolkit's controls: UIButtonColor, UIButton and UIImageButton (pressed and enabled states,
-// colour and sprite swaps on the target), UISlider (value and onChange) and UIInput (value, submit and change callbacks).
+// colour and sprite swaps on the target), UISlider (value in 0..1) and UIInput (value, submit and change callbacks).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -99,20 +99,8 @@ public class UIImageButton : MonoBehaviour
 public class UISlider : MonoBehaviour
 {
 	[SerializeField] float mValue = 1f;
-	public List<EventDelegate> onChange = new List<EventDelegate>();
 
-	// Between 0 and 1; a change runs onChange.
-	public float value
-	{
-		get { return mValue; }
-		set
-		{
-			float v = Mathf.Clamp01(value);
-			if (v == mValue) return;
-			mValue = v;
-			EventDelegate.Execute(onChange);
-		}
-	}
+	public float value { get { return mValue; } set { mValue = Mathf.Clamp01(value); } }
 }
 
 public class UIInput : MonoBehaviour

@@ -1,5 +1,5 @@
 // Stand-in for the UI toolkit's UIEventListener (per-object touch delegates) and EventDelegate (callback lists):
-// the delegates fire when the object receives OnClick/OnPress/OnSelect/OnDrag (see UICamera.Notify).
+// the delegates fire when the object receives OnClick/OnPress (see UICamera.Notify).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,17 +7,12 @@ public class UIEventListener : MonoBehaviour
 {
 	public delegate void VoidDelegate(GameObject go);
 	public delegate void BoolDelegate(GameObject go, bool state);
-	public delegate void VectorDelegate(GameObject go, Vector2 delta);
 
 	public VoidDelegate onClick;
 	public BoolDelegate onPress;
-	public BoolDelegate onSelect;
-	public VectorDelegate onDrag;
 
 	void OnClick() { if (onClick != null) onClick(gameObject); }
 	void OnPress(bool isPressed) { if (onPress != null) onPress(gameObject, isPressed); }
-	void OnSelect(bool selected) { if (onSelect != null) onSelect(gameObject, selected); }
-	void OnDrag(Vector2 delta) { if (onDrag != null) onDrag(gameObject, delta); }
 
 	// The object's listener, added on first use.
 	public static UIEventListener Get(GameObject go)

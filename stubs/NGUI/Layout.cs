@@ -31,10 +31,8 @@ static class LayoutUtil
 // Places children on a grid of cellWidth x cellHeight cells from the top left, maxPerLine to a line (0: no limit).
 public class UIGrid : MonoBehaviour
 {
-	public enum Arrangement { Horizontal, Vertical }
 	public enum Sorting { None, Alphabetic, Custom }
 
-	public Arrangement arrangement = Arrangement.Horizontal;
 	public Sorting sorting = Sorting.None;
 	public int maxPerLine = 0;
 	public float cellWidth = 200f;
@@ -66,7 +64,7 @@ public class UIGrid : MonoBehaviour
 		foreach (Transform t in Items())
 		{
 			float z = t.localPosition.z;
-			t.localPosition = arrangement == Arrangement.Horizontal ? new Vector3(cellWidth * x, -cellHeight * y, z) : new Vector3(cellWidth * y, -cellHeight * x, z);
+			t.localPosition = new Vector3(cellWidth * x, -cellHeight * y, z);
 			if (++x >= maxPerLine && maxPerLine > 0) { x = 0; ++y; }
 		}
 		if (keepWithinPanel) ConstrainWithinPanel();
@@ -105,9 +103,8 @@ public class UITable : MonoBehaviour
 
 	public void Reposition() { Reposition(true); }
 
-	// SortingForInfinte also puts the hierarchy itself in order (inactive children first, then the active ones by
-	// onCustomSort), so that GetChild(i) follows the rows of a recycling list. With wrapContent false the scroll view
-	// is left where it is even when keepWithinPanel is set: the caller makes up for the move itself.
+	// SortingForInfinte also orders the hierarchy (inactive first, then by onCustomSort) so GetChild(i) follows the rows;
+	// with wrapContent false the scroll view stays where it is even when keepWithinPanel is set.
 	public void Reposition(bool wrapContent)
 	{
 		if (sorting == Sorting.SortingForInfinte) SortHierarchy();
@@ -150,9 +147,8 @@ public class UITable : MonoBehaviour
 	}
 }
 
-// Scrolls the content under it by moving its own object and shifting its panel's clip offset the other way.
-// It takes OnPress(bool) and OnDrag(Vector2) touches (see UICamera.Notify); after release the content coasts on
-// its momentum and then settles back within the clipped area.
+// Scrolls by moving its object and shifting its panel's clip offset the other way; takes OnPress/OnDrag (see
+// UICamera.Notify), then coasts on its momentum and settles back within the clipped area.
 public class UIScrollView : MonoBehaviour
 {
 	public enum Movement { Horizontal, Vertical, Unrestricted, Custom }

@@ -5,12 +5,11 @@ using UnityEngine;
 
 namespace AnimationOrTween
 {
-	public enum Direction { Reverse = -1, Toggle = 0, Forward = 1 }
+	public enum Direction { Reverse = -1, Forward = 1 }
 }
 
-// Moves a factor from 0 to 1 (forward) or 1 to 0 (reverse) over duration seconds, after delay seconds, eased by
-// method, and shows it through OnUpdate. Once ends there (the tween disables itself and runs onFinished); Loop starts
-// over; PingPong turns back.
+// Moves a factor 0->1 (forward) or 1->0 (reverse) over duration after delay, eased by method, shown through OnUpdate;
+// Once ends there (disables itself, runs onFinished), Loop starts over, PingPong turns back.
 public abstract class UITweener : MonoBehaviour
 {
 	public enum Method { Linear, EaseIn, EaseOut, EaseInOut }

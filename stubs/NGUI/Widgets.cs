@@ -24,7 +24,7 @@ public class UIWidget : UIRect
 
 public class UILabel : UIWidget
 {
-	public enum Effect { None, Shadow, Outline, ShadowAndOutline }
+	public enum Effect { None, ShadowAndOutline = 3 }
 
 	[SerializeField] string mText = "";
 	public Font trueTypeFont;
@@ -50,7 +50,7 @@ public class UILabel : UIWidget
 
 public static class NGUIText
 {
-	public enum Alignment { Automatic, Left, Center, Right, Justified }
+	public enum Alignment { Automatic, Left, Center }
 }
 
 public class UISprite : UIWidget

@@ -19,18 +19,16 @@ namespace SevenZip
         EndMarker
     }
 
-    public interface ICodeProgress
-    {
-        void SetProgress(long inSize, long outSize);
-    }
+    // src always passes null progress.
+    public interface ICodeProgress { }
 }
 
 namespace SevenZip.Compression.LZMA
 {
     static class Chunks
     {
-        // Copies up to size bytes (all when size < 0), reporting progress and, if asked, yielding the CPU between chunks.
-        internal static void Copy(Stream from, Stream to, long size, Stream input, ICodeProgress progress, bool sleep)
+        // Copies up to size bytes (all when size < 0), if asked yielding the CPU between chunks.
+        internal static void Copy(Stream from, Stream to, long size, bool sleep)
         {
             byte[] buf = new byte[1 << 16];
             long done = 0;
@@ -39,7 +37,6 @@ namespace SevenZip.Compression.LZMA
             {
                 to.Write(buf, 0, n);
                 done += n;
-                if (progress != null) progress.SetProgress(input.Position, done);
                 if (sleep) Thread.Sleep(1);
             }
         }
@@ -71,7 +68,7 @@ namespace SevenZip.Compression.LZMA
         public void Code(Stream inStream, Stream outStream, long inSize, long outSize, ICodeProgress progress, bool sleep)
         {
             using (LzmaStream lzma = new LzmaStream(new LzmaEncoderProperties(m_endMarker, m_dictionarySize, m_numFastBytes), false, outStream))
-                Chunks.Copy(inStream, lzma, inSize, inStream, progress, sleep);
+                Chunks.Copy(inStream, lzma, inSize, sleep);
         }
     }
 
@@ -87,7 +84,7 @@ namespace SevenZip.Compression.LZMA
         public void Code(Stream inStream, Stream outStream, long inSize, long outSize, ICodeProgress progress, bool sleep)
         {
             using (LzmaStream lzma = new LzmaStream(m_properties, inStream, inSize, outSize))
-                Chunks.Copy(lzma, outStream, outSize, inStream, progress, sleep);
+                Chunks.Copy(lzma, outStream, outSize, sleep);
         }
     }
 }

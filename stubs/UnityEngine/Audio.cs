@@ -3,8 +3,6 @@ namespace UnityEngine
 {
 	public sealed class AudioClip : Object
 	{
-		public AudioClip() { }
-		public AudioClip(string name, float length) { this.name = name; this.length = length; }
 		public float length { get; internal set; }
 	}
 

@@ -12,7 +12,7 @@ namespace UnityEngine
 		internal static readonly List<GameObject> s_GameObjects = new List<GameObject>();
 		static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
 		static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-		class Invocation { public MonoBehaviour mb; public string name; public float at, rate; public bool dead; }
+		class Invocation { public MonoBehaviour mb; public string name; public float at; public bool dead; }
 		static readonly List<Invocation> s_Invokes = new List<Invocation>();
 		static readonly List<KeyValuePair<Object, float>> s_Destroys = new List<KeyValuePair<Object, float>>();
 		static readonly Dictionary<(Type, string, bool), MethodInfo> s_Methods = new Dictionary<(Type, string, bool), MethodInfo>();
@@ -47,7 +47,6 @@ namespace UnityEngine
 		static void Frame()
 		{
 			float udt = Application.targetFrameRate > 0 ? 1f / Application.targetFrameRate : 1f / 60f;
-			Time.s_UnscaledDeltaTime = udt;
 			Time.s_Realtime += udt;
 			Time.s_DeltaTime = Math.Min(udt, Time.maximumDeltaTime) * Time.timeScale;
 			Time.s_Time += Time.s_DeltaTime;
@@ -104,8 +103,6 @@ namespace UnityEngine
 			foreach (MonoBehaviour mb in s_Behaviours.ToArray())
 				if (mb.m_Live && mb.m_Started && !mb.m_Destroyed) CallMessage(mb, method, null, false);
 		}
-
-		// Object registry and lifecycle
 
 		internal static void Register(GameObject go) { s_GameObjects.Add(go); }
 		internal static void Register(Component c) { MonoBehaviour mb = c as MonoBehaviour; if (mb != null) s_Behaviours.Add(mb); }
@@ -288,8 +285,6 @@ namespace UnityEngine
 			return any;
 		}
 
-		// Coroutines
-
 		internal static Coroutine StartCoroutine(MonoBehaviour mb, IEnumerator routine, string name)
 		{
 			if (routine == null) return null;
@@ -350,12 +345,10 @@ namespace UnityEngine
 			foreach (Coroutine co in s_Coroutines) if (co.m_Owner == (object)mb && !co.m_Done && match(co)) co.m_Done = true;
 		}
 
-		// Invoke / InvokeRepeating
-
-		internal static void AddInvoke(MonoBehaviour mb, string name, float time, float rate)
+		internal static void AddInvoke(MonoBehaviour mb, string name, float time)
 		{
 			Invocation v = new Invocation();
-			v.mb = mb; v.name = name; v.at = Time.time + time; v.rate = rate;
+			v.mb = mb; v.name = name; v.at = Time.time + time;
 			s_Invokes.Add(v);
 		}
 
@@ -368,21 +361,10 @@ namespace UnityEngine
 				if (v.dead) continue;
 				if (v.mb.m_Destroyed) { v.dead = true; continue; }
 				if (Time.s_Time < v.at) continue;
-				if (v.rate > 0f) v.at += v.rate; else v.dead = true;
+				v.dead = true;
 				if (FindMethod(v.mb.GetType(), v.name, false) == null) Debug.LogError("Trying to Invoke method: " + v.mb.GetType().Name + "." + v.name + " couldn't be called.");
 				else CallMessage(v.mb, v.name, null, false);
 			}
-		}
-
-		internal static void CancelInvoke(MonoBehaviour mb, string name)
-		{
-			foreach (Invocation v in s_Invokes) if (v.mb == (object)mb && (name == null || v.name == name)) v.dead = true;
-		}
-
-		internal static bool IsInvoking(MonoBehaviour mb, string name)
-		{
-			foreach (Invocation v in s_Invokes) if (!v.dead && v.mb == (object)mb && (name == null || v.name == name)) return true;
-			return false;
 		}
 	}
 }

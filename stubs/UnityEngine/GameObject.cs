@@ -1,5 +1,5 @@
 // Stand-in for the engine's GameObject: a named, tagged, activatable holder of components with a Transform,
-// component lookups (generic, Type and string forms), Find by name/path/tag, and SendMessage/BroadcastMessage.
+// component lookups (generic, Type and string forms), Find by name/path/tag, and SendMessage.
 using System;
 using System.Collections.Generic;
 
@@ -25,7 +25,6 @@ namespace UnityEngine
 		public Transform transform { get { return m_Transform; } }
 		public GameObject gameObject { get { return this; } }
 		public string tag { get { return m_Tag; } set { m_Tag = value ?? "Untagged"; } }
-		public bool CompareTag(string tag) { return m_Tag == tag; }
 		public int layer { get; set; }
 
 		public bool activeSelf { get { return m_ActiveSelf; } }
@@ -124,16 +123,6 @@ namespace UnityEngine
 			Collect(typeof(T), includeInactive, r, false);
 			return r.ConvertAll(c => (T)(object)c).ToArray();
 		}
-		public T GetComponentInParent<T>()
-		{
-			for (Transform t = m_Transform; t != null; t = t.m_Parent)
-			{
-				if (!t.m_GameObject.activeInHierarchy) continue;
-				T c = t.m_GameObject.GetComponent<T>();
-				if (c != null) return c;
-			}
-			return default(T);
-		}
 
 		public static GameObject Find(string name)
 		{
@@ -152,38 +141,15 @@ namespace UnityEngine
 			}
 			return null;
 		}
-		public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-		public static GameObject FindGameObjectWithTag(string tag)
-		{
-			foreach (GameObject go in Engine.s_GameObjects) if (!go.m_Destroyed && go.m_Tag == tag && go.activeInHierarchy) return go;
-			return null;
-		}
 		public static GameObject[] FindGameObjectsWithTag(string tag)
 		{
 			return Engine.s_GameObjects.FindAll(go => !go.m_Destroyed && go.m_Tag == tag && go.activeInHierarchy).ToArray();
 		}
 
-		public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-		public void SendMessage(string methodName, object value) { SendMessage(methodName, value, SendMessageOptions.RequireReceiver); }
-		public void SendMessage(string methodName, SendMessageOptions options) { SendMessage(methodName, null, options); }
 		public void SendMessage(string methodName, object value, SendMessageOptions options)
 		{
 			if (!Engine.Send(this, methodName, value) && options == SendMessageOptions.RequireReceiver)
 				Debug.LogError("SendMessage " + methodName + " has no receiver!");
-		}
-		public void BroadcastMessage(string methodName) { BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-		public void BroadcastMessage(string methodName, object parameter) { BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver); }
-		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-		{
-			if (!Broadcast(methodName, parameter) && options == SendMessageOptions.RequireReceiver)
-				Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
-		}
-		bool Broadcast(string methodName, object parameter)
-		{
-			if (!activeInHierarchy) return false;
-			bool any = Engine.Send(this, methodName, parameter);
-			foreach (Transform ch in m_Transform.m_Children.ToArray()) any |= ch.m_GameObject.Broadcast(methodName, parameter);
-			return any;
 		}
 	}
 }

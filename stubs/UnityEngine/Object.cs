@@ -54,7 +54,6 @@ namespace UnityEngine
 		}
 		public static void DestroyObject(Object obj) { Destroy(obj, 0f); }
 		public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) Engine.DestroyNow(obj); }
-		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { DestroyImmediate(obj); }
 		public static void DontDestroyOnLoad(Object target)
 		{
 			if (IsNull(target)) return;
@@ -63,7 +62,6 @@ namespace UnityEngine
 		}
 
 		public static Object Instantiate(Object original) { return Cloner.Clone(original, null, null); }
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Cloner.Clone(original, position, rotation); }
 
 		public static Object FindObjectOfType(Type type)
 		{
@@ -71,7 +69,5 @@ namespace UnityEngine
 			return null;
 		}
 		public static Object[] FindObjectsOfType(Type type) { return Engine.FindObjects(type, false).ToArray(); }
-		public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
-		public static T[] FindObjectsOfType<T>() where T : Object { return Engine.FindObjects(typeof(T), false).ConvertAll(o => (T)o).ToArray(); }
 	}
 }

@@ -8,7 +8,6 @@ namespace UnityEngine
 	public class Collider : Component
 	{
 		public bool enabled { get; set; } = true;
-		public bool isTrigger { get; set; }
 		internal virtual Bounds LocalBox { get { return new Bounds(); } }
 		public Bounds bounds { get { return Physics.WorldBox(LocalBox, transform); } }
 	}
@@ -30,7 +29,6 @@ namespace UnityEngine
 	{
 		public Collider collider { get; internal set; }
 		public Transform transform { get { return collider != null ? collider.transform : null; } }
-		public Vector3 point { get; internal set; }
 		public float distance { get; internal set; }
 	}
 
@@ -49,17 +47,10 @@ namespace UnityEngine
 				float d;
 				if (!c.enabled || ((1 << c.gameObject.layer) & layerMask) == 0) continue;
 				if (c.bounds.IntersectRay(ray, out d) && d <= distance)
-					hits.Add(new RaycastHit { collider = c, point = ray.GetPoint(d), distance = d });
+					hits.Add(new RaycastHit { collider = c, distance = d });
 			}
 			hits.Sort((a, b) => a.distance.CompareTo(b.distance));
 			return hits.ToArray();
-		}
-
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
-		{
-			RaycastHit[] hits = RaycastAll(ray, distance, layerMask);
-			hitInfo = hits.Length > 0 ? hits[0] : new RaycastHit();
-			return hits.Length > 0;
 		}
 
 		// The world-space axis-aligned box around a local box under a transform.
@@ -80,8 +71,6 @@ namespace UnityEngine
 	{
 		static readonly List<string> s_Names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null };
 
-		public int value { get; set; }
-
 		public static int NameToLayer(string layerName)
 		{
 			int i = s_Names.IndexOf(layerName);
@@ -90,9 +79,5 @@ namespace UnityEngine
 			s_Names.Add(layerName);
 			return s_Names.Count - 1;
 		}
-		public static string LayerToName(int layer) { return layer >= 0 && layer < s_Names.Count ? s_Names[layer] ?? "" : ""; }
-
-		public static implicit operator int(LayerMask mask) { return mask.value; }
-		public static implicit operator LayerMask(int value) { return new LayerMask { value = value }; }
 	}
 }

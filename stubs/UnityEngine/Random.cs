@@ -1,4 +1,4 @@
-// Stand-in for the engine's Random: a seedable generator; int Range excludes its upper bound, float Range includes it.
+// Stand-in for the engine's Random: int Range excludes its upper bound, float Range includes it.
 using System;
 
 namespace UnityEngine
@@ -6,9 +6,6 @@ namespace UnityEngine
 	public static class Random
 	{
 		static System.Random s_Rng = new System.Random();
-		static int s_Seed;
-
-		public static int seed { get { return s_Seed; } set { s_Seed = value; s_Rng = new System.Random(value); } }
 
 		// A float in [0, 1], both ends included.
 		public static float value { get { return s_Rng.Next(0, int.MaxValue) / (float)(int.MaxValue - 1); } }

@@ -109,7 +109,6 @@ namespace UnityEngine
 		public Vector3[] vertices { get { return (Vector3[])m_Vertices.Clone(); } set { m_Vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); } }
 		public Vector2[] uv { get; set; }
 		public Color[] colors { get; set; }
-		public Vector3[] normals { get; set; }
 		public Bounds bounds { get; set; }
 
 		public int[] triangles
@@ -126,7 +125,7 @@ namespace UnityEngine
 
 		public void Clear()
 		{
-			m_Vertices = new Vector3[0]; uv = null; colors = null; normals = null;
+			m_Vertices = new Vector3[0]; uv = null; colors = null;
 			m_SubMeshes = new List<int[]> { new int[0] };
 			bounds = new Bounds();
 		}
@@ -137,19 +136,8 @@ namespace UnityEngine
 			foreach (Vector3 v in m_Vertices) b.Encapsulate(v);
 			bounds = b;
 		}
-		// Per-vertex normals: the normalised sum of the face normals of the triangles using each vertex.
-		public void RecalculateNormals()
-		{
-			Vector3[] n = new Vector3[m_Vertices.Length];
-			int[] t = triangles;
-			for (int i = 0; i + 2 < t.Length; i += 3)
-			{
-				Vector3 f = Vector3.Cross(m_Vertices[t[i + 1]] - m_Vertices[t[i]], m_Vertices[t[i + 2]] - m_Vertices[t[i]]);
-				n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-			}
-			for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-			normals = n;
-		}
+		// Nothing is lit or drawn, so there are no normals to compute.
+		public void RecalculateNormals() { }
 	}
 
 	public sealed class MeshFilter : Component
@@ -191,17 +179,6 @@ namespace UnityEngine
 				if (m_Materials[i] != null) { a[i] = new Material(m_Materials[i]); a[i].name = m_Materials[i].name + " (Instance)"; }
 			m_Materials = a;
 			m_InstancedFor = GetInstanceID();
-		}
-
-		// World-space box around the mesh of this object's MeshFilter (an empty box at the position when there is none).
-		public Bounds bounds
-		{
-			get
-			{
-				MeshFilter f = GetComponent<MeshFilter>();
-				if (f == null || f.sharedMesh == null) return new Bounds(transform.position, Vector3.zero);
-				return Physics.WorldBox(f.sharedMesh.bounds, transform);
-			}
 		}
 	}
 

@@ -14,7 +14,6 @@ namespace UnityEngine
 		Vector3 m_LocalScale = new Vector3(1f, 1f, 1f);
 
 		public Transform parent { get { return m_Parent; } set { SetParent(value, true); } }
-		public void SetParent(Transform parent) { SetParent(parent, true); }
 		public void SetParent(Transform parent, bool worldPositionStays)
 		{
 			if (parent == m_Parent) return;

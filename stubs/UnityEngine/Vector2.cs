@@ -1,6 +1,5 @@
 // Stand-in for the engine's Vector2: a 2D float vector with the engine's arithmetic and its conversions to and from Vector3.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -17,7 +16,6 @@ namespace UnityEngine
 		public float sqrMagnitude { get { return x * x + y * y; } }
 		public float magnitude { get { return (float)Math.Sqrt(x * x + y * y); } }
 		public Vector2 normalized { get { float m = magnitude; return m > 1E-05f ? this / m : zero; } }
-		public void Normalize() { this = normalized; }
 		public float SqrMagnitude() { return sqrMagnitude; }
 
 		public static float Distance(Vector2 a, Vector2 b) { return (a - b).magnitude; }
@@ -37,6 +35,5 @@ namespace UnityEngine
 
 		public override bool Equals(object o) { return o is Vector2 && x.Equals(((Vector2)o).x) && y.Equals(((Vector2)o).y); }
 		public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2); }
-		public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "({0:F1}, {1:F1})", x, y); }
 	}
 }

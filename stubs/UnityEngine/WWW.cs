@@ -18,12 +18,11 @@ namespace UnityEngine
 			if (m_Body.Length > 0) m_Body.Append('&');
 			m_Body.Append(WWW.EscapeURL(fieldName)).Append('=').Append(WWW.EscapeURL(value ?? ""));
 		}
-		public void AddField(string fieldName, int i) { AddField(fieldName, i.ToString()); }
 		public byte[] data { get { return Encoding.UTF8.GetBytes(m_Body.ToString()); } }
 		public Dictionary<string, string> headers { get { return new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } }; } }
 	}
 
-	public sealed class WWW : YieldInstruction, IDisposable
+	public sealed class WWW : YieldInstruction
 	{
 		static readonly HttpClient s_Client = new HttpClient();
 		readonly string m_Url;
@@ -33,7 +32,6 @@ namespace UnityEngine
 
 		public WWW(string url) : this(url, null, null) { }
 		public WWW(string url, WWWForm form) : this(url, form.data, form.headers) { }
-		public WWW(string url, byte[] postData) : this(url, postData, null) { }
 		public WWW(string url, byte[] postData, Dictionary<string, string> headers)
 		{
 			m_Url = url;
@@ -79,7 +77,6 @@ namespace UnityEngine
 
 		internal override bool keepWaiting { get { return !m_Done; } }
 
-		public string url { get { return m_Url; } }
 		public bool isDone { get { return m_Done; } }
 		public float progress { get { return m_Done ? 1f : 0f; } }
 		public string error { get { return m_Done ? m_Error : null; } }
@@ -96,8 +93,6 @@ namespace UnityEngine
 			}
 		}
 		void Ready() { if (!m_Done) throw new InvalidOperationException("WWW is not ready downloading yet"); }
-
-		public void Dispose() { }
 
 		public static string EscapeURL(string s) { return System.Web.HttpUtility.UrlEncode(s, Encoding.UTF8); }
 	}

@@ -36,8 +36,6 @@ namespace UnityEngine
 	public class AsyncOperation : YieldInstruction
 	{
 		internal bool m_Done = true;
-		public bool isDone { get { return m_Done; } }
-		public float progress { get { return m_Done ? 1f : 0f; } }
 		internal override bool keepWaiting { get { return !m_Done; } }
 	}
 }

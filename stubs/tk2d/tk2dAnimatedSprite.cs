@@ -26,7 +26,7 @@ public class tk2dSpriteAnimationFrame
 
 public class tk2dAnimatedSprite : tk2dSprite
 {
-	public enum State { Init = 0, Playing = 1, Paused = 2 }
+	public enum State { Init = 0, Playing = 1 }
 
 	// Combined with each sprite's state: a sprite advances only while (state | globalState) is exactly Playing.
 	public static State globalState = State.Init;

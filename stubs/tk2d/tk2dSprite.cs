@@ -1,6 +1,5 @@
-// Stand-in for 2D Toolkit's sprites (tk2dBaseSprite with the local mesh-cache additions, tk2dSprite, tk2dButton):
-// a sprite keeps its collection, sprite id, colour and scale; Build sets the collection's material on the renderer
-// and gives the MeshFilter a blank engine mesh. Nothing is drawn.
+// Stand-in for 2D Toolkit's sprites (tk2dBaseSprite with the local mesh-cache additions, tk2dSprite, tk2dButton): they keep
+// collection, sprite id, colour and scale; Build puts the collection's material on the renderer and a blank mesh in the MeshFilter.
 using UnityEngine;
 
 [RequireComponent(typeof(MeshFilter))]
@@ -17,8 +16,6 @@ public class tk2dBaseSprite : MonoBehaviour
 	[SerializeField] int _spriteId;
 	[SerializeField] Color _color = Color.white;
 	[SerializeField] Vector3 _scale = Vector3.one;
-	internal bool m_canCacheMesh = true, m_meshFlipped;
-	internal float m_meshScale = 1f;
 	Mesh m_mesh;
 	tk2dSpriteCollectionData m_builtCollection;
 	int m_builtMaterialId = -1;
@@ -47,12 +44,6 @@ public class tk2dBaseSprite : MonoBehaviour
 		return found;
 	}
 
-	public void SetSprite(int newSpriteId)
-	{
-		spriteId = newSpriteId;
-		Build();
-	}
-
 	// The renderer takes the material of the sprite's definition when the collection or that material changes,
 	// so a material the game put on the renderer stays while frames switch within one material.
 	public void Build()
@@ -72,15 +63,10 @@ public class tk2dBaseSprite : MonoBehaviour
 		if (r != null && collection.materials != null && materialId >= 0 && materialId < collection.materials.Length) r.sharedMaterial = collection.materials[materialId];
 	}
 
-	public void SetCanCacheMesh(bool canCache) { m_canCacheMesh = canCache; }
+	public void SetCanCacheMesh(bool canCache) { }
 
-	// Mirrors the sprite's mesh in x (instead of a negative scale) and sizes it by meshScale.
-	public void SetMeshFlipped(bool flipped, float meshScale)
-	{
-		m_meshFlipped = flipped;
-		m_meshScale = meshScale;
-		Build();
-	}
+	// The mesh is blank, so there is nothing to mirror or scale.
+	public void SetMeshFlipped(bool flipped, float meshScale) { Build(); }
 
 	public void RebuildForCacheChange()
 	{

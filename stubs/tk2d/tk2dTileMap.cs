@@ -18,8 +18,8 @@ namespace tk2dRuntime.TileMap
 		public void TouchMesh(Mesh mesh) { }
 	}
 
-	public enum SortMethod { BottomLeft, TopLeft, BottomRight, TopRight }
-	public enum TileType { Rectangular, Isometric }
+	public enum SortMethod { TopLeft = 1, BottomRight, TopRight }
+	public enum TileType { Isometric = 1 }
 
 	public class tk2dTileMapData
 	{
@@ -75,7 +75,7 @@ namespace tk2dRuntime.TileMap
 	public class ColorChannel
 	{
 		public Color clearColor = Color.white;
-		public int numColumns, numRows;
+		public int numColumns;
 		public ColorChunk[] chunks = new ColorChunk[0];
 
 		public ColorChunk GetChunk(int x, int y) { int i = y * numColumns + x; return i >= 0 && i < chunks.Length ? chunks[i] : null; }
