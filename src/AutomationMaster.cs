@@ -100,7 +100,7 @@ public class AutomationMaster : MonoBehaviour
 	/// </summary>
 	public static void ParseCommandLineOptions()
 	{
-		string[] commandLineParams = new string[0];
+		string[] commandLineParams = Environment.GetCommandLineArgs();
 		m_testParams = new Dictionary<string, string>();
 
 		// Parameters are read in pairs: a flag then the next token as its value, and a flag at the

@@ -542,7 +542,10 @@ public partial class Main : MonoBehaviour
     private void LoadUserId()
     {
         if (AutomationMaster.IsAutomationMode)
+        {
+            userId = AutomationMaster.PlayerIdOveride;
             return;
+        }
 
         if (!loadDevStartingMap)
         {

@@ -1,0 +1,174 @@
+// The player: the engine's part of a run of the game. It loads the main scene, runs frames at the engine's pace
+// (real time), takes a device's input from standard input, one line at a time, and shows the screen as text.
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+
+public static class Program
+{
+	static readonly BlockingCollection<string> s_Lines = new BlockingCollection<string>();
+	static TextWriter s_Out;
+
+	public static int Main(string[] args)
+	{
+		// The player's answers go to standard output; the game's log to standard error.
+		s_Out = Console.Out;
+		Console.SetOut(Console.Error);
+		LocalOnly.Install();
+		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GAME_RESOURCES_PATH")))
+			Environment.SetEnvironmentVariable("GAME_RESOURCES_PATH", FindResources());
+		Thread reader = new Thread(ReadInput) { IsBackground = true };
+		reader.Start();
+
+		Main main = MainScene.Load();
+		Stopwatch clock = Stopwatch.StartNew();
+		double next = 0;
+		IEnumerator command = null;
+		while (main != null)
+		{
+			if (command == null)
+			{
+				string line;
+				if (s_Lines.TryTake(out line)) command = Run(line);
+			}
+			if (command != null && !command.MoveNext()) command = null;
+			Engine.Run(1);
+			next += Application.targetFrameRate > 0 ? 1.0 / Application.targetFrameRate : 1.0 / 60.0;
+			double now = clock.Elapsed.TotalSeconds;
+			if (next > now) Thread.Sleep(TimeSpan.FromSeconds(next - now));
+			else if (now - next > 0.5) next = now;
+		}
+		s_Out.Flush();
+		return 0;
+	}
+
+	static void ReadInput()
+	{
+		string line;
+		while ((line = Console.In.ReadLine()) != null) s_Lines.Add(line);
+		s_Lines.Add("quit");
+	}
+
+	static void Say(string text)
+	{
+		s_Out.WriteLine(text);
+		s_Out.Flush();
+	}
+
+	// A command is run before frames: each yield lets one frame pass.
+	static IEnumerator Run(string line)
+	{
+		string[] words = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+		if (words.Length == 0) yield break;
+		Say("> " + line.Trim());
+		float[] n = new float[words.Length];
+		switch (words[0])
+		{
+			case "click":
+				if (words.Length < 2) break;
+				GameObject target = Find(words[1], true);
+				if (target == null) yield break;
+				UICamera.Notify(target, "OnPress", true);
+				yield return null;
+				UICamera.Notify(target, "OnPress", false);
+				UICamera.Notify(target, "OnClick", null);
+				yield break;
+			case "type":
+				if (words.Length < 2) break;
+				GameObject field = Find(words[1], false);
+				UIInput input = field != null ? field.GetComponentInChildren<UIInput>() : null;
+				if (field != null && input == null) Say("type: " + words[1] + " takes no text");
+				if (input == null) yield break;
+				input.value = line.Trim().Substring(line.Trim().IndexOf(words[1]) + words[1].Length).Trim();
+				input.Submit();
+				yield break;
+			case "tap":
+				if (!Numbers(words, n, 2)) break;
+				Vector2 at = new Vector2(n[1], n[2]);
+				Touches(at, TouchPhase.Began, 0);
+				yield return null;
+				Touches(at, TouchPhase.Ended, 1);
+				yield return null;
+				Input.touches = new Touch[0];
+				yield break;
+			case "drag":
+				if (!Numbers(words, n, 4)) break;
+				Vector2 from = new Vector2(n[1], n[2]), to = new Vector2(n[3], n[4]);
+				Touches(from, TouchPhase.Began, 0);
+				yield return null;
+				const int steps = 10;
+				for (int i = 1; i <= steps; i++)
+				{
+					Touches(from + (to - from) * ((float)i / steps), TouchPhase.Moved, 0);
+					yield return null;
+				}
+				Touches(to, TouchPhase.Ended, 0);
+				yield return null;
+				Input.touches = new Touch[0];
+				yield break;
+			case "key":
+				KeyCode key;
+				if (words.Length < 2 || !Enum.TryParse(words[1], true, out key)) break;
+				Input.PressKey(key);
+				yield break;
+			case "wait":
+				if (!Numbers(words, n, 1)) break;
+				float until = Time.realtimeSinceStartup + n[1];
+				while (Time.realtimeSinceStartup < until) yield return null;
+				yield break;
+			case "screen":
+				Say(ScreenText.Describe());
+				yield break;
+			case "quit":
+				Application.Quit();
+				yield break;
+		}
+		Say("usage: click PATH | type PATH TEXT | tap X Y | drag X1 Y1 X2 Y2 | key NAME | wait SECONDS | screen | quit");
+	}
+
+	static bool Numbers(string[] words, float[] n, int count)
+	{
+		if (words.Length < count + 1) return false;
+		for (int i = 1; i <= count; i++)
+			if (!float.TryParse(words[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out n[i])) return false;
+		return true;
+	}
+
+	static void Touches(Vector2 position, TouchPhase phase, int tapCount)
+	{
+		Input.mousePosition = new Vector3(position.x, position.y, 0f);
+		Input.touches = new[] { new Touch { fingerId = 0, position = position, phase = phase, tapCount = tapCount } };
+	}
+
+	// The active object whose path ends with the given names; a touch reaches only an object with an enabled collider.
+	static GameObject Find(string path, bool touchable)
+	{
+		List<GameObject> found = ScreenText.Match(path);
+		if (found.Count == 0) { Say("no " + path + " on the screen"); return null; }
+		if (found.Count > 1)
+		{
+			Say(path + " is more than one object:");
+			foreach (GameObject go in found) Say("  " + ScreenText.PathOf(go));
+			return null;
+		}
+		Collider c = found[0].GetComponent<Collider>();
+		if (touchable && (c == null || !c.enabled)) { Say(path + " takes no touch"); return null; }
+		return found[0];
+	}
+
+	// src/Resources of the checkout that holds this program.
+	static string FindResources()
+	{
+		for (DirectoryInfo d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+		{
+			string r = Path.Combine(d.FullName, "src", "Resources");
+			if (Directory.Exists(r)) return r;
+		}
+		return Path.Combine(Directory.GetCurrentDirectory(), "src", "Resources");
+	}
+}
