@@ -26,8 +26,9 @@ namespace UnityEngine
 				return copy;
 			}
 			GameObject root = CopyTree(src, null, map);
+			// CopyTree has built each Transform's place in the copy (its fields would hand it the original's children).
 			foreach (KeyValuePair<Object, Object> p in new List<KeyValuePair<Object, Object>>(map))
-				if (p.Key is Component) CopyFields(p.Key, p.Value, map);
+				if (p.Key is Component && !(p.Key is Transform)) CopyFields(p.Key, p.Value, map);
 			root.name = src.name + "(Clone)";
 			root.transform.localPosition = position ?? src.transform.position;
 			root.transform.localRotation = rotation ?? src.transform.rotation;
