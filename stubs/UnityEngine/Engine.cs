@@ -147,7 +147,7 @@ namespace UnityEngine
 		// Awake (once) and OnEnable, when a component is on an object active in the hierarchy.
 		internal static void Activate(Component c)
 		{
-			if (c.m_Destroyed || !c.m_GameObject.activeInHierarchy) return;
+			if (c.m_Destroyed || c.m_GameObject.m_Template || !c.m_GameObject.activeInHierarchy) return;
 			if (!c.m_Awoken)
 			{
 				c.m_Awoken = true;

@@ -1,5 +1,5 @@
 // Stand-in for the engine's GameObject: a named, tagged, activatable holder of components with a Transform,
-// component lookups (generic, Type and string forms), Find by name/path/tag, and SendMessage.
+// component lookups (generic, Type and string forms), Find by name/path/tag, SendMessage, and prefab templates (outside the scene).
 using System;
 using System.Collections.Generic;
 
@@ -11,15 +11,22 @@ namespace UnityEngine
 		Transform m_Transform;
 		internal bool m_ActiveSelf = true;
 		string m_Tag = "Untagged";
+		// A loaded prefab's object (see Resources): not in the scene, so no search or frame sees it and its components
+		// never wake; Instantiate copies it into the scene.
+		internal readonly bool m_Template;
 
 		public GameObject() : this("New Game Object") { }
 		public GameObject(string name) : this(name, null) { }
-		public GameObject(string name, params Type[] components)
+		public GameObject(string name, params Type[] components) : this(name, false)
+		{
+			if (components != null) foreach (Type t in components) AddComponent(t);
+		}
+		internal GameObject(string name, bool template)
 		{
 			this.name = name;
-			Engine.Register(this);
+			m_Template = template;
+			if (!template) Engine.Register(this);
 			m_Transform = (Transform)AddComponent(typeof(Transform));
-			if (components != null) foreach (Type t in components) AddComponent(t);
 		}
 
 		public Transform transform { get { return m_Transform; } }
@@ -62,7 +69,7 @@ namespace UnityEngine
 				if (rc.m_Type0 != null && GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
 			Component c = Engine.NewComponent(componentType, this);
 			m_Components.Add(c);
-			if (c is Transform) return c;
+			if (c is Transform || m_Template) return c;
 			Engine.Register(c);
 			if (activeInHierarchy) Engine.Activate(c);
 			return c;

@@ -1,5 +1,5 @@
-// Stand-in for the engine's Resources and TextAsset: text assets are files under the folder that GAME_RESOURCES_PATH
-// names (default <dataPath>/Resources), found by path without extension; anything else loads as null (a missing asset).
+// Stand-in for the engine's Resources and TextAsset: text assets and prefabs (<path>.prefab, see PrefabReader) are files under
+// the folder that GAME_RESOURCES_PATH names (default <dataPath>/Resources); anything else loads as null (a missing asset).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,7 +37,18 @@ namespace UnityEngine
 
 		public static Object Load(string path) { return Load(path, typeof(Object)); }
 		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
+		// A component type gives that component of the prefab's root.
 		public static Object Load(string path, Type systemTypeInstance)
+		{
+			bool component = typeof(Component).IsAssignableFrom(systemTypeInstance);
+			Object o = null;
+			if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) o = LoadText(path);
+			if (o == null && (component || systemTypeInstance.IsAssignableFrom(typeof(GameObject)))) o = LoadPrefab(path);
+			if (component && o is GameObject) return ((GameObject)o).GetComponent(systemTypeInstance);
+			return o != null && systemTypeInstance.IsInstanceOfType(o) ? o : null;
+		}
+
+		static Object LoadText(string path)
 		{
 			Object o;
 			if (!s_Loaded.TryGetValue(path, out o) || o == null)
@@ -58,7 +69,19 @@ namespace UnityEngine
 					}
 				if (o != null) s_Loaded[path] = o;
 			}
-			return o != null && systemTypeInstance.IsInstanceOfType(o) ? o : null;
+			return o;
+		}
+
+		// A prefab is read once into a template (outside the scene); it is cached before its fields are set, so that
+		// prefabs may refer to each other.
+		static Object LoadPrefab(string path)
+		{
+			Object o;
+			string key = path + ".prefab";
+			if (s_Loaded.TryGetValue(key, out o) && o != null) return o;
+			string f = Path.Combine(Root, key);
+			if (!File.Exists(f)) return null;
+			return PrefabReader.Read(f, Path.GetFileName(path), root => s_Loaded[key] = root);
 		}
 
 		// The engine's built-in assets (the default font) exist without a file.
