@@ -1,5 +1,5 @@
 // Stand-in for the engine's Resources and TextAsset: text assets and prefabs (<path>.prefab, see PrefabReader) are files under
-// the folder that GAME_RESOURCES_PATH names (default <dataPath>/Resources); anything else loads as null (a missing asset).
+// the folder that GAME_RESOURCES_PATH names (default <dataPath>/Resources); missing art loads as a blank placeholder, anything else as null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,13 +37,14 @@ namespace UnityEngine
 
 		public static Object Load(string path) { return Load(path, typeof(Object)); }
 		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
-		// A component type gives that component of the prefab's root.
+		// A component type gives that component of the prefab's root (or of the placeholder's object).
 		public static Object Load(string path, Type systemTypeInstance)
 		{
 			bool component = typeof(Component).IsAssignableFrom(systemTypeInstance);
 			Object o = null;
 			if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) o = LoadText(path);
 			if (o == null && (component || systemTypeInstance.IsAssignableFrom(typeof(GameObject)))) o = LoadPrefab(path);
+			if (o == null) o = LoadPlaceholder(path, systemTypeInstance);
 			if (component && o is GameObject) return ((GameObject)o).GetComponent(systemTypeInstance);
 			return o != null && systemTypeInstance.IsInstanceOfType(o) ? o : null;
 		}
@@ -82,6 +83,62 @@ namespace UnityEngine
 			string f = Path.Combine(Root, key);
 			if (!File.Exists(f)) return null;
 			return PrefabReader.Read(f, Path.GetFileName(path), root => s_Loaded[key] = root);
+		}
+
+		// Art is not in the repository: a missing texture, shader, material, audio clip, font, atlas, UI font, sprite
+		// collection or animation is a blank one of the asked type, named after the file; one per path and kind.
+		static readonly Type[] s_ArtTypes = { typeof(Texture), typeof(Shader), typeof(Material), typeof(AudioClip), typeof(Font), typeof(UIAtlas), typeof(UIFont), typeof(tk2dSpriteCollectionData), typeof(tk2dSpriteAnimation) };
+
+		static Object LoadPlaceholder(string path, Type type)
+		{
+			Type kind = Array.Find(s_ArtTypes, a => a.IsAssignableFrom(type));
+			if (kind == null) return null;
+			Object o;
+			string key = kind.Name + ":" + path;
+			if (s_Loaded.TryGetValue(key, out o) && o != null) return o;
+			o = Placeholder(type, Path.GetFileName(path));
+			s_Loaded[key] = o;
+			return o;
+		}
+
+		// A component placeholder is that component on a template object (see GameObject.m_Template).
+		static Object Placeholder(Type type, string name)
+		{
+			if (typeof(Component).IsAssignableFrom(type))
+			{
+				GameObject go = new GameObject(name, true);
+				Component c = go.AddComponent(type);
+				tk2dSpriteCollectionData collection = c as tk2dSpriteCollectionData;
+				if (collection != null)
+				{
+					collection.spriteCollectionName = name;
+					collection.spriteDefinitions = new tk2dSpriteDefinition[0];
+					collection.materials = new Material[] { BlankMaterial(name) };
+					collection.m_Blank = true;
+				}
+				tk2dSpriteAnimation animation = c as tk2dSpriteAnimation;
+				if (animation != null)
+				{
+					animation.clips = new tk2dSpriteAnimationClip[0];
+					animation.m_BlankCollection = (tk2dSpriteCollectionData)((GameObject)Placeholder(typeof(tk2dSpriteCollectionData), name)).GetComponent(typeof(tk2dSpriteCollectionData));
+				}
+				UIAtlas atlas = c as UIAtlas;
+				if (atlas != null) atlas.spriteMaterial = BlankMaterial(name);
+				return go;
+			}
+			Object o;
+			if (type.IsAssignableFrom(typeof(Texture2D))) o = new Texture2D(0, 0);
+			else if (type == typeof(Material)) o = BlankMaterial(name);
+			else o = Object.Create(type);
+			o.name = name;
+			return o;
+		}
+
+		static Material BlankMaterial(string name)
+		{
+			Material m = new Material((Shader)null);
+			m.name = name;
+			return m;
 		}
 
 		// The engine's built-in assets (the default font) exist without a file.

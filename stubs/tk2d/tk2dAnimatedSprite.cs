@@ -1,10 +1,29 @@
 // Stand-in for 2D Toolkit's animated sprite and its animation data (tk2dSpriteAnimation, clips, frames): the sprite
-// steps through its clip's frames in the engine's Update at the clip's fps, by the clip's wrap mode.
+// steps through its clip's frames in the engine's Update at the clip's fps, by the clip's wrap mode. The blank
+// animation that stands in for missing art knows every clip name, as one blank frame.
+using System;
 using UnityEngine;
 
 public class tk2dSpriteAnimation : MonoBehaviour
 {
 	public tk2dSpriteAnimationClip[] clips;
+
+	// Set on the placeholder that Resources gives for a missing animation: the blank collection of its frames.
+	internal tk2dSpriteCollectionData m_BlankCollection;
+
+	// The placeholder's clip for a name: one blank frame of the blank collection, added when first asked.
+	internal tk2dSpriteAnimationClip BlankClip(string name)
+	{
+		tk2dSpriteAnimationClip clip = new tk2dSpriteAnimationClip();
+		clip.name = name;
+		tk2dSpriteAnimationFrame frame = new tk2dSpriteAnimationFrame();
+		frame.spriteCollection = m_BlankCollection;
+		frame.spriteId = m_BlankCollection.BlankSpriteId(name);
+		clip.frames = new tk2dSpriteAnimationFrame[] { frame };
+		Array.Resize(ref clips, clips.Length + 1);
+		clips[clips.Length - 1] = clip;
+		return clip;
+	}
 }
 
 public class tk2dSpriteAnimationClip
@@ -63,6 +82,7 @@ public class tk2dAnimatedSprite : tk2dSprite
 		if (anim != null && anim.clips != null)
 			foreach (tk2dSpriteAnimationClip c in anim.clips)
 				if (c != null && c.name == name) { clip = c; break; }
+		if (clip == null && anim != null && anim.m_BlankCollection != null) clip = anim.BlankClip(name);
 		if (clip == null) Debug.LogWarning("tk2d: no animation clip \"" + name + "\" on " + gameObject.name);
 		Begin(clip, frame);
 	}

@@ -25,9 +25,11 @@ public class tk2dBaseSprite : MonoBehaviour
 	public Color color { get { return _color; } set { _color = value; } }
 	public Vector3 scale { get { return _scale; } set { _scale = value; } }
 
-	// Looks the name up among the collection's sprite definitions; an unknown name logs an error and gives 0.
+	// Looks the name up among the collection's sprite definitions; an unknown name logs an error and gives 0
+	// (a placeholder collection for missing art answers every name with a blank sprite).
 	public int GetSpriteIdByName(string name)
 	{
+		if (collection != null && collection.m_Blank) return collection.BlankSpriteId(name);
 		if (collection != null && collection.spriteDefinitions != null)
 			for (int i = 0; i < collection.spriteDefinitions.Length; i++)
 				if (collection.spriteDefinitions[i] != null && collection.spriteDefinitions[i].name == name) return i;
