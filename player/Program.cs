@@ -122,7 +122,7 @@ public static class Program
 				while (Time.realtimeSinceStartup < until) yield return null;
 				yield break;
 			case "screen":
-				Say(ScreenText.Describe());
+				Say(ScreenText.Describe() + "\n");
 				yield break;
 			case "quit":
 				Application.Quit();
