@@ -1,7 +1,8 @@
 // What the screen would show, as text: the windows open on the UI, with their labels, buttons and text fields,
-// and the world's objects that are drawn, with their places on the screen.
+// and the world's objects that are drawn, with their places on the screen and the labels and buttons over them.
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 
@@ -11,48 +12,48 @@ public static class ScreenText
 	{
 		StringBuilder s = new StringBuilder();
 		s.AppendLine(string.Format(CultureInfo.InvariantCulture, "screen {0}x{1} at {2:0.0}s", Screen.width, Screen.height, Time.realtimeSinceStartup));
-		foreach (GameObject window in Windows())
-		{
-			s.AppendLine("window " + window.name);
-			Describe(window.transform, s);
-		}
+		foreach (Object o in Object.FindObjectsOfType(typeof(UIRoot)))
+			foreach (Transform window in ((UIRoot)o).transform)
+				if (window.gameObject.activeSelf && Shows(window))
+				{
+					s.AppendLine("window " + window.name);
+					Describe(window, s);
+				}
 		Camera camera = Camera.main;
-		if (camera == null) return s.ToString();
+		if (camera == null) return s.ToString().TrimEnd();
 		s.AppendLine("world");
-		foreach (GameObject go in Drawn())
+		foreach (Object o in Object.FindObjectsOfType(typeof(Transform)))
 		{
-			Vector3 p = camera.WorldToScreenPoint(go.transform.position);
+			Transform t = (Transform)o;
+			Renderer drawn = t.parent == null && t.GetComponent<UIRoot>() == null ? t.GetComponentInChildren<Renderer>() : null;
+			if (drawn == null) continue;
+			Vector3 p = camera.WorldToScreenPoint(drawn.transform.position);
 			bool seen = p.x >= 0f && p.y >= 0f && p.x < Screen.width && p.y < Screen.height;
-			s.AppendLine(string.Format(CultureInfo.InvariantCulture, "  {0} at {1:0} {2:0}{3}", go.name, p.x, p.y, seen ? "" : " (off screen)"));
+			s.AppendLine(string.Format(CultureInfo.InvariantCulture, "  {0} at {1:0} {2:0}{3}", Name(t.gameObject), p.x, p.y, seen ? "" : " (off screen)"));
+			Describe(t, s);
 		}
 		return s.ToString().TrimEnd();
 	}
 
-	// The UI's windows: the active objects under a UI root, and active root objects that hold widgets.
-	static List<GameObject> Windows()
+	// A window shows when something in it is drawn or takes a touch.
+	static bool Shows(Transform window)
 	{
-		List<GameObject> r = new List<GameObject>();
-		foreach (Object o in Object.FindObjectsOfType(typeof(UIRoot)))
-			foreach (Transform t in ((UIRoot)o).transform)
-				if (t.gameObject.activeSelf && t.GetComponent<Camera>() == null) r.Add(t.gameObject);
-		foreach (Object o in Object.FindObjectsOfType(typeof(UIWidget)))
-		{
-			GameObject root = ((UIWidget)o).transform.root.gameObject;
-			if (root.GetComponent<UIRoot>() == null && !r.Contains(root)) r.Add(root);
-		}
-		return r;
+		foreach (UIWidget w in window.GetComponentsInChildren<UIWidget>())
+			if (w.enabled && w.alpha > 0f) return true;
+		foreach (Collider c in window.GetComponentsInChildren<Collider>())
+			if (c.enabled) return true;
+		return false;
 	}
 
 	static void Describe(Transform t, StringBuilder s)
 	{
 		if (!t.gameObject.activeInHierarchy) return;
-		string path = PathOf(t.gameObject);
 		UILabel label = t.GetComponent<UILabel>();
 		if (label != null && label.enabled && label.text.Length > 0)
-			s.AppendLine("  label " + path + " \"" + label.text.Replace("\n", "\\n") + "\"");
+			s.AppendLine("    label " + Name(t.gameObject) + " \"" + label.text.Replace("\n", "\\n") + "\"");
 		UIInput input = t.GetComponent<UIInput>();
-		if (input != null) s.AppendLine("  input " + path + " \"" + input.value + "\"");
-		else if (IsButton(t.gameObject)) s.AppendLine("  button " + path);
+		if (input != null) s.AppendLine("    input " + Name(t.gameObject) + " \"" + input.value + "\"");
+		else if (IsButton(t.gameObject)) s.AppendLine("    button " + Name(t.gameObject));
 		foreach (Transform child in t) Describe(child, s);
 	}
 
@@ -63,30 +64,13 @@ public static class ScreenText
 		if (c == null || !c.enabled) return false;
 		foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
 		{
-			if (!mb.enabled) continue;
-			System.Type type = mb.GetType();
-			if (type.GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null) return true;
-			if (type.GetMethod("OnPress", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null) return true;
+			const BindingFlags any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+			if (mb.enabled && (mb.GetType().GetMethod("OnClick", any) != null || mb.GetType().GetMethod("OnPress", any) != null)) return true;
 		}
 		return false;
 	}
 
-	// The world's sprites: each drawn object under no UI, named as the game named it.
-	static List<GameObject> Drawn()
-	{
-		List<GameObject> r = new List<GameObject>();
-		foreach (Object o in Object.FindObjectsOfType(typeof(tk2dBaseSprite)))
-		{
-			GameObject go = ((Component)o).gameObject;
-			Transform top = go.transform;
-			while (top.parent != null && top.parent.GetComponent<tk2dBaseSprite>() == null && top.parent.parent != null) top = top.parent;
-			if (top.root.GetComponent<UIRoot>() != null || r.Contains(top.gameObject)) continue;
-			r.Add(top.gameObject);
-		}
-		return r;
-	}
-
-	// The names from the window down, as click and type take them.
+	// The names from the window (or the world object) down, as click and type take them.
 	public static string PathOf(GameObject go)
 	{
 		string path = go.name;
@@ -94,15 +78,26 @@ public static class ScreenText
 		return path;
 	}
 
+	// The path, with "#N" when N-1 active objects before it have the same path.
+	static string Name(GameObject go)
+	{
+		string path = PathOf(go);
+		List<GameObject> same = Match(path);
+		return same.Count > 1 ? path + "#" + (same.IndexOf(go) + 1) : path;
+	}
+
+	// The active objects whose paths end with the given names ("PATH#N": the Nth of them).
 	public static List<GameObject> Match(string path)
 	{
+		int n = 0, hash = path.LastIndexOf('#');
+		if (hash > 0 && int.TryParse(path.Substring(hash + 1), out n)) path = path.Substring(0, hash);
 		List<GameObject> r = new List<GameObject>();
 		foreach (Object o in Object.FindObjectsOfType(typeof(Transform)))
 		{
 			GameObject go = ((Transform)o).gameObject;
-			string full = "/" + PathOf(go);
-			if (full.EndsWith("/" + path.TrimStart('/'))) r.Add(go);
+			if (("/" + PathOf(go)).EndsWith("/" + path.TrimStart('/'))) r.Add(go);
 		}
+		if (n > 0) r = n <= r.Count ? r.GetRange(n - 1, 1) : new List<GameObject>();
 		return r;
 	}
 }

@@ -940,6 +940,7 @@ public partial class Main : MonoBehaviour
     {
         if (DisableAssetBundles)
         {
+            ForceSyncBundles = false;
             return;
         }
 
