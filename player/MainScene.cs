@@ -20,6 +20,7 @@ public static class MainScene
 
 		Root("BuildVersion").AddComponent<BuildVersion>();
 		Root("tk2DAnimMgr").AddComponent<tk2DAnimMgr>();
+		Root("InputObserver").AddComponent<InputObserver>();
 
 		GameObject worldCamera = Root("Main Camera");
 		worldCamera.tag = "MainCamera";
