@@ -15,7 +15,7 @@ using System.Threading;
 
 namespace LocalServer
 {
-	public class GameServer : IDisposable
+	public partial class GameServer : IDisposable
 	{
 		// The api version the login hands out; the client then calls "callalio/v2/...".
 		const int ApiVersion = 2;

@@ -50,6 +50,12 @@ public sealed class GameRun : IDisposable
 		m_process.StandardInput.Flush();
 	}
 
+	// Sends input lines, one after another, as a user types them.
+	public void Do(params string[] lines)
+	{
+		foreach (string line in lines) Send(line);
+	}
+
 	// What the screen shows now.
 	public string Screen()
 	{
