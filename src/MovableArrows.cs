@@ -37,6 +37,10 @@ public class MovableArrows : MonoBehaviour
             {
                 arrow = GameObjectFactory.createSpriteByConfig("arrowDown");
             }
+            if (arrow.GetComponent<BoxCollider>() == null) { arrow.AddComponent<BoxCollider>().size = new Vector3(75f, 75f); }
+            InputHandler handler = arrow.GetComponent<InputHandler>();
+            if (handler == null) { handler = arrow.AddComponent<InputHandler>(); }
+            handler.OnClickAction = OnArrowClick;
         }
 
         public GameObject GetArrow() { return arrow; }
