@@ -90,9 +90,10 @@ public static class Program
 			case "tap":
 				if (!Numbers(words, n, 2)) break;
 				Vector2 at = new Vector2(n[1], n[2]);
-				Touches(at, TouchPhase.Began, 0);
+				int fingers = words.Length > 3 && Numbers(words, n, 3) ? Math.Max(1, (int)n[3]) : 1;
+				Touches(at, TouchPhase.Began, 0, fingers);
 				yield return null;
-				Touches(at, TouchPhase.Ended, 1);
+				Touches(at, TouchPhase.Ended, 1, fingers);
 				yield return null;
 				Input.touches = new Touch[0];
 				yield break;
@@ -111,6 +112,12 @@ public static class Program
 				yield return null;
 				Input.touches = new Touch[0];
 				yield break;
+			case "keyboard":
+				TouchScreenKeyboard keyboard = TouchScreenKeyboard.shown;
+				if (keyboard == null) { Say("no keyboard on the screen"); yield break; }
+				keyboard.text = line.Trim().Substring(words[0].Length).Trim();
+				keyboard.Close(false);
+				yield break;
 			case "key":
 				KeyCode key;
 				if (words.Length < 2 || !Enum.TryParse(words[1], true, out key)) break;
@@ -121,6 +128,13 @@ public static class Program
 				float until = Time.realtimeSinceStartup + n[1];
 				while (Time.realtimeSinceStartup < until) yield return null;
 				yield break;
+			case "background":
+				// The app goes to the background (no frames run) for SECONDS and comes back.
+				if (!Numbers(words, n, 1)) break;
+				Engine.SendApplicationPause(true);
+				Thread.Sleep(TimeSpan.FromSeconds(n[1]));
+				Engine.SendApplicationPause(false);
+				yield break;
 			case "screen":
 				Say(ScreenText.Describe() + "\n");
 				yield break;
@@ -128,7 +142,7 @@ public static class Program
 				Application.Quit();
 				yield break;
 		}
-		Say("usage: click PATH | type PATH TEXT | tap X Y | drag X1 Y1 X2 Y2 | key NAME | wait SECONDS | screen | quit");
+		Say("usage: click PATH | type PATH TEXT | tap X Y [FINGERS] | keyboard TEXT | drag X1 Y1 X2 Y2 | key NAME | wait SECONDS | background SECONDS | screen | quit");
 	}
 
 	static bool Numbers(string[] words, float[] n, int count)
@@ -139,10 +153,14 @@ public static class Program
 		return true;
 	}
 
-	static void Touches(Vector2 position, TouchPhase phase, int tapCount)
+	// Several fingers touch side by side, 40 pixels apart, from the given position rightwards.
+	static void Touches(Vector2 position, TouchPhase phase, int tapCount, int fingers = 1)
 	{
 		Input.mousePosition = new Vector3(position.x, position.y, 0f);
-		Input.touches = new[] { new Touch { fingerId = 0, position = position, phase = phase, tapCount = tapCount } };
+		Touch[] touches = new Touch[fingers];
+		for (int i = 0; i < fingers; i++)
+			touches[i] = new Touch { fingerId = i, position = position + new Vector2(40f * i, 0f), phase = phase, tapCount = tapCount };
+		Input.touches = touches;
 	}
 
 	// The active object whose path ends with the given names; a touch reaches only an object with an enabled collider.

@@ -110,6 +110,7 @@ public partial class Main : MonoBehaviour
         DBG.SetShowInfo(showInfoLogsPref);
         DBG.SetShowWarn(showWarningLogsPref);
         DBG.SetShowError(showErrorLogsPref);
+        GlobalVars.shouldAlwaysShowDebugInterrupt = IOUtil.ReadBoolFromLocalProfileRoot("alwaysShowDebugInterrupt", false);
 
         // The file logger is set last, after levels are applied.
         DBG.SetFileLogger(IOUtil.WriteToLogFile);

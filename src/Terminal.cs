@@ -7,13 +7,15 @@ using System.Reflection;
 // Purpose: the in-game debug console. A typed line is split into words; the first names the command and the
 // whole array (name first) goes to the handler. Handlers are the public methods with the signature
 // (Terminal terminal, string[] args) on the terminal's own components (TaskHelper), on TerminalHelper and on the
-// world; they are found by name, case-insensitive, with or without a trailing "Callback".
+// world; they are found by name, case-insensitive, with or without a trailing "Callback". The debug windows that
+// nothing else opens are commands too, by their WinMgr names (ShowDebugWin, ToggleLevelBuilder).
 
 public class Terminal : MonoBehaviour
 	{
 	public GameObject window;
 	public UILabel outputLabel;
 	public UIInput commandInput;
+	public GameObject closeButton;
 
 	private const int MAX_LINES = 40;
 
@@ -32,6 +34,8 @@ public class Terminal : MonoBehaviour
 				ExecuteCommand(line);
 				}));
 			}
+		if (!m_isInit && closeButton != null)
+			UIEventListener.Get(closeButton).onClick += delegate(GameObject go) { Main.GetInstance().terminalHelper.CloseTerminal(); };
 		m_isInit = true;
 		m_lines.Clear();
 		Close();
@@ -87,6 +91,9 @@ public class Terminal : MonoBehaviour
 		AddString("> " + line.Trim(), string.Empty);
 
 		Action<Terminal, string[]> handler = FindHandler(args[0]);
+		Action windowCommand;
+		if (handler == null && s_windowCommands.TryGetValue(args[0], out windowCommand))
+			handler = delegate(Terminal terminal, string[] words) { windowCommand(); };
 		if (handler == null)
 		{
 			AddString("Unknown command: " + args[0], "FF0000");
@@ -102,6 +109,12 @@ public class Terminal : MonoBehaviour
 			AddString("Command " + args[0] + " failed: " + e.Message, "FF0000");
 		}
 	}
+
+	private static readonly Dictionary<string, Action> s_windowCommands = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase)
+	{
+		{ "ShowDebugWin", delegate() { WinMgr.GetInstance().ShowDebugWin(); } },
+		{ "ToggleLevelBuilder", delegate() { WinMgr.GetInstance().ToggleLevelBuilder(); } },
+	};
 
 	private Action<Terminal, string[]> FindHandler(string name)
 	{

@@ -37,6 +37,7 @@ public class WinMgr : MonoBehaviour
 	private CombatTestWinController m_combatTestWin;
 	private CombatTestArmyConfigWinController m_combatTestArmyConfigWin;
 	private UnitTestWinController m_unitTestWin;
+	private DebugWinController m_debugWin;
 	private GameObject m_creditsWin;
 	private GameObject m_debugMessageWin;
 	private GameObject m_debugTooltip;
@@ -492,6 +493,21 @@ public class WinMgr : MonoBehaviour
 				m_unitTestWin.Init();
 			}
 			return m_unitTestWin;
+		}
+	}
+
+	public DebugWinController debugWin
+	{
+		get
+		{
+			if (m_debugWin == null)
+			{
+				GameObject winObject	= LoadPrefab("UI/Prefabs/DebugWin");
+				m_debugWin				= winObject.GetComponent<DebugWinController>();
+				m_registeredControllers.Add(m_debugWin);
+				m_debugWin.Init();
+			}
+			return m_debugWin;
 		}
 	}
 
@@ -3828,11 +3844,11 @@ public class WinMgr : MonoBehaviour
 
 	public void ShowDebugWin()
 	{
-		
+		SetActiveAnimated(debugWin.gameObject, true);
 	}
 
 	public void HideDebugWin()
 	{
-		
+		SetActiveAnimated(debugWin.gameObject, false);
 	}
 }

@@ -73,13 +73,11 @@ public class TaskHelper : MonoBehaviour
 	}
 
 	/// <summary>
-	/// args: [1] campaign name ("all" only), [2] amount. args[1] is read before the length check,
-	/// so a call with one argument throws instead of printing the error. int.Parse throws on text
-	/// that isn't a number.
+	/// args: [1] campaign name ("all" only), [2] amount. int.Parse throws on text that isn't a
+	/// number.
 	/// </summary>
 	IEnumerator SetTradeGoods (Terminal terminal, string[] args) {
 
-		string campaignName = args[1];
 		int tradeGoodAmount = 0;
 		int previousTradeGood = 3;
 		
@@ -89,6 +87,7 @@ public class TaskHelper : MonoBehaviour
 			yield break;
 		}
 		
+		string campaignName = args[1];
 		tradeGoodAmount = int.Parse(args[2]);
 		
 		switch (campaignName)
@@ -150,16 +149,14 @@ public class TaskHelper : MonoBehaviour
 	// ie. campaign all gold 50000
 	private IEnumerator SetResources (Terminal terminal, string[] args)
 	{
-		// args[1] and args[2] are read before the length check, so too few arguments throw rather
-		// than print the error.
-		string campaignName = args[1];
-		string resourceName = args[2];
-		
 		if (args.Length != 4) 
 		{
 			terminal.AddString("Incorrect params passed to add", "FF0000");
 			yield break;
 		}
+		
+		string campaignName = args[1];
+		string resourceName = args[2];
 		
 		switch (campaignName)
 		{

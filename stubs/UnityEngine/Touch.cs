@@ -16,8 +16,12 @@ namespace UnityEngine
 
 		public static TouchScreenKeyboard Open(string text, TouchScreenKeyboardType keyboardType, bool autocorrection)
 		{
-			return new TouchScreenKeyboard(text ?? "");
+			return shown = new TouchScreenKeyboard(text ?? "");
 		}
+
+		// For a host: the keyboard opened last, while it is open.
+		public static TouchScreenKeyboard shown { get { return s_Shown != null && s_Shown.active ? s_Shown : null; } private set { s_Shown = value; } }
+		static TouchScreenKeyboard s_Shown;
 
 		public string text { get; set; }
 		public bool active { get; set; }
