@@ -763,6 +763,7 @@ public partial class Main : MonoBehaviour
             gameConfig = new GameConfig();
             GameConfig.Initialize(gameConfig, xdoc);
             GlobalVars.Init(xdoc.SelectSingleNode("config/globalVars"));
+            WinMgr.GetInstance().TempInitCombatTestStuff(xdoc);
             RememberReportingSetting();
             WinMgr.GetInstance().FinishLoadingBarStep("InitConfigs");
             m_configLoaded = true;
