@@ -124,7 +124,7 @@ public class AutomationMaster : MonoBehaviour
 					Int32.TryParse(paramValue, out PlayerIdOveride);
 					break;
 				case "-logfilename":
-					m_automationLog = new StreamWriter("param", true);	
+					m_automationLog = new StreamWriter(paramValue, true);	
 					break;
 				case "-testname":
 				case "-script":

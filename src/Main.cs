@@ -1041,6 +1041,11 @@ public partial class Main : MonoBehaviour
 
                     this.initSimulationComplete = true;
 
+                    if (AutomationMaster.IsAutomationMode && AutomationMaster.TestScriptName != string.Empty)
+                    {
+                        AutomationMaster.StartTests();
+                    }
+
                     GlobalVars.lastInputTime = GetLocalTime();
 
                     WinMgr.GetInstance().marketWin.gameObject.SetActive(false);
