@@ -668,7 +668,7 @@ public class TroopFactoryHelper
 		else
 			AudioMgr.Play(TagEnum.troop, AudioClipAction.Train);
 		
-		Util.AddTroopToSimulation(barracks, type);
+		Util.AddTroopToSimulation(barracks, type, TroopCampHelper.MethodToFormation.MOVE, true);
 
 		// Quest stats count only after the initial tutorial is finished.
 		if(ec.pm.GetTotalStat(TagEnum.STAT_FTUE_INITIAL_FINISHED) > 0)
