@@ -29,6 +29,7 @@ public class AutomationFPS : MonoBehaviour {
 		InitRequiredParams();
 		if(!CheckParams()){
 			Application.Quit ();
+			return;
 		}
 
 		RemoveOldLog();

@@ -68,6 +68,13 @@ namespace UnityEngine
 			foreach (Object o in Engine.FindObjects(type, false)) return o;
 			return null;
 		}
-		public static Object[] FindObjectsOfType(Type type) { return Engine.FindObjects(type, false).ToArray(); }
+		// The array's element type is the type asked for, so callers may cast it to that type's array.
+		public static Object[] FindObjectsOfType(Type type)
+		{
+			List<Object> found = Engine.FindObjects(type, false);
+			Object[] r = (Object[])Array.CreateInstance(type, found.Count);
+			found.CopyTo(r);
+			return r;
+		}
 	}
 }
