@@ -71,6 +71,12 @@ public static class Program
 		{
 			case "click":
 				if (words.Length < 2) break;
+				if (words[1] == "alert" && EtceteraAndroid.shownAlert != null)
+				{
+					// The native alert's first button.
+					EtceteraAndroidManager.alertButtonClicked(EtceteraAndroid.shownAlert[2]);
+					yield break;
+				}
 				GameObject target = Find(words[1], true);
 				if (target == null) yield break;
 				UICamera.Notify(target, "OnPress", true);

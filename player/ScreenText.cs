@@ -19,6 +19,7 @@ public static class ScreenText
 					s.AppendLine("window " + window.name);
 					Describe(window, s);
 				}
+		if (EtceteraAndroid.shownAlert != null) s.AppendLine("alert \"" + string.Join("\" \"", EtceteraAndroid.shownAlert) + "\"");
 		if (TouchScreenKeyboard.shown != null) s.AppendLine("keyboard \"" + TouchScreenKeyboard.shown.text + "\"");
 		Camera camera = Camera.main;
 		if (camera == null) return s.ToString().TrimEnd();

@@ -150,6 +150,8 @@ namespace LocalServer
 				{
 					parts.RemoveAt(0);
 				}
+				string switched;
+				if (TryOperatorSwitch(req, parts, out switched)) return switched;
 				if (parts.Count == 1 && parts[0] == "ping")
 				{
 					req.Did = "pong";
