@@ -863,8 +863,9 @@ public partial class Main : MonoBehaviour
                     {
                         // The replay is saved first. If the player is away from a peaceful home,
                         // they are sent home and the flags are cleared again before the helper
-                        // runs, since going home can set them.
-                        if (!GetInstance().IsAtPeacefulHome())
+                        // runs, since going home can set them. Before any world was loaded (a
+                        // login that was refused) there is no home to go back to.
+                        if (!GetInstance().IsAtPeacefulHome() && m_currentPlayState != GamePlayState.None)
                         {
                             GoBackHome(() =>
                             {

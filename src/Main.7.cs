@@ -46,10 +46,11 @@ public partial class Main : MonoBehaviour
                 // during the restart is acted on once it finishes.
                 m_restartFlag = false;
                 m_isRestarting = true;
-                if (!IsAtPeacefulHome())
+                if (!IsAtPeacefulHome() && m_currentPlayState != GamePlayState.None)
                 {
                     // From a battle or other non-home state, the restart flags are released only
-                    // when the trip home completes.
+                    // when the trip home completes. Before any world was loaded there is no home
+                    // to go back to, so the login is simply made again.
                     GoHomeFromBattle(
                         delegate
                         {
