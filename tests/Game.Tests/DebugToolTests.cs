@@ -1,0 +1,232 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using LocalServer;
+using Xunit;
+
+// The debug and QA tools of a build that is not a ship build, used as the game's testers use them.
+public class DebugToolTests : IDisposable
+{
+	readonly string m_dir = Path.Combine(Path.GetTempPath(), "game-debug-" + Guid.NewGuid().ToString("N"));
+	readonly GameServer m_server;
+
+	public DebugToolTests()
+	{
+		m_server = new GameServer(0, Path.Combine(m_dir, "server"));
+		m_server.Start();
+	}
+
+	public void Dispose()
+	{
+		m_server.Stop();
+		Directory.Delete(m_dir, true);
+	}
+
+	static bool AtHome(string screen)
+	{
+		return screen.Contains("CurGoldAmount \"") && screen.Contains("  town_hall at ");
+	}
+
+	GameRun Home(string device, params string[] args)
+	{
+		GameRun game = new GameRun(Path.Combine(m_dir, device), m_server, true, args);
+		game.WaitFor(AtHome, 180);
+		return game;
+	}
+
+	// A four-finger tap opens the on-screen keyboard; the line typed on it runs as a terminal command.
+	static string Command(GameRun game, string command)
+	{
+		game.Do("tap 80 400 4", "wait 1");
+		Assert.Contains("keyboard \"\"", game.Screen());
+		game.Do("keyboard " + command, "wait 1");
+		return game.Screen();
+	}
+
+	// The world's objects of one kind (a line a drawn object).
+	static int InWorld(string screen, string entity)
+	{
+		return screen.Split('\n').Count(l => l.StartsWith("  " + entity + " at ") || l.StartsWith("  " + entity + "#"));
+	}
+
+	// How many of the only player's kept objects are of the given entity.
+	int Kept(string entity)
+	{
+		string players = Path.Combine(m_server.DataFolder, "players");
+		string objects = Path.Combine(Directory.GetDirectories(players).Single(), "objects");
+		return Directory.GetFiles(objects).Count(f => File.ReadAllText(f).Contains("\"entityId\":\"" + entity + "\""));
+	}
+
+	[Fact]
+	public void TheDebugMenuOpensFromATerminalCommandAndCloses()
+	{
+		using (GameRun game = Home("menu"))
+		{
+			string menu = Command(game, "ShowDebugWin");
+			foreach (string item in new[] { "Toggle God Mode", "Map editor", "World Editor", "Combat Test", "Replays", "Toggle 60 FPS", "Unit Test", "Dock In League" })
+				Assert.Contains("TitleLabel#", menu.Split('\n').First(l => l.EndsWith("\"" + item + "\"")));
+			game.Do("click DebugWin/CloseButton", "wait 1");
+			Assert.DoesNotContain("window DebugWin", game.Screen());
+			Command(game, "NoSuchCommand");
+			Assert.Contains("Unknown command: NoSuchCommand", game.Log);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
+	public void TheDebugInterruptOpensTheTerminalWhichRunsTheCommandsSrcDeclares()
+	{
+		string device = Path.Combine(m_dir, "interrupt");
+		Directory.CreateDirectory(Path.Combine(device, "Profiles"));
+		File.WriteAllText(Path.Combine(device, "Profiles", "Profile_default.xml"), "<ROOT profilename=\"default\" auto_login=\"True\" alwaysShowDebugInterrupt=\"True\"/>");
+		using (GameRun game = new GameRun(device, m_server, true))
+		{
+			game.WaitFor(s => s.Contains("\"Debug interrupt window\""), 60);
+			game.Do("tap 80 400");
+			game.WaitFor(s => s.Contains("input TerminalWin/Window/CommandInput"), 10);
+			game.Do("type CommandInput NoSuchCommand", "type CommandInput SetRandomTradeGood all", "type CommandInput setcampaignresources none gold 500", "wait 1");
+			string output = game.Screen();
+			Assert.Contains("Unknown command: NoSuchCommand", output);
+			Assert.Contains("Incorrect params passed to add", output);
+			Assert.Contains("Didn't do anything to the files", game.Log);
+			game.Do("click TerminalWin/Window/CloseButton", "wait 1");
+			Assert.DoesNotContain("window TerminalWin", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
+	public void TheWorldEditorPlacesTheChosenEntitiesUntilItIsClosedAndTheServerKeepsThem()
+	{
+		using (GameRun game = Home("editor"))
+		{
+			Command(game, "ShowDebugWin");
+			game.Do("click Button(Clone)#4", "wait 1", "click UnitsTab", "wait 1");
+			string units = game.Screen();
+			Assert.Contains("Grid/soldier/TitleLabel \"Soldier\"", units);
+			Assert.Contains("Grid/archer/TitleLabel \"Archer\"", units);
+			Assert.DoesNotContain("Grid/house/", units);
+			game.Do("click BuildingsTab", "wait 1", "click Grid/house", "tap 150 300", "wait 1", "click Grid/gold_mine", "tap 850 650", "wait 1");
+			game.Do("click WorldEditorWin/CloseButton", "wait 1", "tap 150 600", "wait 2");
+			string screen = game.Screen();
+			Assert.DoesNotContain("window WorldEditorWin", screen);
+			Assert.Equal(2, InWorld(screen, "house"));
+			Assert.Equal(2, InWorld(screen, "gold_mine"));
+			for (int i = 0; i < 60 && Kept("house") < 2; i++) Thread.Sleep(500);
+			Assert.Equal(2, Kept("house"));
+			Assert.Equal(2, Kept("gold_mine"));
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
+	public void TheLevelBuilderBuildsTheConfiguredLevelAndCloses()
+	{
+		using (GameRun game = Home("builder"))
+		{
+			string window = Command(game, "ToggleLevelBuilder");
+			Assert.Contains("StartingLevelInput/Label \"1\"", window);
+			Assert.Contains("NumLevelsForTCInput/Label \"3\"", window);
+			game.Do("click BuildButton", "wait 2");
+			// Level 1 of mongolSpecs needs trap areas, which a home has none of.
+			for (int i = 0; i < 20 && !game.Log.Contains("LEVEL: 1,Shell: "); i++) Thread.Sleep(500);
+			Assert.Contains("No trap areas found", game.Log);
+			Assert.Contains("LEVEL: 1,Shell: ", game.Log);
+			game.Do("click LevelBuilderWin/CloseButton", "wait 1");
+			Assert.DoesNotContain("window LevelBuilderWin", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
+	public void TheCombatTestTakesAnArmyFromItsConfigWindowAndRefusesAShortMapName()
+	{
+		using (GameRun game = Home("combat"))
+		{
+			Command(game, "ShowDebugWin");
+			game.Do("click Button(Clone)#5", "wait 1", "click MapGrid/2", "wait 1");
+			string slot = game.Screen();
+			Assert.Contains("MapGrid/1/TitleLabel \"Village 1\"", slot);
+			Assert.Contains("MapNameLabel \"Map Name:\\nrandom\"", slot);
+			Assert.Contains("Row(Clone)/ValueLabel#1 \"8\"", slot);
+			game.Do("click ChooseArmyButton", "wait 1", "click LoadPredefinedArmyButton", "click ArmyGrid/soldier/IncreaseQuantityButton", "click ArmyGrid/archer/DecreaseQuantityButton", "wait 1");
+			string army = game.Screen();
+			Assert.Contains("CombatTestArmyConfigWin/TitleLabel \"Bronze Age\"", army);
+			Assert.Contains("ArmyGrid/soldier/QuantityLabel \"9\"", army);
+			Assert.Contains("CapLabel \"Recommended Caps: Army 14/30", army);
+			game.Do("click SetButton", "wait 1");
+			string set = game.Screen();
+			Assert.DoesNotContain("ArmyGrid/soldier", set);
+			Assert.Contains("Row(Clone)/ValueLabel#1 \"9\"", set);
+			Assert.Contains("Row(Clone)/ValueLabel#2 \"5\"", set);
+			game.Do("type OverrideMapInput village", "click CombatTestWin/AttackButton", "wait 2");
+			Assert.DoesNotContain("window CombatTestWin", game.Screen());
+			Assert.Contains("Need to enter a proper map name or none", game.Log);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
+	public void TheUnitTestWindowShowsFiveTroopsOfTheChosenTypeWithinItsLevels()
+	{
+		using (GameRun game = Home("units"))
+		{
+			Command(game, "ShowDebugWin");
+			game.Do("click Button(Clone)#11", "wait 1", "click archer/SelectButton", "wait 2");
+			string archers = game.Screen();
+			Assert.Equal(5, InWorld(archers, "archer"));
+			Assert.Equal(0, InWorld(archers, "soldier"));
+			Assert.Contains("archer/LevelLabel \"1\"", archers);
+			game.Do("click archer/DecreaseLevelButton", "click archer/IncreaseLevelButton", "click archer/IncreaseLevelButton", "click PlayAttack", "wait 1");
+			Assert.Contains("archer/LevelLabel \"2\"", game.Screen());
+			game.Do("click UnitTestWin/CloseButton", "wait 1");
+			Assert.DoesNotContain("window UnitTestWin", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
+	public void ATestScriptNamedOnTheCommandLineRunsItsStepsAndWritesTheAutomationLog()
+	{
+		string device = Path.Combine(m_dir, "automation"), log = Path.Combine(device, "auto.log");
+		using (GameRun game = new GameRun(device, m_server, true, "-testscript", "AutomationTrainTroops", "-logfilename", "auto.log"))
+		{
+			string text = "";
+			for (int i = 0; i < 240 && !text.Contains("passed"); i++, Thread.Sleep(500))
+				text = File.Exists(log) ? File.ReadAllText(log) : "";
+			foreach (string step in new[] { "WaitForHome", "SelectBarracks", "OpenTrainWin", "QueueTroop", "FinishTraining", "CloseTrainWin", "PlayTroopSound", "OpenBattleWin" })
+				Assert.Contains("Step " + step + " done", text);
+			Assert.Contains("AutomationTrainTroops passed", text);
+		}
+	}
+
+	[Fact]
+	public void MaintenanceAnotherDeviceAndAForcedUpdateAreShownAndTryAgainLogsInAgain()
+	{
+		m_server.Maintenance = "Back at noon";
+		string id;
+		using (GameRun game = new GameRun(Path.Combine(m_dir, "device1"), m_server, true))
+		{
+			game.WaitFor(s => s.Contains("alert \"Maintenance\" \"Back at noon\" \"Try again\""), 60);
+			m_server.Maintenance = null;
+			m_server.OtherDevice = true;
+			game.Do("click alert");
+			game.WaitFor(s => s.Contains("TitleLabel \"Another device\""), 60);
+			m_server.OtherDevice = false;
+			game.Do("click OKButton");
+			game.WaitFor(s => AtHome(s) && !s.Contains("window OkConfirmWin"), 60);
+			string players = Path.Combine(m_server.DataFolder, "players");
+			for (int i = 0; i < 60 && !File.Exists(Path.Combine(Directory.GetDirectories(players).Single(), "Model.json")); i++) Thread.Sleep(500);
+			id = Path.GetFileName(Directory.GetDirectories(players).Single());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		m_server.ForceUpdate = true;
+		using (GameRun again = new GameRun(Path.Combine(m_dir, "device2"), m_server, true, "-playerid", id))
+		{
+			string update = again.WaitFor(s => s.Contains("TitleLabel \"Update needed\""), 60);
+			Assert.Contains("OKButton/Label \"Update\"", update);
+			Assert.DoesNotContain("town_hall", update);
+		}
+	}
+}
