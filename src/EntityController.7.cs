@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 
-public partial class EntityController : MonoBehaviour
+public partial class EntityController : MonoBehaviour, ITroopDataListProvider
 {
 	#region trade item functions
 
@@ -611,6 +611,16 @@ public partial class EntityController : MonoBehaviour
 		}
 	}
 	
+	/// <summary>
+	/// The troops this entity holds; empty when it holds none.
+	/// </summary>
+	public IEnumerable<TroopData> GetTroopDataList() {
+		if (m_troopContainer != null) {
+			return m_troopContainer.GetTroopDataList();
+		}
+		return new List<TroopData>();
+	}
+
 	/// <summary>
 	/// Null when there is no camp, not an empty sequence.
 	/// </summary>

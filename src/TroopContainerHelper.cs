@@ -270,6 +270,10 @@ public class TroopContainerHelper {
         m_troops.Clear();
     }
 	
+	public IEnumerable<TroopData> GetTroopDataList() {
+		return m_troops;
+	}
+
 	public int GetTroopPopulation() {
 		int tpop = 0;
 		foreach( TroopData td in m_troops )

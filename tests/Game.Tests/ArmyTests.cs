@@ -72,4 +72,19 @@ public class ArmyTests : IDisposable
 		Assert.Contains("\"troopContainerHelper\":[{\"type\":\"soldier\",\"count\":\"1\"}]", SavedObject("barracks"));
 		Assert.Contains("\"m_troopBuckets\":[]", SavedObject("barracks"));
 	}
+
+	[Fact]
+	public void TheInfoWindowOfATroopShowsItsStats()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "barracks");
+			game.Do("click action_train", "wait 1", "click archer_slot/InfoButton", "wait 1");
+			string info = game.Screen();
+			Assert.Contains("InfoWin/TitleLabel \"Archer\"", info);
+			Assert.Contains("InfoWin/DescriptionLabel \"Archers shoot from behind the lines.\"", info);
+			Assert.Contains("\"Housing space\"", info);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
 }
