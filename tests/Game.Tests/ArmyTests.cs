@@ -87,4 +87,22 @@ public class ArmyTests : IDisposable
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
 	}
+
+	[Fact]
+	public void TheArmoryResearchesOneTroopAtATimeAndRaisesItsLevel()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "armory");
+			game.Do("click action_research", "wait 1", "click ScrollView/Grid/soldier", "wait 1", "click UpgradeWin/ButtonGrid/UpgradeButton", "wait 0.5");
+			Assert.Contains("Researching Soldier", game.Screen());
+			game.Do("click ScrollView/Grid/archer", "wait 1", "click UpgradeWin/ButtonGrid/UpgradeButton", "wait 0.5");
+			Assert.Contains("OkCloseWin/TitleLabel \"Busy\"", game.Screen());
+			game.WaitFor(s => s.Contains("InfoWin/TitleLabel \"Soldier\""), 20);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
+		Assert.Contains("\"soldier_level\":2", model);
+		Assert.Contains("\"archer_level\":1", model);
+	}
 }
