@@ -105,4 +105,25 @@ public class ArmyTests : IDisposable
 		Assert.Contains("\"soldier_level\":2", model);
 		Assert.Contains("\"archer_level\":1", model);
 	}
+
+	[Fact]
+	public void TheTempleBrewsSpellsUpToItsCapacity()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "spell_factory");
+			// The spells icon has no id, so its button has an empty name.
+			game.Do("click ActionIconWin/Grid/", "wait 1", "click trade_heal/trade_heal", "click trade_heal/trade_heal", "click trade_heal/trade_heal", "wait 0.3");
+			string full = game.Screen();
+			Assert.Contains("You have reached the limit.", full);
+			Assert.Contains("QueueSlot(Clone)/AmountLabel \"x2\"", full);
+			game.Do("click QueueSlot(Clone)/RemoveButton", "wait 0.3");
+			Assert.Contains("Spell capacity: 1/2", game.Screen());
+			game.WaitFor(s => s.Contains("DisplayTroopsSlot(Clone)/CountLabel#3 \"[x]1\""), 15);
+			game.Do("click TrainSpellsWin/CloseButton", "wait 1");
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
+		Assert.Contains("\"m_spellInventory\":{\"trade_heal\":1}", model);
+	}
 }
