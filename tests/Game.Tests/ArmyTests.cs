@@ -34,8 +34,8 @@ public class ArmyTests : IDisposable
 	// Taps a building where the screen shows it.
 	static void Tap(GameRun game, string entity)
 	{
-		Match m = Regex.Match(game.Screen(), "\n  " + entity + " at ([0-9]+) ([0-9]+)");
-		Assert.True(m.Success, entity + " is not on the screen");
+		string where = "\n  " + entity + " at ([0-9]+) ([0-9]+)";
+		Match m = Regex.Match(game.WaitFor(s => Regex.IsMatch(s, where), 30), where);
 		game.Do("tap " + m.Groups[1].Value + " " + m.Groups[2].Value, "wait 1");
 	}
 
@@ -125,5 +125,20 @@ public class ArmyTests : IDisposable
 		}
 		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
 		Assert.Contains("\"m_spellInventory\":{\"trade_heal\":1}", model);
+	}
+
+	[Fact]
+	public void TheCastleTrainsAndActivatesAnUnlockedGeneral()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "fort");
+			game.Do("click action_generals", "wait 1");
+			Assert.Contains("general_cleopatra/ReqLabel \"Needs level 2 Castle\"", game.Screen());
+			game.Do("click general_alexander/Animation/BuyButton");
+			game.WaitFor(s => s.Contains("SubTitleLabel \"Alexander is active\""), 15);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"troopContainerHelper\":[{\"type\":\"general_alexander\",\"count\":\"1\"}]", SavedObject("fort"));
 	}
 }
