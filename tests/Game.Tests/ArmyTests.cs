@@ -141,4 +141,22 @@ public class ArmyTests : IDisposable
 		}
 		Assert.Contains("\"troopContainerHelper\":[{\"type\":\"general_alexander\",\"count\":\"1\"}]", SavedObject("fort"));
 	}
+
+	[Fact]
+	public void TheLibraryResearchesATechAndOpensItsNextLevel()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "library");
+			game.Do("click action_research", "wait 1", "click m_toughness/ResearchButton", "wait 0.5", "click OkPurchaseWin/PurchaseButton", "wait 0.5");
+			string researching = game.Screen();
+			Assert.Contains("Researching [fffcd5]Toughness I", researching);
+			// One research at a time: the other track offers no research button meanwhile.
+			Assert.DoesNotContain("e_drill/ResearchButton", researching);
+			game.Do("click m_toughness/FinishButton", "wait 1");
+			Assert.Contains("m_toughness/TitleLabel \"Toughness II\"", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"m_researchedTechs\":[{\"id\":\"m_toughness\"}]", SavedObject("library"));
+	}
 }
