@@ -159,4 +159,23 @@ public class ArmyTests : IDisposable
 		}
 		Assert.Contains("\"m_researchedTechs\":[{\"id\":\"m_toughness\"}]", SavedObject("library"));
 	}
+
+	[Fact]
+	public void TheTradingPostTradesGoodsThePlayerHolds()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			game.Do("click InventoryButton", "wait 1");
+			Assert.Contains("ItemCell(Clone)/AmountLabel#1 \"4\"", game.Screen());
+			game.Do("click InventoryButton");
+			Tap(game, "temple");
+			game.Do("click action_blessings", "wait 1", "click TradeInButton#2", "wait 1");
+			Assert.Contains("OkCancelWin/TitleLabel \"Not enough goods\"", game.Screen());
+			game.Do("click OkCancelWin/CancelButton", "click TradeInButton#1", "wait 1");
+			Assert.Contains("CurGoldAmount \"3,500\"", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
+		Assert.Contains("\"collectible_type1\":2", model);
+	}
 }
