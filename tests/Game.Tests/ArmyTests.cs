@@ -178,4 +178,19 @@ public class ArmyTests : IDisposable
 		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
 		Assert.Contains("\"collectible_type1\":2", model);
 	}
+
+	[Fact]
+	public void TheMercenaryCampHiresMercenariesUpToItsCap()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "mercenary_camp");
+			game.Do("click action_recruit", "wait 1", "click mr_soldiers/TradeInButton", "wait 1");
+			Assert.Contains("CapLabel \"Mercenary army cap: 2/4\"", game.Screen());
+			game.Do("click mr_archers/TradeInButton", "wait 0.5");
+			Assert.Contains("No room for Hired archers.", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"troopContainerHelper\":[{\"type\":\"merc_bronze_soldier\",\"count\":\"2\"}]", SavedObject("mercenary_camp"));
+	}
 }
