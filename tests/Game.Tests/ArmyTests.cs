@@ -34,8 +34,8 @@ public class ArmyTests : IDisposable
 	// Taps a building where the screen shows it.
 	static void Tap(GameRun game, string entity)
 	{
-		Match m = Regex.Match(game.Screen(), "\n  " + entity + " at ([0-9]+) ([0-9]+)");
-		Assert.True(m.Success, entity + " is not on the screen");
+		string where = "\n  " + entity + " at ([0-9]+) ([0-9]+)";
+		Match m = Regex.Match(game.WaitFor(s => Regex.IsMatch(s, where), 30), where);
 		game.Do("tap " + m.Groups[1].Value + " " + m.Groups[2].Value, "wait 1");
 	}
 
@@ -71,5 +71,126 @@ public class ArmyTests : IDisposable
 		}
 		Assert.Contains("\"troopContainerHelper\":[{\"type\":\"soldier\",\"count\":\"1\"}]", SavedObject("barracks"));
 		Assert.Contains("\"m_troopBuckets\":[]", SavedObject("barracks"));
+	}
+
+	[Fact]
+	public void TheInfoWindowOfATroopShowsItsStats()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "barracks");
+			game.Do("click action_train", "wait 1", "click archer_slot/InfoButton", "wait 1");
+			string info = game.Screen();
+			Assert.Contains("InfoWin/TitleLabel \"Archer\"", info);
+			Assert.Contains("InfoWin/DescriptionLabel \"Archers shoot from behind the lines.\"", info);
+			Assert.Contains("\"Housing space\"", info);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
+	public void TheArmoryResearchesOneTroopAtATimeAndRaisesItsLevel()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "armory");
+			game.Do("click action_research", "wait 1", "click ScrollView/Grid/soldier", "wait 1", "click UpgradeWin/ButtonGrid/UpgradeButton", "wait 0.5");
+			Assert.Contains("Researching Soldier", game.Screen());
+			game.Do("click ScrollView/Grid/archer", "wait 1", "click UpgradeWin/ButtonGrid/UpgradeButton", "wait 0.5");
+			Assert.Contains("OkCloseWin/TitleLabel \"Busy\"", game.Screen());
+			game.WaitFor(s => s.Contains("InfoWin/TitleLabel \"Soldier\""), 20);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
+		Assert.Contains("\"soldier_level\":2", model);
+		Assert.Contains("\"archer_level\":1", model);
+	}
+
+	[Fact]
+	public void TheTempleBrewsSpellsUpToItsCapacity()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "spell_factory");
+			// The spells icon has no id, so its button has an empty name.
+			game.Do("click ActionIconWin/Grid/", "wait 1", "click trade_heal/trade_heal", "click trade_heal/trade_heal", "click trade_heal/trade_heal", "wait 0.3");
+			string full = game.Screen();
+			Assert.Contains("You have reached the limit.", full);
+			Assert.Contains("QueueSlot(Clone)/AmountLabel \"x2\"", full);
+			game.Do("click QueueSlot(Clone)/RemoveButton", "wait 0.3");
+			Assert.Contains("Spell capacity: 1/2", game.Screen());
+			game.WaitFor(s => s.Contains("DisplayTroopsSlot(Clone)/CountLabel#3 \"[x]1\""), 15);
+			game.Do("click TrainSpellsWin/CloseButton", "wait 1");
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
+		Assert.Contains("\"m_spellInventory\":{\"trade_heal\":1}", model);
+	}
+
+	[Fact]
+	public void TheCastleTrainsAndActivatesAnUnlockedGeneral()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "fort");
+			game.Do("click action_generals", "wait 1");
+			Assert.Contains("general_cleopatra/ReqLabel \"Needs level 2 Castle\"", game.Screen());
+			game.Do("click general_alexander/Animation/BuyButton");
+			game.WaitFor(s => s.Contains("SubTitleLabel \"Alexander is active\""), 15);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"troopContainerHelper\":[{\"type\":\"general_alexander\",\"count\":\"1\"}]", SavedObject("fort"));
+	}
+
+	[Fact]
+	public void TheLibraryResearchesATechAndOpensItsNextLevel()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "library");
+			game.Do("click action_research", "wait 1", "click m_toughness/ResearchButton", "wait 0.5", "click OkPurchaseWin/PurchaseButton", "wait 0.5");
+			string researching = game.Screen();
+			Assert.Contains("Researching [fffcd5]Toughness I", researching);
+			// One research at a time: the other track offers no research button meanwhile.
+			Assert.DoesNotContain("e_drill/ResearchButton", researching);
+			game.Do("click m_toughness/FinishButton", "wait 1");
+			Assert.Contains("m_toughness/TitleLabel \"Toughness II\"", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"m_researchedTechs\":[{\"id\":\"m_toughness\"}]", SavedObject("library"));
+	}
+
+	[Fact]
+	public void TheTradingPostTradesGoodsThePlayerHolds()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			game.Do("click InventoryButton", "wait 1");
+			Assert.Contains("ItemCell(Clone)/AmountLabel#1 \"4\"", game.Screen());
+			game.Do("click InventoryButton");
+			Tap(game, "temple");
+			game.Do("click action_blessings", "wait 1", "click TradeInButton#2", "wait 1");
+			Assert.Contains("OkCancelWin/TitleLabel \"Not enough goods\"", game.Screen());
+			game.Do("click OkCancelWin/CancelButton", "click TradeInButton#1", "wait 1");
+			Assert.Contains("CurGoldAmount \"3,500\"", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
+		Assert.Contains("\"collectible_type1\":2", model);
+	}
+
+	[Fact]
+	public void TheMercenaryCampHiresMercenariesUpToItsCap()
+	{
+		using (GameRun game = NewPlayer())
+		{
+			Tap(game, "mercenary_camp");
+			game.Do("click action_recruit", "wait 1", "click mr_soldiers/TradeInButton", "wait 1");
+			Assert.Contains("CapLabel \"Mercenary army cap: 2/4\"", game.Screen());
+			game.Do("click mr_archers/TradeInButton", "wait 0.5");
+			Assert.Contains("No room for Hired archers.", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"troopContainerHelper\":[{\"type\":\"merc_bronze_soldier\",\"count\":\"2\"}]", SavedObject("mercenary_camp"));
 	}
 }
