@@ -26,12 +26,12 @@ public class HomeBaseTests : IDisposable
 		Directory.Delete(m_dir, true);
 	}
 
-	// A new player at home, the camera settled.
+	// A new player at home, the camera settled on the town hall (the taps below are at the places the screen shows then).
 	GameRun NewPlayer()
 	{
 		GameRun game = new GameRun(Path.Combine(m_dir, "device"), m_server, true);
-		game.WaitFor(s => s.Contains("  town_hall at "), 180);
-		game.Do("wait 2");
+		game.WaitFor(s => s.Contains("  town_hall at 512 406"), 180);
+		game.Do("wait 1");
 		return game;
 	}
 
@@ -166,7 +166,7 @@ public class HomeBaseTests : IDisposable
 	}
 
 	[Fact]
-	public void GoldIsMinedRuinsAreExploredAndSoldAndTollsAreCollected()
+	public void GoldIsMinedRuinsAreExploredAndSoldHirelingsRecruitedAndTollsCollected()
 	{
 		using (GameRun game = NewPlayer())
 		{
@@ -176,6 +176,7 @@ public class HomeBaseTests : IDisposable
 			Play(game, s => s.Contains("CurGoldAmount \"3,700\""), "click action_finish", "wait 1", "click OKButton", "wait 1");
 			Play(game, s => s.Contains("OkCancelWin/BodyLabel \"Sell for 100 [coin]?\""), "tap 64 318", "wait 1", "click action_sell", "wait 1");
 			Play(game, s => s.Contains("CurGoldAmount \"3,800\"") && !s.Contains("GoodyRuins at"), "click OKButton", "wait 1");
+			Play(game, s => !s.Contains("merc_camp at"), "tap 363 624", "wait 1", "click action_recruit", "wait 1", "click action_finish", "wait 1", "click OKButton", "wait 2");
 			// A road earns tolls; once a quarter of its cap waits, a toll bag shows on it.
 			game.Do("click MarketButton", "wait 1", "click economy", "wait 1", "click UIGrid/road", "wait 2", "click ConfirmButton", "wait 2", "tap 100 100");
 			Play(game, s => s.Contains("toll_collector/display/overlayContainer/overlayTopAnchor/GoldGuitarPick"), "wait 25");
@@ -183,8 +184,9 @@ public class HomeBaseTests : IDisposable
 			Assert.DoesNotContain("CurGoldAmount \"3,790\"", screen);
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
-		var saved = Saved(o => !o.Any(x => x.id == "GoodyRuins") && TownHallGold(o) > 3790);
-		Assert.DoesNotContain(saved, o => o.id == "GoodyRuins");
+		var saved = Saved(o => !o.Any(x => x.id == "GoodyRuins" || x.id == "merc_camp") && TownHallGold(o) > 3790);
+		Assert.DoesNotContain(saved, o => o.id == "GoodyRuins" || o.id == "merc_camp");
+		Assert.Equal("2", saved.Single(o => o.id == "mercenary_camp").data.GetProperty("troopContainerHelper")[0].GetProperty("count").GetString());
 		Assert.True(TownHallGold(saved) > 3790);
 	}
 
