@@ -77,7 +77,7 @@ public static class Program
 					EtceteraAndroidManager.alertButtonClicked(EtceteraAndroid.shownAlert[2]);
 					yield break;
 				}
-				GameObject target = Find(words[1], true);
+				GameObject target = Find(line.Trim().Substring(words[0].Length).Trim(), true);
 				if (target == null) yield break;
 				UICamera.Notify(target, "OnPress", true);
 				yield return null;
