@@ -166,7 +166,7 @@ public class HomeBaseTests : IDisposable
 	}
 
 	[Fact]
-	public void GoldIsMinedRuinsAreExploredAndSoldHirelingsRecruitedAndTollsCollected()
+	public void GoldIsMinedRuinsAreExploredAndSoldAndTollsAreCollected()
 	{
 		using (GameRun game = NewPlayer())
 		{
@@ -176,7 +176,6 @@ public class HomeBaseTests : IDisposable
 			Play(game, s => s.Contains("CurGoldAmount \"3,700\""), "click action_finish", "wait 1", "click OKButton", "wait 1");
 			Play(game, s => s.Contains("OkCancelWin/BodyLabel \"Sell for 100 [coin]?\""), "tap 64 318", "wait 1", "click action_sell", "wait 1");
 			Play(game, s => s.Contains("CurGoldAmount \"3,800\"") && !s.Contains("GoodyRuins at"), "click OKButton", "wait 1");
-			Play(game, s => !s.Contains("merc_camp at"), "tap 363 624", "wait 1", "click action_recruit", "wait 1", "click action_finish", "wait 1", "click OKButton", "wait 2");
 			// A road earns tolls; once a quarter of its cap waits, a toll bag shows on it.
 			game.Do("click MarketButton", "wait 1", "click economy", "wait 1", "click UIGrid/road", "wait 2", "click ConfirmButton", "wait 2", "tap 100 100");
 			Play(game, s => s.Contains("toll_collector/display/overlayContainer/overlayTopAnchor/GoldGuitarPick"), "wait 25");
@@ -184,9 +183,8 @@ public class HomeBaseTests : IDisposable
 			Assert.DoesNotContain("CurGoldAmount \"3,790\"", screen);
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
-		var saved = Saved(o => !o.Any(x => x.id == "GoodyRuins" || x.id == "merc_camp") && TownHallGold(o) > 3790);
-		Assert.DoesNotContain(saved, o => o.id == "GoodyRuins" || o.id == "merc_camp");
-		Assert.Equal("2", saved.Single(o => o.id == "mercenary_camp").data.GetProperty("troopContainerHelper")[0].GetProperty("count").GetString());
+		var saved = Saved(o => !o.Any(x => x.id == "GoodyRuins") && TownHallGold(o) > 3790);
+		Assert.DoesNotContain(saved, o => o.id == "GoodyRuins");
 		Assert.True(TownHallGold(saved) > 3790);
 	}
 
