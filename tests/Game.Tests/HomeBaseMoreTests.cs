@@ -112,12 +112,12 @@ public class HomeBaseMoreTests : IDisposable
 		{
 			game.Do("tap 393 646", "wait 1", "click action_clear", "wait 1", "click action_finish", "wait 1");
 			game.WaitFor(s => !s.Contains("Tileset01_RockSmall at 393 646"), 20);
-			game.Do("tap 870 640", "wait 1", "click action_clear", "wait 1");
+			game.Do("tap 154 493", "wait 1", "click action_clear", "wait 1");
 			Assert.Contains("UpgradeWin/TitleLabel \"Clear Forest?\"", game.Screen());
 			game.Do("click UpgradeButton", "wait 1", "click action_finish", "wait 1");
 			string cleared = game.WaitFor(s => s.Split('\n').Count(l => l.StartsWith("  Forest01")) == 1, 20);
 			Assert.Contains("  Tileset01_RockSmall at ", cleared);
-			game.Do("tap 870 230", "wait 1", "click action_clear", "wait 1", "click UpgradeButton", "wait 1");
+			game.Do("tap 930 275", "wait 1", "click action_clear", "wait 1", "click UpgradeButton", "wait 1");
 			Assert.Contains("OkCloseWin/BodyLabel \"Buy ", game.Screen());
 			game.Do("click OkCloseWin/CancelButton");
 			Eventually(() => Stat(Blob(id, "Model"), "EXPANSIONS_PURCHASED") == 1 && Objects(id, "Forest01").Count == 1 && Objects(id, "Tileset01_TreeMed1").Count == 1, game);
