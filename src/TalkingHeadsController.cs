@@ -43,6 +43,7 @@ public class TalkingHeadsController : MonoBehaviour
         var inputHandler = closeButton.AddComponent<InputHandler>();
         inputHandler.OnClickEventCallback += ()=> { this.gameObject.SetActive(false); };
         closeButton.SetActive(false);
+        continueButton.AddComponent<InputHandler>().OnClickEventCallback += ()=> { RailsMgr.Instance.OnUIClick(continueButton); };
     }
 
     /// <summary>

@@ -1059,6 +1059,7 @@ public static partial class Util
 	public static GameObject BounceArrowOnObject( EntityController go )
 	{
 		var sprite = GameObjectFactory.createSpriteByConfig("ftue_arrow");
+		sprite.SetActive( true );
 		FadeIn( sprite, 1.0f );
 		GameObject arrow = new GameObject("arrow");
 		Parent(sprite, arrow);

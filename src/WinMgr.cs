@@ -1180,6 +1180,7 @@ public class WinMgr : MonoBehaviour
 				GameObject winObject	= LoadPrefab("UI/Prefabs/TalkingHeadWin");
 				m_talkingHeadsWin		= winObject.GetComponent<TalkingHeadsController>();
 				m_registeredControllers.Add(m_talkingHeadsWin);
+				m_talkingHeadsWin.Init();
 			}
 			return m_talkingHeadsWin;
 		}
@@ -1194,6 +1195,7 @@ public class WinMgr : MonoBehaviour
 				GameObject winObject	= LoadPrefab("UI/Prefabs/TalkingHeadWinFlip");
 				m_talkingHeadsFlipWin	= winObject.GetComponent<TalkingHeadsController>();
 				m_registeredControllers.Add(m_talkingHeadsFlipWin);
+				m_talkingHeadsFlipWin.Init();
 			}
 			return m_talkingHeadsFlipWin;
 		}
@@ -1208,6 +1210,7 @@ public class WinMgr : MonoBehaviour
 				GameObject winObject	= LoadPrefab("UI/Prefabs/GenghisTalkingHeadWin");
 				m_genghisTalkingHeadsWin	= winObject.GetComponent<TalkingHeadsController>();
 				m_registeredControllers.Add(m_genghisTalkingHeadsWin);
+				m_genghisTalkingHeadsWin.Init();
 			}
 			return m_genghisTalkingHeadsWin;
 		}
@@ -1222,6 +1225,7 @@ public class WinMgr : MonoBehaviour
 				GameObject winObject	= LoadPrefab("UI/Prefabs/GenghisTalkingHeadWinFlip");
 				m_genghisTalkingHeadsFlipWin	= winObject.GetComponent<TalkingHeadsController>();
 				m_registeredControllers.Add(m_genghisTalkingHeadsFlipWin);
+				m_genghisTalkingHeadsFlipWin.Init();
 			}
 			return m_genghisTalkingHeadsFlipWin;
 		}

@@ -1,4 +1,5 @@
-// Stand-in for the HOTween v1 tweening library: tweens move named float, Vector3 or Color members of their target with ease-out-quad,
+// Stand-in for the HOTween v1 tweening library: tweens move named float, Vector3, Color or Quaternion (toward Euler angles)
+// members of their target with ease-out-quad,
 // stepped by Time.deltaTime in the engine's frame loop; sequences run their parts in order.
 using System;
 using System.Collections.Generic;
@@ -275,6 +276,7 @@ namespace Holoville.HOTween
 
 			internal object End(object from)
 			{
+				if (from is Quaternion && m_end is Vector3) return Quaternion.Euler((Vector3)m_end);
 				return from is float ? Convert.ToSingle(m_end) : m_end;
 			}
 
@@ -282,6 +284,11 @@ namespace Holoville.HOTween
 			{
 				if (from is float) { float a = (float)from; return a + (Convert.ToSingle(m_end) - a) * t; }
 				if (from is Vector3) { Vector3 a = (Vector3)from, b = (Vector3)m_end; return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t); }
+				if (from is Quaternion)
+				{
+					Vector3 a = ((Quaternion)from).eulerAngles, b = m_end is Quaternion ? ((Quaternion)m_end).eulerAngles : (Vector3)m_end;
+					return Quaternion.Euler(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
+				}
 				if (from is Color) { Color a = (Color)from, b = (Color)m_end; return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
 				throw new NotSupportedException("HOTween stand-in cannot tween a " + from.GetType().Name + " (\"" + m_name + "\")");
 			}
