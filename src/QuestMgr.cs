@@ -389,9 +389,7 @@ public class QuestMgr
 	
 	private bool IsTroopSpaceAvailableIfNecessary(QuestConfig questConfig)
 	{
-		// Age-1 players are never offered config quests at all, whether or not the quest needs
-		// troop space.
-		if( Main.GetInstance().pm.GetAge() == 1 ) // no troops in age 1
+		if( Main.GetInstance().pm.GetAge() == 1 && DoesQuestRequireTroopSpace(questConfig) ) // no troops in age 1
 			return false;
 		
 		if(DoesQuestRequireTroopSpace(questConfig) && Main.GetInstance().troopMgr.IsAtTroopCapacityNoWarning())
