@@ -107,11 +107,12 @@ public class Achievement
 	}
 
 	/// <summary>
-	/// Tiers whose reward has been claimed.
+	/// Tiers completed, that is reached, whether their reward is claimed yet or not: the window's
+	/// stars and count, and the HUD button that appears once a first tier is done.
 	/// </summary>
 	public int GetNumTiersCompleted()
 	{
-		return m_numClaimed;
+		return GetNumTiersReached();
 	}
 
 	public Tier GetCurrentTier()

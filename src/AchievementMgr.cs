@@ -52,7 +52,7 @@ public class AchievementMgr
 	}
 
 	/// <summary>
-	/// Tiers claimed over all achievements.
+	/// Tiers completed over all achievements, claimed or not.
 	/// </summary>
 	public int GetNumCompleted()
 	{
@@ -92,7 +92,7 @@ public class AchievementMgr
 		Dictionary<string, object> node = new Dictionary<string, object>();
 		foreach (Achievement ach in achievements)
 		{
-			node[ach.GetConfig().name.ToString()] = ach.GetNumTiersCompleted();
+			node[ach.GetConfig().name.ToString()] = ach.m_numClaimed;
 		}
 		return node;
 	}
