@@ -1,21 +1,106 @@
 // Stand-in for the store billing plugin (GoogleIAB, GoogleIABManager, GooglePurchase, GoogleSkuInfo): billing is
-// never available here, so init reports it unsupported, inventory comes back empty and every purchase fails.
+// there and knows the products asked for, but takes no payment: a purchase fails as unpaid. Only a test's own
+// call (GoogleIAB.answersPaid, or the player started with -storestandinpaid) makes it answer paid, with a receipt.
+// As the plugin's, its answers come back on a later frame, through the manager's events.
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 public static class GoogleIAB
 {
-	public static void init(string publicKey) { GoogleIABManager.billingNotSupported("Billing is not available on this platform"); }
+	// The key the store signs its receipts with; the server stand-in checks the signature with the same key.
+	public const string SigningKey = "store stand-in signing key";
+
+	// Set only by a test: the next purchases are paid.
+	public static bool answersPaid = Array.IndexOf(Environment.GetCommandLineArgs(), "-storestandinpaid") >= 0;
+
+	static int s_lastOrder;
+
+	static readonly Queue<Action> s_answers = new Queue<Action>();
+	static GoogleIABAnswers s_answerer;
+
+	// An answer the store gives on the next frame.
+	static void Answer(Action answer)
+	{
+		if (s_answerer == null)
+		{
+			UnityEngine.GameObject go = new UnityEngine.GameObject("GoogleIABManager");
+			UnityEngine.Object.DontDestroyOnLoad(go);
+			s_answerer = go.AddComponent<GoogleIABAnswers>();
+		}
+		s_answers.Enqueue(answer);
+	}
+
+	internal static void GiveAnswers()
+	{
+		int n = s_answers.Count;
+		while (n-- > 0) s_answers.Dequeue()();
+	}
+
+	public static void init(string publicKey) { Answer(GoogleIABManager.billingSupported); }
 	public static void enableLogging(bool shouldEnable) { }
 	public static void setAutoVerifySignatures(bool shouldVerify) { }
 	public static void unbindService() { }
-	public static void queryInventory(string[] skus) { GoogleIABManager.queryInventorySucceeded(new List<GooglePurchase>(), new List<GoogleSkuInfo>()); }
-	public static void purchaseProduct(string sku) { GoogleIABManager.purchaseFailed("Billing is not available on this platform"); }
-	public static void consumeProduct(string sku) { GoogleIABManager.consumePurchaseFailed("Item not owned: " + sku); }
+
+	// Every product asked for is on sale; its price is the game's own (the store gives none), and nothing is owned.
+	public static void queryInventory(string[] skus)
+	{
+		List<GoogleSkuInfo> products = new List<GoogleSkuInfo>();
+		foreach (string sku in skus)
+		{
+			products.Add(new GoogleSkuInfo { productId = sku, title = sku, description = string.Empty, price = string.Empty });
+		}
+		Answer(() => GoogleIABManager.queryInventorySucceeded(new List<GooglePurchase>(), products));
+	}
+
+	public static void purchaseProduct(string sku)
+	{
+		if (!answersPaid)
+		{
+			UnityEngine.Debug.Log("[store] " + sku + ": not paid");
+			Answer(() => GoogleIABManager.purchaseFailed("Payment declined: the store takes no payment here"));
+			return;
+		}
+		s_lastOrder++;
+		long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+		string orderId = "GPA.standin-" + now + "-" + s_lastOrder;
+		string receipt = JsonSerializer.Serialize(new Dictionary<string, object>
+		{
+			{ "orderId", orderId }, { "productId", sku }, { "purchaseTime", now }, { "purchaseState", 0 }, { "purchaseToken", Guid.NewGuid().ToString("N") },
+		});
+		string signature = Sign(receipt);
+		UnityEngine.Debug.Log("[store] " + sku + ": paid, order " + orderId);
+		Answer(() =>
+		{
+			GoogleIABManager.purchaseSucceeded(new GooglePurchase(new Dictionary<string, object> { { "originalJson", receipt }, { "signature", signature } }));
+			GoogleIABManager.purchaseCompleteAwaitingVerification(receipt, signature);
+		});
+	}
+
+	public static void consumeProduct(string sku)
+	{
+		Answer(() => GoogleIABManager.consumePurchaseSucceeded(new GooglePurchase(new Dictionary<string, object> { { "productId", sku } })));
+	}
+
+	// Base64 of the HMAC-SHA256 of the receipt's text.
+	public static string Sign(string receipt)
+	{
+		using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(SigningKey)))
+		{
+			return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(receipt)));
+		}
+	}
 }
 
-// The events are raised only by the stand-in's own answers above, or by a host or a test calling the methods below.
+// Gives the store's answers, each frame.
+public class GoogleIABAnswers : UnityEngine.MonoBehaviour
+{
+	void Update() { GoogleIAB.GiveAnswers(); }
+}
+
+// The events are raised by the stand-in's own answers above, or by a host or a test calling the methods below.
 public static class GoogleIABManager
 {
 	public static event Action billingSupportedEvent;

@@ -166,6 +166,8 @@ namespace LocalServer
 					req.Did = "no league data";
 					return "{\"status_code\":200,\"data\":null}";
 				}
+				string storeReply;
+				if (TryStore(req, parts, out storeReply)) return storeReply;
 				int id;
 				if (parts.Count >= 3 && parts[0] == "users" && int.TryParse(parts[1], out id))
 				{
