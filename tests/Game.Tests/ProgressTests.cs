@@ -1,0 +1,289 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using System.Threading;
+using LocalServer;
+using Xunit;
+
+// Progress, settings and store, played as a user plays them: the tutorial, quests, achievements, settings and
+// languages, the AFK captcha and notifications, real-money and crown purchases.
+public class ProgressTests : IDisposable
+{
+	readonly string m_dir = Path.Combine(Path.GetTempPath(), "game-progress-" + Guid.NewGuid().ToString("N"));
+	readonly GameServer m_server;
+
+	public ProgressTests()
+	{
+		m_server = new GameServer(0, Path.Combine(m_dir, "server"));
+		m_server.Start();
+	}
+
+	public void Dispose()
+	{
+		m_server.Stop();
+		Directory.Delete(m_dir, true);
+	}
+
+	GameRun Start(string device, params string[] args)
+	{
+		return new GameRun(Path.Combine(m_dir, device), m_server, true, args);
+	}
+
+	string Blob(string type, int id = 1)
+	{
+		string file = Path.Combine(m_server.DataFolder, "players", id.ToString(), type + ".json");
+		return File.Exists(file) ? File.ReadAllText(file) : "";
+	}
+
+	// Waits until the player's blob shows what is asked (saves reach the server a little after the screen).
+	string WaitForBlob(string type, Func<string, bool> shows)
+	{
+		for (int i = 0; i < 30 && !shows(Blob(type)); i++) Thread.Sleep(500);
+		Assert.True(shows(Blob(type)), type + ": " + Blob(type));
+		return Blob(type);
+	}
+
+	void EditBlob(string type, Action<JsonNode> edit)
+	{
+		JsonNode blob = JsonNode.Parse(Blob(type));
+		edit(blob);
+		File.WriteAllText(Path.Combine(m_server.DataFolder, "players", "1", type + ".json"), blob.ToJsonString());
+	}
+
+	// A new player's tutorial, each talking head passed with its Continue button; the home screen after it.
+	static string PassTutorial(GameRun game)
+	{
+		string screen = game.WaitFor(s => s.Contains("/ContinueButton"), 120);
+		for (int i = 0; i < 10 && screen.Contains("/ContinueButton"); i++)
+		{
+			game.Do("click ContinueButton", "wait 1.5");
+			screen = game.Screen();
+		}
+		Assert.Contains("HudWin/Anchor - Bottom Right/SettingsButton", screen);
+		return screen;
+	}
+
+	static int Gems(string screen)
+	{
+		return int.Parse(Regex.Replace(Regex.Match(screen, "CurGemAmount \"([^\"]*)\"").Groups[1].Value, "[^0-9]", ""));
+	}
+
+	[Fact]
+	public void ANewPlayerGoesThroughTheTutorialAndARestartGoesOnFromItsLastStep()
+	{
+		using (GameRun game = Start("d1"))
+		{
+			string first = game.WaitFor(s => s.Contains("TalkingHeadWin/ContinueButton"), 120);
+			Assert.Contains("Welcome, chief!", first);
+			Assert.DoesNotContain("MarketButton", first);
+			game.Do("click ContinueButton", "wait 1.5");
+			string second = game.Screen();
+			Assert.Contains("This is your gold mine", second);
+			Assert.Contains("  arrow at ", second);
+		}
+		Assert.Contains("\"rail\":\"login_reset\"", WaitForBlob("Model", m => m.Contains("\"rail_child\":\"2\"")));
+		using (GameRun again = Start("d2", "-playerid", "1"))
+		{
+			Assert.Contains("This is your gold mine", again.WaitFor(s => s.Contains("/ContinueButton"), 120));
+			string home = PassTutorial(again);
+			Assert.Contains("MarketButton", home);
+			Assert.Contains("LAYPWin/QuestButton", home);
+			string model = WaitForBlob("Model", m => m.Contains("\"STAT_FTUE_INITIAL_FINISHED\":1"));
+			Assert.Contains("\"rail\":null", model);
+			Assert.DoesNotContain("Exception:", again.Log);
+		}
+	}
+
+	[Fact]
+	public void QuestsAreClaimedForGemsAndAnExpiredTimedQuestIsDismissed()
+	{
+		using (GameRun game = Start("d1"))
+		{
+			PassTutorial(game);
+			game.Do("click QuestButton", "wait 1");
+			string quests = game.Screen();
+			Assert.Contains("TitleLabel01 \"A home\"", quests);
+			Assert.Contains("Ends in", quests);
+			int gems = Gems(quests);
+			game.Do("click ClaimButton01", "wait 1.5");
+			string after = game.Screen();
+			Assert.Equal(gems + 10, Gems(after));
+			Assert.Contains("\"More homes\"", after);
+			Assert.DoesNotContain("\"A home\"", after);
+		}
+		WaitForBlob("Quest", q => q.Contains("purchase_house"));
+		// A day later the timed quest has run out.
+		string timed = null;
+		EditBlob("Quest", q =>
+		{
+			foreach (JsonNode quest in q["currentQuests"].AsArray())
+				if (quest["startTime"].GetValue<double>() > 0)
+				{
+					timed = quest["name"].GetValue<string>();
+					quest["startTime"] = quest["startTime"].GetValue<double>() - 86400.5;
+				}
+		});
+		using (GameRun again = Start("d2", "-playerid", "1"))
+		{
+			again.WaitFor(s => s.Contains("QuestButton"), 120);
+			again.Do("click QuestButton", "wait 1");
+			string expired = again.WaitFor(s => s.Contains("\"Expired\""), 10);
+			string slot = Regex.Match(expired, "QuestSlot0(\\d)/DismissButton").Groups[1].Value;
+			again.Do("click DismissButton0" + slot, "wait 1.5");
+			Assert.DoesNotContain("\"Expired\"", again.Screen());
+			Assert.DoesNotContain("Exception:", again.Log);
+		}
+		WaitForBlob("Quest", q => !JsonNode.Parse(q)["currentQuests"].AsArray().Any(x => x["name"].GetValue<string>() == timed));
+	}
+
+	[Fact]
+	public void AchievementTiersAreClaimedInOrderAndKept()
+	{
+		using (GameRun game = Start("d1"))
+		{
+			Assert.DoesNotContain("AchievementsButton", PassTutorial(game));
+		}
+		WaitForBlob("Model", m => m.Contains("\"STAT_FTUE_INITIAL_FINISHED\":1"));
+		// The player has bought three houses since.
+		EditBlob("Model", m => m["lifetimeQuestStats"]["purchase_house"] = 3);
+		using (GameRun again = Start("d2", "-playerid", "1"))
+		{
+			again.WaitFor(s => s.Contains("AchievementsButton"), 120);
+			again.Do("click AchievementsButton", "wait 1");
+			string win = again.Screen();
+			Assert.Contains("CompletedLabel \"2/9\"", win);
+			Assert.Contains("purchase_house/DescLabel \"Buy 1 house.\"", win);
+			int gems = Gems(win);
+			again.Do("click purchase_house/ClaimButton", "wait 1", "click purchase_house/ClaimButton", "wait 1");
+			string claimed = again.Screen();
+			Assert.Equal(gems + 15, Gems(claimed));
+			Assert.Contains("purchase_house/ProgressBar/ProgressLabel \"3/5\"", claimed);
+			Assert.DoesNotContain("purchase_house/ClaimButton", claimed);
+		}
+		WaitForBlob("Achieve", a => a.Contains("\"purchase_house\":2"));
+	}
+
+	[Fact]
+	public void SettingsTurnMusicOffAndSwitchTheLanguageWithANewLogin()
+	{
+		using (GameRun game = Start("d1"))
+		{
+			PassTutorial(game);
+			game.Do("click SettingsButton", "wait 1", "click MusicButton", "click LanguageButton", "wait 1");
+			string list = game.Screen();
+			Assert.Contains("LocLabel \"English\"", list);
+			Assert.Contains("ScrollGrid/1/TitleLabel \"Français\"", list);
+			game.Do("click ScrollGrid/1", "wait 1");
+			Assert.Contains("\"Change language\"", game.Screen());
+			game.Do("click OKButton", "wait 5");
+			game.WaitFor(s => s.Contains("SettingsButton") && !s.Contains("LoadingWin"), 120);
+			game.Do("wait 2", "click SettingsButton", "wait 1");
+			Assert.Contains("LocLabel \"Français\"", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		string profile = File.ReadAllText(Path.Combine(m_dir, "d1", "Profiles", "Profile_1.xml"));
+		Assert.Contains("music=\"False\"", profile);
+		Assert.Contains("<language>fr-fr</language>", profile);
+	}
+
+	[Fact]
+	public void TheAfkCaptchaTakesTheRightCodeAfterAWrongOneAndQuitSchedulesNotifications()
+	{
+		// The game as configured with a captcha after 8 seconds instead of 3 hours.
+		string resources = Path.Combine(m_dir, "Resources");
+		foreach (string file in Directory.GetFiles(Path.Combine(GameRun.Root, "src", "Resources"), "*", SearchOption.AllDirectories))
+		{
+			string copy = Path.Combine(resources, Path.GetRelativePath(Path.Combine(GameRun.Root, "src", "Resources"), file));
+			Directory.CreateDirectory(Path.GetDirectoryName(copy));
+			File.Copy(file, copy);
+		}
+		string vars = Path.Combine(resources, "Config", "Progress", "globalVars.xml");
+		File.WriteAllText(vars, File.ReadAllText(vars).Replace("\"CAPTCHA_TIMEOUT_SECONDS\" value=\"10800\"", "\"CAPTCHA_TIMEOUT_SECONDS\" value=\"8\""));
+		string before = Environment.GetEnvironmentVariable("GAME_RESOURCES_PATH");
+		Environment.SetEnvironmentVariable("GAME_RESOURCES_PATH", resources);
+		try
+		{
+			string log;
+			using (GameRun game = Start("d1"))
+			{
+				PassTutorial(game);
+				string afk = game.WaitFor(s => s.Contains("AfkInputWin/InputArea"), 60);
+				string code = Regex.Match(afk, "\\[ffc000\\](\\d{6})\\[").Groups[1].Value;
+				game.Do("type InputArea 123", "click AfkInputWin/OKButton", "wait 1");
+				string wrong = game.Screen();
+				Assert.Contains("Wrong answer.", wrong);
+				Assert.Contains("AfkInputWin/InputArea", wrong);
+				game.Do("type InputArea " + code, "click AfkInputWin/OKButton", "wait 1");
+				Assert.DoesNotContain("AfkInputWin", game.Screen());
+				game.Do("quit");
+				Thread.Sleep(3000);
+				log = game.Log;
+			}
+			Assert.Contains("[notification 1] in ", log);
+			Assert.DoesNotContain("Exception:", log);
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("GAME_RESOURCES_PATH", before);
+		}
+	}
+
+	[Fact]
+	public void AnUnpaidPurchaseFailsAndKeepsTheGemsAPaidOneIsVerifiedAndBringsThemAndTheDeal()
+	{
+		using (GameRun game = Start("d1"))
+		{
+			PassTutorial(game);
+			game.Do("click AddCrownsButton", "wait 1");
+			string store = game.Screen();
+			Assert.Contains("purchased_crowns_smalltest/ButtonSprite/CostLabel \"$0.99\"", store);
+			int gems = Gems(store);
+			game.Do("click purchased_crowns_smalltest", "wait 1.5");
+			string failed = game.Screen();
+			Assert.Contains("\"Purchase failed\"", failed);
+			Assert.Equal(gems, Gems(failed));
+		}
+		Assert.False(Directory.Exists(Path.Combine(m_server.DataFolder, "players", "1", "purchases")));
+		using (GameRun paid = Start("d2", "-playerid", "1", "-storestandinpaid"))
+		{
+			int gems = Gems(paid.WaitFor(s => s.Contains("SpecialDealButton"), 120));
+			paid.Do("click AddCrownsButton", "wait 1", "click purchased_crowns_smalltest");
+			paid.WaitFor(s => Gems(s) == gems + 100, 30);
+			paid.Do("click SpecialDealButton", "wait 1");
+			Assert.Contains("SpecialDealWin/TitleLabel \"Horsemen deal\"", paid.Screen());
+			paid.Do("click BuyButton");
+			WaitForBlob("Model", m => m.Contains("\"cavalry_unlocked\":1"));
+			Assert.DoesNotContain("Exception:", paid.Log);
+		}
+		Assert.Equal(2, Directory.GetFiles(Path.Combine(m_server.DataFolder, "players", "1", "purchases"), "*.json").Length);
+	}
+
+	[Fact]
+	public void GemDealsAreBoughtFromTheSecondAgeOn()
+	{
+		using (GameRun game = Start("d1"))
+		{
+			PassTutorial(game);
+			game.Do("click MarketButton", "wait 1", "click CategoriesWin/treasure", "wait 1", "click purchased_gold_half", "wait 1");
+			Assert.DoesNotContain("OkCancelWin", game.Screen());
+		}
+		WaitForBlob("Model", m => m.Contains("\"STAT_FTUE_INITIAL_FINISHED\":1"));
+		EditBlob("Model", m => m["attribs"]["AGE"] = "2");
+		using (GameRun again = Start("d2", "-playerid", "1"))
+		{
+			again.WaitFor(s => s.Contains("MarketButton"), 120);
+			again.Do("click MarketButton", "wait 1", "click CategoriesWin/treasure", "wait 1", "click purchased_gold_half", "wait 1");
+			string ask = again.Screen();
+			Assert.Contains("\"Buy Gold?\"", ask);
+			int gems = Gems(ask);
+			again.Do("click OKButton", "wait 1.5");
+			string after = again.Screen();
+			Assert.Contains("CurGoldAmount \"4,000\"", after);
+			Assert.True(Gems(after) < gems);
+			Assert.DoesNotContain("Exception:", again.Log);
+		}
+	}
+}
