@@ -506,6 +506,7 @@ public partial class Main : MonoBehaviour
         DBG.Log("Using TELRILIO login", DBG.LogSeverity.INFO);
         qstart = DateTime.Now;
         m_server = new ServerNXMREST();
+        ClanRaidMapModel.SetServer(m_server);
 
         ServerInitValues sInit = new ServerInitValues();        
         sInit.apiVersion = 2;

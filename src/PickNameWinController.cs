@@ -21,6 +21,7 @@ public class PickNameWinController : MonoBehaviour
 		nameInput.value = string.Empty;
 		nameInput.label.trueTypeFont = Resources.GetBuiltinResource(typeof(Font), "Arial.ttf") as Font;
 		nameInput.label.text = Main.GetInstance().miscMessagesMgr.GetWithLoc("pick_name_default_text");
+		nameInput.onSubmit.Add(new EventDelegate(delegate() { OnSubmit(nameInput.value); }));
 		
 		InputHandler input = okButton.AddComponent<InputHandler>();
 		input.OnClickEventCallback += delegate() {

@@ -5,12 +5,14 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 
 namespace LocalServer
@@ -107,7 +109,7 @@ namespace LocalServer
 			{
 				body = reader.ReadToEnd();
 			}
-			Request req = new Request { Method = ctx.Request.HttpMethod, Path = path, Query = query, Body = body };
+			Request req = new Request { Method = ctx.Request.HttpMethod, Path = path, Query = query, Body = body, Authorization = ctx.Request.Headers["Authorization"] };
 			string reply;
 			try
 			{
@@ -120,7 +122,11 @@ namespace LocalServer
 			}
 			Console.WriteLine("{0} {1} player {2}: {3}", req.Method, req.Path, req.Player ?? "-", req.Did);
 			byte[] bytes = Encoding.UTF8.GetBytes(reply);
-			ctx.Response.StatusCode = 200;
+			ctx.Response.StatusCode = req.Status;
+			if (req.Challenge != null)
+			{
+				ctx.Response.AddHeader("WWW-Authenticate", req.Challenge);
+			}
 			ctx.Response.ContentType = "application/json; charset=utf-8";
 			ctx.Response.ContentLength64 = bytes.Length;
 			ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -133,8 +139,12 @@ namespace LocalServer
 			public string Path;
 			public Dictionary<string, string> Query;
 			public string Body;
+			public string Authorization;
 			public string Player;
 			public string Did;
+			// Every reply is 200 but a sign-in challenge (401 with WWW-Authenticate).
+			public int Status = 200;
+			public string Challenge;
 		}
 
 		// Paths are {base}callalio/[v2/]...; some calls double the slash ("v2//users/..."), so empty parts are dropped.
@@ -161,10 +171,7 @@ namespace LocalServer
 				}
 				if (parts.Count == 1 && parts[0] == "leagueRankings")
 				{
-					// The client reads data as a JSON string of {"<league>_<division>": rating} for every league, and
-					// null as none; the key itself must be there.
-					req.Did = "no league data";
-					return "{\"status_code\":200,\"data\":null}";
+					return LeagueRankings(req);
 				}
 				int id;
 				if (parts.Count >= 3 && parts[0] == "users" && int.TryParse(parts[1], out id))
@@ -172,8 +179,10 @@ namespace LocalServer
 					req.Player = parts[1];
 					if (parts.Count == 3 && parts[2] == "sync")
 					{
-						req.Did = "synced, nothing to report";
-						return "{\"status_code\":200,\"data\":{}}";
+						JsonObject data = new JsonObject();
+						SocialSync(req, id, data);
+						req.Did = "synced: " + string.Join(", ", data.Select(p => p.Key));
+						return new JsonObject { ["status_code"] = 200, ["data"] = data }.ToJsonString();
 					}
 					if (parts.Count == 4 && parts[2] == "batch")
 					{
@@ -185,6 +194,7 @@ namespace LocalServer
 					}
 				}
 			}
+			if (TrySocial(req, parts, out string reply)) return reply;
 			req.Did = "not answered (404)";
 			return "{\"status_code\":404}";
 		}
