@@ -3,9 +3,10 @@ using System.Collections.Generic;
 
 /// <summary>
 /// Keeps the player's social-network links (Facebook, Google Play, Game Center): the player's wish to
-/// be connected (preference), whether the server holds a link (registered), and the network id and
-/// name once signed in. No sign-in service is built in, so no network ever connects: ConnectTo and
-/// OverwriteConnection report failure and IsConnectedTo is false. Facebook events are logged locally.
+/// be connected (preference), whether the server holds a link (registered), and the network id, name
+/// and friends once signed in through the network's sign-in SDK. A sign-in is linked to the player on
+/// the server (network/login), which may tell of another account already linked to it. Facebook events
+/// are logged locally.
 /// </summary>
 public class SocialNetworkMgr
 {
@@ -15,6 +16,7 @@ public class SocialNetworkMgr
 		public bool registered;
 		public string id;
 		public string socialName;
+		public List<string> friends;
 	}
 
 	private static SocialNetworkMgr m_instance;
@@ -47,15 +49,39 @@ public class SocialNetworkMgr
 	}
 
 	/// <summary>
-	/// Sign-in is not available, so the callback always reports failure.
+	/// Signs in to the network, then links the account to the player on the server; the callback tells
+	/// whether both went through.
 	/// </summary>
 	public void ConnectTo(SocialNetwork network, Action<bool> OnComplete)
 	{
-		DBG.Log("Social network " + network + " sign-in is not available", DBG.LogSeverity.WARN, DBG.Category.Player);
-		if (OnComplete != null)
+		SocialSignIn.SignIn(network.ToString(), (SocialSignIn.Account account) =>
 		{
-			OnComplete(false);
-		}
+			if (account == null)
+			{
+				DBG.Log("Social network " + network + ": nobody signed in", DBG.LogSeverity.WARN, DBG.Category.Player);
+				if (OnComplete != null)
+				{
+					OnComplete(false);
+				}
+				return;
+			}
+			NetworkState state = m_networks[network];
+			state.id = account.id;
+			state.socialName = account.name;
+			state.friends = account.friends;
+			state.preference = true;
+			Main.GetInstance().GetServer().NetworkLoginPlayer(Main.GetInstance().player.id.id, network, account.id, account.name, (bool success) =>
+			{
+				if (!success)
+				{
+					state.id = null;
+				}
+				if (OnComplete != null)
+				{
+					OnComplete(success);
+				}
+			});
+		});
 	}
 
 	public void DisconnectFrom(SocialNetwork network)
@@ -151,16 +177,22 @@ public class SocialNetworkMgr
 	}
 
 	/// <summary>
-	/// Friends come from the game server; ids of friends on signed-in networks are passed along.
+	/// Friends come from the game server, which finds the players behind the friend ids of the signed-in
+	/// networks.
 	/// </summary>
 	public void RequestFriendList(string search, bool ordered, Action<List<SocialFriend>> OnComplete)
 	{
 		bool social = false;
-		foreach (NetworkState state in m_networks.Values)
+		Dictionary<string, List<string>> friends = new Dictionary<string, List<string>>();
+		foreach (KeyValuePair<SocialNetwork, NetworkState> pair in m_networks)
 		{
-			social |= state.id != null;
+			if (pair.Value.id != null)
+			{
+				social = true;
+				friends[pair.Key.ToString()] = pair.Value.friends;
+			}
 		}
-		Main.GetInstance().GetServer().NetworkGetFriends(Main.GetInstance().player.id.id, search, ordered, social, null, OnComplete);
+		Main.GetInstance().GetServer().NetworkGetFriends(Main.GetInstance().player.id.id, search, ordered, social, friends, OnComplete);
 	}
 
 	public void ShowAchievements()

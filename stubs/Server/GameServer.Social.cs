@@ -20,6 +20,7 @@ namespace LocalServer
 			NoSuchAlliance = 1011, NoSuchRequest = 1012;
 		// The server's own alliance and league rules.
 		const int AllianceMemberCap = 50;
+		const int StartingRating = 200;
 		const int SearchSize = 20;
 		const int LeagueCount = 2, DivisionsPerLeague = 3, LeagueFloor = 100, DivisionStep = 200;
 		const long SeasonSeconds = 7 * 24 * 3600;
@@ -132,13 +133,11 @@ namespace LocalServer
 			return model == null ? 1 : Int(model["attribs"]?["AGE"], 1);
 		}
 
-		// The rating the player's last leaderboard blob holds, else its status model's.
+		// The rating the server keeps for a player (the client keeps none of its own across logins): the starting
+		// rating until a battle result changes it.
 		int PlayerRating(int player)
 		{
-			JsonObject board = Blob(player, "Leaderbd");
-			if (board != null && board["trophies"] != null) return Int(board["trophies"]);
-			JsonObject psm = Blob(player, "PSM");
-			return psm == null ? 0 : Int(psm["rating"]);
+			return Int(Social.LoadObject("ratings")[player.ToString()], StartingRating);
 		}
 
 		List<int> Players()
@@ -1066,10 +1065,11 @@ namespace LocalServer
 
 		// ---- the sync's social keys ----
 
-		// The alliance (-1 and no "alliance" when none, which a client in one reads as kicked), the rank, the league
-		// and season, new mail.
+		// The rating, the alliance (-1 and no "alliance" when none, which a client in one reads as kicked), the rank,
+		// the league and season, new mail.
 		void SocialSync(Request req, int player, JsonObject data)
 		{
+			data["rating"] = PlayerRating(player);
 			int alliance = AllianceOf(player);
 			data["allianceId"] = alliance;
 			if (alliance != -1)
@@ -1087,6 +1087,27 @@ namespace LocalServer
 				data["leagueDivision"] = band % DivisionsPerLeague;
 				data["leagueSeason"] = (int)season;
 			}
+			// The networks the client is signed in to ({network: id}): one linked to another player is reported, and
+			// whether each network is linked to this player.
+			JsonObject networks = Social.LoadObject("links")["networks"] as JsonObject ?? new JsonObject();
+			JsonObject existing = new JsonObject(), connected = new JsonObject();
+			foreach (KeyValuePair<string, JsonNode> network in networks)
+			{
+				connected[network.Key] = network.Value.AsObject().Any(p => Int(p.Value) == player);
+			}
+			foreach (KeyValuePair<string, JsonNode> signedIn in req.Body.StartsWith("data=") ? Data(req) : new JsonObject())
+			{
+				int owner = Int(networks[signedIn.Key]?[Str(signedIn.Value)], -1);
+				if (owner != -1 && owner != player)
+				{
+					JsonObject account = ExistingAccount(signedIn.Key, owner, player);
+					account.Remove("existing_network");
+					account["current_associated"] = connected[signedIn.Key] is JsonValue c && c.TryGetValue(out bool linked) && linked;
+					existing[signedIn.Key] = account;
+				}
+			}
+			if (connected.Count > 0) data["connected_networks"] = connected;
+			if (existing.Count > 0) data["existing_networks"] = existing;
 			string session;
 			req.Query.TryGetValue("session_id", out session);
 			JsonObject mail = Mailbox(player, session);
@@ -1248,23 +1269,23 @@ namespace LocalServer
 			return Reply(reply);
 		}
 
-		// POST users/{id}/network/friends {search, ordered, social}: the players linked to any network that the
-		// player is also linked to (friends the networks share), or found by name; as friendPlayers rows.
+		// POST users/{id}/network/friends {search, ordered, social, friends {network: [ids]}}: the players linked to the
+		// friend ids the client's networks gave, whose names hold the search text; as friendPlayers rows, best first.
 		string Friends(Request req, int player)
 		{
 			JsonObject data = Data(req);
 			string search = Str(data["search"], null);
 			JsonObject networks = Social.LoadObject("links")["networks"] as JsonObject ?? new JsonObject();
 			HashSet<int> found = new HashSet<int>();
-			foreach (KeyValuePair<string, JsonNode> network in networks)
+			foreach (KeyValuePair<string, JsonNode> network in data["friends"] as JsonObject ?? new JsonObject())
 			{
-				List<int> linked = network.Value.AsObject().Select(p => Int(p.Value)).ToList();
-				if (linked.Contains(player))
+				JsonObject linked = networks[network.Key] as JsonObject;
+				foreach (JsonNode friendId in network.Value?.AsArray() ?? new JsonArray())
 				{
-					found.UnionWith(linked);
+					int friend = linked == null ? -1 : Int(linked[Str(friendId)], -1);
+					if (friend != -1 && friend != player) found.Add(friend);
 				}
 			}
-			found.Remove(player);
 			JsonArray rows = new JsonArray();
 			foreach (int id in found.Where(id => string.IsNullOrEmpty(search) || PlayerName(id).IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)
 				.OrderByDescending(id => PlayerRating(id)))
