@@ -2674,7 +2674,7 @@ public class PlayerModel
 																	int numTroopsDonatedByMe = int.Parse(requestStatus["troops_donated_by_me"].ToString());
 																	
 																	//messages need to know the total amount in order to determine when the request is fulfilled		
-																	trm.ProcessFulfillments(totalTroopsDonated, numTroopsDonatedByMe);
+																	trm.ProcessFulfillments(trm.capacity - totalTroopsDonated, numTroopsDonatedByMe);
 
 																	//extract troop from troop camp
 																	bool updatedCamp = false;

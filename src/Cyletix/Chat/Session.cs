@@ -176,7 +176,7 @@ namespace Cyletix.Chat
 					if(serverData.success)
 					{
 						string result = serverData.data;
-						List<object> languages = (List<object> )JsonReader.Deserialize(result);
+						object[] languages = (object[])JsonReader.Deserialize(result);
 						List<string> list = new List<string>();
 						foreach (object lang in languages)
 						{
@@ -211,7 +211,7 @@ namespace Cyletix.Chat
 						
 						// The reply is expected to deserialize to an array of objects; another
 						// shape makes the cast throw.
-						Dictionary<string, object>[] dic = (Dictionary<string, object>[])JsonReader.Deserialize(result);
+						object[] dic = (object[])JsonReader.Deserialize(result);
 						
 						List<IMessage> messages = new List<IMessage>();
 						
@@ -293,7 +293,7 @@ namespace Cyletix.Chat
 					if(serverData.success)
 					{
 						string result = serverData.data;
-						List<object> dicList = (List<object> )JsonReader.Deserialize(result);
+						object[] dicList = (object[])JsonReader.Deserialize(result);
 						List<CTChat.Channel> list = new List<CTChat.Channel>();
 						foreach(object dic in dicList)
 						{
@@ -352,7 +352,7 @@ namespace Cyletix.Chat
 					if(serverData.success)
 					{
 						string result = serverData.data;
-						List<object> dicList = (List<object> )JsonReader.Deserialize(result);
+						object[] dicList = (object[])JsonReader.Deserialize(result);
 						List<IMessage> list = new List<IMessage>();
 						foreach(object dic in dicList)
 						{
@@ -386,7 +386,7 @@ namespace Cyletix.Chat
 					if(serverData.success)
 					{
 						string result = serverData.data;
-						List<object> dicList = (List<object> )JsonReader.Deserialize(result);
+						object[] dicList = (object[])JsonReader.Deserialize(result);
 						List<CTChat.Channel> list = new List<CTChat.Channel>();
 						foreach(object dic in dicList)
 						{
@@ -426,7 +426,7 @@ namespace Cyletix.Chat
 					if(serverData.success)
 					{
 						string result = serverData.data;
-						List<object> dicList = (List<object> )JsonReader.Deserialize(result);
+						object[] dicList = (object[])JsonReader.Deserialize(result);
 						List<CTChat.User> list = new List<CTChat.User>();
 						foreach(object dic in dicList)
 						{
@@ -475,7 +475,7 @@ namespace Cyletix.Chat
 					{
 						string result = serverData.data;
 						Debug.Log("invite list server response string " + result);
-						List<object> dicList = (List<object> )JsonReader.Deserialize(result);
+						object[] dicList = (object[])JsonReader.Deserialize(result);
 						List<CTChat.Invite> list = new List<CTChat.Invite>();
 						foreach(object dic in dicList)
 						{
@@ -508,7 +508,7 @@ namespace Cyletix.Chat
 					if(serverData.success)
 					{
 						string result = serverData.data;
-						List<object> response = (List<object> )JsonReader.Deserialize(result);
+						object[] response = (object[])JsonReader.Deserialize(result);
 						state.getCallback()(response);
 					}
 					else
