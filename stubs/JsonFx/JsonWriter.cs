@@ -1,5 +1,5 @@
 // Stand-in for JsonFx 1.4's JsonFx.Json.JsonWriter: writing is handed on to System.Text.Json's Utf8JsonWriter;
-// dictionaries, lists, arrays, enums (as names) and the public fields and settable properties of other classes.
+// dictionaries, lists, arrays, enums (as names), key-value pairs and the public fields and settable properties of other classes.
 using System;
 using System.Collections;
 using System.Globalization;
@@ -64,6 +64,14 @@ namespace JsonFx.Json
             }
             w.WriteStartObject();
             Type t = v.GetType();
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.KeyValuePair<,>))
+            {
+                // A pair is written with its Key and Value (read back so by LeagueBoatHelper's rewards).
+                w.WritePropertyName("Key");
+                Write(w, t.GetProperty("Key").GetValue(v));
+                w.WritePropertyName("Value");
+                Write(w, t.GetProperty("Value").GetValue(v));
+            }
             foreach (FieldInfo f in t.GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 w.WritePropertyName(f.Name);
