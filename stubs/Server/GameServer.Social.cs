@@ -1066,8 +1066,8 @@ namespace LocalServer
 		// ---- the sync's social keys ----
 
 		// The rating, the alliance (-1 and no "alliance" when none, which a client in one reads as kicked), the rank,
-		// the league and season, new mail.
-		void SocialSync(Request req, int player, JsonObject data)
+		// the league and season, new mail; for a sync (not the login) also what it says of the networks in its body.
+		void SocialSync(Request req, int player, JsonObject data, string session, bool networksInBody)
 		{
 			data["rating"] = PlayerRating(player);
 			int alliance = AllianceOf(player);
@@ -1095,12 +1095,12 @@ namespace LocalServer
 			{
 				connected[network.Key] = network.Value.AsObject().Any(p => Int(p.Value) == player);
 			}
-			foreach (KeyValuePair<string, JsonNode> signedIn in req.Body.StartsWith("data=") ? Data(req) : new JsonObject())
+			foreach (KeyValuePair<string, JsonNode> signedIn in networksInBody && req.Body.StartsWith("data=") ? Data(req) : new JsonObject())
 			{
 				int owner = Int(networks[signedIn.Key]?[Str(signedIn.Value)], -1);
 				if (owner != -1 && owner != player)
 				{
-					JsonObject account = ExistingAccount(signedIn.Key, owner, player);
+					JsonObject account = ExistingAccount(signedIn.Key, owner);
 					account.Remove("existing_network");
 					account["current_associated"] = connected[signedIn.Key] is JsonValue c && c.TryGetValue(out bool linked) && linked;
 					existing[signedIn.Key] = account;
@@ -1108,8 +1108,6 @@ namespace LocalServer
 			}
 			if (connected.Count > 0) data["connected_networks"] = connected;
 			if (existing.Count > 0) data["existing_networks"] = existing;
-			string session;
-			req.Query.TryGetValue("session_id", out session);
 			JsonObject mail = Mailbox(player, session);
 			if (mail != null)
 			{
@@ -1213,11 +1211,11 @@ namespace LocalServer
 			codes.Remove(code);
 			Social.Save("links", links);
 			req.Did = "link code of player " + owner + " used by player " + player;
-			return Reply(ExistingAccount(Str(data["network"]), owner, player));
+			return Reply(ExistingAccount(Str(data["network"]), owner));
 		}
 
 		// What the client shows of an account found for a network (ServerNXMREST.NetworkLoginPlayer, GetDeviceLinkUser).
-		JsonObject ExistingAccount(string network, int owner, int current)
+		JsonObject ExistingAccount(string network, int owner)
 		{
 			int alliance = AllianceOf(owner);
 			return new JsonObject
@@ -1248,7 +1246,7 @@ namespace LocalServer
 			JsonObject reply = new JsonObject();
 			if (owner != -1 && owner != player && !overwrite)
 			{
-				reply = ExistingAccount(network, owner, player);
+				reply = ExistingAccount(network, owner);
 				req.Did = network + " " + networkId + " belongs to player " + owner;
 			}
 			else

@@ -180,7 +180,9 @@ namespace LocalServer
 					if (parts.Count == 3 && parts[2] == "sync")
 					{
 						JsonObject data = new JsonObject();
-						SocialSync(req, id, data);
+						string session;
+						req.Query.TryGetValue("session_id", out session);
+						SocialSync(req, id, data, session, true);
 						req.Did = "synced: " + string.Join(", ", data.Select(p => p.Key));
 						return new JsonObject { ["status_code"] = 200, ["data"] = data }.ToJsonString();
 					}
@@ -215,13 +217,17 @@ namespace LocalServer
 			// The client builds a new player when Model is missing and new_user is set; it reads the other blobs only
 			// when Model is there, so they go out with it.
 			bool newUser = !blobs.ContainsKey("Model");
+			string session = Guid.NewGuid().ToString("N");
+			// The client reads the login reply as a sync reply too (Player.PlayerSyncCallback).
+			JsonObject social = new JsonObject();
+			SocialSync(req, id, social, session, false);
 			string reply = Json(w =>
 			{
 				w.WriteStartObject();
 				w.WriteNumber("status_code", 200);
 				w.WriteStartObject("data");
 				w.WriteNumber("userId", id);
-				w.WriteString("session_id", Guid.NewGuid().ToString("N"));
+				w.WriteString("session_id", session);
 				w.WriteNumber("api_version", ApiVersion);
 				w.WriteString("config_version", "1");
 				w.WriteNumber("config_id", 1);
@@ -236,6 +242,11 @@ namespace LocalServer
 					}
 					w.WriteString("objects", ObjectsJson(id));
 					w.WriteEndObject();
+				}
+				foreach (KeyValuePair<string, JsonNode> pair in social)
+				{
+					w.WritePropertyName(pair.Key);
+					pair.Value.WriteTo(w);
 				}
 				w.WriteEndObject();
 				w.WriteEndObject();
