@@ -91,6 +91,7 @@ public class SocialTests : IDisposable
 		}
 		using (GameRun alice = Start("alice", "-playerid", "1"))
 		{
+			Assert.DoesNotContain("window OkConfirmWin", alice.Screen());
 			OpenAlliances(alice);
 			alice.Do("click Members/2", "wait 1", "click 2/LeaderInfoWin/PromoteButton", "wait 2");
 			alice.WaitFor(s => s.Contains("Members/2/RankLabel \"Council\""), 20);
