@@ -42,13 +42,13 @@ public class SocialTests : IDisposable
 	// A new player's first tap on the alliance gate asks for a name; the gate is then repaired.
 	static void NameAndRepair(GameRun game, string name)
 	{
-		game.Do("tap 512 646", "wait 1", "type NameInput " + name, "click OKButton", "wait 1");
-		game.Do("tap 512 646", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
+		game.Do("tap 154 384", "wait 1", "type NameInput " + name, "click OKButton", "wait 1");
+		game.Do("tap 154 384", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
 	}
 
 	static void OpenAlliances(GameRun game)
 	{
-		game.Do("tap 512 646", "wait 1", "click action_alliance", "wait 2");
+		game.Do("tap 154 384", "wait 1", "click action_alliance", "wait 2");
 	}
 
 	JsonObject Social(string record)
@@ -109,12 +109,12 @@ public class SocialTests : IDisposable
 	{
 		using (GameRun alice = Start("alice"))
 		{
-			alice.Do("tap 512 646", "wait 1", "type NameInput Alice", "click OKButton", "wait 1");
+			alice.Do("tap 154 384", "wait 1", "type NameInput Alice", "click OKButton", "wait 1");
 			OpenAlliances(alice);
 			alice.Do("click CreateTab", "wait 1", "type NameInput Wolves", "click CreateButton", "wait 3", "click CloseButton", "wait 1");
 			alice.Do("click ChatButton", "wait 2", "click TroopRequestButton", "wait 1");
 			alice.WaitFor(s => s.Contains("Repair your alliance gate to donate."), 10);
-			alice.Do("tap 512 646", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
+			alice.Do("tap 154 384", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
 			alice.Do("click ChatButton", "wait 1", "type ChatInput Hello", "wait 1", "click TroopRequestButton", "wait 2");
 			alice.WaitFor(s => s.Contains("DescLabel#1 \"Hello\"") || s.Contains("ProgressBar/Label \"0/10\""), 20);
 			using (GameRun bob = Start("bob"))
@@ -172,12 +172,12 @@ public class SocialTests : IDisposable
 	{
 		using (GameRun game = Start("device"))
 		{
-			game.Do("tap 512 646", "wait 1", "click OKButton", "wait 1");
+			game.Do("tap 154 384", "wait 1", "click OKButton", "wait 1");
 			game.WaitFor(s => s.Contains("That name is too short."), 10);
 			game.Do("type NameInput Bloody Mary", "click OKButton", "wait 1");
 			game.WaitFor(s => s.Contains("That name is not allowed."), 10);
 			game.Do("type NameInput Mary", "click OKButton", "wait 1");
-			game.Do("tap 512 646", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
+			game.Do("tap 154 384", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
 			game.Do("click PlayerButton", "wait 1");
 			game.WaitFor(s => s.Contains("PlayerInfoWin/NameLabel \"Mary\""), 20);
 			NoException(game);
@@ -195,7 +195,7 @@ public class SocialTests : IDisposable
 		string code;
 		using (GameRun old = Start("old", "-signin", "GOOGLEPLAY:g-old:Ann"))
 		{
-			old.Do("tap 512 646", "wait 1", "type NameInput Ann", "click OKButton", "wait 1");
+			old.Do("tap 154 384", "wait 1", "type NameInput Ann", "click OKButton", "wait 1");
 			old.Do("click SettingsButton", "wait 1", "click LinkDeviceButton", "wait 1", "click NotificationWin/ConfirmButton", "wait 2");
 			old.Do("click ActiveWin/ConfirmButton", "wait 1", "click ActiveWin/DenyButton", "wait 2");
 			string screen = old.WaitFor(s => System.Text.RegularExpressions.Regex.IsMatch(s, "CodeInput/Label \"\\d{6}\""), 20);
