@@ -5,12 +5,14 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 
 namespace LocalServer
@@ -107,7 +109,7 @@ namespace LocalServer
 			{
 				body = reader.ReadToEnd();
 			}
-			Request req = new Request { Method = ctx.Request.HttpMethod, Path = path, Query = query, Body = body };
+			Request req = new Request { Method = ctx.Request.HttpMethod, Path = path, Query = query, Body = body, Authorization = ctx.Request.Headers["Authorization"] };
 			string reply;
 			try
 			{
@@ -120,7 +122,11 @@ namespace LocalServer
 			}
 			Console.WriteLine("{0} {1} player {2}: {3}", req.Method, req.Path, req.Player ?? "-", req.Did);
 			byte[] bytes = Encoding.UTF8.GetBytes(reply);
-			ctx.Response.StatusCode = 200;
+			ctx.Response.StatusCode = req.Status;
+			if (req.Challenge != null)
+			{
+				ctx.Response.AddHeader("WWW-Authenticate", req.Challenge);
+			}
 			ctx.Response.ContentType = "application/json; charset=utf-8";
 			ctx.Response.ContentLength64 = bytes.Length;
 			ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -133,8 +139,12 @@ namespace LocalServer
 			public string Path;
 			public Dictionary<string, string> Query;
 			public string Body;
+			public string Authorization;
 			public string Player;
 			public string Did;
+			// Every reply is 200 but a sign-in challenge (401 with WWW-Authenticate).
+			public int Status = 200;
+			public string Challenge;
 		}
 
 		// Paths are {base}callalio/[v2/]...; some calls double the slash ("v2//users/..."), so empty parts are dropped.
@@ -163,10 +173,7 @@ namespace LocalServer
 				}
 				if (parts.Count == 1 && parts[0] == "leagueRankings")
 				{
-					// The client reads data as a JSON string of {"<league>_<division>": rating} for every league, and
-					// null as none; the key itself must be there.
-					req.Did = "no league data";
-					return "{\"status_code\":200,\"data\":null}";
+					return LeagueRankings(req);
 				}
 				string storeReply;
 				if (TryStore(req, parts, out storeReply)) return storeReply;
@@ -176,8 +183,12 @@ namespace LocalServer
 					req.Player = parts[1];
 					if (parts.Count == 3 && parts[2] == "sync")
 					{
-						req.Did = "synced, nothing to report";
-						return "{\"status_code\":200,\"data\":{}}";
+						JsonObject data = new JsonObject();
+						string session;
+						req.Query.TryGetValue("session_id", out session);
+						SocialSync(req, id, data, session, true);
+						req.Did = "synced: " + string.Join(", ", data.Select(p => p.Key));
+						return new JsonObject { ["status_code"] = 200, ["data"] = data }.ToJsonString();
 					}
 					if (parts.Count == 4 && parts[2] == "batch")
 					{
@@ -189,6 +200,7 @@ namespace LocalServer
 					}
 				}
 			}
+			if (TrySocial(req, parts, out string reply)) return reply;
 			req.Did = "not answered (404)";
 			return "{\"status_code\":404}";
 		}
@@ -209,13 +221,17 @@ namespace LocalServer
 			// The client builds a new player when Model is missing and new_user is set; it reads the other blobs only
 			// when Model is there, so they go out with it.
 			bool newUser = !blobs.ContainsKey("Model");
+			string session = Guid.NewGuid().ToString("N");
+			// The client reads the login reply as a sync reply too (Player.PlayerSyncCallback).
+			JsonObject social = new JsonObject();
+			SocialSync(req, id, social, session, false);
 			string reply = Json(w =>
 			{
 				w.WriteStartObject();
 				w.WriteNumber("status_code", 200);
 				w.WriteStartObject("data");
 				w.WriteNumber("userId", id);
-				w.WriteString("session_id", Guid.NewGuid().ToString("N"));
+				w.WriteString("session_id", session);
 				w.WriteNumber("api_version", ApiVersion);
 				w.WriteString("config_version", "1");
 				w.WriteNumber("config_id", 1);
@@ -230,6 +246,11 @@ namespace LocalServer
 					}
 					w.WriteString("objects", ObjectsJson(id));
 					w.WriteEndObject();
+				}
+				foreach (KeyValuePair<string, JsonNode> pair in social)
+				{
+					w.WritePropertyName(pair.Key);
+					pair.Value.WriteTo(w);
 				}
 				w.WriteEndObject();
 				w.WriteEndObject();
