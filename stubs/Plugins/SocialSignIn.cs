@@ -1,6 +1,5 @@
 // Stand-in for the social sign-in SDKs (Facebook, Google Play Games, Game Center): nobody is signed in on this machine,
-// so a sign-in fails, unless a test signs an account in: in its own process with SignInAs, or for the game it starts
-// with "-signin NETWORK:id:name[:friendId,friendId…]" on the command line (one such pair a network).
+// so a sign-in fails, unless a test's own call (SignInAs) signs an account in.
 using System;
 using System.Collections.Generic;
 
@@ -14,27 +13,7 @@ public static class SocialSignIn
 		public List<string> friends = new List<string>();
 	}
 
-	static Dictionary<string, Account> s_accounts;
-
-	static Dictionary<string, Account> Accounts
-	{
-		get
-		{
-			if (s_accounts == null)
-			{
-				s_accounts = new Dictionary<string, Account>();
-				string[] args = Environment.GetCommandLineArgs();
-				for (int i = 0; i + 1 < args.Length; i++)
-				{
-					if (args[i].ToLowerInvariant() != "-signin") continue;
-					string[] parts = args[i + 1].Split(':');
-					if (parts.Length < 3) continue;
-					SignInAs(parts[0], parts[1], parts[2], parts.Length > 3 ? parts[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) : new string[0]);
-				}
-			}
-			return s_accounts;
-		}
-	}
+	static readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>();
 
 	// A test's own call: the account the next sign-in to that network gives.
 	public static void SignInAs(string network, string id, string name, params string[] friends)

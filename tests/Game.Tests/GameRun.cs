@@ -19,7 +19,10 @@ public sealed class GameRun : IDisposable
 	public string Log { get { lock (m_log) return m_log.ToString(); } }
 
 	// A logged-in start (auto_login in the default profile) when server is given, else the desktop dev start.
-	public GameRun(string persistent, GameServer server, bool autoLogin, params string[] args)
+	public GameRun(string persistent, GameServer server, bool autoLogin, params string[] args) : this(persistent, server, autoLogin, null, args) { }
+
+	// The same, with the test's own calls made in the player's process before the game starts (TestHook below).
+	public GameRun(string persistent, GameServer server, bool autoLogin, TestHook hook, params string[] args)
 	{
 		Persistent = persistent;
 		Directory.CreateDirectory(Path.Combine(persistent, "Profiles"));
@@ -37,6 +40,11 @@ public sealed class GameRun : IDisposable
 		foreach (string a in new[] { "-automationmode", "true", "-server", "http://127.0.0.1:" + server.Port }) start.ArgumentList.Add(a);
 		foreach (string a in args) start.ArgumentList.Add(a);
 		start.Environment["GAME_PERSISTENT_PATH"] = persistent;
+		if (hook != null)
+		{
+			start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
+			start.Environment["GAME_TEST_HOOK"] = hook.ToString();
+		}
 		m_process = Process.Start(start);
 		m_process.OutputDataReceived += (s, e) => { if (e.Data != null) m_lines.Add(e.Data); else m_lines.CompleteAdding(); };
 		m_process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (m_log) m_log.AppendLine(e.Data); };
@@ -100,5 +108,28 @@ public sealed class GameRun : IDisposable
 		for (DirectoryInfo d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
 			if (File.Exists(Path.Combine(d.FullName, "Game.slnx"))) return d.FullName;
 		throw new DirectoryNotFoundException("Game.slnx");
+	}
+}
+
+// A test's own calls into the stand-ins of the game it starts: the store answers paid, a network signs an account in.
+public sealed class TestHook
+{
+	public bool StorePaid;
+	public string SignIn; // NETWORK:id:name[:friendId,friendId…]
+
+	public override string ToString() { return (StorePaid ? "paid" : "") + "|" + SignIn; }
+}
+
+// Run in the player's process before the game starts (a .NET startup hook that only GameRun names): it makes the
+// calls of the TestHook that the test handed on.
+static class StartupHook
+{
+	public static void Initialize()
+	{
+		string[] hook = (Environment.GetEnvironmentVariable("GAME_TEST_HOOK") ?? "|").Split('|');
+		GoogleIAB.answersPaid = hook[0] == "paid";
+		string[] account = hook[1].Split(':');
+		if (account.Length >= 3)
+			SocialSignIn.SignInAs(account[0], account[1], account[2], account.Length > 3 ? account[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) : new string[0]);
 	}
 }

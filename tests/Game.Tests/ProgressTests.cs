@@ -29,7 +29,12 @@ public class ProgressTests : IDisposable
 
 	GameRun Start(string device, params string[] args)
 	{
-		return new GameRun(Path.Combine(m_dir, device), m_server, true, args);
+		return Start(device, null, args);
+	}
+
+	GameRun Start(string device, TestHook hook, params string[] args)
+	{
+		return new GameRun(Path.Combine(m_dir, device), m_server, true, hook, args);
 	}
 
 	string Blob(string type, int id = 1)
@@ -247,10 +252,8 @@ public class ProgressTests : IDisposable
 			Assert.Equal(gems, Gems(failed));
 		}
 		Assert.False(Directory.Exists(Path.Combine(m_server.DataFolder, "players", "1", "purchases")));
-		Environment.SetEnvironmentVariable("DOTNET_STARTUP_HOOKS", typeof(StartupHook).Assembly.Location);
-		using (GameRun paid = Start("d2", "-playerid", "1"))
+		using (GameRun paid = Start("d2", new TestHook { StorePaid = true }, "-playerid", "1"))
 		{
-			Environment.SetEnvironmentVariable("DOTNET_STARTUP_HOOKS", null);
 			int gems = Gems(paid.WaitFor(s => s.Contains("SpecialDealButton"), 120));
 			paid.Do("click AddCrownsButton", "wait 1", "click purchased_crowns_smalltest");
 			paid.WaitFor(s => Gems(s) == gems + 100, 30);
@@ -287,14 +290,5 @@ public class ProgressTests : IDisposable
 			Assert.True(Gems(after) < gems);
 			Assert.DoesNotContain("Exception:", again.Log);
 		}
-	}
-}
-
-// The test's own call into the player's process, before the game starts: the store stand-in answers paid.
-static class StartupHook
-{
-	public static void Initialize()
-	{
-		GoogleIAB.answersPaid = true;
 	}
 }

@@ -33,7 +33,12 @@ public class SocialTests : IDisposable
 
 	GameRun Start(string device, params string[] args)
 	{
-		GameRun game = new GameRun(Path.Combine(m_dir, device), m_server, true, args);
+		return Start(device, null, args);
+	}
+
+	GameRun Start(string device, TestHook hook, params string[] args)
+	{
+		GameRun game = new GameRun(Path.Combine(m_dir, device), m_server, true, hook, args);
 		game.WaitFor(AtHome, 180);
 		game.Do("wait 2");
 		return game;
@@ -193,7 +198,7 @@ public class SocialTests : IDisposable
 	public void ALinkCodeMovesAnAccountToAnotherDevice()
 	{
 		string code;
-		using (GameRun old = Start("old", "-signin", "GOOGLEPLAY:g-old:Ann"))
+		using (GameRun old = Start("old", new TestHook { SignIn = "GOOGLEPLAY:g-old:Ann" }))
 		{
 			old.Do("tap 154 384", "wait 1", "type NameInput Ann", "click OKButton", "wait 1");
 			old.Do("click SettingsButton", "wait 1", "click LinkDeviceButton", "wait 1", "click NotificationWin/ConfirmButton", "wait 2");
@@ -202,7 +207,7 @@ public class SocialTests : IDisposable
 			code = System.Text.RegularExpressions.Regex.Match(screen, "CodeInput/Label \"(\\d{6})\"").Groups[1].Value;
 			NoException(old);
 		}
-		using (GameRun fresh = Start("new", "-signin", "GOOGLEPLAY:g-new:Ann"))
+		using (GameRun fresh = Start("new", new TestHook { SignIn = "GOOGLEPLAY:g-new:Ann" }))
 		{
 			fresh.Do("click SettingsButton", "wait 1", "click LinkDeviceButton", "wait 1", "click NotificationWin/ConfirmButton", "wait 2");
 			fresh.Do("click ActiveWin/DenyButton", "wait 1", "click ActiveWin/DenyButton", "wait 1");
