@@ -172,8 +172,8 @@ namespace LocalServer
 					req.Player = parts[1];
 					if (parts.Count == 3 && parts[2] == "sync")
 					{
-						req.Did = "synced, nothing to report";
-						return "{\"status_code\":200,\"data\":{}}";
+						req.Did = "synced";
+						return Json(w => { w.WriteStartObject(); w.WriteNumber("status_code", 200); w.WriteStartObject("data"); AddBattleNews(req, id, false, w); w.WriteEndObject(); w.WriteEndObject(); });
 					}
 					if (parts.Count == 4 && parts[2] == "batch")
 					{
@@ -185,9 +185,19 @@ namespace LocalServer
 					}
 				}
 			}
+			if (parts.Count > 0 && TryBattle(req, parts, out string battleReply))
+			{
+				return battleReply;
+			}
 			req.Did = "not answered (404)";
 			return "{\"status_code\":404}";
 		}
+
+		// The battle stand-in's parts (GameServer.Battle.cs): the login's and sync's battle news, a fetched PSM's
+		// rating, and the change batch's attack items.
+		partial void AddBattleNews(Request req, int id, bool atLogin, Utf8JsonWriter w);
+		partial void AddBattleStatus(int id, int asker, ref string data);
+		partial void TryBattleItem(string type, string blobData, ref bool handled);
 
 		// POST api2?app_version=&hash=&userid=<id or empty>: a known id gets its blobs; no id or an unknown one a new id.
 		string Login(Request req)
@@ -217,6 +227,7 @@ namespace LocalServer
 				w.WriteNumber("config_id", 1);
 				w.WriteNumber("time", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 				w.WriteBoolean("new_user", newUser);
+				AddBattleNews(req, id, true, w);
 				if (!newUser)
 				{
 					w.WriteStartObject("blobs");
@@ -253,7 +264,9 @@ namespace LocalServer
 					string action = item.GetProperty("action").GetString();
 					string type = item.GetProperty("blobType").GetString();
 					string key = KeyText(item);
-					switch (action)
+					bool handled = false;
+					TryBattleItem(type, item.TryGetProperty("blobData", out JsonElement blobData) ? blobData.GetString() : null, ref handled);
+					switch (handled ? "" : action)
 					{
 					case "insert":
 					case "update":
@@ -264,6 +277,8 @@ namespace LocalServer
 						break;
 					case "deleteAll":
 						m_store.DeleteAll(id, type);
+						break;
+					case "":
 						break;
 					default:
 						action = "ignored " + action;
@@ -297,6 +312,10 @@ namespace LocalServer
 						JsonElement callback;
 						string entry = item.TryGetProperty("callbackId", out callback) ? callback.GetString() : index.ToString();
 						string data = type == PlayerStore.ObjectType ? ObjectsJson(id) : m_store.Get(id, type);
+						if (type == "PSM" && data != null)
+						{
+							AddBattleStatus(id, item.TryGetProperty("requester", out JsonElement asker) ? asker.GetInt32() : urlId, ref data);
+						}
 						w.WriteStartObject(entry);
 						w.WriteNumber("status_code", data != null ? 200 : 404);
 						if (data != null)
