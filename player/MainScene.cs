@@ -53,7 +53,7 @@ public static class MainScene
 		main.noTroopsZoneManager = Root("NoTroopsZoneManager");
 		GameObject zoneDisplay = Child(main.noTroopsZoneManager, "displayObject");
 		zoneDisplay.AddComponent<MeshFilter>();
-		zoneDisplay.AddComponent<MeshRenderer>();
+		zoneDisplay.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "noTroopsZone" };
 		main.noTroopsZoneManager.AddComponent<NoTroopsZoneManager>().displayObject = zoneDisplay;
 
 		main.tilesets = Root("tilesets");

@@ -422,12 +422,12 @@ public class BattleResultWinController : MonoBehaviour
 	}
 
 	/// <summary>
-	/// A key of TagEnum.none means no bonus collectible was looted, so the title and description
+	/// A key of TagEnum.NULL (what BattleMgr sets) means no bonus collectible was looted, so the title and description
 	/// are hidden.
 	/// </summary>
 	private void SetUpBonusTradeGoodSlot(TagEnum collectible, int amount)
 	{
-		if (collectible == TagEnum.none)
+		if (collectible == TagEnum.NULL)
 		{
 			bonusTradeGoodTitle.gameObject.SetActive(false);
 			bonusTradeGoodDesc.gameObject.SetActive(false);
