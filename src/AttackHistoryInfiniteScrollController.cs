@@ -82,6 +82,7 @@ public class AttackHistoryInfiniteScrollController : MonoBehaviour
 		slotController.defense = m_isDefenseLog;
 		slotController.attack = !m_isDefenseLog;
 		slotController.init(m_historyList[index]);
+		slotController.ActivateClaim(m_historyList[index]);
 		slotController.name = index.ToString("D4");
 	}
 

@@ -1179,7 +1179,7 @@ public partial class Main : MonoBehaviour
 
     public void ToggleReplayMode()
     {
-
+        GlobalVars.isInStreamingReplayMode = !GlobalVars.isInStreamingReplayMode;
     }
 
     // return true if at home and not in battle/replay
