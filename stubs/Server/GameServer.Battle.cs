@@ -26,7 +26,7 @@ namespace LocalServer
 			get { return m_battles ?? (m_battles = new BattleStore(DataFolder)); }
 		}
 
-		static long Now()
+		static long NowMillis()
 		{
 			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 		}
@@ -70,45 +70,31 @@ namespace LocalServer
 			return false;
 		}
 
-		// The rating a battle left, else the trophies the player's own client last saved (Leaderbd), else none.
-		int? Rating(int id)
+		// The rating the server keeps (PlayerRating, GameServer.Social.cs); a battle result moves it.
+		int Rating(int id)
 		{
-			JsonObject state = Battles.Player(id);
-			if (state["rating"] != null)
-			{
-				return (int)state["rating"];
-			}
-			string board = m_store.Get(id, "Leaderbd");
-			if (board != null)
-			{
-				JsonNode trophies = JsonNode.Parse(board)["trophies"];
-				if (trophies != null)
-				{
-					return (int)trophies;
-				}
-			}
-			return null;
+			return PlayerRating(id);
 		}
 
 		void AddRating(int id, int delta)
 		{
-			JsonObject state = Battles.Player(id);
-			state["rating"] = (Rating(id) ?? 0) + delta;
-			Battles.PutPlayer(id, state);
+			JsonObject ratings = Social.LoadObject("ratings");
+			ratings[id.ToString()] = PlayerRating(id) + delta;
+			Social.Save("ratings", ratings);
 		}
 
 		// The attacker holding the player, or 0.
 		int LockedBy(int id)
 		{
 			JsonObject state = Battles.Player(id);
-			return state["lockedBy"] != null && (long)state["lockedUntil"] > Now() ? (int)state["lockedBy"] : 0;
+			return state["lockedBy"] != null && (long)state["lockedUntil"] > NowMillis() ? (int)state["lockedBy"] : 0;
 		}
 
 		void Lock(int id, int attacker)
 		{
 			JsonObject state = Battles.Player(id);
 			state["lockedBy"] = attacker;
-			state["lockedUntil"] = Now() + LockMillis;
+			state["lockedUntil"] = NowMillis() + LockMillis;
 			Battles.PutPlayer(id, state);
 		}
 
@@ -143,11 +129,6 @@ namespace LocalServer
 			return data.Trim().Length == 0 ? null : JsonNode.Parse(data);
 		}
 
-		string PlayerName(int id)
-		{
-			string model = m_store.Get(id, "Model");
-			return model != null ? (string)JsonNode.Parse(model)["name"] ?? "" : "";
-		}
 
 		// POST users/{id}/matches?count=N, body {excluded_players, lower_step, upper_step}: the N players nearest
 		// in rating who have a base, are not the asker, not excluded, not held by another attacker and not
@@ -170,8 +151,8 @@ namespace LocalServer
 			{
 				count = 4;
 			}
-			int own = Rating(id) ?? 0;
-			double now = Now() / 1000.0;
+			int own = Rating(id);
+			double now = NowMillis() / 1000.0;
 			List<int> found = new List<int>();
 			foreach (string dir in Directory.GetDirectories(Path.Combine(DataFolder, "players")))
 			{
@@ -193,7 +174,7 @@ namespace LocalServer
 				}
 				found.Add(other);
 			}
-			found = found.OrderBy(o => Math.Abs((Rating(o) ?? 0) - own)).ThenBy(o => o).Take(count).ToList();
+			found = found.OrderBy(o => Math.Abs(Rating(o) - own)).ThenBy(o => o).Take(count).ToList();
 			string reply = Json(w =>
 			{
 				w.WriteStartObject();
@@ -205,7 +186,7 @@ namespace LocalServer
 					w.WriteStartObject();
 					w.WriteNumber("userId", other);
 					w.WriteString("name", PlayerName(other));
-					w.WriteNumber("rating", Rating(other) ?? 0);
+					w.WriteNumber("rating", Rating(other));
 					w.WriteEndObject();
 				}
 				w.WriteEndArray();
@@ -214,7 +195,7 @@ namespace LocalServer
 				foreach (int other in found)
 				{
 					int loss;
-					foreach (int delta in Elo(own, Rating(other) ?? 0, out loss))
+					foreach (int delta in Elo(own, Rating(other), out loss))
 					{
 						w.WriteNumberValue(delta);
 					}
@@ -296,7 +277,7 @@ namespace LocalServer
 				["attackerName"] = PlayerName(id),
 				["defenderId"] = target,
 				["stars"] = (int)attackData["stars"],
-				["timestamp"] = Now(),
+				["timestamp"] = NowMillis(),
 				["metadata"] = metadata.ToJsonString(),
 				["replayUrl"] = replayUrl,
 				["notified"] = false,
@@ -384,32 +365,35 @@ namespace LocalServer
 			return reply;
 		}
 
-		// The login's and each sync's battle news for the player: its rating, the defenses not reported yet
-		// ("attacks"), and at login whether an attacker holds the base now ("pendingattack").
-		partial void AddBattleNews(Request req, int id, bool atLogin, Utf8JsonWriter w)
+		// The login's and each sync's battle news for the player: the defenses not reported yet ("attacks"), and at
+		// login its rating (the sync has it from SocialSync) and whether an attacker holds the base now ("pendingattack").
+		partial void AddBattleNews(Request req, int id, bool atLogin, JsonObject data)
 		{
-			int? rating = Rating(id);
-			if (rating.HasValue)
+			if (atLogin)
 			{
-				w.WriteNumber("rating", rating.Value);
+				data["rating"] = Rating(id);
 			}
 			List<JsonObject> news = Battles.Attacks().Where(a => (int)a["defenderId"] == id && (int)a["attackerId"] != id && !(bool)a["notified"]).ToList();
 			if (news.Count > 0)
 			{
-				w.WriteStartArray("attacks");
+				data["attacks"] = JsonNode.Parse(Json(w =>
+				{
+					w.WriteStartArray();
+					foreach (JsonObject attack in news)
+					{
+						WriteAttack(w, attack);
+					}
+					w.WriteEndArray();
+				}));
 				foreach (JsonObject attack in news)
 				{
-					WriteAttack(w, attack);
 					attack["notified"] = true;
 					Battles.PutAttack(attack);
 				}
-				w.WriteEndArray();
-				req.Did += ", " + news.Count + " new defense(s)";
 			}
 			if (atLogin && LockedBy(id) != 0)
 			{
-				w.WriteBoolean("pendingattack", true);
-				req.Did += ", under attack by " + LockedBy(id);
+				data["pendingattack"] = true;
 			}
 		}
 
@@ -418,16 +402,13 @@ namespace LocalServer
 		partial void AddBattleStatus(int id, int asker, ref string data)
 		{
 			JsonObject psm = JsonNode.Parse(data).AsObject();
-			int? rating = Rating(id);
-			if (rating.HasValue)
-			{
-				psm["rating"] = rating.Value;
-			}
+			int rating = Rating(id);
+			psm["rating"] = rating;
 			if (asker != id)
 			{
 				int loss;
 				JsonArray elo = new JsonArray();
-				foreach (int delta in Elo(Rating(asker) ?? 0, rating ?? 0, out loss))
+				foreach (int delta in Elo(Rating(asker), rating, out loss))
 				{
 					elo.Add(delta);
 				}
