@@ -129,7 +129,6 @@ namespace LocalServer
 			return data.Trim().Length == 0 ? null : JsonNode.Parse(data);
 		}
 
-
 		// POST users/{id}/matches?count=N, body {excluded_players, lower_step, upper_step}: the N players nearest
 		// in rating who have a base, are not the asker, not excluded, not held by another attacker and not
 		// under a peace treaty; each is held for the asker until unlock or its attack result.
