@@ -253,7 +253,7 @@ namespace LocalServer
 
 		// POST users/{id}/attack_result, body {attackData: "{target_id, stars…}", metadata: {ahd, replay},
 		// replayData, replayCommands}: keeps the attack and its replay, moves both ratings by the deltas the
-		// record carries and lets go of the defender.
+		// record carries and lets go of the defender; the reply names the attacker's league.
 		string AttackResult(Request req, int id)
 		{
 			JsonNode body = Body(req);
@@ -304,6 +304,14 @@ namespace LocalServer
 				if (replayUrl != null)
 				{
 					w.WriteString("replayUrl", replayUrl);
+				}
+				// The league the new rating places the attacker in, as the sync reports it (GameServer.Social.cs).
+				int band = LeagueBand(Rating(id));
+				if (band >= 0)
+				{
+					w.WriteNumber("leagueId", band / DivisionsPerLeague);
+					w.WriteNumber("leagueDivision", band % DivisionsPerLeague);
+					w.WriteNumber("leagueSeason", (int)Season());
 				}
 				w.WriteEndObject();
 				w.WriteEndObject();
