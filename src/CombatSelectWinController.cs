@@ -490,6 +490,10 @@ public class CombatSelectWinController : MonoBehaviour
 			gotoWorldMapButton.SetActive(flag);
 		}
 		worldMapWin.UpdateUI();
+		if (m_campaignMgr.ShouldAdvanceCampaign())
+		{
+			campaignAdvanceWin.SetActive(true);
+		}
 	}
 
 	private void SetCurrentCampaignVisible(string currentCampaign)
