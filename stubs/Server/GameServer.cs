@@ -187,6 +187,7 @@ namespace LocalServer
 						string session;
 						req.Query.TryGetValue("session_id", out session);
 						SocialSync(req, id, data, session, true);
+						AddBattleNews(req, id, false, data);
 						req.Did = "synced: " + string.Join(", ", data.Select(p => p.Key));
 						return new JsonObject { ["status_code"] = 200, ["data"] = data }.ToJsonString();
 					}
@@ -201,9 +202,19 @@ namespace LocalServer
 				}
 			}
 			if (TrySocial(req, parts, out string reply)) return reply;
+			if (parts.Count > 0 && TryBattle(req, parts, out string battleReply))
+			{
+				return battleReply;
+			}
 			req.Did = "not answered (404)";
 			return "{\"status_code\":404}";
 		}
+
+		// The battle stand-in's parts (GameServer.Battle.cs): the login's and sync's battle news, a fetched PSM's
+		// rating, and the change batch's attack items.
+		partial void AddBattleNews(Request req, int id, bool atLogin, JsonObject data);
+		partial void AddBattleStatus(int id, int asker, ref string data);
+		partial void TryBattleItem(string type, string blobData, ref bool handled);
 
 		// POST api2?app_version=&hash=&userid=<id or empty>: a known id gets its blobs; no id or an unknown one a new id.
 		string Login(Request req)
@@ -225,6 +236,7 @@ namespace LocalServer
 			// The client reads the login reply as a sync reply too (Player.PlayerSyncCallback).
 			JsonObject social = new JsonObject();
 			SocialSync(req, id, social, session, false);
+			AddBattleNews(req, id, true, social);
 			string reply = Json(w =>
 			{
 				w.WriteStartObject();
@@ -278,7 +290,9 @@ namespace LocalServer
 					string action = item.GetProperty("action").GetString();
 					string type = item.GetProperty("blobType").GetString();
 					string key = KeyText(item);
-					switch (action)
+					bool handled = false;
+					TryBattleItem(type, item.TryGetProperty("blobData", out JsonElement blobData) ? blobData.GetString() : null, ref handled);
+					switch (handled ? "" : action)
 					{
 					case "insert":
 					case "update":
@@ -289,6 +303,8 @@ namespace LocalServer
 						break;
 					case "deleteAll":
 						m_store.DeleteAll(id, type);
+						break;
+					case "":
 						break;
 					default:
 						action = "ignored " + action;
@@ -322,6 +338,10 @@ namespace LocalServer
 						JsonElement callback;
 						string entry = item.TryGetProperty("callbackId", out callback) ? callback.GetString() : index.ToString();
 						string data = type == PlayerStore.ObjectType ? ObjectsJson(id) : m_store.Get(id, type);
+						if (type == "PSM" && data != null)
+						{
+							AddBattleStatus(id, item.TryGetProperty("requester", out JsonElement asker) ? asker.GetInt32() : urlId, ref data);
+						}
 						w.WriteStartObject(entry);
 						w.WriteNumber("status_code", data != null ? 200 : 404);
 						if (data != null)
