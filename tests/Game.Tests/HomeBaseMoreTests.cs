@@ -112,7 +112,7 @@ public class HomeBaseMoreTests : IDisposable
 		{
 			game.Do("tap 393 646", "wait 1", "click action_clear", "wait 1", "click action_finish", "wait 1");
 			game.WaitFor(s => !s.Contains("Tileset01_RockSmall at 393 646"), 20);
-			game.Do("tap 154 493", "wait 1", "click action_clear", "wait 1");
+			game.Do("tap 35 537", "wait 1", "click action_clear", "wait 1");
 			Assert.Contains("UpgradeWin/TitleLabel \"Clear Forest?\"", game.Screen());
 			game.Do("click UpgradeButton", "wait 1", "click action_finish", "wait 1");
 			string cleared = game.WaitFor(s => s.Split('\n').Count(l => l.StartsWith("  Forest01")) == 1, 20);
