@@ -732,7 +732,7 @@ public class GameInputArbitrator {
 					}
 					// Tapping a member of the selected expanded group keeps the group selection as
 					// it is.
-					if (m_lastSelectedObject.IsSelectionExpanded() && m_lastSelectedObject.IsInExpandedSelection(picked)) {
+					if (m_lastSelectedObject != null && m_lastSelectedObject.IsSelectionExpanded() && m_lastSelectedObject.IsInExpandedSelection(picked)) {
 						skipSelection = true;
 					}
 				}

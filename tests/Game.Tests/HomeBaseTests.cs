@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using LocalServer;
@@ -26,13 +27,31 @@ public class HomeBaseTests : IDisposable
 		Directory.Delete(m_dir, true);
 	}
 
-	// A new player at home, the camera settled on the town hall (the taps below are at the places the screen shows then).
+	// A new player at home after the tutorial's talking heads, the camera settled.
 	GameRun NewPlayer()
 	{
 		GameRun game = new GameRun(Path.Combine(m_dir, "device"), m_server, true);
-		game.WaitFor(s => s.Contains("  town_hall at 512 406"), 180);
-		game.Do("wait 1");
+		string screen = game.WaitFor(s => s.Contains("/ContinueButton"), 180);
+		for (int i = 0; i < 10 && screen.Contains("/ContinueButton"); i++)
+		{
+			game.Do("click ContinueButton", "wait 1.5");
+			screen = game.Screen();
+		}
+		game.Do("wait 2");
 		return game;
+	}
+
+	// Where the screen shows an object of the world now.
+	static string At(GameRun game, string entity)
+	{
+		string where = "\n  " + entity + " at ([0-9]+) ([0-9]+)\r?\n";
+		Match m = Regex.Match(game.WaitFor(s => Regex.IsMatch(s, where), 30), where);
+		return m.Groups[1].Value + " " + m.Groups[2].Value;
+	}
+
+	static string Tap(GameRun game, string entity)
+	{
+		return "tap " + At(game, entity);
 	}
 
 	// Plays the lines, then waits for the screen to show what is asked.
@@ -85,7 +104,7 @@ public class HomeBaseTests : IDisposable
 			Play(game, s => s.Contains("ConfirmButton"), "click UIGrid/food_mine", "wait 2");
 			Play(game, s => s.Contains("CurGoldAmount \"2,900\""), "click ConfirmButton", "wait 2");
 			Play(game, s => s.Contains("multidropArrowUp"), "click MarketButton", "wait 1", "click UIGrid/road", "wait 2", "click ConfirmButton", "wait 2");
-			string screen = Play(game, s => s.Contains("CurGoldAmount \"2,870\""), "click multidropArrowUp#1", "wait 2", "tap 100 100", "wait 2");
+			string screen = Play(game, s => s.Contains("CurGoldAmount \"2,870\""), "click multidropArrowUp#1", "wait 2", Tap(game, "town_hall"), "wait 2");
 			Assert.DoesNotContain("multidropArrow", screen);
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
@@ -100,10 +119,10 @@ public class HomeBaseTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Play(game, s => s.Contains("UpgradeWin/TitleLabel \"Upgrade to level 2?\""), "tap 333 253", "wait 1", "click action_upgrade", "wait 1");
+			Play(game, s => s.Contains("UpgradeWin/TitleLabel \"Upgrade to level 2?\""), Tap(game, "food_mine"), "wait 1", "click action_upgrade", "wait 1");
 			Play(game, s => s.Contains("action_finish/AmountLabel \"3[-][crown]\""), "click UpgradeButton", "wait 1");
 			Play(game, s => s.Contains("CurGemAmount \"497\"") && s.Contains("Farm (Level 2)"), "click action_finish", "wait 1", "click OKButton", "wait 1");
-			Play(game, s => s.Contains("Market (Level 1)") && s.Contains("action_cancel"), "tap 691 515", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 1");
+			Play(game, s => s.Contains("Market (Level 1)") && s.Contains("action_cancel"), Tap(game, "gold_mine"), "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 1");
 			Play(game, s => s.Contains("OkCancelWin/BodyLabel \"Cancel? You get 500 [food] back.\""), "click action_cancel", "wait 1");
 			Play(game, s => s.Contains("Market (Level 1)") && s.Contains("action_upgrade") && s.Contains("BuildersAmount \"2/2\""), "click OKButton", "wait 1");
 			Assert.DoesNotContain("Exception:", game.Log);
@@ -119,24 +138,25 @@ public class HomeBaseTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Play(game, s => s.Contains("UpgradeWin/ReqLabel \"Needs level 3\""), "tap 512 406", "wait 1", "click action_ageup", "wait 1");
+			string townHall = Tap(game, "town_hall"), farm = Tap(game, "food_mine"), market = Tap(game, "gold_mine");
+			Play(game, s => s.Contains("UpgradeWin/ReqLabel \"Needs level 3\""), townHall, "wait 1", "click action_ageup", "wait 1");
 			string[] upgradeAndFinish = { "click action_upgrade", "wait 1", "click UpgradeButton", "wait 1", "click action_finish", "wait 1", "click OKButton", "wait 1" };
-			game.Do("click UpgradeWin/CloseButton", "wait 1", "tap 333 253", "wait 1");
+			game.Do("click UpgradeWin/CloseButton", "wait 1", farm, "wait 1");
 			game.Do(upgradeAndFinish);
-			game.Do("tap 691 515", "wait 1");
+			game.Do(market, "wait 1");
 			Play(game, s => s.Contains("LevelAmount \"3\""), upgradeAndFinish);
-			Play(game, s => s.Contains("NationLabel \"Bronze Age\""), upgradeAndFinish.Select(l => l.Replace("action_upgrade", "action_ageup")).Prepend("wait 1").Prepend("tap 512 406").ToArray());
+			Play(game, s => s.Contains("NationLabel \"Bronze Age\""), upgradeAndFinish.Select(l => l.Replace("action_upgrade", "action_ageup")).Prepend("wait 1").Prepend(townHall).ToArray());
 			// Iron Age: the missing gold is bought with crowns, and the finished age waits for its confirmation.
 			Play(game, s => s.Contains("ResearchCompleteWin/TitleLabel \"Choose a nation at Iron Age.\""),
 				"click action_ageup", "wait 1", "click UpgradeButton", "wait 1", "click OKButton", "wait 2", "click action_finish", "wait 1", "click OKButton", "wait 1");
 			Play(game, s => s.Contains("NationLabel \"Iron Age\""), "click OkButton", "wait 2");
 			// Classical Age: the nation is chosen while the town hall works on it.
 			Play(game, s => s.Contains("NationSelectWin/NationsWin/Body/TitleLabel \"China\""),
-				"tap 512 406", "wait 1", "click action_ageup", "wait 1", "click UpgradeButton", "wait 1", "click OKButton", "wait 2");
+				townHall, "wait 1", "click action_ageup", "wait 1", "click UpgradeButton", "wait 1", "click OKButton", "wait 2");
 			Play(game, s => s.Contains("OkCancelWin/BodyLabel \"Choose Rome?\""), "click RomeButton", "wait 1", "click SelectNationButton", "wait 1");
 			Play(game, s => s.Contains("NationLabel \"Rome - Classical Age\""),
 				"click OKButton", "wait 2", "click action_finish", "wait 1", "click OKButton", "wait 2", "click OkButton", "wait 2");
-			Play(game, s => s.Contains("AgeComingSoonWin/TitleLabel \"Coming soon\""), "tap 512 406", "wait 1", "click action_ageup", "wait 1");
+			Play(game, s => s.Contains("AgeComingSoonWin/TitleLabel \"Coming soon\""), townHall, "wait 1", "click action_ageup", "wait 1");
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
 		Saved(o => Level(o.Single(x => x.id == "town_hall").data) == 4);
@@ -149,9 +169,10 @@ public class HomeBaseTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Play(game, s => s.Contains("food_mine/display/arrowUp#1"), "tap 333 253", "wait 1");
-			Play(game, s => s.Contains("food_mine at 393 297"), "click arrowUp#1", "wait 1", "click arrowUp#1", "wait 1");
-			game.Do("tap 900 600", "wait 1", "click MarketButton", "wait 1", "click economy", "wait 1", "click UIGrid/fruit_tree", "wait 2", "click ConfirmButton", "wait 2");
+			string farm = At(game, "food_mine");
+			Play(game, s => s.Contains("food_mine/display/arrowUp#1"), "tap " + farm, "wait 1");
+			Play(game, s => !s.Contains("food_mine at " + farm), "click arrowUp#1", "wait 1", "click arrowUp#1", "wait 1");
+			game.Do(Tap(game, "town_hall"), "wait 1", "click MarketButton", "wait 1", "click economy", "wait 1", "click UIGrid/fruit_tree", "wait 2", "click ConfirmButton", "wait 2");
 			Play(game, s => !s.Contains("  fruit_tree at ") && s.Contains("CurGoldAmount \"2,850\""), "click action_stash", "wait 2");
 			Play(game, s => s.Contains("UIGrid/fruit_tree/ButtonSprite/CostLabel \"1 in stash\""), "click MarketButton", "wait 1", "click economy", "wait 1");
 			Play(game, s => s.Contains("  fruit_tree at ") && s.Contains("CurGoldAmount \"2,850\""), "click UIGrid/fruit_tree", "wait 2", "click ConfirmButton", "wait 2");
@@ -161,8 +182,8 @@ public class HomeBaseTests : IDisposable
 		Assert.Single(saved, o => o.id == "fruit_tree");
 		Assert.Equal(0, Model().GetProperty("stash").GetProperty("fruit_tree").GetProperty("1").GetInt32());
 		string players = Path.Combine(m_server.DataFolder, "players");
-		string farm = Directory.GetFiles(Path.Combine(Directory.GetDirectories(players).Single(), "objects")).Select(File.ReadAllText).Single(t => t.Contains("\"food_mine\""));
-		Assert.Contains("\"positionX\":\"-4\"", farm);
+		string savedFarm = Directory.GetFiles(Path.Combine(Directory.GetDirectories(players).Single(), "objects")).Select(File.ReadAllText).Single(t => t.Contains("\"food_mine\""));
+		Assert.Contains("\"positionX\":\"-4\"", savedFarm);
 	}
 
 	[Fact]
@@ -170,14 +191,15 @@ public class HomeBaseTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Play(game, s => s.Contains("GoldMine/display/overlayContainer/overlayTopAnchor/ProgressBar"), "tap 924 447", "wait 1", "click action_mine", "wait 1");
+			Play(game, s => s.Contains("GoldMine/display/overlayContainer/overlayTopAnchor/ProgressBar"), Tap(game, "GoldMine"), "wait 1", "click action_mine", "wait 1");
 			Play(game, s => s.Contains("CurGoldAmount \"3,300\""), "click action_finish", "wait 1", "click OKButton", "wait 1");
-			Play(game, s => s.Contains("action_finish"), "tap 64 318", "wait 1", "click action_explore", "wait 1");
+			string ruins = Tap(game, "GoodyRuins");
+			Play(game, s => s.Contains("action_finish"), ruins, "wait 1", "click action_explore", "wait 1");
 			Play(game, s => s.Contains("CurGoldAmount \"3,700\""), "click action_finish", "wait 1", "click OKButton", "wait 1");
-			Play(game, s => s.Contains("OkCancelWin/BodyLabel \"Sell for 100 [coin]?\""), "tap 64 318", "wait 1", "click action_sell", "wait 1");
+			Play(game, s => s.Contains("OkCancelWin/BodyLabel \"Sell for 100 [coin]?\""), ruins, "wait 1", "click action_sell", "wait 1");
 			Play(game, s => s.Contains("CurGoldAmount \"3,800\"") && !s.Contains("GoodyRuins at"), "click OKButton", "wait 1");
 			// A road earns tolls; once a quarter of its cap waits, a toll bag shows on it.
-			game.Do("click MarketButton", "wait 1", "click economy", "wait 1", "click UIGrid/road", "wait 2", "click ConfirmButton", "wait 2", "tap 100 100");
+			game.Do("click MarketButton", "wait 1", "click economy", "wait 1", "click UIGrid/road", "wait 2", "click ConfirmButton", "wait 2", Tap(game, "town_hall"));
 			Play(game, s => s.Contains("toll_collector/display/overlayContainer/overlayTopAnchor/GoldGuitarPick"), "wait 25");
 			string screen = Play(game, s => !s.Contains("toll_collector at"), "click toll_collector/display/overlayContainer/overlayTopAnchor/GoldGuitarPick(Clone)", "wait 1");
 			Assert.DoesNotContain("CurGoldAmount \"3,790\"", screen);
