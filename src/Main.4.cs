@@ -331,6 +331,7 @@ public partial class Main : MonoBehaviour
         // the saves below need the player's status.
         PlayerStatusQuery.FreshReset(player.id, psm =>
         {
+            this.psm = psm;
             player.SetPlayerStatusModel(psm);
             player.StartPlayerStatusModelHeartbeat(psm);
 
