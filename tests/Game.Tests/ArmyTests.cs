@@ -7,49 +7,12 @@ using LocalServer;
 using Xunit;
 
 // The army and economy jobs, each driven as a user drives it from the logged-in start.
-public class ArmyTests : IDisposable
+public class ArmyTests : GameTest
 {
-	readonly string m_dir = Path.Combine(Path.GetTempPath(), "game-army-" + Guid.NewGuid().ToString("N"));
-	readonly GameServer m_server;
-
-	public ArmyTests()
-	{
-		m_server = new GameServer(0, Path.Combine(m_dir, "server"));
-		m_server.Start();
-	}
-
-	public void Dispose()
-	{
-		m_server.Stop();
-		Directory.Delete(m_dir, true);
-	}
-
-	GameRun NewPlayer()
-	{
-		GameRun game = new GameRun(Path.Combine(m_dir, "device"), m_server, true);
-		game.WaitFor(s => s.Contains("CurGemAmount \"") && s.Contains("  town_hall at "), 180);
-		return game;
-	}
-
-	// Taps a building where the screen shows it.
-	static void Tap(GameRun game, string entity)
-	{
-		string where = "\n  " + entity + " at ([0-9]+) ([0-9]+)";
-		Match m = Regex.Match(game.WaitFor(s => Regex.IsMatch(s, where), 30), where);
-		game.Do("tap " + m.Groups[1].Value + " " + m.Groups[2].Value, "wait 1");
-	}
-
-	// The saved world object of that entity, as the server stand-in keeps it.
+	// The only player's saved world object of that entity, as the server stand-in keeps it.
 	string SavedObject(string entity)
 	{
-		string objects = Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/objects";
-		return Directory.GetFiles(objects).Select(File.ReadAllText).Single(o => o.Contains("\"entityId\":\"" + entity + "\""));
-	}
-
-	static int Count(string screen, string label)
-	{
-		Match m = Regex.Match(screen, Regex.Escape(label) + " \"([^\"]*)\"");
-		return m.Success ? int.Parse(Regex.Match(m.Groups[1].Value, "[0-9]+").Value) : -1;
+		return StoredObjects(1, entity).Single().ToJsonString();
 	}
 
 	[Fact]
@@ -57,7 +20,7 @@ public class ArmyTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Tap(game, "barracks");
+			game.Tap("barracks");
 			game.Do("click action_train", "wait 1", "click soldier_slot/soldier", "click archer_slot/archer", "wait 0.5");
 			string queued = game.Screen();
 			Assert.Contains("After training: 7/20", queued);
@@ -78,7 +41,7 @@ public class ArmyTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Tap(game, "barracks");
+			game.Tap("barracks");
 			game.Do("click action_train", "wait 1", "click archer_slot/InfoButton", "wait 1");
 			string info = game.Screen();
 			Assert.Contains("InfoWin/TitleLabel \"Archer\"", info);
@@ -93,7 +56,7 @@ public class ArmyTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Tap(game, "armory");
+			game.Tap("armory");
 			game.Do("click action_research", "wait 1", "click ScrollView/Grid/soldier", "wait 1", "click UpgradeWin/ButtonGrid/UpgradeButton", "wait 0.5");
 			Assert.Contains("Researching Soldier", game.Screen());
 			game.Do("click ScrollView/Grid/archer", "wait 1", "click UpgradeWin/ButtonGrid/UpgradeButton", "wait 0.5");
@@ -101,7 +64,7 @@ public class ArmyTests : IDisposable
 			game.WaitFor(s => s.Contains("InfoWin/TitleLabel \"Soldier\""), 20);
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
-		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
+		string model = Stored(1, "Model");
 		Assert.Contains("\"soldier_level\":2", model);
 		Assert.Contains("\"archer_level\":1", model);
 	}
@@ -111,7 +74,7 @@ public class ArmyTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Tap(game, "spell_factory");
+			game.Tap("spell_factory");
 			// The spells icon has no id, so its button has an empty name.
 			game.Do("click ActionIconWin/Grid/", "wait 1", "click trade_heal/trade_heal", "click trade_heal/trade_heal", "click trade_heal/trade_heal", "wait 0.3");
 			string full = game.Screen();
@@ -123,7 +86,7 @@ public class ArmyTests : IDisposable
 			game.Do("click TrainSpellsWin/CloseButton", "wait 1");
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
-		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
+		string model = Stored(1, "Model");
 		Assert.Contains("\"m_spellInventory\":{\"trade_heal\":1}", model);
 	}
 
@@ -132,7 +95,7 @@ public class ArmyTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Tap(game, "fort");
+			game.Tap("fort");
 			game.Do("click action_generals", "wait 1");
 			Assert.Contains("general_cleopatra/ReqLabel \"Needs level 2 Castle\"", game.Screen());
 			game.Do("click general_alexander/Animation/BuyButton");
@@ -147,7 +110,7 @@ public class ArmyTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Tap(game, "library");
+			game.Tap("library");
 			game.Do("click action_research", "wait 1", "click m_toughness/ResearchButton", "wait 0.5", "click OkPurchaseWin/PurchaseButton", "wait 0.5");
 			string researching = game.Screen();
 			Assert.Contains("Researching [fffcd5]Toughness I", researching);
@@ -168,14 +131,14 @@ public class ArmyTests : IDisposable
 			game.Do("click InventoryButton", "wait 1");
 			Assert.Contains("ItemCell(Clone)/AmountLabel#1 \"4\"", game.Screen());
 			game.Do("click InventoryButton");
-			Tap(game, "temple");
+			game.Tap("temple");
 			game.Do("click action_blessings", "wait 1", "click TradeInButton#2", "wait 1");
 			Assert.Contains("OkCancelWin/TitleLabel \"Not enough goods\"", game.Screen());
 			game.Do("click OkCancelWin/CancelButton", "click TradeInButton#1", "wait 1");
 			Assert.Contains("CurGoldAmount \"3,500\"", game.Screen());
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
-		string model = File.ReadAllText(Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Single() + "/Model.json");
+		string model = Stored(1, "Model");
 		Assert.Contains("\"collectible_type1\":2", model);
 	}
 
@@ -184,7 +147,7 @@ public class ArmyTests : IDisposable
 	{
 		using (GameRun game = NewPlayer())
 		{
-			Tap(game, "mercenary_camp");
+			game.Tap("mercenary_camp");
 			game.Do("click action_recruit", "wait 1", "click mr_soldiers/TradeInButton", "wait 1");
 			Assert.Contains("CapLabel \"Mercenary army cap: 2/4\"", game.Screen());
 			game.Do("click mr_archers/TradeInButton", "wait 0.5");

@@ -6,62 +6,22 @@ using LocalServer;
 using Xunit;
 
 // The debug and QA tools of a build that is not a ship build, used as the game's testers use them.
-public class DebugToolTests : IDisposable
+public class DebugToolTests : GameTest
 {
-	readonly string m_dir = Path.Combine(Path.GetTempPath(), "game-debug-" + Guid.NewGuid().ToString("N"));
-	readonly GameServer m_server;
-
-	public DebugToolTests()
-	{
-		m_server = new GameServer(0, Path.Combine(m_dir, "server"));
-		m_server.Start();
-	}
-
-	public void Dispose()
-	{
-		m_server.Stop();
-		Directory.Delete(m_dir, true);
-	}
-
-	static bool AtHome(string screen)
-	{
-		return screen.Contains("CurGoldAmount \"") && screen.Contains("  town_hall at ");
-	}
-
-	GameRun Home(string device, params string[] args)
-	{
-		GameRun game = new GameRun(Path.Combine(m_dir, device), m_server, true, args);
-		game.WaitFor(AtHome, 180);
-		return game;
-	}
-
 	// A four-finger tap opens the on-screen keyboard; the line typed on it runs as a terminal command.
 	static string Command(GameRun game, string command)
 	{
-		game.Do("tap 80 400 4", "wait 1");
+		int[] ground = GameRun.FreeGround(game.Screen());
+		game.Do("tap " + ground[0] + " " + ground[1] + " 4", "wait 1");
 		Assert.Contains("keyboard \"\"", game.Screen());
 		game.Do("keyboard " + command, "wait 1");
 		return game.Screen();
 	}
 
-	// The world's objects of one kind (a line a drawn object).
-	static int InWorld(string screen, string entity)
-	{
-		return screen.Split('\n').Count(l => l.StartsWith("  " + entity + " at ") || l.StartsWith("  " + entity + "#"));
-	}
-
-	// How many of the only player's kept objects are of the given entity.
-	int Kept(string entity)
-	{
-		string players = Path.Combine(m_server.DataFolder, "players");
-		string objects = Path.Combine(Directory.GetDirectories(players).Single(), "objects");
-		return Directory.GetFiles(objects).Count(f => File.ReadAllText(f).Contains("\"entityId\":\"" + entity + "\""));
-	}
-
 	[Fact]
 	public void TheDebugMenuOpensFromATerminalCommandAndCloses()
 	{
-		using (GameRun game = Home("menu"))
+		using (GameRun game = NewPlayer())
 		{
 			string menu = Command(game, "ShowDebugWin");
 			foreach (string item in new[] { "Toggle God Mode", "Map editor", "World Editor", "Combat Test", "Replays", "Toggle 60 FPS", "Unit Test", "Dock In League" })
@@ -99,7 +59,7 @@ public class DebugToolTests : IDisposable
 	[Fact]
 	public void TheWorldEditorPlacesTheChosenEntitiesUntilItIsClosedAndTheServerKeepsThem()
 	{
-		using (GameRun game = Home("editor"))
+		using (GameRun game = NewPlayer())
 		{
 			Command(game, "ShowDebugWin");
 			game.Do("click Button(Clone)#4", "wait 1", "click UnitsTab", "wait 1");
@@ -107,15 +67,20 @@ public class DebugToolTests : IDisposable
 			Assert.Contains("Grid/soldier/TitleLabel \"Soldier\"", units);
 			Assert.Contains("Grid/archer/TitleLabel \"Archer\"", units);
 			Assert.DoesNotContain("Grid/house/", units);
-			game.Do("click BuildingsTab", "wait 1", "click Grid/house", "tap 150 300", "wait 1", "click Grid/gold_mine", "tap 850 650", "wait 1");
-			game.Do("click WorldEditorWin/CloseButton", "wait 1", "tap 150 600", "wait 2");
+			game.Do("click BuildingsTab", "wait 1");
+			foreach (string entity in new[] { "house", "gold_mine" })
+			{
+				int[] ground = GameRun.FreeGround(game.Screen());
+				game.Do("click Grid/" + entity, "tap " + ground[0] + " " + ground[1], "wait 1");
+			}
+			int[] free = GameRun.FreeGround(game.Screen());
+			game.Do("click WorldEditorWin/CloseButton", "wait 1", "tap " + free[0] + " " + free[1], "wait 2");
 			string screen = game.Screen();
 			Assert.DoesNotContain("window WorldEditorWin", screen);
-			Assert.Equal(2, InWorld(screen, "house"));
-			Assert.Equal(2, InWorld(screen, "gold_mine"));
-			for (int i = 0; i < 60 && Kept("house") < 2; i++) Thread.Sleep(500);
-			Assert.Equal(2, Kept("house"));
-			Assert.Equal(2, Kept("gold_mine"));
+			Assert.Equal(2, GameRun.InWorld(screen, "house"));
+			Assert.Equal(2, GameRun.InWorld(screen, "gold_mine"));
+			Eventually(() => StoredObjects(1, "house").Count == 2, game);
+			Assert.Equal(2, StoredObjects(1, "gold_mine").Count);
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
 	}
@@ -123,7 +88,7 @@ public class DebugToolTests : IDisposable
 	[Fact]
 	public void TheLevelBuilderBuildsTheConfiguredLevelAndCloses()
 	{
-		using (GameRun game = Home("builder"))
+		using (GameRun game = NewPlayer())
 		{
 			string window = Command(game, "ToggleLevelBuilder");
 			Assert.Contains("StartingLevelInput/Label \"1\"", window);
@@ -142,7 +107,7 @@ public class DebugToolTests : IDisposable
 	[Fact]
 	public void TheCombatTestTakesAnArmyFromItsConfigWindowAndRefusesAShortMapName()
 	{
-		using (GameRun game = Home("combat"))
+		using (GameRun game = NewPlayer())
 		{
 			Command(game, "ShowDebugWin");
 			game.Do("click Button(Clone)#5", "wait 1", "click MapGrid/2", "wait 1");
@@ -170,13 +135,13 @@ public class DebugToolTests : IDisposable
 	[Fact]
 	public void TheUnitTestWindowShowsFiveTroopsOfTheChosenTypeWithinItsLevels()
 	{
-		using (GameRun game = Home("units"))
+		using (GameRun game = NewPlayer())
 		{
 			Command(game, "ShowDebugWin");
 			game.Do("click Button(Clone)#11", "wait 1", "click archer/SelectButton", "wait 2");
 			string archers = game.Screen();
-			Assert.Equal(5, InWorld(archers, "archer"));
-			Assert.Equal(0, InWorld(archers, "soldier"));
+			Assert.Equal(5, GameRun.InWorld(archers, "archer"));
+			Assert.Equal(0, GameRun.InWorld(archers, "soldier"));
 			Assert.Contains("archer/LevelLabel \"1\"", archers);
 			game.Do("click archer/DecreaseLevelButton", "click archer/IncreaseLevelButton", "click archer/IncreaseLevelButton", "click PlayAttack", "wait 1");
 			Assert.Contains("archer/LevelLabel \"2\"", game.Screen());
@@ -189,8 +154,10 @@ public class DebugToolTests : IDisposable
 	[Fact]
 	public void ATestScriptNamedOnTheCommandLineRunsItsStepsAndWritesTheAutomationLog()
 	{
-		string device = Path.Combine(m_dir, "automation"), log = Path.Combine(device, "auto.log");
-		using (GameRun game = new GameRun(device, m_server, true, "-testscript", "AutomationTrainTroops", "-logfilename", "auto.log"))
+		// A tester's account, past the tutorial.
+		int id = CreatePlayer();
+		string log = Path.Combine(m_dir, "automation", "auto.log");
+		using (GameRun game = Start("automation", "-playerid", id.ToString(), "-testscript", "AutomationTrainTroops", "-logfilename", "auto.log"))
 		{
 			string text = "";
 			for (int i = 0; i < 240 && !text.Contains("passed"); i++, Thread.Sleep(500))
@@ -205,8 +172,7 @@ public class DebugToolTests : IDisposable
 	public void MaintenanceAnotherDeviceAndAForcedUpdateAreShownAndTryAgainLogsInAgain()
 	{
 		m_server.Maintenance = "Back at noon";
-		string id;
-		using (GameRun game = new GameRun(Path.Combine(m_dir, "device1"), m_server, true))
+		using (GameRun game = Start("device1"))
 		{
 			game.WaitFor(s => s.Contains("alert \"Maintenance\" \"Back at noon\" \"Try again\""), 60);
 			m_server.Maintenance = null;
@@ -215,14 +181,12 @@ public class DebugToolTests : IDisposable
 			game.WaitFor(s => s.Contains("TitleLabel \"Another device\""), 60);
 			m_server.OtherDevice = false;
 			game.Do("click OKButton");
-			game.WaitFor(s => AtHome(s) && !s.Contains("window OkConfirmWin"), 60);
-			string players = Path.Combine(m_server.DataFolder, "players");
-			for (int i = 0; i < 60 && !File.Exists(Path.Combine(Directory.GetDirectories(players).Single(), "Model.json")); i++) Thread.Sleep(500);
-			id = Path.GetFileName(Directory.GetDirectories(players).Single());
+			Assert.DoesNotContain("window OkConfirmWin", game.PassTutorial());
+			Eventually(() => Stored(1, "Model") != "", game);
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
 		m_server.ForceUpdate = true;
-		using (GameRun again = new GameRun(Path.Combine(m_dir, "device2"), m_server, true, "-playerid", id))
+		using (GameRun again = Start("device2", "-playerid", "1"))
 		{
 			string update = again.WaitFor(s => s.Contains("TitleLabel \"Update needed\""), 60);
 			Assert.Contains("OKButton/Label \"Update\"", update);

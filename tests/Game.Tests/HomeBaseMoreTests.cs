@@ -10,86 +10,17 @@ using LocalServer;
 using Xunit;
 
 // Home base, part B: debris and land, wonders, the vault, builders, peace treaties and the map editor, each run
-// as a new player runs it (screen positions are those of the start camera on startingmap); then the rules they rest on.
-public class HomeBaseMoreTests : IDisposable
+// as a new player runs it; then the rules they rest on.
+public class HomeBaseMoreTests : GameTest
 {
-	readonly string m_dir = Path.Combine(Path.GetTempPath(), "game-homeb-" + Guid.NewGuid().ToString("N"));
-	readonly GameServer m_server;
-	int m_devices;
-
-	public HomeBaseMoreTests()
-	{
-		m_server = new GameServer(0, Path.Combine(m_dir, "server"));
-		m_server.Start();
-	}
-
-	public void Dispose()
-	{
-		m_server.Stop();
-		Directory.Delete(m_dir, true);
-	}
-
-	string Players { get { return Path.Combine(m_server.DataFolder, "players"); } }
-
-	static bool AtHome(string screen)
-	{
-		return screen.Contains("CurGemAmount \"") && screen.Contains("  town_hall at ") && !screen.Contains("window Loading") && !screen.Contains("window loading");
-	}
-
-	// A start on a device of its own (the same device again when named).
-	GameRun Start(string device, params string[] args)
-	{
-		GameRun game = new GameRun(Path.Combine(m_dir, device ?? "device" + (++m_devices)), m_server, true, args);
-		game.WaitFor(AtHome, 180);
-		return game;
-	}
-
-	// A new player, at home and saved; the id the server stand-in gave.
-	GameRun NewPlayer(out string id)
-	{
-		GameRun game = Start(null);
-		string found = null;
-		for (int i = 0; i < 60 && found == null; i++, Thread.Sleep(1000))
-			found = Directory.Exists(Players) ? Directory.GetDirectories(Players).Select(Path.GetFileName).FirstOrDefault(p => Directory.Exists(Path.Combine(Players, p, "objects"))) : null;
-		Assert.True(found != null, "not saved:\n" + game.Log);
-		id = found;
-		return game;
-	}
-
 	// A player whose town has reached the Iron Age (age 3) with the given gold: a new player, stored as an age-up
-	// leaves it (age attribute and town hall level), then back as that player.
-	GameRun IronAgePlayer(int gold, out string id)
+	// leaves it, then back as that player.
+	GameRun IronAgePlayer(int gold, out int id)
 	{
-		using (NewPlayer(out id)) { }
-		JsonObject model = Blob(id, "Model");
-		model["attribs"]["AGE"] = "3";
-		File.WriteAllText(Path.Combine(Players, id, "Model.json"), model.ToJsonString());
-		foreach (string file in Directory.GetFiles(Path.Combine(Players, id, "objects")))
-		{
-			JsonObject o = JsonNode.Parse(File.ReadAllText(file)).AsObject();
-			if ((string)o["entityId"] != "town_hall") continue;
-			JsonNode stats = o["components"].AsArray().Single(c => (string)c["componentType"] == "EntityController")["data"]["statsHelper"];
-			stats["level"] = 3;
-			stats["GOLD"] = gold;
-			File.WriteAllText(file, o.ToJsonString());
-		}
-		return Start("aged", "-playerid", id);
-	}
-
-	JsonObject Blob(string id, string type)
-	{
-		return JsonNode.Parse(File.ReadAllText(Path.Combine(Players, id, type + ".json"))).AsObject();
-	}
-
-	List<JsonNode> Objects(string id, string entityId)
-	{
-		return Directory.GetFiles(Path.Combine(Players, id, "objects")).Select(f => JsonNode.Parse(File.ReadAllText(f)))
-			.Where(o => (string)o["entityId"] == entityId).ToList();
-	}
-
-	static JsonNode Data(JsonNode entity, string component)
-	{
-		return entity["components"].AsArray().Single(c => (string)c["componentType"] == component)["data"];
+		id = CreatePlayer();
+		SetStoredAge(id, 3);
+		EditStoredObjects(id, "town_hall", o => Component(o, "EntityController")["statsHelper"]["GOLD"] = gold);
+		return HomeInThirdAge(id, "aged");
 	}
 
 	static int Stat(JsonObject model, string stat)
@@ -97,30 +28,26 @@ public class HomeBaseMoreTests : IDisposable
 		return model["stats"][stat] == null ? 0 : (int)model["stats"][stat];
 	}
 
-	// Waits until the stored data shows it (saves go out in batches).
-	static void Eventually(Func<bool> saved, GameRun game)
-	{
-		for (int i = 0; i < 30 && !saved(); i++) Thread.Sleep(1000);
-		Assert.True(saved(), "not in the stored data:\n" + game.Log);
-	}
-
 	[Fact]
 	public void DebrisAndAForestAreClearedAndTheNextForestAsksForMissingGold()
 	{
-		string id;
+		int id;
 		using (GameRun game = NewPlayer(out id))
 		{
-			game.Do("tap 393 646", "wait 1", "click action_clear", "wait 1", "click action_finish", "wait 1");
-			game.WaitFor(s => !s.Contains("Tileset01_RockSmall at 393 646"), 20);
-			game.Do("tap 35 537", "wait 1", "click action_clear", "wait 1");
+			game.Tap("Tileset01_RockSmall");
+			game.Do("click action_clear", "wait 1", "click action_finish", "wait 1");
+			game.WaitFor(s => GameRun.Where(s, "Tileset01_RockSmall") == null, 20);
+			game.Tap("Forest01#1");
+			game.Do("click action_clear", "wait 1");
 			Assert.Contains("UpgradeWin/TitleLabel \"Clear Forest?\"", game.Screen());
 			game.Do("click UpgradeButton", "wait 1", "click action_finish", "wait 1");
 			string cleared = game.WaitFor(s => s.Split('\n').Count(l => l.StartsWith("  Forest01")) == 1, 20);
 			Assert.Contains("  Tileset01_RockSmall at ", cleared);
-			game.Do("tap 930 275", "wait 1", "click action_clear", "wait 1", "click UpgradeButton", "wait 1");
+			game.Tap("Forest01");
+			game.Do("click action_clear", "wait 1", "click UpgradeButton", "wait 1");
 			Assert.Contains("OkCloseWin/BodyLabel \"Buy ", game.Screen());
 			game.Do("click OkCloseWin/CancelButton");
-			Eventually(() => Stat(Blob(id, "Model"), "EXPANSIONS_PURCHASED") == 1 && Objects(id, "Forest01").Count == 1 && Objects(id, "Tileset01_TreeMed1").Count == 1, game);
+			Eventually(() => Stat(StoredJson(id, "Model"), "EXPANSIONS_PURCHASED") == 1 && StoredObjects(id, "Forest01").Count == 1 && StoredObjects(id, "Tileset01_TreeMed1").Count == 1, game);
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
 	}
@@ -128,7 +55,7 @@ public class HomeBaseMoreTests : IDisposable
 	[Fact]
 	public void AWonderIsChosenChangedWorkedToTheEndAndFinishedWithBoughtGold()
 	{
-		string id;
+		int id;
 		using (GameRun game = IronAgePlayer(2500, out id))
 		{
 			game.Do("click MarketButton", "wait 1", "click CategoriesWin/wonders", "wait 1");
@@ -138,25 +65,26 @@ public class HomeBaseMoreTests : IDisposable
 			game.Do("click UIGrid/wonder_stonehenge", "wait 1", "click OkCancelWin/OKButton", "wait 2", "click ConfirmButton", "wait 2");
 			game.Do("click wonder_change_action", "wait 1");
 			Assert.Contains("WonderSlot(Clone)/TitleLabel \"Pyramid\"", game.Screen());
-			game.Do("click WonderSlot(Clone)", "wait 2", "tap 512 384", "wait 1");
+			game.Do("click WonderSlot(Clone)", "wait 2");
+			game.Tap("wonder_pyramid");
 			for (int stage = 0; stage < 2; stage++)
 				game.Do("click action_work", "wait 1", "click UpgradeButton", "wait 1", "click action_finish", "wait 1");
 			game.Do("click action_work", "wait 1", "click UpgradeButton", "wait 1");
 			Assert.Contains("OkCloseWin/BodyLabel \"Buy 500", game.Screen());
 			game.Do("click OkCloseWin/OKButton", "wait 1", "click action_finish", "wait 1");
 			game.WaitFor(s => s.Contains("wonder_pyramid/display/overlayContainer/overlayTopAnchor/TreasureGuitarPick"), 20);
-			game.Do("tap 512 384", "wait 1");
+			game.Tap("wonder_pyramid");
 			Assert.Contains("EventCompleteWin/TitleLabel \"Wonder complete\"", game.Screen());
 			game.Do("click EventCompleteWin/OkButton", "wait 1");
-			Eventually(() => Objects(id, "wonder_pyramid").Count == 1 && (string)Data(Objects(id, "wonder_pyramid")[0], "EntityController")["wonderHelper"]["nextState"] == "state_finished"
-				&& Stat(Blob(id, "Model"), "AGE_3_WONDER_BUILT") == 1 && Objects(id, "wonder_stonehenge").Count == 0, game);
+			Eventually(() => StoredObjects(id, "wonder_pyramid").Count == 1 && (string)Component(StoredObjects(id, "wonder_pyramid")[0], "EntityController")["wonderHelper"]["nextState"] == "state_finished"
+				&& Stat(StoredJson(id, "Model"), "AGE_3_WONDER_BUILT") == 1 && StoredObjects(id, "wonder_stonehenge").Count == 0, game);
 		}
 	}
 
 	[Fact]
 	public void AVaultIsBuiltFilledWithGoldAndSavesItsContents()
 	{
-		string id;
+		int id;
 		using (GameRun game = NewPlayer(out id))
 		{
 			game.Do("click MarketButton", "wait 1", "click CategoriesWin/economy", "wait 1", "click UIGrid/gold_storage_2", "wait 2", "click ConfirmButton", "wait 1", "click action_finish", "wait 1", "click action_vault", "wait 1");
@@ -164,11 +92,12 @@ public class HomeBaseMoreTests : IDisposable
 			Assert.Contains("label GlobalMessageLabel \"The vault is empty.", game.Screen());
 			game.Do("click DepositGoldButton", "wait 1");
 			Assert.Contains("VaultWin/ContentsLabel \"1,000[coin]\"", game.Screen());
-			Eventually(() => Objects(id, "gold_storage_2").Count == 1 && (string)Data(Objects(id, "gold_storage_2")[0], "EntityController")["vaultHelper"]["m_storedAmount"] == "1000", game);
+			Eventually(() => StoredObjects(id, "gold_storage_2").Count == 1 && (string)Component(StoredObjects(id, "gold_storage_2")[0], "EntityController")["vaultHelper"]["m_storedAmount"] == "1000", game);
 		}
-		using (GameRun again = Start(null, "-playerid", id))
+		using (GameRun again = Home(id))
 		{
-			again.Do("tap 512 275", "wait 1", "click action_vault", "wait 1");
+			again.Tap("gold_storage_2");
+			again.Do("click action_vault", "wait 1");
 			Assert.Contains("VaultWin/ContentsLabel \"1,000[coin]\"", again.Screen());
 		}
 	}
@@ -176,7 +105,7 @@ public class HomeBaseMoreTests : IDisposable
 	[Fact]
 	public void TheBuildersButtonSellsAHouseForCrownsUntilTheCrownsRunOut()
 	{
-		string id;
+		int id;
 		using (GameRun game = NewPlayer(out id))
 		{
 			game.Do("click AddCitizensButton", "wait 1");
@@ -185,14 +114,14 @@ public class HomeBaseMoreTests : IDisposable
 			Assert.Contains("BuildersAmount \"3/4\"", game.Screen());
 			game.Do("click AddCitizensButton", "wait 1", "click UIGrid/house", "wait 1");
 			Assert.Contains("OkCancelWin/BodyLabel \"You need more crowns. Get some?\"", game.Screen());
-			Eventually(() => Objects(id, "house").Count == 2 && Stat(Blob(id, "Model"), "GEMS") == 250, game);
+			Eventually(() => StoredObjects(id, "house").Count == 2 && Stat(StoredJson(id, "Model"), "GEMS") == 250, game);
 		}
 	}
 
 	[Fact]
 	public void APeaceTreatyIsBoughtOnceAndItsShieldIsKept()
 	{
-		string id;
+		int id;
 		using (GameRun game = IronAgePlayer(9000, out id))
 		{
 			game.Do("click ShieldButton", "wait 1");
@@ -202,25 +131,28 @@ public class HomeBaseMoreTests : IDisposable
 			game.Do("click ShieldButton", "wait 1", "click UIGrid/treaty_store_medium", "wait 1");
 			Assert.Contains("A treaty is already active.", game.Screen());
 			double now = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
-			Eventually(() => (double)Blob(id, "PSM")["shield_end_time"] > now + 23 * 3600 && Stat(Blob(id, "Model"), "GEMS") == 400, game);
+			Eventually(() => (double)StoredJson(id, "PSM")["shield_end_time"] > now + 23 * 3600 && Stat(StoredJson(id, "Model"), "GEMS") == 400, game);
 		}
 	}
 
 	[Fact]
 	public void TheMapEditorMovesAHouseSavesItAndResumesAnEditLeftOpen()
 	{
-		string id;
+		int id;
 		using (GameRun game = IronAgePlayer(9000, out id))
 		{
-			game.Do("click EditorButton", "wait 1", "click BackWin/Erase", "wait 1", "tap 333 537", "wait 1", "click BackWin/Erase", "wait 1");
+			game.Do("click EditorButton", "wait 1", "click BackWin/Erase", "wait 1");
+			game.Tap("house");
+			game.Do("click BackWin/Erase", "wait 1");
 			Assert.Contains("Grid/House/TitleLabel \"House Level1\"", game.Screen());
 			Assert.DoesNotContain("button MapEditorWin/BackWin/Save", game.Screen());
-			game.Do("click Grid/House", "wait 1", "tap 60 700", "wait 1", "click BackWin/Save", "wait 2");
+			int[] ground = GameRun.FreeGround(game.Screen());
+			game.Do("click Grid/House", "wait 1", "tap " + ground[0] + " " + ground[1], "wait 1", "click BackWin/Save", "wait 2");
 			Assert.DoesNotContain("window MapEditorWin", game.Screen());
-			Eventually(() => (string)Data(Objects(id, "house")[0], "IsoBody")["positionX"] != "0.5", game);
+			Eventually(() => (string)Component(StoredObjects(id, "house")[0], "IsoBody")["positionX"] != "0.5", game);
 			game.Do("click EditorButton", "wait 1", "click BackWin/RemoveAll", "wait 1");
 		}
-		using (GameRun again = Start("aged", "-playerid", id))
+		using (GameRun again = Start("aged", "-playerid", id.ToString()))
 		{
 			again.WaitFor(s => s.Contains("OkCancelWin/TitleLabel \"Continue map edit?\""), 20);
 			again.Do("click OkCancelWin/OKButton", "wait 2");

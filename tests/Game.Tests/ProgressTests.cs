@@ -10,67 +10,8 @@ using Xunit;
 
 // Progress, settings and store, played as a user plays them: the tutorial, quests, achievements, settings and
 // languages, the AFK captcha and notifications, real-money and crown purchases.
-public class ProgressTests : IDisposable
+public class ProgressTests : GameTest
 {
-	readonly string m_dir = Path.Combine(Path.GetTempPath(), "game-progress-" + Guid.NewGuid().ToString("N"));
-	readonly GameServer m_server;
-
-	public ProgressTests()
-	{
-		m_server = new GameServer(0, Path.Combine(m_dir, "server"));
-		m_server.Start();
-	}
-
-	public void Dispose()
-	{
-		m_server.Stop();
-		Directory.Delete(m_dir, true);
-	}
-
-	GameRun Start(string device, params string[] args)
-	{
-		return Start(device, null, args);
-	}
-
-	GameRun Start(string device, TestHook hook, params string[] args)
-	{
-		return new GameRun(Path.Combine(m_dir, device), m_server, true, hook, args);
-	}
-
-	string Blob(string type, int id = 1)
-	{
-		string file = Path.Combine(m_server.DataFolder, "players", id.ToString(), type + ".json");
-		return File.Exists(file) ? File.ReadAllText(file) : "";
-	}
-
-	// Waits until the player's blob shows what is asked (saves reach the server a little after the screen).
-	string WaitForBlob(string type, Func<string, bool> shows)
-	{
-		for (int i = 0; i < 30 && !shows(Blob(type)); i++) Thread.Sleep(500);
-		Assert.True(shows(Blob(type)), type + ": " + Blob(type));
-		return Blob(type);
-	}
-
-	void EditBlob(string type, Action<JsonNode> edit)
-	{
-		JsonNode blob = JsonNode.Parse(Blob(type));
-		edit(blob);
-		File.WriteAllText(Path.Combine(m_server.DataFolder, "players", "1", type + ".json"), blob.ToJsonString());
-	}
-
-	// A new player's tutorial, each talking head passed with its Continue button; the home screen after it.
-	static string PassTutorial(GameRun game)
-	{
-		string screen = game.WaitFor(s => s.Contains("/ContinueButton"), 120);
-		for (int i = 0; i < 10 && screen.Contains("/ContinueButton"); i++)
-		{
-			game.Do("click ContinueButton", "wait 1.5");
-			screen = game.Screen();
-		}
-		Assert.Contains("HudWin/Anchor - Bottom Right/SettingsButton", screen);
-		return screen;
-	}
-
 	static int Gems(string screen)
 	{
 		return int.Parse(Regex.Replace(Regex.Match(screen, "CurGemAmount \"([^\"]*)\"").Groups[1].Value, "[^0-9]", ""));
@@ -89,14 +30,14 @@ public class ProgressTests : IDisposable
 			Assert.Contains("This is your gold mine", second);
 			Assert.Contains("  arrow at ", second);
 		}
-		Assert.Contains("\"rail\":\"login_reset\"", WaitForBlob("Model", m => m.Contains("\"rail_child\":\"2\"")));
+		Assert.Contains("\"rail\":\"login_reset\"", WaitForStored(1, "Model", m => m.Contains("\"rail_child\":\"2\"")));
 		using (GameRun again = Start("d2", "-playerid", "1"))
 		{
 			Assert.Contains("This is your gold mine", again.WaitFor(s => s.Contains("/ContinueButton"), 120));
-			string home = PassTutorial(again);
+			string home = again.PassTutorial();
 			Assert.Contains("MarketButton", home);
 			Assert.Contains("LAYPWin/QuestButton", home);
-			string model = WaitForBlob("Model", m => m.Contains("\"STAT_FTUE_INITIAL_FINISHED\":1"));
+			string model = WaitForStored(1, "Model", m => m.Contains("\"STAT_FTUE_INITIAL_FINISHED\":1"));
 			Assert.Contains("\"rail\":null", model);
 			Assert.DoesNotContain("Exception:", again.Log);
 		}
@@ -105,9 +46,8 @@ public class ProgressTests : IDisposable
 	[Fact]
 	public void QuestsAreClaimedForGemsAndAnExpiredTimedQuestIsDismissed()
 	{
-		using (GameRun game = Start("d1"))
+		using (GameRun game = NewPlayer("d1"))
 		{
-			PassTutorial(game);
 			game.Do("click QuestButton", "wait 1");
 			string quests = game.Screen();
 			Assert.Contains("TitleLabel01 \"A home\"", quests);
@@ -119,10 +59,10 @@ public class ProgressTests : IDisposable
 			Assert.Contains("\"More homes\"", after);
 			Assert.DoesNotContain("\"A home\"", after);
 		}
-		WaitForBlob("Quest", q => q.Contains("purchase_house"));
+		WaitForStored(1, "Quest", q => q.Contains("purchase_house"));
 		// A day later the timed quest has run out.
 		string timed = null;
-		EditBlob("Quest", q =>
+		EditStored(1, "Quest", q =>
 		{
 			foreach (JsonNode quest in q["currentQuests"].AsArray())
 				if (quest["startTime"].GetValue<double>() > 0)
@@ -131,9 +71,8 @@ public class ProgressTests : IDisposable
 					quest["startTime"] = quest["startTime"].GetValue<double>() - 86400.5;
 				}
 		});
-		using (GameRun again = Start("d2", "-playerid", "1"))
+		using (GameRun again = Home(1, "d2"))
 		{
-			again.WaitFor(s => s.Contains("QuestButton"), 120);
 			again.Do("click QuestButton", "wait 1");
 			string expired = again.WaitFor(s => s.Contains("\"Expired\""), 10);
 			string slot = Regex.Match(expired, "QuestSlot0(\\d)/DismissButton").Groups[1].Value;
@@ -141,22 +80,21 @@ public class ProgressTests : IDisposable
 			Assert.DoesNotContain("\"Expired\"", again.Screen());
 			Assert.DoesNotContain("Exception:", again.Log);
 		}
-		WaitForBlob("Quest", q => !JsonNode.Parse(q)["currentQuests"].AsArray().Any(x => x["name"].GetValue<string>() == timed));
+		WaitForStored(1, "Quest", q => !JsonNode.Parse(q)["currentQuests"].AsArray().Any(x => x["name"].GetValue<string>() == timed));
 	}
 
 	[Fact]
 	public void AchievementTiersAreClaimedInOrderAndKept()
 	{
-		using (GameRun game = Start("d1"))
+		using (GameRun game = NewPlayer("d1"))
 		{
-			Assert.DoesNotContain("AchievementsButton", PassTutorial(game));
+			Assert.DoesNotContain("AchievementsButton", game.Screen());
 		}
-		WaitForBlob("Model", m => m.Contains("\"STAT_FTUE_INITIAL_FINISHED\":1"));
 		// The player has bought three houses since.
-		EditBlob("Model", m => m["lifetimeQuestStats"]["purchase_house"] = 3);
-		using (GameRun again = Start("d2", "-playerid", "1"))
+		EditStored(1, "Model", m => m["lifetimeQuestStats"]["purchase_house"] = 3);
+		using (GameRun again = Home(1, "d2"))
 		{
-			again.WaitFor(s => s.Contains("AchievementsButton"), 120);
+			again.WaitFor(s => s.Contains("AchievementsButton"), 30);
 			again.Do("click AchievementsButton", "wait 1");
 			string win = again.Screen();
 			Assert.Contains("CompletedLabel \"2/9\"", win);
@@ -168,15 +106,14 @@ public class ProgressTests : IDisposable
 			Assert.Contains("purchase_house/ProgressBar/ProgressLabel \"3/5\"", claimed);
 			Assert.DoesNotContain("purchase_house/ClaimButton", claimed);
 		}
-		WaitForBlob("Achieve", a => a.Contains("\"purchase_house\":2"));
+		WaitForStored(1, "Achieve", a => a.Contains("\"purchase_house\":2"));
 	}
 
 	[Fact]
 	public void SettingsTurnMusicOffAndSwitchTheLanguageWithANewLogin()
 	{
-		using (GameRun game = Start("d1"))
+		using (GameRun game = NewPlayer("d1"))
 		{
-			PassTutorial(game);
 			game.Do("click SettingsButton", "wait 1", "click MusicButton", "click LanguageButton", "wait 1");
 			string list = game.Screen();
 			Assert.Contains("LocLabel \"English\"", list);
@@ -184,7 +121,7 @@ public class ProgressTests : IDisposable
 			game.Do("click ScrollGrid/1", "wait 1");
 			Assert.Contains("\"Change language\"", game.Screen());
 			game.Do("click OKButton", "wait 5");
-			game.WaitFor(s => s.Contains("SettingsButton") && !s.Contains("LoadingWin"), 120);
+			game.WaitForHome(120);
 			game.Do("wait 2", "click SettingsButton", "wait 1");
 			Assert.Contains("LocLabel \"Français\"", game.Screen());
 			Assert.DoesNotContain("Exception:", game.Log);
@@ -212,9 +149,8 @@ public class ProgressTests : IDisposable
 		try
 		{
 			string log;
-			using (GameRun game = Start("d1"))
+			using (GameRun game = NewPlayer("d1"))
 			{
-				PassTutorial(game);
 				string afk = game.WaitFor(s => s.Contains("AfkInputWin/InputArea"), 60);
 				string code = Regex.Match(afk, "\\[ffc000\\](\\d{6})\\[").Groups[1].Value;
 				game.Do("type InputArea 123", "click AfkInputWin/OKButton", "wait 1");
@@ -239,9 +175,8 @@ public class ProgressTests : IDisposable
 	[Fact]
 	public void AnUnpaidPurchaseFailsAndKeepsTheGemsAPaidOneIsVerifiedAndBringsThemAndTheDeal()
 	{
-		using (GameRun game = Start("d1"))
+		using (GameRun game = NewPlayer("d1"))
 		{
-			PassTutorial(game);
 			game.Do("click AddCrownsButton", "wait 1");
 			string store = game.Screen();
 			Assert.Contains("purchased_crowns_smalltest/ButtonSprite/CostLabel \"$0.99\"", store);
@@ -251,35 +186,32 @@ public class ProgressTests : IDisposable
 			Assert.Contains("\"Purchase failed\"", failed);
 			Assert.Equal(gems, Gems(failed));
 		}
-		Assert.False(Directory.Exists(Path.Combine(m_server.DataFolder, "players", "1", "purchases")));
-		using (GameRun paid = Start("d2", new TestHook { StorePaid = true }, "-playerid", "1"))
+		Assert.False(Directory.Exists(Path.Combine(PlayerFolder(1), "purchases")));
+		using (GameRun paid = Home(1, "d2", new TestHook { StorePaid = true }))
 		{
-			int gems = Gems(paid.WaitFor(s => s.Contains("SpecialDealButton"), 120));
+			int gems = Gems(paid.WaitFor(s => s.Contains("SpecialDealButton"), 30));
 			paid.Do("click AddCrownsButton", "wait 1", "click purchased_crowns_smalltest");
 			paid.WaitFor(s => Gems(s) == gems + 100, 30);
 			paid.Do("click SpecialDealButton", "wait 1");
 			Assert.Contains("SpecialDealWin/TitleLabel \"Horsemen deal\"", paid.Screen());
 			paid.Do("click BuyButton");
-			WaitForBlob("Model", m => m.Contains("\"cavalry_unlocked\":1"));
+			WaitForStored(1, "Model", m => m.Contains("\"cavalry_unlocked\":1"));
 			Assert.DoesNotContain("Exception:", paid.Log);
 		}
-		Assert.Equal(2, Directory.GetFiles(Path.Combine(m_server.DataFolder, "players", "1", "purchases"), "*.json").Length);
+		Assert.Equal(2, Directory.GetFiles(Path.Combine(PlayerFolder(1), "purchases"), "*.json").Length);
 	}
 
 	[Fact]
 	public void GemDealsAreBoughtFromTheSecondAgeOn()
 	{
-		using (GameRun game = Start("d1"))
+		using (GameRun game = NewPlayer("d1"))
 		{
-			PassTutorial(game);
 			game.Do("click MarketButton", "wait 1", "click CategoriesWin/treasure", "wait 1", "click purchased_gold_half", "wait 1");
 			Assert.DoesNotContain("OkCancelWin", game.Screen());
 		}
-		WaitForBlob("Model", m => m.Contains("\"STAT_FTUE_INITIAL_FINISHED\":1"));
-		EditBlob("Model", m => m["attribs"]["AGE"] = "2");
-		using (GameRun again = Start("d2", "-playerid", "1"))
+		EditStored(1, "Model", m => m["attribs"]["AGE"] = "2");
+		using (GameRun again = Home(1, "d2"))
 		{
-			again.WaitFor(s => s.Contains("MarketButton"), 120);
 			again.Do("click MarketButton", "wait 1", "click CategoriesWin/treasure", "wait 1", "click purchased_gold_half", "wait 1");
 			string ask = again.Screen();
 			Assert.Contains("\"Buy Gold?\"", ask);

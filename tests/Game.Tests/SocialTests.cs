@@ -9,62 +9,31 @@ using Xunit;
 
 // The alliance and social jobs, as players do them in the game against the server stand-in; the raid maps and the
 // chat's sign-in through the client's own server code; the league bounds the client takes from the server.
-public class SocialTests : IDisposable
+public class SocialTests : GameTest
 {
-	readonly string m_dir = Path.Combine(Path.GetTempPath(), "game-social-" + Guid.NewGuid().ToString("N"));
-	readonly GameServer m_server;
-
-	public SocialTests()
+	// A new player's first tap on the alliance gate asks for a name.
+	static void Name(GameRun game, string name)
 	{
-		m_server = new GameServer(0, Path.Combine(m_dir, "server"));
-		m_server.Start();
+		game.Tap("alliance_gate");
+		game.Do("type NameInput " + name, "click OKButton", "wait 1");
 	}
 
-	public void Dispose()
+	static void Repair(GameRun game)
 	{
-		m_server.Stop();
-		Directory.Delete(m_dir, true);
-	}
-
-	static bool AtHome(string screen)
-	{
-		return screen.Contains("CurGoldAmount \"") && screen.Contains("  alliance_gate at ");
-	}
-
-	GameRun Start(string device, params string[] args)
-	{
-		return Start(device, null, args);
-	}
-
-	GameRun Start(string device, TestHook hook, params string[] args)
-	{
-		GameRun game = new GameRun(Path.Combine(m_dir, device), m_server, true, hook, args);
-		game.WaitFor(AtHome, 180);
-		game.Do("wait 2");
-		return game;
-	}
-
-	// A new player's first tap on the alliance gate asks for a name; the gate is then repaired.
-	static void NameAndRepair(GameRun game, string name)
-	{
-		game.Do("tap 154 384", "wait 1", "type NameInput " + name, "click OKButton", "wait 1");
-		game.Do("tap 154 384", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
+		game.Tap("alliance_gate");
+		game.Do("click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
 	}
 
 	static void OpenAlliances(GameRun game)
 	{
-		game.Do("tap 154 384", "wait 1", "click action_alliance", "wait 2");
+		game.Tap("alliance_gate");
+		game.Do("click action_alliance", "wait 2");
 	}
 
 	JsonObject Social(string record)
 	{
 		string file = Path.Combine(m_server.DataFolder, "social", record + ".json");
 		return File.Exists(file) ? (JsonObject)JsonNode.Parse(File.ReadAllText(file)) : null;
-	}
-
-	string PlayerFile(int id, string name)
-	{
-		return Path.Combine(m_server.DataFolder, "players", id.ToString(), name);
 	}
 
 	static void NoException(GameRun game)
@@ -75,9 +44,10 @@ public class SocialTests : IDisposable
 	[Fact]
 	public void PlayersCreateJoinAndRunAnAlliance()
 	{
-		using (GameRun alice = Start("alice"))
+		using (GameRun alice = NewPlayer("alice"))
 		{
-			NameAndRepair(alice, "Alice");
+			Name(alice, "Alice");
+			Repair(alice);
 			OpenAlliances(alice);
 			alice.Do("click CreateTab", "wait 1", "click CreateButton", "wait 1");
 			alice.WaitFor(s => s.Contains("That name is not allowed."), 10);
@@ -86,16 +56,18 @@ public class SocialTests : IDisposable
 			NoException(alice);
 		}
 		Assert.Equal(100, (int)Social("alliances/1")["ratingRequirement"]);
-		using (GameRun bob = Start("bob"))
+		using (GameRun bob = NewPlayer("bob"))
 		{
-			NameAndRepair(bob, "Bob");
+			Name(bob, "Bob");
+			Repair(bob);
 			OpenAlliances(bob);
 			bob.Do("click SearchTab", "wait 1", "type SearchInput wol", "wait 2", "click Wolves", "wait 2", "click JoinButton", "wait 2");
 			bob.WaitFor(s => s.Contains("Members/2/NameLabel \"Bob\"") && s.Contains("LeaveButton"), 20);
 			NoException(bob);
 		}
-		using (GameRun alice = Start("alice", "-playerid", "1"))
+		using (GameRun alice = Home(1, "alice"))
 		{
+			alice.Do("wait 2");
 			Assert.DoesNotContain("window OkConfirmWin", alice.Screen());
 			OpenAlliances(alice);
 			alice.Do("click Members/2", "wait 1", "click 2/LeaderInfoWin/PromoteButton", "wait 2");
@@ -112,19 +84,20 @@ public class SocialTests : IDisposable
 	[Fact]
 	public void AllianceMembersRequestAndDonateTroopsInTheChat()
 	{
-		using (GameRun alice = Start("alice"))
+		using (GameRun alice = NewPlayer("alice"))
 		{
-			alice.Do("tap 154 384", "wait 1", "type NameInput Alice", "click OKButton", "wait 1");
+			Name(alice, "Alice");
 			OpenAlliances(alice);
 			alice.Do("click CreateTab", "wait 1", "type NameInput Wolves", "click CreateButton", "wait 3", "click CloseButton", "wait 1");
 			alice.Do("click ChatButton", "wait 2", "click TroopRequestButton", "wait 1");
 			alice.WaitFor(s => s.Contains("Repair your alliance gate to donate."), 10);
-			alice.Do("tap 154 384", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
+			Repair(alice);
 			alice.Do("click ChatButton", "wait 1", "type ChatInput Hello", "wait 1", "click TroopRequestButton", "wait 2");
 			alice.WaitFor(s => s.Contains("DescLabel#1 \"Hello\"") || s.Contains("ProgressBar/Label \"0/10\""), 20);
-			using (GameRun bob = Start("bob"))
+			using (GameRun bob = NewPlayer("bob"))
 			{
-				NameAndRepair(bob, "Bob");
+				Name(bob, "Bob");
+				Repair(bob);
 				OpenAlliances(bob);
 				bob.Do("click Wolves", "wait 2", "click JoinButton", "wait 3", "click CloseButton", "wait 1", "click ChatButton", "wait 6");
 				bob.WaitFor(s => s.Contains("ProgressBar/Label \"0/10\""), 30);
@@ -133,7 +106,7 @@ public class SocialTests : IDisposable
 				NoException(bob);
 			}
 			// Alice's chat poll hands her the soldier; her town hall keeps it.
-			Func<string> hall = () => Directory.GetFiles(PlayerFile(1, "objects")).Select(File.ReadAllText).Single(o => o.Contains("\"town_hall\""));
+			Func<string> hall = () => StoredObjects(1, "town_hall").Single().ToJsonString();
 			for (int i = 0; i < 30 && !hall().Contains("\"troopType\":\"soldier\""); i++) { alice.Do("wait 1"); alice.Screen(); }
 			Assert.Contains("\"numTroops\":1", hall());
 			NoException(alice);
@@ -143,25 +116,18 @@ public class SocialTests : IDisposable
 	[Fact]
 	public void PlayersSeeTheLeaderboardAndTheLeagueBoatBringsBonuses()
 	{
-		using (GameRun bob = Start("bob"))
-		{
-			for (int i = 0; i < 60 && !File.Exists(PlayerFile(1, "Model.json")); i++) Thread.Sleep(500);
-		}
-		using (GameRun alice = Start("alice"))
-		{
-			for (int i = 0; i < 60 && !File.Exists(PlayerFile(2, "Model.json")); i++) Thread.Sleep(500);
-		}
+		CreatePlayer();
+		int id = CreatePlayer();
 		// Alice has reached the third age, where the leaderboard and the league dock open.
-		JsonObject model = (JsonObject)JsonNode.Parse(File.ReadAllText(PlayerFile(2, "Model.json")));
-		model["attribs"]["AGE"] = "3";
-		File.WriteAllText(PlayerFile(2, "Model.json"), model.ToJsonString());
-		using (GameRun alice = Start("alice", "-playerid", "2"))
+		SetStoredAge(id, 3);
+		using (GameRun alice = HomeInThirdAge(id))
 		{
 			alice.Do("click LeaderboardButton", "wait 2", "click TopPlayersTab", "wait 2");
 			alice.WaitFor(s => s.Contains("List/Player/CountLabel#1 \"1.\"") && s.Contains("List/Player/CountLabel#2 \"2.\""), 20);
 			alice.Do("click FriendsTab", "wait 2");
 			alice.WaitFor(s => s.Contains("EmptyLabel \"Nobody here yet.\""), 20);
-			alice.Do("click leaderboardWin/CloseButton", "wait 1", "drag 900 100 183 668", "wait 25");
+			alice.Do("click leaderboardWin/CloseButton", "wait 1");
+			alice.Show("leagueDock");
 			alice.WaitFor(s => s.Contains("BoatGuitarPick(Clone)"), 60);
 			alice.Do("click BoatGuitarPick(Clone)", "wait 1");
 			string bonus = alice.WaitFor(s => s.Contains("window LeagueBonusWin"), 20);
@@ -175,20 +141,21 @@ public class SocialTests : IDisposable
 	[Fact]
 	public void APlayerPicksANameAndSeesItInTheirInfo()
 	{
-		using (GameRun game = Start("device"))
+		using (GameRun game = NewPlayer())
 		{
-			game.Do("tap 154 384", "wait 1", "click OKButton", "wait 1");
+			game.Tap("alliance_gate");
+			game.Do("click OKButton", "wait 1");
 			game.WaitFor(s => s.Contains("That name is too short."), 10);
 			game.Do("type NameInput Bloody Mary", "click OKButton", "wait 1");
 			game.WaitFor(s => s.Contains("That name is not allowed."), 10);
 			game.Do("type NameInput Mary", "click OKButton", "wait 1");
-			game.Do("tap 154 384", "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 2");
+			Repair(game);
 			game.Do("click PlayerButton", "wait 1");
 			game.WaitFor(s => s.Contains("PlayerInfoWin/NameLabel \"Mary\""), 20);
 			NoException(game);
 		}
-		Assert.Contains("\"name\":\"Mary\"", File.ReadAllText(PlayerFile(1, "Model.json")));
-		using (GameRun again = Start("other", "-playerid", "1"))
+		Assert.Contains("\"name\":\"Mary\"", Stored(1, "Model"));
+		using (GameRun again = Home(1))
 		{
 			again.WaitFor(s => s.Contains("UsernameLabel \"Mary(1)\""), 20);
 		}
@@ -198,16 +165,16 @@ public class SocialTests : IDisposable
 	public void ALinkCodeMovesAnAccountToAnotherDevice()
 	{
 		string code;
-		using (GameRun old = Start("old", new TestHook { SignIn = "GOOGLEPLAY:g-old:Ann" }))
+		using (GameRun old = NewPlayer(hook: new TestHook { SignIn = "GOOGLEPLAY:g-old:Ann" }))
 		{
-			old.Do("tap 154 384", "wait 1", "type NameInput Ann", "click OKButton", "wait 1");
+			Name(old, "Ann");
 			old.Do("click SettingsButton", "wait 1", "click LinkDeviceButton", "wait 1", "click NotificationWin/ConfirmButton", "wait 2");
 			old.Do("click ActiveWin/ConfirmButton", "wait 1", "click ActiveWin/DenyButton", "wait 2");
 			string screen = old.WaitFor(s => System.Text.RegularExpressions.Regex.IsMatch(s, "CodeInput/Label \"\\d{6}\""), 20);
 			code = System.Text.RegularExpressions.Regex.Match(screen, "CodeInput/Label \"(\\d{6})\"").Groups[1].Value;
 			NoException(old);
 		}
-		using (GameRun fresh = Start("new", new TestHook { SignIn = "GOOGLEPLAY:g-new:Ann" }))
+		using (GameRun fresh = NewPlayer(hook: new TestHook { SignIn = "GOOGLEPLAY:g-new:Ann" }))
 		{
 			fresh.Do("click SettingsButton", "wait 1", "click LinkDeviceButton", "wait 1", "click NotificationWin/ConfirmButton", "wait 2");
 			fresh.Do("click ActiveWin/DenyButton", "wait 1", "click ActiveWin/DenyButton", "wait 1");
@@ -225,7 +192,7 @@ public class SocialTests : IDisposable
 	[Fact]
 	public void SettingsShowTheCreditsAndCallSupport()
 	{
-		using (GameRun game = Start("device"))
+		using (GameRun game = NewPlayer())
 		{
 			game.Do("click SettingsButton", "wait 1", "click Button(Clone)#1", "wait 1");
 			game.Do("click SettingsButton", "wait 1", "click Button(Clone)#2", "wait 2");

@@ -1,58 +1,46 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using LocalServer;
 using Xunit;
 
 // The game started as the player starts it, in both of its own start modes, against the server stand-in.
-public class StartTests : IDisposable
+public class StartTests : GameTest
 {
-	readonly string m_dir = Path.Combine(Path.GetTempPath(), "game-start-" + Guid.NewGuid().ToString("N"));
-	readonly GameServer m_server;
-
-	public StartTests()
+	// The buildings of the world (citizens walk about), each with its place from the town hall's on the screen.
+	static Dictionary<string, int[]> Buildings(string screen)
 	{
-		m_server = new GameServer(0, Path.Combine(m_dir, "server"));
-		m_server.Start();
+		int[] hall = GameRun.Where(screen, "town_hall");
+		return Regex.Matches(screen, "\n  (\\S+) at (-?[0-9]+) (-?[0-9]+)").Where(m => !m.Groups[1].Value.Contains("citizen"))
+			.ToDictionary(m => m.Groups[1].Value, m => new[] { int.Parse(m.Groups[2].Value) - hall[0], int.Parse(m.Groups[3].Value) - hall[1] });
 	}
 
-	public void Dispose()
+	// The same buildings at the same places, up to the zoom of the camera (a returning player's starts at another).
+	static void SameBase(Dictionary<string, int[]> first, Dictionary<string, int[]> second)
 	{
-		m_server.Stop();
-		Directory.Delete(m_dir, true);
-	}
-
-	static bool AtHome(string screen)
-	{
-		return screen.Contains("CurGoldAmount \"") && screen.Contains("CurGemAmount \"") && screen.Contains("  town_hall at ");
-	}
-
-	// The buildings' lines of the world (citizens walk about).
-	static string[] Buildings(string screen)
-	{
-		return screen.Split('\n').Select(l => l.TrimEnd()).Where(l => l.StartsWith("  ") && !l.StartsWith("    ") && !l.Contains("citizen")).ToArray();
+		Assert.Equal(first.Keys.OrderBy(k => k), second.Keys.OrderBy(k => k));
+		double zoom = first.Keys.Sum(k => first[k][0] * second[k][0] + first[k][1] * second[k][1]) / (double)first.Keys.Sum(k => first[k][0] * first[k][0] + first[k][1] * first[k][1]);
+		foreach (string k in first.Keys)
+			Assert.True(Math.Abs(first[k][0] * zoom - second[k][0]) < 4 && Math.Abs(first[k][1] * zoom - second[k][1]) < 4, k);
 	}
 
 	[Fact]
 	public void ANewPlayerLogsInIsSavedAndComesBackToTheSameBase()
 	{
-		string first, players = Path.Combine(m_server.DataFolder, "players");
-		using (GameRun game = new GameRun(Path.Combine(m_dir, "device1"), m_server, true))
+		string first;
+		int id;
+		using (GameRun game = NewPlayer(out id))
 		{
-			first = game.WaitFor(AtHome, 180);
-			string saved = null;
-			for (int i = 0; i < 60 && saved == null; i++, Thread.Sleep(1000))
-				saved = Directory.Exists(players) ? Directory.GetDirectories(players).FirstOrDefault(p => File.Exists(Path.Combine(p, "Model.json")) && Directory.Exists(Path.Combine(p, "objects"))) : null;
-			Assert.True(saved != null, "no blobs at the server:\n" + game.Log);
+			first = game.Screen();
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
-		string id = Path.GetFileName(Directory.GetDirectories(players).Single());
-		using (GameRun again = new GameRun(Path.Combine(m_dir, "device2"), m_server, true, "-playerid", id))
+		using (GameRun again = Home(id))
 		{
-			string second = again.WaitFor(AtHome, 180);
-			Assert.Equal(Buildings(first), Buildings(second));
-			Assert.Single(Directory.GetDirectories(players));
+			SameBase(Buildings(first), Buildings(again.Screen()));
+			Assert.Single(Directory.GetDirectories(Players));
 		}
 	}
 
@@ -61,10 +49,10 @@ public class StartTests : IDisposable
 	{
 		using (GameRun game = new GameRun(Path.Combine(m_dir, "dev"), m_server, false))
 		{
-			string screen = game.WaitFor(AtHome, 180);
-			Assert.Equal(2, Buildings(screen).Count(l => l.StartsWith("  house")));
+			string screen = game.WaitForHome();
+			Assert.Equal(2, GameRun.InWorld(screen, "house"));
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
-		Assert.False(Directory.Exists(Path.Combine(m_server.DataFolder, "players")) && Directory.GetDirectories(Path.Combine(m_server.DataFolder, "players")).Length > 0);
+		Assert.False(Directory.Exists(Players) && Directory.GetDirectories(Players).Length > 0);
 	}
 }
