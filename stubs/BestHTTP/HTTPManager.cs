@@ -15,7 +15,7 @@ namespace BestHTTP
         internal static readonly HttpRequestOptionsKey<TimeSpan> ConnectTimeoutKey = new HttpRequestOptionsKey<TimeSpan>("ConnectTimeout");
         static readonly ConcurrentQueue<Action> s_mainThread = new ConcurrentQueue<Action>();
 
-        internal static readonly HttpClient Client = new HttpClient(new SocketsHttpHandler
+        internal static readonly HttpClient Client = new HttpClient(new HostMap(new SocketsHttpHandler
         {
             AutomaticDecompression = DecompressionMethods.All,
             ConnectCallback = async (ctx, ct) =>
@@ -43,7 +43,7 @@ namespace BestHTTP
                     }
                 }
             }
-        }) { Timeout = Timeout.InfiniteTimeSpan };
+        })) { Timeout = Timeout.InfiniteTimeSpan };
 
         static HTTPUpdateDelegator s_delegator;
 

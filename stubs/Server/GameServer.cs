@@ -121,13 +121,13 @@ namespace LocalServer
 				reply = "{\"status_code\":501}";
 			}
 			Console.WriteLine("{0} {1} player {2}: {3}", req.Method, req.Path, req.Player ?? "-", req.Did);
-			byte[] bytes = Encoding.UTF8.GetBytes(reply);
+			byte[] bytes = req.Bytes ?? Encoding.UTF8.GetBytes(reply);
 			ctx.Response.StatusCode = req.Status;
 			if (req.Challenge != null)
 			{
 				ctx.Response.AddHeader("WWW-Authenticate", req.Challenge);
 			}
-			ctx.Response.ContentType = "application/json; charset=utf-8";
+			ctx.Response.ContentType = req.Bytes != null ? "application/gzip" : "application/json; charset=utf-8";
 			ctx.Response.ContentLength64 = bytes.Length;
 			ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
 			ctx.Response.OutputStream.Close();
@@ -145,6 +145,8 @@ namespace LocalServer
 			// Every reply is 200 but a sign-in challenge (401 with WWW-Authenticate).
 			public int Status = 200;
 			public string Challenge;
+			// A file's bytes, sent as they are instead of the JSON reply.
+			public byte[] Bytes;
 		}
 
 		// Paths are {base}callalio/[v2/]...; some calls double the slash ("v2//users/..."), so empty parts are dropped.
@@ -201,6 +203,7 @@ namespace LocalServer
 					}
 				}
 			}
+			if (TryLoc(req, parts, out string locReply)) return locReply;
 			if (TrySocial(req, parts, out string reply)) return reply;
 			if (parts.Count > 0 && TryBattle(req, parts, out string battleReply))
 			{
@@ -249,6 +252,11 @@ namespace LocalServer
 				w.WriteNumber("config_id", 1);
 				w.WriteNumber("time", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 				w.WriteBoolean("new_user", newUser);
+				string loc = LocFileFor(req);
+				if (loc != null)
+				{
+					w.WriteString("loc_filename", loc);
+				}
 				if (!newUser)
 				{
 					w.WriteStartObject("blobs");
