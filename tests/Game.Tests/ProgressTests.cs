@@ -112,9 +112,17 @@ public class ProgressTests : GameTest
 	[Fact]
 	public void SettingsTurnMusicOffAndSwitchTheLanguageWithANewLogin()
 	{
-		using (GameRun game = NewPlayer("d1"))
+		int id;
+		using (GameRun game = NewPlayer(out id, "d1"))
 		{
-			game.Do("click SettingsButton", "wait 1", "click MusicButton", "click LanguageButton", "wait 1");
+			game.Do("click SettingsButton", "wait 1", "click MusicButton", "wait 1");
+		}
+		// The French texts come from the CDN hosts the code names, mapped to the server stand-in.
+		string cdn = "127.0.0.1:" + m_server.Port;
+		using (GameRun game = Start("d1", "-playerid", id.ToString(), "-hosts", "cdn1.downloads.example=" + cdn + ",cdn2.downloads.example=" + cdn))
+		{
+			game.WaitForHome();
+			game.Do("click SettingsButton", "wait 1", "click LanguageButton", "wait 1");
 			string list = game.Screen();
 			Assert.Contains("LocLabel \"English\"", list);
 			Assert.Contains("ScrollGrid/1/TitleLabel \"Français\"", list);
@@ -126,9 +134,14 @@ public class ProgressTests : GameTest
 			Assert.Contains("LocLabel \"Français\"", game.Screen());
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
-		string profile = File.ReadAllText(Path.Combine(m_dir, "d1", "Profiles", "Profile_1.xml"));
+		string profile = File.ReadAllText(Path.Combine(m_dir, "d1", "Profiles", "Profile_" + id + ".xml"));
 		Assert.Contains("music=\"False\"", profile);
 		Assert.Contains("<language>fr-fr</language>", profile);
+		using (GameRun game = Home(id, "d1"))
+		{
+			game.Do("click QuestButton", "wait 1");
+			Assert.Contains("TitleLabel01 \"Un foyer\"", game.Screen());
+		}
 	}
 
 	[Fact]
