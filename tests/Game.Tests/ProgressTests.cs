@@ -236,4 +236,37 @@ public class ProgressTests : GameTest
 			Assert.DoesNotContain("Exception:", again.Log);
 		}
 	}
+
+	[Fact]
+	public void ASecondPvpWinBringsTheReviewPrompt()
+	{
+		int defender = CreatePlayer(), attacker = CreatePlayer();
+		SetStoredAge(defender, 3);
+		SetStoredAge(attacker, 3);
+		// A first PvP win and a full camp, as a save from an older session holds them.
+		EditStored(attacker, "Model", m => m["lifetimeQuestStats"]["multiplayer_victory"] = 1);
+		EditStoredObjects(attacker, "troop_camp", o => Component(o, "EntityController")["troopContainerHelper"] = new JsonArray(
+			new JsonObject { ["type"] = "soldier", ["count"] = "20" }, new JsonObject { ["type"] = "archer", ["count"] = "20" }));
+		using (GameRun game = HomeInThirdAge(attacker))
+		{
+			game.Do("click AttackButton", "wait 2");
+			game.WaitFor(s => s.Contains("FindNewMatchNode/SelectButton"), 20);
+			game.Do("click FindNewMatchNode/SelectButton");
+			int[] ground = GameRun.FreeGround(game.WaitFor(s => s.Contains(" Player(" + defender + ")\""), 60));
+			foreach (string slot in new[] { "#1", "#2" })
+			{
+				game.Send("click DeployTroopSlot(Clone)" + slot);
+				for (int i = 0; i < 20; i++) game.Send("tap " + (ground[0] + 5 * i) + " " + (ground[1] + 3 * i));
+			}
+			Assert.Contains("VictoryLabel \"Total victory\"", game.WaitFor(s => s.Contains("BattleResultWin/HomeButton"), 240));
+			game.Do("click HomeButton");
+			game.WaitForHome(60);
+			Assert.Contains("alert \"Rate the game\"", game.WaitFor(s => s.Contains("alert"), 30));
+			game.Do("click alert", "wait 1");
+			Assert.DoesNotContain("alert \"", game.Screen());
+			Assert.Contains("Application.OpenURL: market://details?id=com.example.strategy", game.Log);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"multiplayer_victory\":2", WaitForStored(attacker, "Model", m => m.Contains("\"STAT_GAME_RATING_PROMPT\":1")));
+	}
 }
