@@ -82,6 +82,36 @@ public class SocialTests : GameTest
 	}
 
 	[Fact]
+	public void AnInvitedPlayerAcceptsTheInvitationInTheInbox()
+	{
+		int bob;
+		using (GameRun game = NewPlayer(out bob, hook: new TestHook { SignIn = "FACEBOOK:fb-bob:Bob" }))
+			game.Do("click SettingsButton", "wait 1", "click FacebookButton", "wait 2", "click CloseButton");
+		using (GameRun alice = NewPlayer(hook: new TestHook { SignIn = "FACEBOOK:fb-alice:Alice:fb-bob" }))
+		{
+			Name(alice, "Alice");
+			OpenAlliances(alice);
+			alice.Do("click CreateTab", "wait 1", "type NameInput Wolves", "click CreateButton", "wait 3");
+			alice.Do("click FriendsTab", "wait 1", "click FriendsView/FacebookButton", "wait 2");
+			alice.WaitFor(s => s.Contains("Results/" + bob + "/NameLabel"), 20);
+			alice.Do("click Results/" + bob, "wait 1", "click Results/" + bob + "/InfoWin/JoinButton", "wait 2");
+			NoException(alice);
+		}
+		Assert.Contains("ALLIANCE_INVITE", Social("mail/" + bob).ToJsonString());
+		// The combat log (with the inbox) is on the HUD from the second age.
+		SetStoredAge(bob, 2);
+		using (GameRun game = Home(bob))
+		{
+			game.Do("click CombatLogButton", "wait 1", "click InboxTab", "wait 1");
+			game.WaitFor(s => s.Contains("AcceptButton"), 20);
+			game.Do("click AcceptButton", "wait 2");
+			game.WaitFor(s => !s.Contains("AcceptButton") && s.Contains("LAYPWin/ChatButton"), 20);
+			NoException(game);
+		}
+		Assert.Equal(2, Social("alliances/1")["members"].AsArray().Count);
+	}
+
+	[Fact]
 	public void AllianceMembersRequestAndDonateTroopsInTheChat()
 	{
 		using (GameRun alice = NewPlayer("alice"))
