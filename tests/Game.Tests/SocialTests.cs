@@ -85,25 +85,30 @@ public class SocialTests : GameTest
 	public void AnInvitedPlayerAcceptsTheInvitationInTheInbox()
 	{
 		int bob;
+		// Bob and Alice are friends on a network that both sign in to; Alice's alliance invites Bob from its Friends tab.
 		using (GameRun game = NewPlayer(out bob, hook: new TestHook { SignIn = "FACEBOOK:fb-bob:Bob" }))
-			game.Do("click SettingsButton", "wait 1", "click FacebookButton", "wait 2", "click CloseButton");
+		{
+			game.Do("click SettingsButton", "wait 1", "click FacebookButton", "wait 1");
+			Eventually(() => Social("links")["networks"]["FACEBOOK"]["fb-bob"] != null, game);
+		}
 		using (GameRun alice = NewPlayer(hook: new TestHook { SignIn = "FACEBOOK:fb-alice:Alice:fb-bob" }))
 		{
 			Name(alice, "Alice");
 			OpenAlliances(alice);
-			alice.Do("click CreateTab", "wait 1", "type NameInput Wolves", "click CreateButton", "wait 3");
-			alice.Do("click FriendsTab", "wait 1", "click FriendsView/FacebookButton", "wait 2");
+			alice.Do("click CreateTab", "wait 1", "type NameInput Wolves", "click CreateButton", "wait 1");
+			alice.WaitFor(s => s.Contains("BannerPanel/NameLabel \"Wolves\""), 20);
+			alice.Do("click FriendsTab", "wait 1", "click FriendsView/FacebookButton", "wait 1");
 			alice.WaitFor(s => s.Contains("Results/" + bob + "/NameLabel"), 20);
-			alice.Do("click Results/" + bob, "wait 1", "click Results/" + bob + "/InfoWin/JoinButton", "wait 2");
+			alice.Do("click Results/" + bob, "wait 1", "click Results/" + bob + "/InfoWin/JoinButton", "wait 1");
+			Eventually(() => Social("mail/" + bob).ToJsonString().Contains("ALLIANCE_INVITE"), alice);
 			NoException(alice);
 		}
-		Assert.Contains("ALLIANCE_INVITE", Social("mail/" + bob).ToJsonString());
 		// The combat log (with the inbox) is on the HUD from the second age.
 		SetStoredAge(bob, 2);
 		using (GameRun game = Home(bob))
 		{
 			game.Do("click CombatLogButton", "wait 1", "click InboxTab", "wait 1");
-			game.WaitFor(s => s.Contains("AcceptButton"), 20);
+			game.WaitFor(s => s.Contains("SenderClanLabel \"Wolves\"") && s.Contains("AcceptButton"), 20);
 			game.Do("click AcceptButton", "wait 2");
 			game.WaitFor(s => !s.Contains("AcceptButton") && s.Contains("LAYPWin/ChatButton"), 20);
 			NoException(game);
@@ -118,8 +123,11 @@ public class SocialTests : GameTest
 		{
 			Name(alice, "Alice");
 			OpenAlliances(alice);
-			alice.Do("click CreateTab", "wait 1", "type NameInput Wolves", "click CreateButton", "wait 3", "click CloseButton", "wait 1");
-			alice.Do("click ChatButton", "wait 2", "click TroopRequestButton", "wait 1");
+			alice.Do("click CreateTab", "wait 1", "type NameInput Wolves", "click CreateButton", "wait 1");
+			alice.WaitFor(s => s.Contains("BannerPanel/NameLabel \"Wolves\""), 20);
+			alice.Do("click CloseButton", "wait 1", "click ChatButton");
+			alice.WaitFor(s => s.Contains("TroopRequestButton"), 20);
+			alice.Do("click TroopRequestButton", "wait 1");
 			alice.WaitFor(s => s.Contains("Repair your alliance gate to donate."), 10);
 			Repair(alice);
 			alice.Do("click ChatButton", "wait 1", "type ChatInput Hello", "wait 1", "click TroopRequestButton", "wait 2");
@@ -129,7 +137,12 @@ public class SocialTests : GameTest
 				Name(bob, "Bob");
 				Repair(bob);
 				OpenAlliances(bob);
-				bob.Do("click Wolves", "wait 2", "click JoinButton", "wait 3", "click CloseButton", "wait 1", "click ChatButton", "wait 6");
+				bob.WaitFor(s => s.Contains("/Wolves"), 20);
+				bob.Do("click Wolves", "wait 1");
+				bob.WaitFor(s => s.Contains("JoinButton"), 20);
+				bob.Do("click JoinButton", "wait 1");
+				bob.WaitFor(s => s.Contains("Members/2/NameLabel \"Bob\""), 20);
+				bob.Do("click CloseButton", "wait 1", "click ChatButton", "wait 2");
 				bob.WaitFor(s => s.Contains("ProgressBar/Label \"0/10\""), 30);
 				bob.Do("click DonateButton", "wait 1", "click TroopSlot(Clone)#1", "wait 2");
 				bob.WaitFor(s => s.Contains("ProgressBar/Label \"1/10\""), 20);
@@ -224,8 +237,13 @@ public class SocialTests : GameTest
 	{
 		using (GameRun game = NewPlayer())
 		{
-			game.Do("click SettingsButton", "wait 1", "click Button(Clone)#1", "wait 1");
-			game.Do("click SettingsButton", "wait 1", "click Button(Clone)#2", "wait 2");
+			game.Do("click SettingsButton");
+			game.WaitFor(s => s.Contains("TitleLabel#1 \"Help\""), 20);
+			game.Do("click Button(Clone)#1", "wait 1");
+			game.WaitFor(s => game.Log.Contains("[helpshift] FAQs are not available"), 20);
+			game.Do("click SettingsButton");
+			game.WaitFor(s => s.Contains("TitleLabel#2 \"Credits\""), 20);
+			game.Do("click Button(Clone)#2", "wait 1");
 			string screen = game.WaitFor(s => s.Contains("window CreditsWin"), 20);
 			Assert.Contains("NameLabel \"The design team\"", screen);
 			Assert.Contains("[helpshift] FAQs are not available", game.Log);
