@@ -295,6 +295,7 @@ public class RandomLevelBuilder : MonoBehaviour
 		
 		args[0] = "loadfile";
 		args[1] = fileName;
+		terminalHelper.ExecuteTerminalCommand(string.Join(" ", args));
 	}
 	
 	IEnumerator SaveFile(string fileName)
@@ -303,6 +304,7 @@ public class RandomLevelBuilder : MonoBehaviour
 		
 		args[0] = "savefile";
 		args[1] = fileName;
+		terminalHelper.ExecuteTerminalCommand(string.Join(" ", args));
 		
 		yield return 0;
 	}
@@ -793,6 +795,7 @@ public class RandomLevelBuilder : MonoBehaviour
 				args[0] = "setlevel";
 				args[1] = building.buildingType.ToString();
 				args[2] = bldgLevel.ToString();
+				terminalHelper.ExecuteTerminalCommand(string.Join(" ", args));
 			}
 		}
 		

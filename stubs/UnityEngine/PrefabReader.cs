@@ -154,6 +154,15 @@ namespace UnityEngine
 				v = list;
 				return null;
 			}
+			if (t == typeof(EventDelegate))
+			{
+				int colon = s.LastIndexOf(':');
+				Transform on = colon < 0 ? null : s.Substring(0, colon) == "." ? root.transform : root.transform.Find(s.Substring(0, colon));
+				if (on == null) return "'" + s + "' is no <path>:<method> of the prefab";
+				foreach (MonoBehaviour mb in on.GetComponents<MonoBehaviour>())
+					if (mb.GetType().GetMethod(s.Substring(colon + 1), Type.EmptyTypes) != null) { v = new EventDelegate(mb, s.Substring(colon + 1)); return null; }
+				return "no component of '" + s.Substring(0, colon) + "' has a public method " + s.Substring(colon + 1) + "()";
+			}
 			if (!typeof(Object).IsAssignableFrom(t)) return "a field of type " + t.Name + " can't be set from a prefab";
 			if (s.Length == 0) return null;
 			if (s.StartsWith("res:"))

@@ -105,6 +105,23 @@ public class DebugToolTests : GameTest
 	}
 
 	[Fact]
+	public void TheWorldEditorsFieldsSetTheGoldAndTheLevelOfWhatItPlaces()
+	{
+		using (GameRun game = NewPlayer(out int id))
+		{
+			Command(game, "ShowDebugWin");
+			game.Do("click Button(Clone)#4", "wait 1", "type GoldInput 4321", "type LevelInput 2", "click Grid/house");
+			int[] ground = GameRun.FreeGround(game.Screen());
+			game.Do("tap " + ground[0] + " " + ground[1], "wait 1", "click WorldEditorWin/CloseButton", "wait 1");
+			Command(game, "ShowDebugWin");
+			game.Do("click Button(Clone)#4", "wait 1");
+			Assert.Contains("GoldInput/Label \"4321\"", game.Screen());
+			Eventually(() => StoredObjects(id, "house").Any(h => (int)Component(h, "EntityController")["statsHelper"]["level"] == 2), game);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
 	public void TheCombatTestTakesAnArmyFromItsConfigWindowAndRefusesAShortMapName()
 	{
 		using (GameRun game = NewPlayer())
