@@ -86,20 +86,37 @@ public class DebugToolTests : GameTest
 	}
 
 	[Fact]
-	public void TheLevelBuilderBuildsTheConfiguredLevelAndCloses()
+	public void TheLevelBuilderLaysOutALevelOnAShellAndSavesItButRefusesAShellWithoutTrapAreas()
 	{
-		using (GameRun game = NewPlayer())
+		using (GameRun game = NewPlayer(out int id))
 		{
+			Directory.CreateDirectory(Path.Combine(game.Persistent, "Assets", "Resources"));
+			// A level designer's session keeps nothing on the server (god mode).
+			Command(game, "ShowDebugWin");
+			game.Do("click Button(Clone)#1", "wait 1");
 			string window = Command(game, "ToggleLevelBuilder");
 			Assert.Contains("StartingLevelInput/Label \"1\"", window);
-			Assert.Contains("NumLevelsForTCInput/Label \"3\"", window);
-			game.Do("click BuildButton", "wait 2");
-			// Level 1 of mongolSpecs needs trap areas, which a home has none of.
+			// Level 1 has shells a and b only.
+			game.Do("click UseCShellsToggle", "click BuildButton", "wait 3");
 			for (int i = 0; i < 20 && !game.Log.Contains("LEVEL: 1,Shell: "); i++) Thread.Sleep(500);
-			Assert.Contains("No trap areas found", game.Log);
-			Assert.Contains("LEVEL: 1,Shell: ", game.Log);
+			Assert.Matches("Terminal: > loadfile mongol_shell_1[ab]", game.Log);
+			Assert.Matches("Terminal: Set \\d wall to level [12]", game.Log);
+			Assert.Contains("Finished with level #1", game.Log);
+			string level = File.ReadAllText(Path.Combine(game.Persistent, "Assets", "Resources", "mongol_level_001.txt"));
+			Assert.Contains("\"mongol_camp\"", level);
+			Assert.Contains("\"mongol_tent\"", level);
+			Assert.DoesNotContain("buildingslot_2x2", level);
+			string screen = game.Screen();
+			Assert.Equal(1, GameRun.InWorld(screen, "mongol_camp"));
+			Assert.Equal(0, GameRun.InWorld(screen, "town_hall"));
+			// Level 2 needs trap areas, which its shell has none of.
+			game.Do("click UseBShellsToggle", "type StartingLevelInput 2", "type EndingLevelInput 2", "click BuildButton", "wait 3");
+			for (int i = 0; i < 20 && !game.Log.Contains("LEVEL: 2,Shell: a"); i++) Thread.Sleep(500);
+			Assert.Contains("mongol_shell_2a needs more SLOTS", game.Log);
 			game.Do("click LevelBuilderWin/CloseButton", "wait 1");
 			Assert.DoesNotContain("window LevelBuilderWin", game.Screen());
+			Assert.Empty(StoredObjects(id, "mongol_camp"));
+			Assert.NotEmpty(StoredObjects(id, "town_hall"));
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
 	}
