@@ -68,8 +68,18 @@ public class BattleTests : GameTest
 		Assert.Equal((attacker, defender), ((int)attack["attackerId"], (int)attack["defenderId"]));
 		Assert.StartsWith("H4", File.ReadAllText(BattleFile("replays/1.txt")));
 
-		using (GameRun game = HomeInThirdAge(defender))
+		using (GameRun game = Home(defender))
 		{
+			// Attacked while away: the next start hints at the battle log, whose button counts the defense.
+			string hint = game.WaitFor(s => s.Contains("TalkingHeadWin"), 60);
+			for (int i = 0; i < 10 && !hint.Contains("Someone raided your village."); i++)
+			{
+				game.Do("click ContinueButton", "wait 1");
+				hint = game.Screen();
+			}
+			Assert.Contains("Someone raided your village.", hint);
+			game.PassTalkingHeads();
+			Assert.Contains("CombatLogButton/AttackNotifPanel/notifLabel \"1\"", game.Screen());
 			game.Do("click CombatLogButton", "wait 2", "click DefenseTab");
 			string log = Shows(game, "DefenseGrid/0000/DefenseAwardLabel \"Defense award +2[crown]\"", 30);
 			Assert.Contains("DefenseGrid/0000/OutcomeLabel \"[61B600]Victory\"", log);
@@ -174,6 +184,17 @@ public class BattleTests : GameTest
 			game.WaitForHome(60);
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
+	}
+
+	// The battle result's bonus slot fills the capacity message with the icon alone; the town's message also passes
+	// colour, name and end markup, which the text leaves out.
+	[Fact]
+	public void TheCollectibleCapacityMessageTakesTheOneValueTheResultWindowFills()
+	{
+		string text = System.Xml.Linq.XDocument.Load(Path.Combine(GameRun.Root, "src", "Resources", "Config", "miscMessages.xml")).Descendants("message")
+			.Single(m => (string)m.Attribute("id") == "collectible_capacity_reached").Attribute("text").Value;
+		Assert.Equal(string.Format(text, "[gem]"), string.Format(text, "[gem]", "[FF0000]", "Gems", "[-]"));
+		Assert.Contains("[gem]", string.Format(text, "[gem]"));
 	}
 
 	[Fact]
