@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using JsonFx.Json;
@@ -157,6 +158,54 @@ public class HomeBaseMoreTests : GameTest
 			again.WaitFor(s => s.Contains("OkCancelWin/TitleLabel \"Continue map edit?\""), 20);
 			again.Do("click OkCancelWin/OKButton", "wait 2");
 			Assert.Contains("Grid/Farm/TitleLabel \"Farm Level1\"", again.Screen());
+		}
+	}
+
+	// Taps an animal of the world once it stands still (they graze, then walk off; at each load they are scattered anew).
+	static void TapStill(GameRun game, string entity)
+	{
+		int[] at = null, was = null;
+		for (int i = 0; i < 60 && (at == null || was == null || at[0] != was[0] || at[1] != was[1]); i++)
+		{
+			was = at;
+			game.Send("wait 0.2");
+			at = GameRun.Where(game.Screen(), entity);
+		}
+		game.Do("tap " + at[0] + " " + at[1], "wait 1");
+	}
+
+	[Fact]
+	public void AnAnimalIsHuntedAndHarvestedAndTheNextWaitsForFreeBuilders()
+	{
+		int id;
+		using (GameRun game = NewPlayer(out id))
+		{
+			string[] animals = Regex.Matches(game.Screen(), "\n  ((deer|boar)(#[0-9]+)?) at").Select(m => m.Groups[1].Value).ToArray();
+			TapStill(game, animals[0]);
+			game.Do("click action_hunt", "wait 1");
+			TapStill(game, animals[1]);
+			game.Do("click action_hunt", "wait 1");
+			Assert.Contains("OkCloseWin/TitleLabel \"All builders are busy\"", game.Screen());
+			game.Do("click OkCloseWin/CancelButton");
+			bool deer = animals[0].StartsWith("deer");
+			game.WaitFor(s => s.Contains(deer ? "CurFoodAmount \"3,200\"" : "CurGoldAmount \"3,300\""), 90);
+			Eventually(() => StoredObjects(id).Count(o => ((string)o["entityId"] == "deer" || (string)o["entityId"] == "boar")) == animals.Length - 1
+				&& StoredObjects(id).Any(o => (int?)Component(o, "EntityController")["statsHelper"][deer ? "FOOD" : "GOLD"] == (deer ? 3200 : 3300)), game);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
+	public void TheHiredBandIsRecruitedAndJoinsTheMercenaryCamp()
+	{
+		int id;
+		using (GameRun game = NewPlayer(out id))
+		{
+			game.Tap("merc_camp");
+			game.Do("click action_recruit", "wait 1", "click action_finish", "wait 1", "click OKButton", "wait 2");
+			game.WaitFor(s => GameRun.Where(s, "merc_camp") == null && GameRun.InWorld(s, "merc_bronze_soldier") == 2, 20);
+			Eventually(() => StoredObjects(id, "merc_camp").Count == 0
+				&& Component(StoredObjects(id, "mercenary_camp")[0], "EntityController")["troopContainerHelper"].ToJsonString().Contains("{\"type\":\"merc_bronze_soldier\",\"count\":\"2\"}"), game);
 		}
 	}
 

@@ -10,11 +10,12 @@ using Xunit;
 // The game started as the player starts it, in both of its own start modes, against the server stand-in.
 public class StartTests : GameTest
 {
-	// The buildings of the world (citizens walk about), each with its place from the town hall's on the screen.
+	// The buildings of the world (citizens walk about; the hired band's soldiers and the game animals stand at new random
+	// spots at each load), each with its place from the town hall's on the screen.
 	static Dictionary<string, int[]> Buildings(string screen)
 	{
 		int[] hall = GameRun.Where(screen, "town_hall");
-		return Regex.Matches(screen, "\n  (\\S+) at (-?[0-9]+) (-?[0-9]+)").Where(m => !m.Groups[1].Value.Contains("citizen"))
+		return Regex.Matches(screen, "\n  (\\S+) at (-?[0-9]+) (-?[0-9]+)").Where(m => !Regex.IsMatch(m.Groups[1].Value, "citizen|^merc_bronze_|^deer|^boar"))
 			.ToDictionary(m => m.Groups[1].Value, m => new[] { int.Parse(m.Groups[2].Value) - hall[0], int.Parse(m.Groups[3].Value) - hall[1] });
 	}
 
