@@ -209,6 +209,27 @@ public class HomeBaseMoreTests : GameTest
 		}
 	}
 
+	[Fact]
+	public void ACaravanIsBoughtBuiltAndItsGoldCollected()
+	{
+		int id;
+		using (GameRun game = NewPlayer(out id))
+		{
+			game.Do("click MarketButton", "wait 1", "click CategoriesWin/economy", "wait 1");
+			Assert.Contains("UIGrid/caravan/ButtonSprite/CostLabel \"500[coin]\"", game.Screen());
+			game.Do("click UIGrid/caravan", "wait 2", "click ConfirmButton", "wait 2");
+			TapStill(game, "caravan");
+			game.Do("click action_finish", "wait 1", "click OKButton", "wait 10");
+			Assert.Contains("CurGoldAmount \"2,500\"", game.Screen());
+			TapStill(game, "caravan");
+			game.Do("click action_collect", "wait 1");
+			game.WaitFor(s => !s.Contains("CurGoldAmount \"2,500\"") && s.Contains("CurGoldAmount \"2,5"), 10);
+			Eventually(() => (int)Component(StoredObjects(id, "caravan").Single(), "EntityController")["statsHelper"]["level"] == 1
+				&& (int)Component(StoredObjects(id, "town_hall").Single(), "EntityController")["statsHelper"]["GOLD"] > 2500, game);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
 	static XmlNode Xml(string text)
 	{
 		XmlDocument doc = new XmlDocument();
