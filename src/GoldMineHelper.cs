@@ -625,7 +625,7 @@ public class GoldMineHelper
 			timeData.spriteId = "icon_action_time_bonus";
 			infoBarDataList.Add(timeData);
 			TagEnum tradeGoodKey = Collectible.GetTradeGoodKey(this.ec);
-			if (tradeGoodKey != TagEnum.none)
+			if (tradeGoodKey != TagEnum.NULL)
 			{
 				int luckyMarbles = Collectible.GetLuckyMarbles(TagEnum.GoldMine);
 				int totalMarbles = Collectible.GetTotalMarbles(TagEnum.GoldMine);

@@ -567,12 +567,12 @@ public class InfoWinController : MonoBehaviour {
         // load the object icon
         iconSprite.gameObject.SetActive(true);
         UIImageConfig image = UIImageConfig.Get(ec.entityId.ToString());
-        // With a sprite name in UIImageConfig, the icon is drawn from a 2D Toolkit sprite.
+        // With a 2D Toolkit sprite name in UIImageConfig, the icon is drawn from that sprite.
         // Otherwise it uses the NGUI atlas sprite named by the entity tag.
-        if (!string.IsNullOrEmpty(image.spriteName))
+        if (!string.IsNullOrEmpty(image.tkSpriteName))
         {
             iconSprite.UsesTK = true;
-            SpriteConversionMgr.GetUISprite(image.spriteName, iconSprite);
+            SpriteConversionMgr.GetUISprite(image.tkSpriteName, iconSprite);
             iconSprite.ScaleVertsToTransform(1.1f);
             // The negative z is set for the 2D Toolkit sprite only.
             iconSprite.SetUIZPosition(-100f);

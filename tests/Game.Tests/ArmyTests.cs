@@ -156,4 +156,26 @@ public class ArmyTests : GameTest
 		}
 		Assert.Contains("\"troopContainerHelper\":[{\"type\":\"merc_bronze_soldier\",\"count\":\"2\"}]", SavedObject("mercenary_camp"));
 	}
+
+	[Fact]
+	public void InALaterAgeTheInfoWindowsOfTheTownOpen()
+	{
+		int id = CreatePlayer();
+		SetStoredAge(id, 3);
+		using (GameRun game = HomeInThirdAge(id))
+		{
+			game.Tap("town_hall");
+			game.Do("click action_info", "wait 1");
+			Assert.Contains("InfoWin/TitleLabel \"Town Hall\"", game.Screen());
+			game.Do("click InfoWin/CloseButton", "wait 1");
+			game.Tap("GoldMine");
+			game.Do("click action_info", "wait 1");
+			Assert.Contains("InfoWin/TitleLabel \"Gold mine\"", game.Screen());
+			game.Do("click InfoWin/CloseButton", "wait 1");
+			game.Tap("barracks");
+			game.Do("click action_info", "wait 1");
+			Assert.Contains("InfoWin/TroopsWin/TroopScroll/Grid/TroopSlot(Clone)/AmountLabel#1 \"3\"", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
 }
