@@ -178,4 +178,28 @@ public class ArmyTests : GameTest
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
 	}
+
+	[Fact]
+	public void ABlessingFromTheTradingPostIsPlacedInTheTownOnceAtATime()
+	{
+		int id;
+		using (GameRun game = NewPlayer(out id))
+		{
+			game.Tap("temple");
+			game.Do("click action_blessings", "wait 1", "click TradeInButton#3", "wait 1", "click ConfirmButton", "wait 1");
+			Assert.Contains("You received Blessing of harvest.", game.Screen());
+			game.Tap("temple");
+			game.Do("click action_blessings", "wait 1");
+			string active = game.Screen();
+			Assert.Contains("Grid/1/ReqLabel#3 \"Active\"", active);
+			Assert.Contains("DisplayBlessingsWin/Grid/BlessingSlot(Clone)/TimerLabel \"59m", active);
+			game.Do("click TradeInButton#3", "wait 0.5");
+			Assert.Contains("Blessing of harvest is already active.", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"boostHelper\":{\"m_startTime\"", SavedObject("boost_harvest_time"));
+		Assert.Contains("\"collectible_type1\":3", Stored(id, "Model"));
+		using (GameRun game = Home(id))
+			Assert.Equal(1, GameRun.InWorld(game.Screen(), "boost_harvest_time"));
+	}
 }
