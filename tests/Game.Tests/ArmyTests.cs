@@ -202,4 +202,27 @@ public class ArmyTests : GameTest
 		using (GameRun game = Home(id))
 			Assert.Equal(1, GameRun.InWorld(game.Screen(), "boost_harvest_time"));
 	}
+
+	[Fact]
+	public void AStorehouseOfTheIronAgeListsTheGoodsItHoldsRoomFor()
+	{
+		int id = CreatePlayer();
+		SetStoredAge(id, 3);
+		using (GameRun game = HomeInThirdAge(id))
+		{
+			game.Do("click MarketButton", "wait 1", "click CategoriesWin/economy", "wait 1", "click UIGrid/trade_good_storage", "wait 1", "click ConfirmButton", "wait 8");
+			game.Tap("trade_good_storage");
+			game.Do("click action_info", "wait 1");
+			string info = game.Screen();
+			Assert.Contains("SoloInfoBar(Clone)/SubtitleLabel#2 \"Spices\"", info);
+			Assert.Contains("SoloInfoBar(Clone)/TitleLabel#2 \"4 / 50\"", info);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"level\":1", StoredObjects(id, "trade_good_storage").Single().ToJsonString());
+		using (GameRun game = Home(id))
+		{
+			game.Do("click InventoryButton", "wait 1");
+			Assert.Contains("\"Max: 50\"", game.Screen());
+		}
+	}
 }
