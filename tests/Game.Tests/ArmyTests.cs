@@ -222,7 +222,9 @@ public class ArmyTests : GameTest
 		using (GameRun game = Home(id))
 		{
 			game.Do("click InventoryButton", "wait 1");
-			Assert.Contains("\"Max: 50\"", game.Screen());
+			string inventory = game.Screen();
+			Assert.Contains("\"Max: 50\"", inventory);
+			Assert.Contains("InventoryWin/IncreaseLabel \"Upgrade\"", inventory);
 		}
 	}
 }
