@@ -156,4 +156,75 @@ public class ArmyTests : GameTest
 		}
 		Assert.Contains("\"troopContainerHelper\":[{\"type\":\"merc_bronze_soldier\",\"count\":\"2\"}]", SavedObject("mercenary_camp"));
 	}
+
+	[Fact]
+	public void InALaterAgeTheInfoWindowsOfTheTownOpen()
+	{
+		int id = CreatePlayer();
+		SetStoredAge(id, 3);
+		using (GameRun game = HomeInThirdAge(id))
+		{
+			game.Tap("town_hall");
+			game.Do("click action_info", "wait 1");
+			Assert.Contains("InfoWin/TitleLabel \"Town Hall\"", game.Screen());
+			game.Do("click InfoWin/CloseButton", "wait 1");
+			game.Tap("GoldMine");
+			game.Do("click action_info", "wait 1");
+			Assert.Contains("InfoWin/TitleLabel \"Gold mine\"", game.Screen());
+			game.Do("click InfoWin/CloseButton", "wait 1");
+			game.Tap("barracks");
+			game.Do("click action_info", "wait 1");
+			Assert.Contains("InfoWin/TroopsWin/TroopScroll/Grid/TroopSlot(Clone)/AmountLabel#1 \"3\"", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+	}
+
+	[Fact]
+	public void ABlessingFromTheTradingPostIsPlacedInTheTownOnceAtATime()
+	{
+		int id;
+		using (GameRun game = NewPlayer(out id))
+		{
+			game.Tap("temple");
+			game.Do("click action_blessings", "wait 1", "click TradeInButton#3", "wait 1", "click ConfirmButton", "wait 1");
+			Assert.Contains("You received Blessing of harvest.", game.Screen());
+			game.Tap("temple");
+			game.Do("click action_blessings", "wait 1");
+			string active = game.Screen();
+			Assert.Contains("Grid/1/ReqLabel#3 \"Active\"", active);
+			Assert.Contains("DisplayBlessingsWin/Grid/BlessingSlot(Clone)/TimerLabel \"59m", active);
+			game.Do("click TradeInButton#3", "wait 0.5");
+			Assert.Contains("Blessing of harvest is already active.", game.Screen());
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"boostHelper\":{\"m_startTime\"", SavedObject("boost_harvest_time"));
+		Assert.Contains("\"collectible_type1\":3", Stored(id, "Model"));
+		using (GameRun game = Home(id))
+			Assert.Equal(1, GameRun.InWorld(game.Screen(), "boost_harvest_time"));
+	}
+
+	[Fact]
+	public void AStorehouseOfTheIronAgeListsTheGoodsItHoldsRoomFor()
+	{
+		int id = CreatePlayer();
+		SetStoredAge(id, 3);
+		using (GameRun game = HomeInThirdAge(id))
+		{
+			game.Do("click MarketButton", "wait 1", "click CategoriesWin/economy", "wait 1", "click UIGrid/trade_good_storage", "wait 1", "click ConfirmButton", "wait 8");
+			game.Tap("trade_good_storage");
+			game.Do("click action_info", "wait 1");
+			string info = game.Screen();
+			Assert.Contains("SoloInfoBar(Clone)/SubtitleLabel#2 \"Spices\"", info);
+			Assert.Contains("SoloInfoBar(Clone)/TitleLabel#2 \"4 / 50\"", info);
+			Assert.DoesNotContain("Exception:", game.Log);
+		}
+		Assert.Contains("\"level\":1", StoredObjects(id, "trade_good_storage").Single().ToJsonString());
+		using (GameRun game = Home(id))
+		{
+			game.Do("click InventoryButton", "wait 1");
+			string inventory = game.Screen();
+			Assert.Contains("\"Max: 50\"", inventory);
+			Assert.Contains("InventoryWin/IncreaseLabel \"Upgrade\"", inventory);
+		}
+	}
 }
