@@ -72,6 +72,47 @@ public class TaskHelper : MonoBehaviour
 		base.StartCoroutine (SetTradeGoods (terminal, args));
 	}
 
+	// The level builder's commands (RandomLevelBuilder): loadfile NAME and savefile NAME go through LoadFile and
+	// SaveFile below; setlevel TYPE LEVEL sets every entity of a type to a level.
+	public void LoadFile(Terminal terminal, string[] args)
+	{
+		if (args.Length != 2)
+		{
+			terminal.AddString("Incorrect params passed to loadfile", "FF0000");
+			return;
+		}
+		currentFileName = args[1];
+		base.StartCoroutine(LoadFile());
+		terminal.AddString("Loaded " + args[1], string.Empty);
+	}
+
+	public void SaveFile(Terminal terminal, string[] args)
+	{
+		if (args.Length != 2)
+		{
+			terminal.AddString("Incorrect params passed to savefile", "FF0000");
+			return;
+		}
+		currentFileName = args[1];
+		SaveFile();
+		terminal.AddString("Saved " + args[1], string.Empty);
+	}
+
+	public void SetLevel(Terminal terminal, string[] args)
+	{
+		int level;
+		TagEnum type = args.Length == 3 ? Tag.GetTagFromString(args[1]) : TagEnum.NULL;
+		if (type == TagEnum.NULL || !int.TryParse(args[2], out level))
+		{
+			terminal.AddString("Incorrect params passed to setlevel", "FF0000");
+			return;
+		}
+		List<EntityController> entities = main.tagQuery.Get(type);
+		foreach (EntityController entity in entities)
+			entity.SetLevel(level);
+		terminal.AddString("Set " + entities.Count + " " + args[1] + " to level " + level, string.Empty);
+	}
+
 	/// <summary>
 	/// args: [1] campaign name ("all" only), [2] amount. int.Parse throws on text that isn't a
 	/// number.

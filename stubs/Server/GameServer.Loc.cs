@@ -49,10 +49,11 @@ namespace LocalServer
 			int newestVersion = clientVersion;
 			foreach (string file in Directory.GetFiles(LocFolder(language), "*.csv"))
 			{
-				if (LocVersion(file) > newestVersion)
+				int version = LocVersion(file);
+				if (version > newestVersion)
 				{
 					newest = Path.GetFileNameWithoutExtension(file);
-					newestVersion = LocVersion(file);
+					newestVersion = version;
 				}
 			}
 			return newest;
