@@ -169,7 +169,7 @@ public static class Program
 		Input.touches = touches;
 	}
 
-	// The active object whose path ends with the given names; a touch reaches only an object with an enabled collider.
+	// The active object whose path ends with the given names; a touch reaches only a visible object with an enabled collider.
 	static GameObject Find(string path, bool touchable)
 	{
 		List<GameObject> found = ScreenText.Match(path);
@@ -180,6 +180,7 @@ public static class Program
 			foreach (GameObject go in found) Say("  " + ScreenText.PathOf(go));
 			return null;
 		}
+		if (touchable && !UICamera.IsVisible(found[0])) { Say("no " + path + " on the screen"); return null; }
 		Collider c = found[0].GetComponent<Collider>();
 		if (touchable && (c == null || !c.enabled)) { Say(path + " takes no touch"); return null; }
 		return found[0];

@@ -59,11 +59,11 @@ public static class ScreenText
 		foreach (Transform child in t) Describe(child, s);
 	}
 
-	// An object that takes a touch and does something with it.
+	// A visible object that takes a touch and does something with it.
 	static bool IsButton(GameObject go)
 	{
 		Collider c = go.GetComponent<Collider>();
-		if (c == null || !c.enabled) return false;
+		if (c == null || !c.enabled || !UICamera.IsVisible(go)) return false;
 		foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
 		{
 			const BindingFlags any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;

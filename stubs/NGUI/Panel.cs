@@ -64,6 +64,14 @@ public class UICamera : MonoBehaviour
 		}
 	}
 
+	// The camera's ray passes through an object whose widget, or else the nearest rect above it, is not visible (final
+	// alpha 0): such an object takes no touch. A host asks this before it sends a touch.
+	public static bool IsVisible(GameObject go)
+	{
+		UIRect r = NGUITools.FindInParents<UIRect>(go);
+		return r == null || r.finalAlpha > 0f;
+	}
+
 	// Sends a touch event to an object as the camera does for the object under the finger: OnClick(), OnPress(bool),
 	// OnSelect(bool), OnDrag(Vector2). A host or a test calls this.
 	public static void Notify(GameObject go, string funcName, object obj)

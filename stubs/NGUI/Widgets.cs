@@ -8,6 +8,16 @@ public abstract class UIRect : MonoBehaviour
 {
 	public abstract float alpha { get; set; }
 	public Transform cachedTransform { get { return transform; } }
+
+	// The alpha it is drawn with: its own times that of the nearest rect above it (a widget's panel, a panel's parent).
+	public float finalAlpha
+	{
+		get
+		{
+			UIRect p = transform.parent != null ? NGUITools.FindInParents<UIRect>(transform.parent.gameObject) : null;
+			return p != null ? alpha * p.finalAlpha : alpha;
+		}
+	}
 }
 
 // A widget is a width x height rectangle centred on its transform.

@@ -86,7 +86,10 @@ public class BattleTests : GameTest
 			game.Do("click ClaimButton", "wait 1", "click RevengeButton");
 			// The attacker played less than three minutes ago: revenge is refused.
 			Shows(game, "is online right now.", 20);
-			game.Do("click CombatLogButton", "wait 2", "click DefenseTab", "wait 2", "click ReplayButton");
+			game.Do("click CombatLogButton", "wait 2", "click DefenseTab", "wait 2");
+			// The claimed award's panel is faded out: its button is off the screen and a second claim pays nothing.
+			Assert.DoesNotContain("button AttackHistoryWin/DefenseGrid/0000/ClaimPanel/ClaimButton", game.Screen());
+			game.Do("click ClaimButton", "click ReplayButton");
 			Shows(game, "window ReplayHud", 60);
 			string replayResult = Shows(game, "window ReplayResultWin", 60);
 			Assert.Contains("ReplayResultWin/AttackerWin/NameLabel", replayResult);
