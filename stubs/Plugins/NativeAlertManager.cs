@@ -1,5 +1,5 @@
-// Stand-in for the native alert wrapper NativeAlertManager: the alert's text goes to the log, and its callback runs
-// only when a host or a test presses the button; DismissDialogue drops it unpressed.
+// Stand-in for the native alert wrapper NativeAlertManager: its alert shows as the dialogs plugin's does
+// (EtceteraAndroid.shownAlert), and its callback runs when that alert's button is pressed; DismissDialogue takes it down unpressed.
 using System;
 
 public class NativeAlertManager
@@ -9,16 +9,24 @@ public class NativeAlertManager
 
 	public static NativeAlertManager Instance { get { return s_instance ?? (s_instance = new NativeAlertManager()); } }
 
+	NativeAlertManager()
+	{
+		EtceteraAndroidManager.alertButtonClickedEvent += button =>
+		{
+			Action a = m_onButton;
+			m_onButton = null;
+			if (a != null) a();
+		};
+	}
+
 	public void ShowNativeAlertWithMsgAndBtn(string title, string message, string button, Action onButton)
 	{
-		UnityEngine.Debug.Log("[alert] " + title + ": " + message + " [" + button + "]");
+		EtceteraAndroid.showAlert(title, message, button);
 		m_onButton = onButton;
 	}
-	public void DismissDialogue() { m_onButton = null; }
-	public void PressButton()
+	public void DismissDialogue()
 	{
-		Action a = m_onButton;
+		if (m_onButton != null) EtceteraAndroid.shownAlert = null;
 		m_onButton = null;
-		if (a != null) a();
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for the social sign-in SDKs (Facebook, Google Play Games, Game Center): nobody is signed in on this machine,
-// so a sign-in fails, unless a test's own call (SignInAs) signs an account in.
+// Stand-in for the social sign-in SDKs (Facebook, Google Play Games, Game Center): a sign-in gives the account that the
+// player's `-signin NETWORK=ID:NAME` argument (once a network) or a test's own call (SignInAs) names, else it fails.
 using System;
 using System.Collections.Generic;
 
@@ -15,7 +15,17 @@ public static class SocialSignIn
 
 	static readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>();
 
-	// A test's own call: the account the next sign-in to that network gives.
+	static SocialSignIn()
+	{
+		string[] args = Environment.GetCommandLineArgs();
+		for (int i = 0; i + 1 < args.Length; i++)
+		{
+			string[] account = args[i + 1].Split(new[] { '=', ':' }, 3);
+			if (args[i] == "-signin" && account.Length == 3) SignInAs(account[0], account[1], account[2]);
+		}
+	}
+
+	// The account the next sign-in to that network gives (a -signin argument's, or a test's own call).
 	public static void SignInAs(string network, string id, string name, params string[] friends)
 	{
 		Account account = new Account { id = id, name = name };

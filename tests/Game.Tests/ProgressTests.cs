@@ -159,10 +159,11 @@ public class ProgressTests : GameTest
 		File.WriteAllText(vars, File.ReadAllText(vars).Replace("\"CAPTCHA_TIMEOUT_SECONDS\" value=\"10800\"", "\"CAPTCHA_TIMEOUT_SECONDS\" value=\"8\""));
 		string before = Environment.GetEnvironmentVariable("GAME_RESOURCES_PATH");
 		Environment.SetEnvironmentVariable("GAME_RESOURCES_PATH", resources);
+		int id;
 		try
 		{
 			string log;
-			using (GameRun game = NewPlayer("d1"))
+			using (GameRun game = NewPlayer(out id, "d1"))
 			{
 				string afk = game.WaitFor(s => s.Contains("AfkInputWin/InputArea"), 60);
 				string code = Regex.Match(afk, "\\[ffc000\\](\\d{6})\\[").Groups[1].Value;
@@ -182,6 +183,15 @@ public class ProgressTests : GameTest
 		finally
 		{
 			Environment.SetEnvironmentVariable("GAME_RESOURCES_PATH", before);
+		}
+		// Idle for 5 s instead of 180: the alert stays until its OK is pressed, which soft-resets the game.
+		using (GameRun idle = Home(id, "d1", new TestHook { IdleTimeout = 5 }))
+		{
+			idle.WaitFor(s => s.Contains("alert \"Are you still there?\" \"You were away too long.\" \"OK\""), 30);
+			idle.Do("click alert", "wait 1");
+			Assert.DoesNotContain("alert \"", idle.Screen());
+			idle.WaitFor(s => Regex.Matches(idle.Log, "Player logged in").Count == 2 && GameRun.AtHome(s), 60);
+			Assert.DoesNotContain("Exception:", idle.Log);
 		}
 	}
 

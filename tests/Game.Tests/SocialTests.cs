@@ -208,17 +208,20 @@ public class SocialTests : GameTest
 	public void ALinkCodeMovesAnAccountToAnotherDevice()
 	{
 		string code;
-		using (GameRun old = NewPlayer(hook: new TestHook { SignIn = "GOOGLEPLAY:g-old:Ann" }))
+		using (GameRun old = Start("old", "-signin", "GOOGLEPLAY=g-old:Ann"))
 		{
+			old.PassTutorial();
 			Name(old, "Ann");
-			old.Do("click SettingsButton", "wait 1", "click LinkDeviceButton", "wait 1", "click NotificationWin/ConfirmButton", "wait 2");
-			old.Do("click ActiveWin/ConfirmButton", "wait 1", "click ActiveWin/DenyButton", "wait 2");
+			old.Do("click SettingsButton", "wait 1", "click GooglePlayButton", "wait 2");
+			old.WaitFor(s => s.Contains("GooglePlayButton/TitleLabel \"Connected\""), 20);
+			old.Do("click LinkDeviceButton", "wait 1", "click ActiveWin/ConfirmButton", "wait 1", "click ActiveWin/DenyButton", "wait 2");
 			string screen = old.WaitFor(s => System.Text.RegularExpressions.Regex.IsMatch(s, "CodeInput/Label \"\\d{6}\""), 20);
 			code = System.Text.RegularExpressions.Regex.Match(screen, "CodeInput/Label \"(\\d{6})\"").Groups[1].Value;
 			NoException(old);
 		}
-		using (GameRun fresh = NewPlayer(hook: new TestHook { SignIn = "GOOGLEPLAY:g-new:Ann" }))
+		using (GameRun fresh = Start("new", "-signin", "GOOGLEPLAY=g-new:Ann"))
 		{
+			fresh.PassTutorial();
 			fresh.Do("click SettingsButton", "wait 1", "click LinkDeviceButton", "wait 1", "click NotificationWin/ConfirmButton", "wait 2");
 			fresh.Do("click ActiveWin/DenyButton", "wait 1", "click ActiveWin/DenyButton", "wait 1");
 			fresh.Do("type CodeInput 000000", "click InputWin/ConfirmButton", "wait 2");
