@@ -28,6 +28,14 @@ public class DebugToolTests : GameTest
 				Assert.Contains("TitleLabel#", menu.Split('\n').First(l => l.EndsWith("\"" + item + "\"")));
 			game.Do("click DebugWin/CloseButton", "wait 1");
 			Assert.DoesNotContain("window DebugWin", game.Screen());
+			Command(game, "ShowDebugWin");
+			game.Do("click Button(Clone)#7", "wait 1");
+			Assert.Contains("window ReplaysWin", game.Screen());
+			game.Do("click ReplaysWin/CloseButton", "wait 1");
+			Command(game, "ShowDebugWin");
+			game.Do("click Button(Clone)#13", "wait 1");
+			Assert.Contains("BonusSlot(Clone)/TitleLabel#3 \"Trade good shipment\"", game.Screen());
+			game.Do("click LeagueBonusWin/CloseButton", "click DebugWin/CloseButton", "wait 1");
 			Command(game, "NoSuchCommand");
 			Assert.Contains("Unknown command: NoSuchCommand", game.Log);
 			Assert.DoesNotContain("Exception:", game.Log);
