@@ -210,15 +210,13 @@ public sealed class GameRun : IDisposable
 	}
 }
 
-// A test's own calls into the game it starts: the store answers paid, a network signs an account in, the idle
-// timeout (GlobalVars.IDLE_TIMEOUT, 180 s) is shorter.
+// A test's own calls into the stand-ins of the game it starts: the store answers paid, a network signs an account in.
 public sealed class TestHook
 {
 	public bool StorePaid;
 	public string SignIn; // NETWORK:id:name[:friendId,friendId…]
-	public int IdleTimeout;
 
-	public override string ToString() { return (StorePaid ? "paid" : "") + "|" + SignIn + "|" + IdleTimeout; }
+	public override string ToString() { return (StorePaid ? "paid" : "") + "|" + SignIn; }
 }
 
 // Run in the player's process before the game starts (a .NET startup hook that only GameRun names): it makes the
@@ -227,9 +225,8 @@ static class StartupHook
 {
 	public static void Initialize()
 	{
-		string[] hook = (Environment.GetEnvironmentVariable("GAME_TEST_HOOK") ?? "||0").Split('|');
+		string[] hook = (Environment.GetEnvironmentVariable("GAME_TEST_HOOK") ?? "|").Split('|');
 		GoogleIAB.answersPaid = hook[0] == "paid";
-		if (hook[2] != "0") GlobalVars.IDLE_TIMEOUT = int.Parse(hook[2]);
 		string[] account = hook[1].Split(':');
 		if (account.Length >= 3)
 			SocialSignIn.SignInAs(account[0], account[1], account[2], account.Length > 3 ? account[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) : new string[0]);

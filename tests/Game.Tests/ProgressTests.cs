@@ -184,10 +184,10 @@ public class ProgressTests : GameTest
 		{
 			Environment.SetEnvironmentVariable("GAME_RESOURCES_PATH", before);
 		}
-		// Idle for 5 s instead of 180: the alert stays until its OK is pressed, which soft-resets the game.
-		using (GameRun idle = Home(id, "d1", new TestHook { IdleTimeout = 5 }))
+		// 180 s without input: the alert stays until its OK is pressed, which soft-resets the game.
+		using (GameRun idle = Home(id, "d1"))
 		{
-			idle.WaitFor(s => s.Contains("alert \"Are you still there?\" \"You were away too long.\" \"OK\""), 30);
+			idle.WaitFor(s => s.Contains("alert \"Are you still there?\" \"You were away too long.\" \"OK\""), 240);
 			idle.Do("click alert", "wait 1");
 			Assert.DoesNotContain("alert \"", idle.Screen());
 			idle.WaitFor(s => Regex.Matches(idle.Log, "Player logged in").Count == 2 && GameRun.AtHome(s), 60);
