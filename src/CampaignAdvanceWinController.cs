@@ -83,6 +83,7 @@ public class CampaignAdvanceWinController : MonoBehaviour
 		GetCampaignMgr().AdvanceToNextCampaign();
 		GetCampaignMgr().LoadCampaign();
 		WinMgr.GetInstance().combatSelectWin.UpdateUI(true);
+		Main.GetInstance().SavePlayerState();
 	}
 
 	public CampaignMgr GetCampaignMgr()

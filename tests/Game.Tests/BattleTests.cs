@@ -139,6 +139,26 @@ public class BattleTests : GameTest
 			game.Do("click DotsWin/3", "wait 1");
 			Shows(game, "DescriptionLabel \"The chief waits in the caves.\"", 20);
 			Assert.Contains("CampaignAttackButton/Label \"Attack\"", game.Screen());
+			game.Do("click CampaignAttackButton");
+			Shows(game, "DefenderWin/NameLabel \"Cave Hill\"", 60);
+			Deploy(game, 2);
+			Shows(game, "BattleResultWin/HomeButton", 300);
+			game.Do("click HomeButton");
+			game.WaitForHome(60);
+			// The army is spent: a soldier more opens the battle window, which offers the campaign's advance.
+			game.Tap("barracks");
+			game.Do("click action_train", "wait 1", "click soldier_slot/soldier");
+			Shows(game, "DisplayTroopsSlot(Clone)/CountLabel \"[x]1\"", 30);
+			game.Do("click TrainTroopsWin/CloseButton", "wait 2");
+			OpenCombatSelect(game);
+			Shows(game, "CampaignAdvanceWin/AdvanceButton", 20);
+			game.Do("click AdvanceButton", "wait 1");
+			Eventually(() => Stored(id, "Campaign").Contains("\"canAdvanceCampaign\":false") && Regex.IsMatch(Stored(id, "Model"), "\"GEMS\":525.*\"g\":5000"), game);
+		}
+		using (GameRun game = Home(id))
+		{
+			OpenCombatSelect(game);
+			Assert.DoesNotContain("AdvanceButton", Shows(game, "AttackSelfButton/CostLabel", 20));
 		}
 	}
 
