@@ -57,6 +57,29 @@ public class DebugToolTests : GameTest
 	}
 
 	[Fact]
+	public void TheTerminalsCampaignSweepsLoadAndSaveEachOfTheFortyEightLevels()
+	{
+		// A sweep takes 17 seconds a level: the two run side by side, each in a game of its own, saving into its working folder.
+		using (GameRun goods = NewPlayer())
+		using (GameRun gold = NewPlayer())
+		{
+			string saves = Path.Combine(gold.Persistent, "Assets", "Resources"), last = Path.Combine(saves, "classicalCampaign_014.txt");
+			Directory.CreateDirectory(Path.Combine(goods.Persistent, "Assets", "Resources"));
+			Directory.CreateDirectory(saves);
+			Command(goods, "SetRandomTradeGood all 7");
+			Command(gold, "SetCampaignResources all GOLD 500");
+			Func<bool> done = () => goods.Log.Contains("Finished setting random trade good") && File.Exists(last) && File.ReadAllText(last).Contains("\"GOLD\":500");
+			for (int i = 0; i < 1200 && !done() && !(goods.Log + gold.Log).Contains("Exception:"); i++) Thread.Sleep(1000);
+			Assert.Equal(48, goods.Log.Split('\n').Count(l => l.Contains("Campaign_0") && l.Contains(" Gets 7 of ")));
+			Assert.Contains("Finished setting random trade good", goods.Log);
+			Assert.Equal(48, Directory.GetFiles(saves).Length);
+			Assert.Contains("\"GOLD\":500", File.ReadAllText(last));
+			Assert.DoesNotContain("Exception:", goods.Log);
+			Assert.DoesNotContain("Exception:", gold.Log);
+		}
+	}
+
+	[Fact]
 	public void TheWorldEditorPlacesTheChosenEntitiesUntilItIsClosedAndTheServerKeepsThem()
 	{
 		using (GameRun game = NewPlayer())
@@ -162,6 +185,14 @@ public class DebugToolTests : GameTest
 			game.Do("type OverrideMapInput village", "click CombatTestWin/AttackButton", "wait 2");
 			Assert.DoesNotContain("window CombatTestWin", game.Screen());
 			Assert.Contains("Need to enter a proper map name or none", game.Log);
+			// With `none` the set army attacks the slot's map.
+			Command(game, "ShowDebugWin");
+			game.Do("click Button(Clone)#5", "wait 1", "type OverrideMapInput none", "click CombatTestWin/AttackButton", "wait 3");
+			string battle = game.Screen();
+			Assert.Contains("BattleWin/DeployTroopsWin/Grid/DeployTroopSlot(Clone)/CountLabel#1", battle);
+			Assert.Contains("DefenderWin/NameLabel \"[LE_E] combattest_", battle);
+			game.Do("click EndBattleButton", "wait 1", "click OKButton");
+			game.WaitForHome(60);
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
 	}
