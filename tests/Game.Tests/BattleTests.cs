@@ -44,6 +44,18 @@ public class BattleTests : GameTest
 		}
 	}
 
+	// A battle against the named defender: troops go down on free ground, the battle runs to its result, then home;
+	// the result window.
+	static string Battle(GameRun game, string defender, int troops, int seconds)
+	{
+		Shows(game, "DefenderWin/NameLabel \"" + defender + "\"", 60);
+		Deploy(game, troops);
+		string result = Shows(game, "BattleResultWin/HomeButton", seconds);
+		game.Do("click HomeButton");
+		game.WaitForHome(60);
+		return result;
+	}
+
 	[Fact]
 	public void APvpAttackIsKeptWithItsReplayAndTheDefenderClaimsAndWatchesIt()
 	{
@@ -128,14 +140,13 @@ public class BattleTests : GameTest
 			game.Do("click AttackButton", "wait 2", "click DotsWin/2", "wait 1");
 			Shows(game, "RewardsLabel \"500[coin] 500[food] \"", 20);
 			game.Do("click CampaignAttackButton");
-			Shows(game, "DefenderWin/NameLabel \"River Ford\"", 60);
-			Deploy(game, 3);
-			Assert.Contains("VictoryLabel \"Total victory\"", Shows(game, "BattleResultWin/HomeButton", 90));
-			game.Do("click HomeButton");
-			game.WaitForHome(60);
+			Assert.Contains("VictoryLabel \"Total victory\"", Battle(game, "River Ford", 3, 90));
 			Assert.DoesNotContain("Exception:", game.Log);
 			Eventually(() => Stored(id, "Campaign").Contains("\"stone_age_2\":{\"GOLD\":0,\"FOOD\":0,\"STARS\":5}"), game);
 		}
+		// The camp refilled since, as a save from an older session holds it.
+		EditStoredObjects(id, "troop_camp", o => Component(o, "EntityController")["troopContainerHelper"] = new JsonArray(
+			new JsonObject { ["type"] = "soldier", ["count"] = "20" }));
 		using (GameRun game = Home(id))
 		{
 			OpenCombatSelect(game);
@@ -143,16 +154,8 @@ public class BattleTests : GameTest
 			Shows(game, "DescriptionLabel \"The chief waits in the caves.\"", 20);
 			Assert.Contains("CampaignAttackButton/Label \"Attack\"", game.Screen());
 			game.Do("click CampaignAttackButton");
-			Shows(game, "DefenderWin/NameLabel \"Cave Hill\"", 60);
-			Deploy(game, 2);
-			Shows(game, "BattleResultWin/HomeButton", 300);
-			game.Do("click HomeButton");
-			game.WaitForHome(60);
-			// The army is spent: a soldier more opens the battle window, which offers the campaign's advance.
-			game.Tap("barracks");
-			game.Do("click action_train", "wait 1", "click soldier_slot/soldier");
-			Shows(game, "DisplayTroopsSlot(Clone)/CountLabel \"[x]1\"", 30);
-			game.Do("click TrainTroopsWin/CloseButton", "wait 2");
+			Battle(game, "Cave Hill", 10, 180);
+			// The battle window now offers the campaign's advance.
 			OpenCombatSelect(game);
 			Shows(game, "CampaignAdvanceWin/AdvanceButton", 20);
 			game.Do("click AdvanceButton", "wait 1");
@@ -175,11 +178,7 @@ public class BattleTests : GameTest
 			game.Do("click AttackButton");
 			Shows(game, "a0_mongol_invasion/FrontWindow/LevelLabel \"Level 1\"", 20);
 			game.Do("click a0_mongol_invasion/FrontWindow/SelectButton");
-			Shows(game, "DefenderWin/NameLabel \"Raiders' Camp\"", 60);
-			Deploy(game, 3);
-			Shows(game, "BattleResultWin/HomeButton", 90);
-			game.Do("click HomeButton");
-			game.WaitForHome(60);
+			Battle(game, "Raiders' Camp", 3, 90);
 			OpenCombatSelect(game);
 			Shows(game, "a0_mongol_invasion/FrontWindow/LevelLabel \"Level 2\"", 20);
 			Assert.DoesNotContain("Exception:", game.Log);
