@@ -44,6 +44,13 @@ public class BattleTests : GameTest
 		}
 	}
 
+	// The troop camp holds twenty soldiers, as a save from an older session holds it.
+	void FillCamp(int id)
+	{
+		EditStoredObjects(id, "troop_camp", o => Component(o, "EntityController")["troopContainerHelper"] = new JsonArray(
+			new JsonObject { ["type"] = "soldier", ["count"] = "20" }));
+	}
+
 	// A battle against the named defender: troops go down on free ground, the battle runs to its result, then home;
 	// the result window.
 	static string Battle(GameRun game, string defender, int troops, int seconds)
@@ -134,24 +141,25 @@ public class BattleTests : GameTest
 	[Fact]
 	public void ACampaignWinIsSavedAndOpensTheNextDot()
 	{
-		int id;
-		using (GameRun game = NewPlayer(out id))
+		int id = CreatePlayer();
+		FillCamp(id);
+		using (GameRun game = Home(id))
 		{
 			game.Do("click AttackButton", "wait 2", "click DotsWin/2", "wait 1");
 			Shows(game, "RewardsLabel \"500[coin] 500[food] \"", 20);
 			game.Do("click CampaignAttackButton");
-			Assert.Contains("VictoryLabel \"Total victory\"", Battle(game, "River Ford", 3, 90));
+			Assert.Contains("DefenderWin/FoodLabel \"500\"", Shows(game, "DefenderWin/GoldLabel \"500\"", 60));
+			Assert.Contains("VictoryLabel \"Total victory\"", Battle(game, "River Ford", 10, 180));
+			Assert.Contains("CurFoodAmount \"3,500\"", Shows(game, "CurGoldAmount \"3,500\"", 20));
 			Assert.DoesNotContain("Exception:", game.Log);
-			Eventually(() => Stored(id, "Campaign").Contains("\"stone_age_2\":{\"GOLD\":0,\"FOOD\":0,\"STARS\":5}"), game);
+			Eventually(() => Stored(id, "Campaign").Contains("\"stone_age_2\":{\"GOLD\":0,\"FOOD\":0,\"STARS\":5}") && Stored(id, "Model").Contains("\"g\":3500,\"f\":3500"), game);
 		}
-		// The camp refilled since, as a save from an older session holds it.
-		EditStoredObjects(id, "troop_camp", o => Component(o, "EntityController")["troopContainerHelper"] = new JsonArray(
-			new JsonObject { ["type"] = "soldier", ["count"] = "20" }));
+		FillCamp(id);
 		using (GameRun game = Home(id))
 		{
 			OpenCombatSelect(game);
 			game.Do("click DotsWin/3", "wait 1");
-			Shows(game, "DescriptionLabel \"The chief waits in the caves.\"", 20);
+			Assert.Contains("RewardsLabel \"1,000[coin] 1,000[food] \"", Shows(game, "DescriptionLabel \"The chief waits in the caves.\"", 20));
 			Assert.Contains("CampaignAttackButton/Label \"Attack\"", game.Screen());
 			game.Do("click CampaignAttackButton");
 			Battle(game, "Cave Hill", 10, 180);
@@ -173,12 +181,15 @@ public class BattleTests : GameTest
 	{
 		int id = CreatePlayer();
 		SetStoredAge(id, 3);
+		FillCamp(id);
 		using (GameRun game = HomeInThirdAge(id))
 		{
 			game.Do("click AttackButton");
 			Shows(game, "a0_mongol_invasion/FrontWindow/LevelLabel \"Level 1\"", 20);
 			game.Do("click a0_mongol_invasion/FrontWindow/SelectButton");
-			Battle(game, "Raiders' Camp", 3, 90);
+			Assert.Contains("DefenderWin/FoodLabel \"300\"", Shows(game, "DefenderWin/GoldLabel \"300\"", 60));
+			Battle(game, "Raiders' Camp", 10, 180);
+			Assert.Contains("CurFoodAmount \"3,300\"", Shows(game, "CurGoldAmount \"3,300\"", 20));
 			OpenCombatSelect(game);
 			Shows(game, "a0_mongol_invasion/FrontWindow/LevelLabel \"Level 2\"", 20);
 			Assert.DoesNotContain("Exception:", game.Log);

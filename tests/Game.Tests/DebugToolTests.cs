@@ -81,7 +81,7 @@ public class DebugToolTests : GameTest
 			Assert.Equal(48, goods.Log.Split('\n').Count(l => l.Contains("Campaign_0") && l.Contains(" Gets 7 of ")));
 			Assert.Contains("Finished setting random trade good", goods.Log);
 			Assert.Equal(48, Directory.GetFiles(saves).Length);
-			Assert.Contains("\"GOLD\":500", File.ReadAllText(last));
+			Assert.All(Directory.GetFiles(saves), f => Assert.Contains("\"GOLD\":500", File.ReadAllText(f)));
 			Assert.DoesNotContain("Exception:", goods.Log);
 			Assert.DoesNotContain("Exception:", gold.Log);
 		}
