@@ -44,13 +44,6 @@ public class BattleTests : GameTest
 		}
 	}
 
-	// The troop camp holds twenty soldiers, as a save from an older session holds it.
-	void FillCamp(int id)
-	{
-		EditStoredObjects(id, "troop_camp", o => Component(o, "EntityController")["troopContainerHelper"] = new JsonArray(
-			new JsonObject { ["type"] = "soldier", ["count"] = "20" }));
-	}
-
 	// A battle against the named defender: troops go down on free ground, the battle runs to its result, then home;
 	// the result window.
 	static string Battle(GameRun game, string defender, int troops, int seconds)
@@ -142,7 +135,7 @@ public class BattleTests : GameTest
 	public void ACampaignWinIsSavedAndOpensTheNextDot()
 	{
 		int id = CreatePlayer();
-		FillCamp(id);
+		FillCamp(id, "soldier");
 		using (GameRun game = Home(id))
 		{
 			game.Do("click AttackButton", "wait 2", "click DotsWin/2", "wait 1");
@@ -154,7 +147,7 @@ public class BattleTests : GameTest
 			Assert.DoesNotContain("Exception:", game.Log);
 			Eventually(() => Stored(id, "Campaign").Contains("\"stone_age_2\":{\"GOLD\":0,\"FOOD\":0,\"STARS\":5}") && Stored(id, "Model").Contains("\"g\":3500,\"f\":3500"), game);
 		}
-		FillCamp(id);
+		FillCamp(id, "soldier");
 		using (GameRun game = Home(id))
 		{
 			OpenCombatSelect(game);
@@ -181,7 +174,7 @@ public class BattleTests : GameTest
 	{
 		int id = CreatePlayer();
 		SetStoredAge(id, 3);
-		FillCamp(id);
+		FillCamp(id, "soldier");
 		using (GameRun game = HomeInThirdAge(id))
 		{
 			game.Do("click AttackButton");

@@ -358,6 +358,13 @@ public abstract class GameTest : IDisposable
 		return entity["components"].AsArray().Single(c => (string)c["componentType"] == component)["data"];
 	}
 
+	// The troop camp holds twenty of each troop type named, as a save from an older session holds it.
+	protected void FillCamp(int id, params string[] types)
+	{
+		EditStoredObjects(id, "troop_camp", o => Component(o, "EntityController")["troopContainerHelper"] = new JsonArray(
+			types.Select(type => (JsonNode)new JsonObject { ["type"] = type, ["count"] = "20" }).ToArray()));
+	}
+
 	// The player's town as an age-up leaves it: the age and the town hall's level.
 	protected void SetStoredAge(int id, int age)
 	{

@@ -255,8 +255,7 @@ public class ProgressTests : GameTest
 		SetStoredAge(attacker, 3);
 		// A first PvP win and a full camp, as a save from an older session holds them.
 		EditStored(attacker, "Model", m => m["lifetimeQuestStats"]["multiplayer_victory"] = 1);
-		EditStoredObjects(attacker, "troop_camp", o => Component(o, "EntityController")["troopContainerHelper"] = new JsonArray(
-			new JsonObject { ["type"] = "soldier", ["count"] = "20" }, new JsonObject { ["type"] = "archer", ["count"] = "20" }));
+		FillCamp(attacker, "soldier", "archer");
 		using (GameRun game = HomeInThirdAge(attacker))
 		{
 			game.Do("click AttackButton", "wait 2");
@@ -276,7 +275,8 @@ public class ProgressTests : GameTest
 			Assert.DoesNotContain("alert \"", game.Screen());
 			Assert.Contains("Application.OpenURL: market://details?id=com.example.strategy", game.Log);
 			Assert.DoesNotContain("Exception:", game.Log);
+			// The prompt's stat reaches the server with the game's next save, while it runs.
+			Assert.Contains("\"multiplayer_victory\":2", WaitForStored(attacker, "Model", m => m.Contains("\"STAT_GAME_RATING_PROMPT\":1")));
 		}
-		Assert.Contains("\"multiplayer_victory\":2", WaitForStored(attacker, "Model", m => m.Contains("\"STAT_GAME_RATING_PROMPT\":1")));
 	}
 }
