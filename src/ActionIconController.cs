@@ -133,13 +133,14 @@ public class ActionIconController : MonoBehaviour
 		
 		if(m_data.icon != null && m_data.icon != string.Empty)
 		{
+			icon.gameObject.SetActive(true);
 			icon.SetUISpriteNameUsingXmlId(m_data.icon);
 			
 			WinMgr.MakePixelPerfectTimesPercent(icon,1.0f);
 		}
 		else
 		{
-			// With no icon name the icon object is turned off. Nothing here turns it back on when
+			// With no icon name the icon object is turned off. It is turned back on when
 			// a later icon is set.
 			icon.gameObject.SetActive(false);
 		}
