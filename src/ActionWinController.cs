@@ -144,9 +144,9 @@ public class ActionWinController : MonoBehaviour
     }
 
     /// <summary>
-    /// Returns every active icon to the pool and builds the new set a frame later. An icon that is
-    /// already inactive is only renamed, because it may already be in the queue and enqueuing it
-    /// twice would hand the same object out twice.
+    /// Returns every icon not already queued to the pool and builds the new set a frame later. An
+    /// icon that is already in the queue is only renamed, because enqueuing it twice would hand the
+    /// same object out twice.
     /// </summary>
     public void UpdateUI(List<ActionIconData> iconData)
     {
@@ -154,7 +154,7 @@ public class ActionWinController : MonoBehaviour
         
         foreach(ActionIcon child in m_currentChildren)
         {
-            if (child.gameObject.activeSelf)
+            if (!m_pool.Contains(child))
             {
                 AddObjectToPool(child);
             }
