@@ -367,13 +367,9 @@ public class AllianceCreateController : MonoBehaviour
             StartPendingRequest();
         }
 
-        // Gold is taken and saved locally before the request is sent, and it is not refunded in
-        // the failure branches.
-        if (Main.GetInstance().pm.GetAllianceRank() != AllianceRank.LEADER)
-        {
-            Main.GetInstance().pm.SimSubtract(TagEnum.GOLD, GlobalVars.CreateAllianceCost);
-            Main.GetInstance().SavePlayerState();
-        }
+        // Only a non-leader pays. Gold is taken and saved locally once the server confirms the new
+        // clan.
+        bool paysCost = Main.GetInstance().pm.GetAllianceRank() != AllianceRank.LEADER;
         Clan2 alliance = new Clan2();
 
         string name = nameLabel.text;
@@ -464,6 +460,11 @@ public class AllianceCreateController : MonoBehaviour
                     Main.GetInstance().pm.SetAllianceNameAndCrest(alliance.clanName, alliance.crest);
                     Main.GetInstance().pm.Alliance = alliance;
                     Main.GetInstance().pm.SetAllianceRank(AllianceRank.LEADER);
+                    if (paysCost)
+                    {
+                        Main.GetInstance().pm.SimSubtract(TagEnum.GOLD, GlobalVars.CreateAllianceCost);
+                        Main.GetInstance().SavePlayerState();
+                    }
 
                     //Update UI and do analytics accordingly
                     WinMgr.GetInstance().AllianceWin.UpdateUI();
