@@ -55,7 +55,8 @@ public class AllianceViewController : MonoBehaviour
 	private double m_lastPendingRequest;
 	private bool m_showingLoadAnimation = false;
 	/// <summary>
-	/// Set before the suggestion request and cleared only after every suggestion slot is built.
+	/// Set before the suggestion request and cleared once the reply is handled and every suggestion
+	/// slot is built.
 	/// While it is true, the window skips UpdateUI and only shows the loading animation.
 	/// </summary>
 	private bool m_viewRefreshing = false;
@@ -133,8 +134,8 @@ public class AllianceViewController : MonoBehaviour
 	}
 
 	/// <summary>
-	/// When clans is null, m_viewRefreshing stays true and the animation stays up. Every later
-	/// RefreshAllianceView then only shows the animation and never reloads.
+	/// When clans is null, no slots are built, but m_viewRefreshing is still cleared and the
+	/// animation hidden.
 	/// </summary>
 	private System.Collections.IEnumerator _OnGetAllianceListComplete(List<Clan2> clans)
 	{
@@ -156,10 +157,10 @@ public class AllianceViewController : MonoBehaviour
 			suggestedAlliancesSlotContainer.SetActive(true);
 			suggestedAlliancesSlotContainer.GetComponent<UIGrid>().Reposition();
 			suggestedAlliancesSlotContainer.GetComponent<UIScrollView>().ResetPosition();
-			
-			HideLoadingAnimation();
-			m_viewRefreshing = false;
 		}
+		
+		HideLoadingAnimation();
+		m_viewRefreshing = false;
 	}
 
 	/// <summary>
@@ -415,24 +416,25 @@ public class AllianceViewController : MonoBehaviour
 				// The clan is captured now because currentClan can be replaced by another
 				// GetAllianceMembers reply before the join callback runs.
 				Clan2 clanToJoin = currentClan;
-				Main.GetInstance().pm.JoinAlliance(currentClanId, string.Empty, delegate(bool success)
+				int clanIdToJoin = currentClanId;
+				Main.GetInstance().pm.JoinAlliance(clanIdToJoin, string.Empty, delegate(bool success)
 				{
 					if (success)
 					{
 						Main.GetInstance().pm.Alliance = clanToJoin;
 
-						Main.GetInstance().pm.SetClanId2(currentClanId);
+						Main.GetInstance().pm.SetClanId2(clanIdToJoin);
 						Main.GetInstance().pm.SetAllianceNameAndCrest(clanToJoin.clanName, clanToJoin.crest);
 
                         // Fire Game Event
-                        Analytics.GetEvent<AllianceUserEvent>().Join(currentClanId);
+                        Analytics.GetEvent<AllianceUserEvent>().Join(clanIdToJoin);
                         
 						QuestMgr.AddLifetimeStat(TagEnum.alliances_joined, 1);
 						WinMgr.GetInstance().AllianceWin.SetBackButtonInactive();
 						WinMgr.GetInstance().AllianceWin.UpdateUI();
-						// Shows the newly joined alliance. It needs currentClanId to still hold
-						// the joined id when the callback runs.
-						WinMgr.GetInstance().AllianceWin.RefreshAllianceView(currentClanId, true);
+						// Shows the newly joined alliance, using the id captured when the join
+						// was sent.
+						WinMgr.GetInstance().AllianceWin.RefreshAllianceView(clanIdToJoin, true);
 
                         // Fire DM Alliance join
                         Adjust.trackEvent("joinedAlliance");
