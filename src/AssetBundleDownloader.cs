@@ -209,6 +209,7 @@ public static class AssetBundleDownloader
         }
 
         DBG.Log("Updating bundles...");
+        Status = State.Communicating;
 
         // With no root folder or no index, everything is wiped and downloaded again. Otherwise the
         // existing files are reconciled against the index.
@@ -273,10 +274,9 @@ public static class AssetBundleDownloader
             catch (Exception exception)
             {
                 DBG.Log("Unable to delete " + LOCAL_ASSET_BUNDLE_WITH_DEVICE_COMPRESSION_PATH + "\n\n" + exception, DBG.LogSeverity.ERROR);
-                // If the delete fails, onFailure is reported but the run continues into the
-                // download as well, so the caller can get a failure and then a success or a second
-                // failure.
+                // If the delete fails, onFailure is reported and the run stops there.
                 onFailure(Error.FAILED_TO_NUKE_ASSET_BUNDLES, exception);
+                return;
             }
         }
         // The cache records are reloaded after the wipe so they no longer point to deleted files.
@@ -295,7 +295,15 @@ public static class AssetBundleDownloader
                 {
                     // The index file is fetched from S3 rather than the CDN default when it is
                     // missing.
-                    Exception exception = DownloadIndexFile(CALLALIOTransferUtility.Server.S3);
+                    Exception exception;
+                    try
+                    {
+                        exception = DownloadIndexFile(CALLALIOTransferUtility.Server.S3);
+                    }
+                    catch (Exception downloadException)
+                    {
+                        exception = downloadException;
+                    }
                     if (exception != null)
                     {
                         onFailure(Error.FAILED_TO_DOWNLOAD_REMOTE_XML, exception);
