@@ -18,8 +18,13 @@ public static class AssetBundleLoader
     public static T Load<T>(string resource) where T : UnityEngine.Object
     {
         AssetBundleModel assetBundleModel;
+        bool mapped;
+        lock (s_fullPaths)
+        {
+            mapped = s_assetBundles.TryGetValue(resource, out assetBundleModel);
+        }
         // A mapped bundle that is not downloaded falls through to the starter copy, if one exists.
-        if (s_assetBundles.TryGetValue(resource, out assetBundleModel) && assetBundleModel.IsDownloaded)
+        if (mapped && assetBundleModel.IsDownloaded)
         {
             return LoadResource<T>(assetBundleModel, resource);
         }
@@ -113,7 +118,10 @@ public static class AssetBundleLoader
 
     public static IEnumerable<AssetBundleModel> GetMappedBundles()
     {
-        return s_assetBundles.Values;
+        lock (s_fullPaths)
+        {
+            return new List<AssetBundleModel>(s_assetBundles.Values);
+        }
     }
 
     public static void MapAssetBundleModels(List<AssetBundleModel> assetBundleModels)
@@ -134,8 +142,8 @@ public static class AssetBundleLoader
 
     private static void MapAssetBundleModel(AssetBundleModel assetBundle)
     {
-        // s_assetBundles is also written under this lock, but Load and GetMappedBundles read it
-        // without one while mapping runs on the worker thread.
+        // s_assetBundles is also written under this lock, and Load and GetMappedBundles read it
+        // under the same lock while mapping runs on the worker thread.
         lock (s_fullPaths)
         {
             foreach (string assetPath in assetBundle.Assets)
