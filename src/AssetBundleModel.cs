@@ -48,7 +48,7 @@ public class AssetBundleModel : IComparable<AssetBundleModel>, IComparer<AssetBu
 
         // The remote path always uses '/', while the local path uses the platform separator. The
         // Path value from the XML can hold either.
-        RemotePath = (AssetBundleDownloader.REMOTE_ASSET_BUNDLE_WITH_QUALITY_PATH + Path).Replace(System.IO.Path.DirectorySeparatorChar, '/');
+        RemotePath = (AssetBundleDownloader.REMOTE_ASSET_BUNDLE_WITH_QUALITY_PATH + Path).Replace('\\', '/');
         LocalPath = AssetBundleDownloader.LOCAL_ASSET_BUNDLE_WITH_QUALITY_PATH + Path.Replace('/', System.IO.Path.DirectorySeparatorChar);
         // The checks run in order, so a name containing both "Buildings/" and "Units/" is classed
         // as a Building.
@@ -163,10 +163,9 @@ public class AssetBundleModel : IComparable<AssetBundleModel>, IComparer<AssetBu
         {
             if (right.type == ContentType.Unit || right.type == ContentType.Building)
             {
-                // This reads the level of the comparer instance, not of left or right. Through
-                // CompareTo that instance is left, so bundles with level 0 fall back to ordering
-                // by type.
-                if (level != 0)
+                // Levels are compared when either side has one; two bundles with level 0 fall
+                // back to ordering by type.
+                if (left.level != 0 || right.level != 0)
                 {
                     return left.level.CompareTo(right.level);
                 }
