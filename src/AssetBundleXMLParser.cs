@@ -46,8 +46,16 @@ public static class AssetBundleXMLParser
 
         foreach (XmlNode node in asset_bundle_nodes)
         {
-            AssetBundleModel asset_bundle = new AssetBundleModel(node);
-            assetBundleModels.Add(asset_bundle);
+            try
+            {
+                AssetBundleModel asset_bundle = new AssetBundleModel(node);
+                assetBundleModels.Add(asset_bundle);
+            }
+            catch (Exception e)
+            {
+                DBG.Log(e.ToString(), DBG.LogSeverity.SEVERE);
+                return e;
+            }
         }
 
         return null;
