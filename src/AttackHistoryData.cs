@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using JsonFx.Json;
 
 /// <summary>
@@ -74,7 +75,7 @@ public class AttackHistoryData
         saveObject["attackerMessage"] = attackerMessage;
         // Several numeric fields are saved as strings. LoadObject2 parses the matching keys with
         // int.Parse and double.Parse, so the two formats must stay in step.
-        saveObject["attackTime"] = attackTime.ToString();
+        saveObject["attackTime"] = attackTime.ToString(CultureInfo.InvariantCulture);
         saveObject["goldStolen"] = goldStolen.ToString();
         saveObject["foodStolen"] = foodStolen.ToString();
         saveObject["troopsDestroyed"] = troopsDestroyed.ToString();
@@ -149,9 +150,9 @@ public class AttackHistoryData
             attackee.id = (int)extraInfoDoc["attackeeId"];
             attackee.name = (string)extraInfoDoc["attackeeName"];
             attackerMessage = (string)extraInfoDoc["attackerMessage"];
-            // attackTime is stored as a string, so a locale that uses a different decimal
-            // separator can change the result of double.Parse.
-            attackTime = double.Parse((string)extraInfoDoc["attackTime"]);
+            // attackTime is stored as a string with a dot decimal separator, so it is parsed
+            // with the invariant culture regardless of the device locale.
+            attackTime = double.Parse((string)extraInfoDoc["attackTime"], CultureInfo.InvariantCulture);
             foodStolen = int.Parse((string)extraInfoDoc["foodStolen"]);
             goldStolen = int.Parse((string)extraInfoDoc["goldStolen"]);
 
