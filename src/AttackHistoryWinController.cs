@@ -229,7 +229,7 @@ public class AttackHistoryWinController : MonoBehaviour
         
         // A second click during a load only resets scrolling; the pending server reply fills the
         // list.
-        if(isDefenseLogLoading)
+        if(isDefenseLogLoading && defenseTabBack.gameObject.activeSelf)
         {
             return;        
         }
@@ -304,7 +304,7 @@ public class AttackHistoryWinController : MonoBehaviour
         HideLoadingAnimation();
         defenseGrid.GetComponent<UIScrollView>().ResetPosition();
                 
-        if (isAttackLogLoading)
+        if (isAttackLogLoading && attackTabBack.gameObject.activeSelf)
         {
             return;
         }
