@@ -55,8 +55,8 @@ public class AudioStreamConfig
             volume = Util.XmlFloat(xml, "volume", 1f),
             fadeInTime = Util.XmlFloat(xml, "fadeIn"),
             fadeOutTime = Util.XmlFloat(xml, "fadeOut"),
-            fadeInCurve = (AudioCurve)Enum.Parse(typeof(AudioCurve), xml.Attributes["fadeInCurve"].Value, true),
-            fadeOutCurve = (AudioCurve)Enum.Parse(typeof(AudioCurve), xml.Attributes["fadeOutCurve"].Value, true),
+            fadeInCurve = xml.Attributes["fadeInCurve"] == null ? AudioCurve.None : (AudioCurve)Enum.Parse(typeof(AudioCurve), xml.Attributes["fadeInCurve"].Value, true),
+            fadeOutCurve = xml.Attributes["fadeOutCurve"] == null ? AudioCurve.None : (AudioCurve)Enum.Parse(typeof(AudioCurve), xml.Attributes["fadeOutCurve"].Value, true),
             loop = Util.XmlBool(xml, "loop")
         };
     }
