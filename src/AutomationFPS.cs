@@ -56,9 +56,13 @@ public class AutomationFPS : MonoBehaviour {
 	}
 
 	void Update(){
-		// Nothing is recorded or checked until the replay attack starts, so the watchdog cannot
-		// fire while loading.
+		// Nothing is recorded until the replay attack starts; only the watchdog is checked while
+		// loading.
 		if(GlobalVars.isLoadingPlayer || !m_replay.HasAttackStarted()) {
+			if((DateTime.Now - m_startTime).TotalMilliseconds > TIMEOUTMS){
+				AutomationMaster.LogLine("Timedout perf automation", DBG.LogSeverity.INFO);
+				Application.Quit ();
+			}
 			return;
 		}
 
@@ -73,7 +77,6 @@ public class AutomationFPS : MonoBehaviour {
 			if(deltaChange > 1f/(Application.targetFrameRate*2)){
 				m_droppedFrames++;
 			}
-			m_fpsDelta+= Time.deltaTime - 1f/Application.targetFrameRate;
 			m_totalFrames++;
 		}
 		//overall test watchdog
