@@ -88,7 +88,7 @@ public abstract class AutomationStateMachine : MonoBehaviour
 	public AutomationStateMachine()
 	{
 		m_states = new Dictionary<int, System.Delegate>();
-		m_lastFrame = Time.frameCount;
+		m_lastFrame = int.MinValue;
 	}
 
 	public void AddState(int state, System.Delegate func)
@@ -160,6 +160,10 @@ public abstract class AutomationStateMachine : MonoBehaviour
 		StateExecuteResult result = new StateExecuteResult();
 
 		int currentFrame = Time.frameCount;
+		if (m_lastFrame == int.MinValue)
+		{
+			m_lastFrame = currentFrame - 1;
+		}
 		// A step runs only when more than m_inputFrameSkips frames have passed since the last run;
 		// with skips 0 it runs every frame.
 		if (Time.frameCount > (m_inputFrameSkips + m_lastFrame))
