@@ -2292,9 +2292,9 @@ public class BattleMgr
 			string player_hash = (string)blob["c"];
 			int player_checksum = (int)blob["d"];
 
-			// The load is refused only when both the entity and the player hash fail, and only in
+			// The load is refused when either the entity or the player hash fails, and only in
 			// ship builds.
-			if (Util.CheckHashForFile(entity_blob.ToString(), entity_hash, entity_checksum) == false && Util.CheckHashForFile(player_blob.ToString(), player_hash, player_checksum) == false && GlobalVars.isShipBuild) // ship build
+			if ((Util.CheckHashForFile(entity_blob.ToString(), entity_hash, entity_checksum) == false || Util.CheckHashForFile(player_blob.ToString(), player_hash, player_checksum) == false) && GlobalVars.isShipBuild) // ship build
 			{
 				WinMgr.GetInstance().FinishLoadingBarStep("battle_load_file");
 				Main.GetInstance().GoHomeFromBattle();
@@ -2428,6 +2428,8 @@ public class BattleMgr
 			if (modelData == null)
 			{
 				DBG.Log("Empty player blob data", DBG.LogSeverity.SEVERE);
+				WinMgr.GetInstance().FinishLoadingBarStep("battle_load_blob");
+				Main.GetInstance().GoHomeFromBattle();
 				return;
 			}
 
