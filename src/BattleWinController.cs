@@ -253,7 +253,7 @@ public class BattleWinController : MonoBehaviour
 				if (Main.GetInstance ().psm.rating < GlobalVars.PLAYER_STARTING_TROPHIES) {
 					defeatDelta = 0;
 				}
-				if (Main.GetInstance ().psm.rating - defeatDelta < GlobalVars.PLAYER_STARTING_TROPHIES) {
+				else if (Main.GetInstance ().psm.rating - defeatDelta < GlobalVars.PLAYER_STARTING_TROPHIES) {
 					defeatDelta = (int)Main.GetInstance ().psm.rating - GlobalVars.PLAYER_STARTING_TROPHIES;
 				}
 				defeatValueLabel.text = UIMarkup.errorColor + "-" + defeatDelta.ToString ();
