@@ -17,6 +17,7 @@ public class CameraShake : MonoBehaviour
 
     public void Shake()
     {
+        this.transform.position = this.transform.position - this.m_lastShakeOffset;
         m_lastShakeOffset = new Vector3(0, 0, 0);
         Shake(DEFAULT_SHAKE_INTENSITY, DEFAULT_SHAKE_DECAY);
     }
@@ -37,5 +38,10 @@ public class CameraShake : MonoBehaviour
             this.m_lastShakeOffset = shakeOffset;
             intensity -= decay * Time.deltaTime;
         }          
+        else if (this.m_lastShakeOffset != Vector3.zero)
+        {
+            this.transform.position = this.transform.position - this.m_lastShakeOffset;
+            this.m_lastShakeOffset = Vector3.zero;
+        }
     }
 }
