@@ -28,6 +28,7 @@ public class CampaignWinController : MonoBehaviour
 
   List< CampaignDotController > m_campaignDotControllers;
   CampaignMgr m_campaignMgr;
+  bool m_buttonHandlersAdded;
 
   public void Init( CampaignMgr campaignMgr, GameObject campaignDotPrefab )
   {
@@ -42,6 +43,7 @@ public class CampaignWinController : MonoBehaviour
     }
     // The gameObject check drops clicks that arrive while the window is hidden; the closure reads
     // selectedDotController on each click, so it always acts on the dot selected at that moment.
+    if ( !m_buttonHandlersAdded )
     attackHandler.OnClickEventCallback += () =>
       {
         if ( !this.gameObject.activeInHierarchy )
@@ -68,6 +70,7 @@ public class CampaignWinController : MonoBehaviour
       // null if the name does not resolve to InputHandler.
       winHandler = winButton.AddComponent( "InputHandler" ) as InputHandler;
     }
+    if ( !m_buttonHandlersAdded )
     winHandler.OnClickEventCallback += () =>
       {
         if ( !this.gameObject.activeInHierarchy )
@@ -77,13 +80,13 @@ public class CampaignWinController : MonoBehaviour
 
         DBG.AddEventHistory( "campaign_win_win_click" );
 
-        // This uses the campaignMgr parameter captured by the closure, not m_campaignMgr; both
-        // refer to the same object after Init.
-        campaignMgr.Conquer( selectedDotController.GetDot() );
+        // This uses m_campaignMgr, so it acts on the manager passed to the latest Init.
+        m_campaignMgr.Conquer( selectedDotController.GetDot() );
 
         UpdateUI();
       };
 
+    m_buttonHandlersAdded = true;
     m_campaignDotControllers = new List<CampaignDotController>();
 
     bool firstDot = true;
