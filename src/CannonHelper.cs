@@ -295,6 +295,7 @@ public class CannonHelper
         // Impact point is captured at fire time; splash centres there even if the target moves
         // while the projectile flies.
         Vector3 shotPosition = m_currentTarget.isobody.position;
+        EntityController shotTarget = m_currentTarget;
         Vector3 fireSource = m_isoBody.position;
         if(source != Vector3.zero)
         {
@@ -308,7 +309,7 @@ public class CannonHelper
         Projectile.Fire(GetProjectile(), fireSource, m_currentTarget, () => 
         {
             // on hit
-            if (m_currentTarget != null) 
+            if (shotTarget != null) 
             {
                 float damageCalc = GetDamage();
                 var splashRadius = m_stats.Get(TagEnum.SPLASH_RADIUS);
@@ -351,10 +352,10 @@ public class CannonHelper
                 }
                 else    // no splash, just single target
                 {
-                    float clampedHealth = m_currentTarget.GetClampedHealth();
-                    m_currentTarget.UpdateHealth(-damageCalc);
-                    m_damageDealt += clampedHealth - m_currentTarget.GetClampedHealth();
-                    Util.ShowDamageAnimation(ec, m_currentTarget);
+                    float clampedHealth = shotTarget.GetClampedHealth();
+                    shotTarget.UpdateHealth(-damageCalc);
+                    m_damageDealt += clampedHealth - shotTarget.GetClampedHealth();
+                    Util.ShowDamageAnimation(ec, shotTarget);
                 }
             }
 
