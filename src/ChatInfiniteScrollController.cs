@@ -138,6 +138,11 @@ public class ChatInfiniteScrollController : MonoBehaviour
 			DeactivateChildren(removeFromBottom, 1);
 			ActivateChild(newMessage);
 		}
+		else
+		{
+			m_messagesTopIndex++;
+			m_messagesBottomIndex++;
+		}
 		
 		table.Reposition(true);
 		
@@ -190,7 +195,8 @@ public class ChatInfiniteScrollController : MonoBehaviour
 		// Deactivate all children.
 		for(int i = table.transform.childCount - 1; i > 0; i--)
 		{
-			DeactivateChild(table.transform.GetChild(i));
+			if(table.transform.GetChild(i).gameObject.activeSelf)
+				DeactivateChild(table.transform.GetChild(i));
 		}
 
 		// Reset buffer indicies.
@@ -246,6 +252,11 @@ public class ChatInfiniteScrollController : MonoBehaviour
 						int bufferIncrement = 1;
 						ActivateChildren(m_messagesBottomIndex+1, bufferIncrement);
 					}
+				}
+				else if(i < m_messagesTopIndex)
+				{
+					m_messagesTopIndex--;
+					m_messagesBottomIndex--;
 				}
 				m_messages.RemoveAt(i);
 			}
