@@ -11,6 +11,7 @@ public class ClanInfoWinController : MonoBehaviour
 	private UIGrid m_grid;
 
 	private List<ClanInfoSlotController> m_slots;
+	private int m_requestId;
 
 	public void Init()
 	{
@@ -27,11 +28,12 @@ public class ClanInfoWinController : MonoBehaviour
 		// The old slots are cleared first, so rows from an earlier opening are not shown twice.
 		Reset();
 
-		// The reply arrives later. If the window is disabled before then, rows are still added to
-		// the grid after Reset has run.
+		// The reply arrives later. A reply that belongs to an earlier opening of the window is
+		// ignored.
+		int requestId = ++m_requestId;
 		Main.GetInstance().GetServer().GetAllianceMembers(Main.GetInstance().pm.GetClanId2(), (alliance) =>
 		{
-			if (alliance == null || alliance.members == null)
+			if (requestId != m_requestId || alliance == null || alliance.members == null)
 			{
 				return;
 			}
