@@ -69,6 +69,14 @@ public class ColorTweenHelper
                 color.a = m_alpha/100f;
                 label.color = color;
             }
+            else if (m_obj is tk2dSprite)
+            {
+                tk2dSprite sprite = (m_obj as tk2dSprite);
+                Color color = this.m_originalColor;
+
+                color.a = m_alpha/100f;
+                sprite.color = color;
+            }
         }
     }
 
@@ -218,18 +226,12 @@ public class ColorTweenHelper
             if (m_obj is UILabel)
             {
                 UILabel label = (m_obj as UILabel);
-                m_red = value;
-                m_green = m_blue = (100f - m_red)/2f;
+                m_bright = value;
 
-                float max = Mathf.Max(m_red, m_green);
+                HSBColor colorH = HSBColor.FromColor(this.m_originalColor);
+                colorH.b = m_bright / 100.0f;
 
-                Color color = this.m_originalColor;
-
-                color.r *= m_red / max;
-                color.g *= m_green / max;
-                color.b *= m_blue / max;
-
-                label.color = color;
+                label.color = HSBColor.ToColor(colorH);
             }
             else if (m_obj is tk2dSprite)
             {
