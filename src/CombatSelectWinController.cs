@@ -224,9 +224,9 @@ public class CombatSelectWinController : MonoBehaviour
 			Main.GetInstance().pm.StoreAttackBlessings();
 		}
 		GlobalVars.noOpponentFound = false;
-		// A fresh search (flag not yet set) drops the exclusions and leftovers of the previous
-		// one; a repeat search keeps them so the same opponent is not offered twice.
-		if (!GlobalVars.inFindingNextMatch)
+		// A fresh search (a button press, or flag not yet set) drops the exclusions and leftovers
+		// of the previous one; a repeat search keeps them so the same opponent is not offered twice.
+		if (first || !GlobalVars.inFindingNextMatch)
 		{
 			m_excludedPlayers.Clear();
 			m_possibleMatches.Clear();
