@@ -158,8 +158,8 @@ public class SpellFactoryHelper
 
         object[] spellBucketsObj = jsonComp["m_spellBuckets"] as object[];
         SpellBucket.LoadObject(m_spellBuckets, spellBucketsObj);
-        // This parses with the current culture, while saving uses the invariant one.
-        m_lastProcessedTimestamp = Double.Parse((string)jsonComp["m_lastProcessedTimestamp"]);
+        // This parses with the invariant culture, matching the one used when saving.
+        m_lastProcessedTimestamp = Double.Parse((string)jsonComp["m_lastProcessedTimestamp"], CultureInfo.InvariantCulture);
     }
 
     public void FixedUpdate()
