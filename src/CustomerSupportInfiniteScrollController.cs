@@ -97,7 +97,7 @@ public class CustomerSupportInfiniteScrollController : MonoBehaviour
 			GameObject slot = NGUITools.AddChild(FAQContainer, FAQSlot) as GameObject;
 			CustomerSupportSlotController scrollSlot = slot.GetComponent<CustomerSupportSlotController>();
 			
-			if(i < listSize)
+			if(i < m_questions.Count)
 			{	// Initialize slot values for FAQ
 				scrollSlot.Init(i, m_questions[i], m_answers[i]);
 				NGUITools.SetActive(slot, true);
