@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Cyletix.Chat.Private;
 using Cyletix.MXQ;
 using UnityEngine;
@@ -101,9 +102,9 @@ namespace Cyletix.Chat {
 			/// are written as they are.
 			/// </summary>
 			public override String ToString() {
-				// The time is written with double.ToString, so its format follows the current
-				// culture.
-				return "message=" + FormEncode(_message) + "&messageType=" + _messageType + "&time=" + _time + "&userId=" + _userId + "&username=" + FormEncode(_username) + "&language=" + FormEncode(_language) + "&channelId=" + FormEncode(_channelId);
+				// The time is written with the invariant culture, so its format does not depend on
+				// the device.
+				return "message=" + FormEncode(_message) + "&messageType=" + _messageType + "&time=" + _time.ToString(CultureInfo.InvariantCulture) + "&userId=" + _userId + "&username=" + FormEncode(_username) + "&language=" + FormEncode(_language) + "&channelId=" + FormEncode(_channelId);
 			}
 		}
 		/// <summary>
@@ -431,7 +432,7 @@ namespace Cyletix.Chat {
 
             // Unlike Message.ToString, the channel id is sent unescaped and the capacity and
             // entity are added.
-            return "message=" + FormEncode(theMessage) + "&messageType=" + m.type + "&time=" + m.time + "&userId=" + m.messangerId + "&username=" + FormEncode(theUsername) + "&language=" + FormEncode(m.language) + "&channelId=" + m.roomId + "&capacity=" + theCapacity + "&entity=" + theEntity;
+            return "message=" + FormEncode(theMessage) + "&messageType=" + m.type + "&time=" + m.time.ToString(CultureInfo.InvariantCulture) + "&userId=" + m.messangerId + "&username=" + FormEncode(theUsername) + "&language=" + FormEncode(m.language) + "&channelId=" + m.roomId + "&capacity=" + theCapacity + "&entity=" + theEntity;
         }
         private static string FormEncode(string value)
         {
