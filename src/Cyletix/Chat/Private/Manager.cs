@@ -74,6 +74,11 @@ namespace Cyletix.Chat.Private
 			}
 		}
 		
+		private static string Esc(string value)
+		{
+			return value == null ? "" : Uri.EscapeDataString(value);
+		}
+		
 		internal void SetUser(long userId, string username, string password, string channelId, string language, System.Action<List<IMessage>> callback )
 		{
 			ActionShim<List<IMessage>> action = new ActionShim<List<IMessage> >(callback);
@@ -81,13 +86,13 @@ namespace Cyletix.Chat.Private
 			// transport reads them from the session on every call.
 			_currentSession.setUser(userId, password);
 			
-			// Values are joined into a form body without escaping, so an "&" or "=" inside any
-			// value shifts the fields the server sees.
+			// Values are escaped before being joined into a form body, so an "&" or "=" inside a
+			// value stays within its field.
 			string data =  "userId=" + userId +
-						 "&username=" + username +
-						 "&password=" + password +
-						 "&channelId=" + channelId +
-						 "&language=" + language;
+						 "&username=" + Esc(username) +
+						 "&password=" + Esc(password) +
+						 "&channelId=" + Esc(channelId) +
+						 "&language=" + Esc(language);
 			// The reply for this request is a list of messages, which is why the callback takes
 			// List<IMessage>.
 			_currentSession.NetRequest(Session.RequestType.createUserIfNotExists, "POST", "/chat/users", new System.Action<object>( action.Callback), null, data);
@@ -96,12 +101,12 @@ namespace Cyletix.Chat.Private
 		internal void AddFulfillment( string requesterId, string requesterTime, string channelId, string messageType, string amount, string fulfillment, System.Action<Dictionary<string, object> > callback )
 		{
 			ActionShim<Dictionary<string, object> > action = new ActionShim<Dictionary<string, object> >(callback);
-			string data =  "requesterId=" + requesterId +
-						 "&requesterTime=" + requesterTime +
-						 "&channelId=" + channelId +
-						 "&messageType=" + messageType +
-						 "&amount=" + amount +
-						 "&fulfillment=" + fulfillment;
+			string data =  "requesterId=" + Esc(requesterId) +
+						 "&requesterTime=" + Esc(requesterTime) +
+						 "&channelId=" + Esc(channelId) +
+						 "&messageType=" + Esc(messageType) +
+						 "&amount=" + Esc(amount) +
+						 "&fulfillment=" + Esc(fulfillment);
 			_currentSession.NetRequest(Session.RequestType.addFulfillment, "POST", "/chat/fulfillment", new System.Action<object>( action.Callback), null, data);
 		}
 			
