@@ -37,7 +37,7 @@ public partial class DebrisSpawnerHelper
     
     /// <summary>
     /// Runs at most one spawn check per Reset: m_searchForLoc is cleared after a spawn, when the
-    /// map is full, or when it is too early to spawn.
+    /// map is full, when no debris tag can be chosen, or when it is too early to spawn.
     /// </summary>
     public void FixedUpdate()
     {
@@ -55,7 +55,7 @@ public partial class DebrisSpawnerHelper
         if (timeSinceLastSpawn > RespawnRate())
         {
             int numDebris = Main.GetInstance().tagQuery.Get(TagEnum.debris).Count;
-            if (numDebris < MaxDebris())
+            if (numDebris < MaxDebris() && !IsDebrisPoolEmpty())
             {
                 TagEnum chosenDebris = GetRandomDebris();
                 // This local ec hides the field, so the spawner itself is reached through this.ec.
@@ -88,6 +88,20 @@ public partial class DebrisSpawnerHelper
     /// Only tags still under their own maximum go into the weighted pool; if every tag is at its
     /// maximum, the pool is empty.
     /// </summary>
+    private bool IsDebrisPoolEmpty()
+    {
+        int currIndex = 0;
+        foreach(int debrisWeight in ec.c.debrisSpawnerHelperConfig.debrisWeights)
+        {
+            if(debrisWeight > 0 && Main.GetInstance().tagQuery.Get(ec.c.debrisSpawnerHelperConfig.debrisTags[currIndex]).Count < ec.c.debrisSpawnerHelperConfig.debrisMaximums[currIndex])
+            {
+                return false;
+            }
+            currIndex++;
+        }
+        return true;
+    }
+
     private TagEnum GetRandomDebris()
     {
         List<TagEnum> potentialPool = new List<TagEnum>();
