@@ -92,6 +92,7 @@ public class DraggablePlacementHelper
         if (m_numDraggables == m_totalObjectsPlaced)
         {
             ExitDraggablePlacementMode();
+            return;
         }
 
         // Looks for a nearby spot to move the cursor ghost to after confirming.
