@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 /// <summary>
@@ -48,9 +49,10 @@ public class DropDonatedTroopsReplayCommand : IReplayCommand
 	{
 		Dictionary<string, object> data = new Dictionary<string, object>();
 		data["type"] = TYPE;
-		// Written with the current culture; the parse in LoadObject uses the same default culture.
-		data["posX"] = this.m_pos.x.ToString();
-		data["posY"] = this.m_pos.y.ToString();
+		// Written with the invariant culture; LoadObject also accepts older saves written in the
+		// current culture.
+		data["posX"] = this.m_pos.x.ToString(CultureInfo.InvariantCulture);
+		data["posY"] = this.m_pos.y.ToString(CultureInfo.InvariantCulture);
 		return data;
 	}
 	
@@ -59,7 +61,15 @@ public class DropDonatedTroopsReplayCommand : IReplayCommand
 		Dictionary<string, object> data = obj as Dictionary<string, object>;
 		//get back a Vector3 start position
 		this.m_pos = new Vector3();
-		this.m_pos.x = float.Parse(data["posX"] as string);
-		this.m_pos.y = float.Parse(data["posY"] as string);
+		this.m_pos.x = ParseFloat(data["posX"] as string);
+		this.m_pos.y = ParseFloat(data["posY"] as string);
+	}
+	
+	private static float ParseFloat(string s)
+	{
+		float value;
+		if (float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+			return value;
+		return float.Parse(s);
 	}
 }
