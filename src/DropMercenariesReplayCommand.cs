@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 /// <summary>
@@ -44,8 +45,8 @@ public class DropMercenariesReplayCommand : IReplayCommand
 	{
 		Dictionary<string, object> data = new Dictionary<string, object>();
 		data["type"] = TYPE;
-		data["posX"] = this.m_pos.x.ToString();
-		data["posY"] = this.m_pos.y.ToString();
+		data["posX"] = this.m_pos.x.ToString(CultureInfo.InvariantCulture);
+		data["posY"] = this.m_pos.y.ToString(CultureInfo.InvariantCulture);
 		return data;
 	}
 	
@@ -54,7 +55,17 @@ public class DropMercenariesReplayCommand : IReplayCommand
 		Dictionary<string, object> data = obj as Dictionary<string, object>;
 		//get back a Vector3 start position
 		this.m_pos = new Vector3();
-		this.m_pos.x = (float)Convert.ToDouble(data["posX"] as string);
-		this.m_pos.y = (float)Convert.ToDouble(data["posY"] as string);
+		this.m_pos.x = ParseFloat(data["posX"] as string);
+		this.m_pos.y = ParseFloat(data["posY"] as string);
+	}
+	
+	// Positions are written with the invariant culture; older saves written in the current
+	// culture are still read.
+	private static float ParseFloat(string s)
+	{
+		double value;
+		if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+			return (float)value;
+		return (float)Convert.ToDouble(s);
 	}
 }
