@@ -338,8 +338,12 @@ public partial class EntityController : MonoBehaviour
 		}
 
 		ParticleEffectsMgr.instance.Play(out m_targetedParticle, particleName, this);
-		// Unlike FireParticleInForward, this assumes Play always yields a particle; there is no
-		// null check.
+		// As in FireParticleInForward, Play may leave the particle null; nothing is parented or
+		// placed then.
+		if (m_targetedParticle == null)
+		{
+			return;
+		}
 		Util.Parent(m_targetedParticle, m_targetedParticleContainer);
 		m_targetedParticle.transform.localRotation = Quaternion.Euler(Vector3.zero);
 
