@@ -1561,7 +1561,7 @@ public partial class EntityController : MonoBehaviour
     {
         if (m_expansion != null)
         {
-            m_expansion.GetBuildTime();
+            return m_expansion.GetBuildTime();
         }
         // A citizen home that is also the town hall falls through to the market data timings.
         if (m_citizenHome != null && m_townHall == null)
