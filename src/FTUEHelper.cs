@@ -155,8 +155,10 @@ public class FTUEHelper
     }
     public void Reset()
     {
-        // Both states are set before re-entering, so ON_EXIT of STATE_GO runs and hides the pick
-        // before the reference is cleared.
+        // Setting both states skips ON_EXIT of STATE_GO, so the entity's own pick is shown again
+        // here and the FTUE pick is hidden before the reference is cleared.
+        if (m_stateMachine.currentState == STATE_GO)
+            ec.SetHideGuitarPick(false);
         m_stateMachine.currentState = m_stateMachine.nextState = STATE_IDLE;
         m_stateMachine.ReenterCurrentState();
 
