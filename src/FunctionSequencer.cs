@@ -98,5 +98,6 @@ public class FunctionSequencer : MonoBehaviour
 	public void Stop() 
 	{
 		m_enabled = false;
+		StopCoroutine("functionCompleteCoroutine");
 	}
 }
