@@ -71,7 +71,7 @@ public class GameInputArbitrator {
 		IsFTUESelectionLocked = false;
 		m_touchDownObject = null;
 		m_validMoveLocation = false;
-		m_isLocked = false;
+		UnlockCamera();
 		GlobalVars.lastInputTime = Main.GetLocalTime();
 	}
 	
@@ -587,7 +587,7 @@ public class GameInputArbitrator {
 		BattleMgr bm = Main.GetInstance().battleMgr;
 		// A tap with no troop and no usable spell only shows a message and does not start the
 		// battle.
-		if (!tm.HasActiveTroop() && !SpellMgr.instance.HasSpells && SpellConfig.Get(SpellMgr.instance.ActiveSpell) != null && !SpellConfig.Get(SpellMgr.instance.ActiveSpell).combatTactic) {
+		if (!tm.HasActiveTroop() && (SpellMgr.instance.ActiveSpell == TagEnum.NULL || (!SpellMgr.instance.HasSpells && SpellConfig.Get(SpellMgr.instance.ActiveSpell) != null && !SpellConfig.Get(SpellMgr.instance.ActiveSpell).combatTactic))) {
 			if (!tm.HasTroops()) {
 				GlobalMessage.Add(String.Format(Main.GetInstance().miscMessagesMgr.GetWithLoc("input_deployed_all_troops"), UIMarkup.errorColor));
 			} else {
