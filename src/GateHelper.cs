@@ -236,7 +236,7 @@ public class GateHelper
 
     public void RotateGate()
     {
-        if (m_wallType == WallType.NW)
+        if (m_wallType == WallType.NE)
         {
             m_wallType = WallType.NW;
             ec.HideGroupObjects("group1");
