@@ -19,7 +19,7 @@ public class GatherableHelperConfig
 		// age-based
 		XmlNode agenode = config.SelectSingleNode("gatherable[@age='1']");
 		
-		int currAge = 1;
+		int currAge = 0;
 		if(agenode != null)
 		{
 			for(int i = 1; i <= GlobalVars.NUM_AGES; i++)
@@ -41,7 +41,7 @@ public class GatherableHelperConfig
 		}
 		
 		// non-age-based
-		gconfig = GatherableConfig.GetByXml(config.SelectSingleNode("gatherable"));
+		gconfig = currAge == 0 ? GatherableConfig.GetByXml(config.SelectSingleNode("gatherable")) : configsByAge[currAge];
 		
 		// Ages after the last consecutive one share a single config object. For example, with ages
 		// 1 and 2 present, ages 3 and up reuse it.
