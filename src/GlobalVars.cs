@@ -1507,7 +1507,7 @@ public static class GlobalVars
     /// </summary>
     public static int GetWonderReplaceCostAmount(int age)
     {
-        if(age < m_wonder_replace_costs.Count)
+        if(age <= m_wonder_replace_costs.Count)
         {
             return m_wonder_replace_costs[age - 1];
         }
@@ -1516,7 +1516,7 @@ public static class GlobalVars
 
     public static int GetWonderReplaceCitizens(int age)
     {
-        if (age < m_wonder_replace_citizens.Count)
+        if (age <= m_wonder_replace_citizens.Count)
         {
             return m_wonder_replace_citizens[age - 1];
         }
@@ -1525,7 +1525,7 @@ public static class GlobalVars
 
     public static double GetWonderReplaceTime(int age)
     {
-        if (age < m_wonder_replace_time.Count)
+        if (age <= m_wonder_replace_time.Count)
         {
             // The config holds minutes, and callers get seconds. For example, 90 in the config
             // returns 5400.
