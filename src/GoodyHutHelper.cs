@@ -464,7 +464,7 @@ public class GoodyHutHelper {
       Main.GetInstance().UpdateEntity(ec);
     }
     // Only collectible rewards are looted in battle, one random collectible per unit of amount.
-    TagEnum type = GetRewardType();
+    TagEnum type = m_numExplorations < Config().rampingRewards.Count ? GetRewardType() : TagEnum.NULL;
     if (type == TagEnum.COLLECTIBLE) {
       int amount = GetRewardAmount();
       TagEnum looted = TagEnum.NULL;
