@@ -142,9 +142,9 @@ public class HarvestHelper
 		float maxRate = GetMaxResourceRate();
 		
 		// Seconds to reach max storage
-		double hoursSinceLastHarvest = (maxStorage / maxRate) * (60.0f * 60.0f);
+		double hoursSinceLastHarvest = ((maxStorage - m_storedResources) / maxRate) * (60.0f * 60.0f);
 		
-		return hoursSinceLastHarvest - minsSinceLastHarvest;
+		return hoursSinceLastHarvest - minsSinceLastHarvest * 60.0;
 	}
 
 	private float GetBaseHarvestResourceAvailable()
