@@ -17,7 +17,7 @@ public class HuntableHelperConfig
 		// age-based
 		XmlNode agenode = config.SelectSingleNode("huntable[@age='1']");
 		
-		int currAge = 1;
+		int currAge = 0;
 		
 		configsByAge = new Dictionary<int, HuntableConfig>();
 		
