@@ -101,10 +101,13 @@ public class HuntableSpawnerHelper
 			double thisUpdate = Main.getTime ();
 			double dif = thisUpdate - m_lastSpawnTime;
 			if (dif > RespawnRate ()) {
-				// Catches up on missed intervals. With dif at 3.2 intervals it runs count 0..3,
-				// which is four spawns, and the loop is bounded by MaxAnimals. The bound does not
-				// take the animals already on the map into account.
-				for (int count = 0; count <= Mathf.Min(Mathf.Floor((float)(dif / RespawnRate())), MaxAnimals()); count++) {
+				// Catches up on missed intervals. With dif at 3.2 intervals it runs count 0..2,
+				// which is three spawns, and the loop is bounded by the room left under MaxAnimals
+				// after the animals already on the map.
+				for (int count = 0; count < Mathf.Min(Mathf.Floor((float)(dif / RespawnRate())), MaxAnimals() - num); count++) {
+				if (!CanSpawnHuntable()) {
+					break;
+				}
 				Vector3 pos = Util.GetRandomPointInExpansionArea();
 				TagEnum huntable = GetRandomHuntable();
 				EntityController animal = GameObjectFactory.CreateEntityByConfig(huntable, ec.pm);
@@ -172,10 +175,10 @@ public class HuntableSpawnerHelper
 				int techbearboarchance = ec.pm.GetTotalStat(TagEnum.TECH_BEAR_BOAR_CHANCE);
 				if (techbearboarchance > 0)
 				{
-					if(Config().huntableTags[r] == TagEnum.bear || Config().huntableTags[r] == TagEnum.boar)
+					if(allowWolvesAndBears && (Config().huntableTags[r] == TagEnum.bear || Config().huntableTags[r] == TagEnum.boar))
 					{
 						// The tech stat adds extra entries for bears and boars on top of their
-						// weight. This step does not check the age gate.
+						// weight. This step keeps the age gate.
 						for (int j = 0; j < techbearboarchance; j++)
 						{
 							potentials.Add(Config().huntableTags[r]);
@@ -186,9 +189,28 @@ public class HuntableSpawnerHelper
 			r++;
 		}
 		
-		// If every tag is at its maximum, the pool is empty and this indexing throws.
+		// FixedUpdate checks CanSpawnHuntable first, so the pool is not empty here.
 		int rand = Util.RandomRange(0, potentials.Count);
 		return potentials[rand];
+	}
+	
+	private bool CanSpawnHuntable()
+	{
+		bool hasBear = ec.GetAge() >= 3;
+		int techbearboarchance = ec.pm.GetTotalStat(TagEnum.TECH_BEAR_BOAR_CHANCE);
+		int r = 0;
+		foreach (int weight in Config().huntableWeights)
+		{
+			TagEnum tag = Config().huntableTags[r];
+			bool boosted = techbearboarchance > 0 && (tag == TagEnum.bear || tag == TagEnum.boar);
+			if ((tag != TagEnum.bear || hasBear) && (weight > 0 || boosted)
+				&& Main.GetInstance().tagQuery.Get(tag).Count < Config().huntableMaximums[r])
+			{
+				return true;
+			}
+			r++;
+		}
+		return false;
 	}
 	
 	public void SetStagTime()
