@@ -198,8 +198,8 @@ public class IOUtil
     }
 
     /// <summary>
-    /// Edits Profile_default.xml even while another profile is open. If that file is missing, doc
-    /// has no DocumentElement and the access below throws.
+    /// Edits Profile_default.xml even while another profile is open. If that file is missing, a
+    /// new ROOT element is created in doc before the value is written.
     /// </summary>
     public static void WriteValueToDefaultProfile(string key, string val)
     {
@@ -226,6 +226,9 @@ public class IOUtil
             {
                 DBG.Log("Profile_default does not exist.", DBG.LogSeverity.ERROR, DBG.Category.Player);
                 Debug.Log("Default profile does not exist");
+                XmlElement root = doc.CreateElement("ROOT");
+                root.SetAttribute("profilename", "default");
+                doc.AppendChild(root);
             }
         }
 
