@@ -43,6 +43,7 @@ public class IncrementedCallback
 		if (Count >= Threshold) return;
 		lock (m_lock)
 		{
+			if (m_counter >= m_threshold) return;
 			m_counter++;
 
 			Incremented.Invoke(null, null);
