@@ -1301,6 +1301,7 @@ public class InfoWinController : MonoBehaviour {
     {
         ResetInfoWindow();
         titleLabel.text = LocMgr.instance.Get(recipe.displayName, recipe.displayNameID);
+        descriptionLabel.text = string.Empty;
 
         if (recipe.outputs.Count > 0)
         {
