@@ -69,9 +69,10 @@ public static class InputFilter
             {
                 if (!IsWhiteListed(hits[i]))
                 {
-                    // The index is not stepped back after a removal, so the element that shifts
-                    // into slot i is skipped.
+                    // The index is stepped back after a removal, so the element that shifts
+                    // into slot i is checked next.
                     hits = hits.RemoveAt(i);
+                    i--;
                 }
             }
         }
