@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Xml;
+using System.Globalization;
 using Holoville.HOTween;
 using System.Collections.Generic;
 
@@ -225,11 +226,11 @@ public class IsoBody : MonoBehaviour
         }
 
         Dictionary<string, object> node = new Dictionary<string, object>();
-        // Saved as strings in the current culture and read back with float.Parse, so both sides
-        // must use the same culture.
-        node["positionX"] = m_lastSafePersistedPosition.x.ToString();
-        node["positionY"] = m_lastSafePersistedPosition.y.ToString();
-        node["positionZ"] = m_lastSafePersistedPosition.z.ToString();
+        // Saved as strings in the invariant culture; loading also accepts values written in the
+        // current culture.
+        node["positionX"] = m_lastSafePersistedPosition.x.ToString(CultureInfo.InvariantCulture);
+        node["positionY"] = m_lastSafePersistedPosition.y.ToString(CultureInfo.InvariantCulture);
+        node["positionZ"] = m_lastSafePersistedPosition.z.ToString(CultureInfo.InvariantCulture);
         return node;
     }
 
@@ -238,8 +239,16 @@ public class IsoBody : MonoBehaviour
         Dictionary<string, object> o = node as Dictionary<string, object>;
         // Goes through the position setter, so a unit with speed may only queue the loaded point
         // until the next FixedUpdate.
-        position = new Vector3(float.Parse((string)o["positionX"]), float.Parse((string)o["positionY"]), float.Parse((string)o["positionZ"]));
+        position = new Vector3(ParseSavedFloat((string)o["positionX"]), ParseSavedFloat((string)o["positionY"]), ParseSavedFloat((string)o["positionZ"]));
         MarkPositionSafeForPersistence();
+    }
+
+    private static float ParseSavedFloat(string s)
+    {
+        float v;
+        if (float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
+            return v;
+        return float.Parse(s);
     }
 
     private void TEMP_AlignPositionWithGrid()
