@@ -140,9 +140,9 @@ public class LeaderboardInfiniteScrollController : MonoBehaviour
 			}
 			
 			m_TopIndex = startIndex;
-			// Unlike the player and league lists, this bottom index is exclusive: startIndex 0,
-			// listSize 20 gives 20.
-			m_BottomIndex = startIndex + listSize;
+			// As with the player and league lists, this bottom index is inclusive: startIndex 0,
+			// listSize 20 gives 19.
+			m_BottomIndex = startIndex + listSize - 1;
 			m_BufferSize = bufferSize;
 			m_DataCount = inData.Count;
 			m_TopFriendsList = inData;
@@ -177,7 +177,7 @@ public class LeaderboardInfiniteScrollController : MonoBehaviour
 			}
 			
 			m_TopIndex = startIndex;
-			m_BottomIndex = startIndex + listSize;
+			m_BottomIndex = startIndex + listSize - 1;
 			m_BufferSize = bufferSize;
 			m_DataCount = inData.Count;
 			m_TopClanList = inData;
