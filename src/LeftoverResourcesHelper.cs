@@ -94,25 +94,22 @@ public class LeftoverResourcesHelper
 
     public void DoHarvest()
     {
-        // SimAdd returns the amount that was added, so notAdded is what storage could not take:
-        // 100 on the pile with room for 60 gives 40.
-        int notAdded = m_resources - ec.pm.SimAdd( m_resourceKey, m_resources );
-        string additionalText = NumericFormatter.ToDelimitedString( notAdded )
+        // SimAdd returns the amount that storage could not take, so added is what it took:
+        // 100 on the pile with room for 60 gives 60.
+        int added = m_resources - ec.pm.SimAdd( m_resourceKey, m_resources );
+        string additionalText = NumericFormatter.ToDelimitedString( added )
             + UIMarkup.GetResourceTextIcon( m_resourceKey );
 
         // The pile keeps only what did not fit; with the numbers above, 40 stays.
-        if( notAdded != m_resources )
-        {
-            m_resources = m_resources - notAdded;
-        }
+        m_resources = m_resources - added;
 
         if( m_resourceKey == TagEnum.GOLD )
         {
-            Util.fireGoldParticles( ec, notAdded );
+            Util.fireGoldParticles( ec, added );
         }
         else
         {
-            Util.fireFoodParticles( ec, notAdded );
+            Util.fireFoodParticles( ec, added );
         }
 
         ec.AddBubbleText( additionalText );
@@ -120,7 +117,7 @@ public class LeftoverResourcesHelper
         IList<EntityController> wonders = Main.GetInstance().tagQuery.Get( TagEnum.wonder );
         foreach( EntityController wonder in wonders )
         {
-            WonderHelper.IncomingData wonderData = new WonderHelper.IncomingData( TagEnum.wonder_harvest, m_resourceKey, notAdded );
+            WonderHelper.IncomingData wonderData = new WonderHelper.IncomingData( TagEnum.wonder_harvest, m_resourceKey, added );
             wonder.ProcessWonderPower( wonderData );
         }
 
