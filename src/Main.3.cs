@@ -153,7 +153,7 @@ public partial class Main : MonoBehaviour
 
 	/// <summary>
 	/// Compares the local major version with the one in the branch's buildVersion.txt on the CDN.
-	/// On mobile, OnComplete runs only when the download works and the local version is not older.
+	/// On mobile, OnComplete runs unless the download works and the local version is older.
 	/// </summary>
 	void InitVersioningSystem(Action OnComplete) {
 		if(Util.IsMobileDevice()) {
@@ -183,8 +183,9 @@ public partial class Main : MonoBehaviour
 					OnComplete();
 				}
 			} else {
-				// On a download failure, OnComplete is not called and no popup is shown.
+				// On a download failure, start-up goes on without the version check.
 				DBG.Log("Failed to load major version from s3 \n" + r.Exception,DBG.LogSeverity.INFO);
+				OnComplete();
 			}
 		}
 		else {
@@ -514,12 +515,12 @@ public partial class Main : MonoBehaviour
             yield return 0;
         }
 
-        // ResetEverything runs before the guard. A second call reaching this point still resets
-        // the world before it returns.
-        ResetEverything();
+        // The guard runs before ResetEverything, so a second call reaching this point returns
+        // without resetting the world.
         if (GlobalVars.isLoadingPlayer || GlobalVars.isInWorldInitialization) {
             yield break;
         }
+        ResetEverything();
         GlobalVars.isLoadingPlayer = true;
         player.Init(id, data);
         initPlayerComplete = true;
