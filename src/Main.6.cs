@@ -731,6 +731,7 @@ public partial class Main : MonoBehaviour {
       bool idleDialogOkPressed = false;
 
       NativeAlertManager.Instance.ShowNativeAlertWithMsgAndBtn( miscMessagesMgr.GetWithLoc( "idle_timeout_title" ), miscMessagesMgr.GetWithLoc( "idle_timeout_message" ), miscMessagesMgr.GetWithLoc( "idle_timeout_button" ), () => {
+        idleDialogOkPressed = true;
         if ( !GlobalVars.isShipBuild ) {
           DBG.Log( "Idle force quit", DBG.LogSeverity.WARN ); // Debug info to see if our players are AFK
         }
