@@ -513,7 +513,7 @@ public partial class Main : MonoBehaviour
             stackTrace = StackTraceUtility.ExtractStackTrace();
         }
 
-        Analytics.GetEvent<ErrorEvent>().Error("crash", exception.TargetSite.ToString(), exception.GetType().Name);
+        Analytics.GetEvent<ErrorEvent>().Error("crash", exception.TargetSite != null ? exception.TargetSite.ToString() : string.Empty, exception.GetType().Name);
 
         string message = "Exception: " + exception;
         DBG.Log(message, DBG.LogSeverity.SEVERE);
