@@ -78,13 +78,13 @@ public class MessageListContainer
     }
 
     /// <summary>
-    /// Clamps the start to 0 at the top, and to Count minus visible lines at the bottom only when
-    /// the list overflows the view.
+    /// Clamps the start to 0 at the top, and to Count minus visible lines at the bottom when
+    /// the list overflows the view, else to 0.
     /// </summary>
     private void AdjustStartLine(int num_lines_to_scroll)
     {
         m_CurStartLine += num_lines_to_scroll;
-        m_CurStartLine = Math.Max(0, m_CurStartLine);
+        m_CurStartLine = Math.Max(0, Math.Min(m_CurStartLine, m_Lines.Count - m_ViewableLines));
 
         if (m_Lines.Count > m_ViewableLines)
         {
