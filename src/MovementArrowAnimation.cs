@@ -10,8 +10,9 @@ public class MovementArrowAnimation{
 	{
 		GameObject arrowSprite = GameObjectFactory.createSpriteByConfig("move_to");
 		arrowSprite.SetActive(true);
-		MovementArrow animArrow = arrowSprite.GetComponent<MovementArrow>() ?? 
-			arrowSprite.AddComponent<MovementArrow> ();
+		MovementArrow animArrow = arrowSprite.GetComponent<MovementArrow>();
+		if (animArrow == null)
+			animArrow = arrowSprite.AddComponent<MovementArrow> ();
 		arrowSprite.GetComponent<tk2dAnimatedSprite>().Play();
 		animArrow.Init(screenPosition);
 	}
