@@ -295,11 +295,12 @@ public static class NativeServices
 	}
 
 	/// <summary>
-	/// The two-button cancel only unregisters; no callback runs and the state is not wiped.
+	/// The two-button cancel unregisters and wipes the state; no callback runs.
 	/// </summary>
 	private static void PromptCancelled()
 	{
 		NativeServices.UnregisterPromptCallbacks();
+		NativeServices.WipeNativePrompts();
 	}
 
 	/// <summary>
