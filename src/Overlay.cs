@@ -325,6 +325,8 @@ public class Overlay : MonoBehaviour
         HOTween.Kill(m_progressBarController);
         GameObject.Destroy(m_progressBar);
         m_progressBar = null;
+        m_activeProgressBar = false;
+        UpdateSelectedInfoWinPos();
     }
 
     /// <summary>
