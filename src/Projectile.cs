@@ -43,6 +43,7 @@ public class Projectile : MonoBehaviour {
         m_enabled = false;
         m_delayTime = 0;
         m_visible = false;
+        this.image.SetActive(true);
         this.image.renderer.enabled = false;
 		if (image.GetComponent<ParticleSystem>())
 		{
