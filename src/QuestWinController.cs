@@ -352,6 +352,7 @@ public class QuestWinController : MonoBehaviour
             rewardLabels[i].gameObject.SetActive(false);
             progressLabels[i].gameObject.SetActive(false);
             claimButtons[i].SetActive(false);
+            dismissButtons[i].SetActive(false);
             cheatButtons[i].SetActive(false);
         }
 
