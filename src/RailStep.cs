@@ -209,7 +209,7 @@ public class RailStep
   }
 
   /// <summary>
-  /// Attributes are checked in a fixed order and only the first non-empty one is used. UI_PATH,
+  /// Attributes are checked in a fixed order and only the first non-empty one is used. The
   /// HUD, market and blacksmith lookups take .gameObject without a null check, so those paths must
   /// exist under the UI root.
   /// </summary>
@@ -221,7 +221,11 @@ public class RailStep
     if (!string.IsNullOrEmpty(this.GetAttribValue(ATTRIB_UI_PATH)))
     {
       var path = this.GetAttribValue(ATTRIB_UI_PATH);
-      gameObject = uiRoot.Find(path).gameObject;
+      Transform target = uiRoot.Find(path);
+      if (target != null)
+      {
+        gameObject = target.gameObject;
+      }
     }
     else if (!string.IsNullOrEmpty(this.GetAttribValue(ATTRIB_ACTION_BUTTON)))
     {
