@@ -162,6 +162,12 @@ public class RandomLevelBuilder : MonoBehaviour
 			yield break;
 		}
 
+		if (m_forcedVariant != -1 && (m_forcedVariant < 1 || m_forcedVariant > config.mongolLevelVariants.Count))
+		{
+			DBG.Log("Incorrect forced variant requested. Try again.", DBG.LogSeverity.ERROR);
+			yield break;
+		}
+
 	    if (m_startingLevel == m_endingLevel && m_numOfVariants > 1)
 		{
 			DBG.Log("Only one level selected but more than one variant requested. Try again.", DBG.LogSeverity.ERROR);
@@ -734,7 +740,7 @@ public class RandomLevelBuilder : MonoBehaviour
 			// Iterate through the level configs and place 3x3 buildings first
 			foreach (RandomBuildingConfig building in m_size3Buildings)
 			{
-				if (!(building.buildingType == TagEnum.mongol_camp || building.buildingType == TagEnum.khan_building))
+				if (!(building.buildingType == TagEnum.mongol_camp || building.buildingType == TagEnum.khan_building || building.buildingType == TagEnum.debris_3x3))
 				{
 					CreateNewBuilding(building, ref buildingSlots_3x3);
 				}
@@ -821,7 +827,7 @@ public class RandomLevelBuilder : MonoBehaviour
 
 			for (int i = 0; i < m_levelConfigs.Count; i++)
             {
-				if (numberVariantsSelected > m_numOfVariants)
+				if (numberVariantsSelected >= m_numOfVariants)
 				{
 					break;
 				}
@@ -902,7 +908,7 @@ public class RandomLevelBuilder : MonoBehaviour
 					if (numberAttempts >= 1000)
 					{
 						variant = null;
-						DBG.Log("Ran out of attempts for selecting a variant for level " + m_levelConfigs[i].level, DBG.LogSeverity.WARN);
+						DBG.Log("Ran out of attempts for selecting a variant for level " + (level != null ? level.level.ToString() : "none"), DBG.LogSeverity.WARN);
 						break;
 					}
 					
@@ -1173,7 +1179,7 @@ public class RandomLevelBuilder : MonoBehaviour
 					}
 					else
 					{
-						bldg.SetLevel(bldg.GetLevel() + delta);
+						bldg.SetLevel(Math.Max(1, bldg.GetLevel() + delta));
 					}
 				}
 				bldg.UpdateDisplay();
@@ -1412,6 +1418,7 @@ public class RandomLevelBuilder : MonoBehaviour
 					amount = config.GetAmount();
 					break;
 				case TagEnum.collectible_type1 :
+				case TagEnum.collectible_type2 :
 				case TagEnum.collectible_type3 :
 				case TagEnum.collectible_type4 :
 				case TagEnum.collectible_type5 :
