@@ -144,8 +144,8 @@ public class Replay
     this.m_playbackCommands = this.data.GetCommands();
     this.m_playbackCommandTimes = this.data.GetCommandTimes();
     this.m_isInPlayback = true;
-    // Requires at least one command time, otherwise indexing the last element throws.
-    this.m_lastCommandTime = this.m_playbackCommandTimes[this.m_playbackCommandTimes.Count - 1];
+    // With no command times, the last command time is 0.
+    this.m_lastCommandTime = this.m_playbackCommandTimes.Count > 0 ? this.m_playbackCommandTimes[this.m_playbackCommandTimes.Count - 1] : 0;
     this.m_lastIdx = 0;
 
     double time = this.data.GetReplayStartTime();
