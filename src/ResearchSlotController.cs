@@ -80,7 +80,7 @@ public class ResearchSlotController : MonoBehaviour
         
         // Clicking the item already being researched reopens its upgrade window with the last
         // argument true, even when research looks unavailable.
-        if (m_armory.GetTroopBeingResearched() == m_type)
+        if (m_armory.IsResearching() && m_armory.GetTroopBeingResearched() == m_type)
         {
             if (m_category == ResearchWinController.CATEGORY_SPELLS)
             {
