@@ -286,12 +286,11 @@ public class ResearchWinController : MonoBehaviour
                 unitName = TroopConfig.GetDisplayName(troopType, level);
                 spriteName = Util.GetUnitSpriteName(troopType, level);
 
-                // For a locked unit this replaces the name and sprite with the ones for its
-                // current troop level.
+                // For a locked unit this sets the name and sprite to the ones for level 1.
                 if (!m_armory.pm.IsTroopUnlocked(troopType))
                 {
-                    unitName = TroopConfig.GetDisplayName(troopType, troopLevel);
-                    spriteName = Util.GetUnitSpriteName(troopType, troopLevel);
+                    unitName = TroopConfig.GetDisplayName(troopType, level);
+                    spriteName = Util.GetUnitSpriteName(troopType, level);
                 }
             }
             else if (m_armory.IsSpell(troopType))
