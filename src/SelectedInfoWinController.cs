@@ -37,7 +37,7 @@ public class SelectedInfoWinController : MonoBehaviour
 
     /// <summary>
     /// Each tween adds to the total count before it starts, so the detector can tell when all six
-    /// have completed before it hides the backings. OnComplete is never invoked.
+    /// have completed before it hides the backings. OnComplete is invoked after that.
     /// </summary>
     public void FadeOut(Action OnComplete) {
         MultiCompleteDetector completeDetector = new MultiCompleteDetector();
@@ -58,6 +58,9 @@ public class SelectedInfoWinController : MonoBehaviour
         completeDetector.Start(() => {
             titleBacking.gameObject.SetActive(false);
             levelBacking.gameObject.SetActive(false);
+            if (OnComplete != null) {
+                OnComplete();
+            }
         });
     }
 
