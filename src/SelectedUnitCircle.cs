@@ -32,7 +32,8 @@ public class SelectedUnitCircle : MonoBehaviour
     void OnDestroy()
     {
         // Hands the ring back to the sprite pool by name so it can be reused.
-        GameObjectFactory.AddToSpritePool(circle.name, circle);
+        if (circle != null)
+            GameObjectFactory.AddToSpritePool(circle.name, circle);
     }
 
     /// <summary>
@@ -41,6 +42,7 @@ public class SelectedUnitCircle : MonoBehaviour
     public void OnRemovedFromSimulation()
     {
         GameObjectFactory.AddToSpritePool(circle.name, circle);
+        circle = null;
         Destroy(this);
     }
 }
