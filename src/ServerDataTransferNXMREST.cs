@@ -477,7 +477,7 @@ public class ServerDataTransferNXMREST {
 
 	public void CreateAlliance(Clan2 alliance, ServerCallbacks callbacks) {
 		ServerTransportData data = new ServerTransportData();
-		data.URL = serverVersionString + string.Format("alliance?isMobile={0}{1}", m_isMobileDevice, GetSessionParams());
+		data.URL = serverVersionString + string.Format("alliance?isMobile={0}&{1}", m_isMobileDevice, GetSessionParams());
 		Dictionary<string, object> allianceDictionary = (Dictionary<string, object>)alliance.GetSaveData();
 		string allianceToSend = JsonFx.Json.JsonWriter.Serialize(allianceDictionary);
 		data.StringData = "data=" + allianceToSend;
@@ -490,7 +490,7 @@ public class ServerDataTransferNXMREST {
 	
 	public void UpdateAlliance(Clan2 alliance, ServerCallbacks callbacks) {
 		ServerTransportData data = new ServerTransportData();
-		data.URL = serverVersionString + string.Format("alliance/{0}/update?isMobile={1}{2}", alliance.clanId,
+		data.URL = serverVersionString + string.Format("alliance/{0}/update?isMobile={1}&{2}", alliance.clanId,
 			m_isMobileDevice, GetSessionParams());
 		Dictionary<string, object> allianceDictionary = (Dictionary<string, object>)alliance.GetSaveData();
 		string allianceToSend = JsonFx.Json.JsonWriter.Serialize(allianceDictionary);
