@@ -1615,6 +1615,7 @@ public class ServerNXMREST : IServer
 				case ServerNXMREST.SERVER_EXCEPTION:
 				case ServerNXMREST.SERVER_ERROR:
 				case -1:
+				default:
 									
 					if (expectError == false)
 					{
@@ -1715,6 +1716,7 @@ public class ServerNXMREST : IServer
 			case ServerNXMREST.SERVER_EXCEPTION:
 			case ServerNXMREST.SERVER_ERROR:
 			case -1:
+			default:
 				
 				if (expectError == false)
 				{
@@ -1823,6 +1825,7 @@ public class ServerNXMREST : IServer
 				case ServerNXMREST.MOBAGE_COMMUNICATION_ERROR:
 				case ServerNXMREST.FACEBOOK_OAUTH_EXCEPTION:
 				case -1:
+				default:
 					
 
         		if (expectError == false)
@@ -1911,6 +1914,10 @@ public class ServerNXMREST : IServer
 							DBG.Log( "attack_history_data_error: " + ex.Message, DBG.LogSeverity.ERROR);
 						}
 					}
+					OnComplete(attacks);
+				}
+				else
+				{
 					OnComplete(attacks);
 				}
 			};
@@ -2006,6 +2013,12 @@ public class ServerNXMREST : IServer
 		private void CreateReplayDataCallback(Replay replay, ServerTransportData data, Action<ReplayData> OnComplete)
 		{
 			ReplayData replayData = replay.data;
+			
+			if (data == null || !data.Success || string.IsNullOrEmpty(data.StringData))
+			{
+				OnComplete(replayData);
+				return;
+			}
 			
 			if (data.StringData.StartsWith("H4"))
 			{
