@@ -116,7 +116,7 @@ public class ServerTransportBestHTTP : IServerTransport
 	{
 		data.AbsolutePath = true;
 		data.callbacks = callbacks;
-		EnqueueRequest(data);
+		EnqueueRequest(data, callbacks);
 	}
 
 	public void EnqueueRequest(ServerTransportData data, ServerCallbacks callbacks)
@@ -280,7 +280,7 @@ public class ServerTransportBestHTTP : IServerTransport
 		m_lastResponseTimeMilliseconds = (Main.getUnwarpedTime() - data.RequestStartTime) * 1000.0;
 		m_latencyArray[m_latencyArrayIndex] = m_lastResponseTimeMilliseconds;
 		m_latencyArrayIndex = (m_latencyArrayIndex + 1) % NUM_LATENCY_POLLS;
-		if (response.StatusCode == 200)
+		if (response != null && response.StatusCode == 200)
 		{
 			data.Success = true;
 			if (!string.IsNullOrEmpty(m_retryLog))
@@ -317,7 +317,7 @@ public class ServerTransportBestHTTP : IServerTransport
 				}
 			}
 		}
-		else if (response.StatusCode == 401)
+		else if (response != null && response.StatusCode == 401)
 		{
 			// A 401 builds a digest header from the challenge and resends at once, with no retry
 			// count or delay.
