@@ -397,9 +397,9 @@ public class SoldierTroopAI : TroopAI
             {
                 if (pref == TagEnum.NULL || building.HasTag(pref))
                 {
-                    // The building replaces the next target only if both targets exist and the
-                    // next target is within 3 grid squares of the current one.
-                    if (m_currentTarget != null && m_nextTarget != null && Util.GridRangeCheck(3, m_nextTarget.isobody.position, m_currentTarget))
+                    // The building becomes the next target if there is none yet, or replaces it if
+                    // the next target is within 3 grid squares of the current one.
+                    if (m_nextTarget == null || (m_currentTarget != null && Util.GridRangeCheck(3, m_nextTarget.isobody.position, m_currentTarget)))
                     {
                         m_nextTarget = building;
                     }
@@ -719,10 +719,10 @@ public class SoldierTroopAI : TroopAI
 
         if (attack)
         {
+            attackCooldown = troop.attackSpeed;
             if (ec.IsBerserk())
             {
-                 // These scale the cooldown before line 692 overwrites it, so here they have no
-                 // effect on the next wait.
+                 // These scale the cooldown set just above, so they change the next wait.
                  attackCooldown *= ec.BerserkAttackSpeedBonus();
             }
             if (ec.ConvertReduction() > 0)
@@ -743,7 +743,6 @@ public class SoldierTroopAI : TroopAI
                     ApproachTarget(m_currentTarget, () => {});
                 }
             });
-            attackCooldown = troop.attackSpeed;
         }
 
         /*Update Move Status*/
@@ -897,6 +896,13 @@ public class SoldierTroopAI : TroopAI
         m_cachedSpeedValid = false;
         if (m_gates != null)
         {
+            foreach (Pair<EntityController,bool> gate in m_gates)
+            {
+                if (gate.Second)
+                {
+                    gate.First.OpenGate(false);
+                }
+            }
             m_gates.Clear();
         }
 
