@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -38,17 +39,22 @@ public class SpellBucket
 
     public static void LoadObject(List<SpellBucket> spellBuckets, object array)
     {
-        // Anything other than an array of dictionaries loads nothing and leaves the list
+        // Anything other than a collection of dictionaries loads nothing and leaves the list
         // unchanged.
-        var dicts = array as Dictionary<string, object>[];
+        var dicts = array as IEnumerable;
 
         if (dicts == null)
         {
             return;
         }
 
-        foreach (var data in dicts)
+        foreach (var item in dicts)
         {
+            var data = item as IDictionary;
+            if (data == null)
+            {
+                continue;
+            }
             // Loaded buckets are appended, so the list should be empty beforehand to avoid
             // duplicates.
             var spellBucket = new SpellBucket(Tag.GetTagFromString(data["spellType"] as string), int.Parse(data["count"] as string));
