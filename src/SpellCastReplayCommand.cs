@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 /// <summary>
@@ -37,10 +38,10 @@ public class SpellCastReplayCommand : IReplayCommand
     {
         var data = new Dictionary<string, object>();
         data["type"] = TYPE;
-        // Positions are written with ToString and read with float.Parse, both using the current
-        // culture, so the same culture is needed to load.
-        data["posX"] = m_castSpellConfig.posX.ToString();
-        data["posY"] = m_castSpellConfig.posY.ToString();
+        // Positions are written with the invariant culture; loading also accepts older saves
+        // written in the current culture.
+        data["posX"] = m_castSpellConfig.posX.ToString(CultureInfo.InvariantCulture);
+        data["posY"] = m_castSpellConfig.posY.ToString(CultureInfo.InvariantCulture);
         data["spell"] = m_castSpellConfig.spellToCast.ToString();
         return data;
     }
@@ -53,8 +54,16 @@ public class SpellCastReplayCommand : IReplayCommand
         m_castSpellConfig = new SpellMgr.CastSpellConfig()
         {
             spellToCast = Tag.GetTagFromString(data["spell"] as string),
-            posX = float.Parse(data["posX"] as string),
-            posY = float.Parse(data["posY"] as string)
+            posX = ParseFloat(data["posX"] as string),
+            posY = ParseFloat(data["posY"] as string)
         };
+    }
+
+    private static float ParseFloat(string s)
+    {
+        float value;
+        if (float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+            return value;
+        return float.Parse(s);
     }
 }
