@@ -346,9 +346,8 @@ public class StatsHelper
     /// </summary>
     public void Update(TagEnum statName, int amount)
     {
-        // Reads the combined total but writes it into the persistent part, so any non-persistent
-        // amount gets folded into the persistent value.
-        int amnt = Get(statName);
+        // Reads and writes only the persistent part, so the non-persistent amount stays separate.
+        int amnt = GetPersistent(statName);
         Set(statName, amnt + amount);
     }
 
@@ -364,7 +363,7 @@ public class StatsHelper
 
         CreateIfNull(statName);
         
-        // Uses only the persistent part, unlike Update which starts from the combined total.
+        // Uses only the persistent part, like Update.
         int amnt = GetPersistent (statName);
         Set (statName, amnt + amount);
     }

@@ -175,7 +175,7 @@ public class StatsHelper2
         {
             CreatePersistentIfNull(statName, out stat);
         }
-        // Unlike StatsHelper.Update, this adds only to the persistent value and never reads the
+        // Like StatsHelper.Update, this adds only to the persistent value and never reads the
         // non-persistent part.
         stat.fuzzedInt.Add(ref persistCoefficents,amount);
     }
