@@ -235,20 +235,19 @@ public class StatsHelper2
     {
         Dictionary<string, object> statsDict = new Dictionary<string, object>();
 
-        // Keys are TagEnum here, not strings, so this output differs in type from what
-        // LoadFullObject reads back.
-        Dictionary<TagEnum, int> persistentDict = new Dictionary<TagEnum, int>();
+        // Keys are tag names as strings, matching the type LoadFullObject reads back.
+        Dictionary<string, object> persistentDict = new Dictionary<string, object>();
         for (int i = 0; i < m_persistentStats.Count; i++)
         {
             TagEnum tag = m_persistentStats[i].tag;
-            persistentDict[tag] = this.GetPersistent(tag);
+            persistentDict[tag.ToString()] = this.GetPersistent(tag);
         }
 
-        Dictionary<TagEnum, int> nonPersistentDict = new Dictionary<TagEnum, int>();
+        Dictionary<string, object> nonPersistentDict = new Dictionary<string, object>();
         for (int i = 0; i < m_nonPersistentStats.Count; i++)
         {
             TagEnum tag = m_nonPersistentStats[i].tag;
-            nonPersistentDict[tag] = this.GetNonPersistent(tag);
+            nonPersistentDict[tag.ToString()] = this.GetNonPersistent(tag);
         }
 
         statsDict["m_persistentStats"] = persistentDict;
