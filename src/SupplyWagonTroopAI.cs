@@ -41,7 +41,11 @@ public class SupplyWagonTroopAI : TroopAI
 
     private void StartSearchingForWoundedTargets()
     {
-        Main.GetInstance().battleCoroutines.StartCoroutine(_StartSearchingForWoundedTargets());
+        if (m_searchCoroutine != null)
+        {
+            Main.GetInstance().battleCoroutines.StopCoroutine(m_searchCoroutine);
+        }
+        m_searchCoroutine = Main.GetInstance().battleCoroutines.StartCoroutine(_StartSearchingForWoundedTargets());
     }
 
     /// <summary>
@@ -135,8 +139,8 @@ public class SupplyWagonTroopAI : TroopAI
 
     private void SetCurrentTarget(EntityController target, System.Action OnComplete)
     {
-        // A dead target resets the whole AI, including stopping the search coroutine, instead of
-        // approaching it.
+        // A dead target resets the whole AI instead of approaching it; the search coroutine keeps
+        // running and picks the next ally.
         if (target.IsDead())
         {
             Reset();
@@ -491,7 +495,6 @@ public class SupplyWagonTroopAI : TroopAI
         m_waypointer.ClearWaypoints();
         ec.ResetNumberOfPathingAttepts();
         ec.ClearNextTarget();
-        Main.GetInstance().battleCoroutines.StopCoroutine("_StartSearchingForWoundedTargets");
     }
 
     public override void ShootAtTarget(EntityController target)
@@ -574,4 +577,5 @@ public class SupplyWagonTroopAI : TroopAI
     private TroopHelper troop;
     private EntityController m_bestHealingCandidate;
     private EntityController m_buildingTarget;
+    private Coroutine m_searchCoroutine;
 }
