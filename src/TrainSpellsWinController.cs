@@ -297,6 +297,7 @@ public class TrainSpellsWinController : MonoBehaviour
 			// Starts at child 1 because child 0 is the template. More spell types than
 			// NUM_SPELL_SLOTS would run past the last child.
 			GameObject slot = spellGrid.transform.GetChild(count).gameObject;
+			slot.SetActive(true);
 			slot.GetComponent<TrainSpellsSlotController>().SetSpell(typeString, m_spellFactory);
 			slot.name = typeString;
 			
