@@ -173,9 +173,8 @@ public class TrainTroopsWinController : MonoBehaviour, IUIWindow {
 			// index 3 moves to 0.
 			int nextIndex = m_currentFactoryIndex < m_troopFactories.Count - 1 ? (m_currentFactoryIndex + 1) : 0;
 			// Factories that are upgrading are skipped. If every other factory is upgrading, the
-			// search comes back to the current index. If the current factory is upgrading as well,
-			// the loop never ends.
-			while (m_troopFactories[nextIndex].IsUpgrading()) {					
+			// search comes back to the current index and stops there.
+			while (nextIndex != m_currentFactoryIndex && m_troopFactories[nextIndex].IsUpgrading()) {					
 				nextIndex = nextIndex < m_troopFactories.Count - 1 ? (nextIndex + 1) : 0;
 			}
 			//No Suitable factories left, abort
@@ -205,7 +204,7 @@ public class TrainTroopsWinController : MonoBehaviour, IUIWindow {
 			}
 			// Steps backward and wraps from 0 to the last index. This mirrors the next button.
 			int nextIndex = m_currentFactoryIndex > 0 ? (m_currentFactoryIndex - 1) : (m_troopFactories.Count - 1);
-			while (m_troopFactories[nextIndex].IsUpgrading()) {
+			while (nextIndex != m_currentFactoryIndex && m_troopFactories[nextIndex].IsUpgrading()) {
 				nextIndex = nextIndex > 0 ? (nextIndex - 1) : (m_troopFactories.Count - 1);
 			}
 			//No Suitable factories left, abort
