@@ -451,10 +451,11 @@ public class TroopFactoryHelper
 			}
 			int playerGem = ec.pm.GetTotalStat(TagEnum.GEMS);
 			Analytics.Platform.SpendEvent("finish", "troops", string.Empty, TagEnum.GEMS, GetBuyThroughCost(), troopList, 0, 1, playerGem, 0, null);
-			// The cost is calculated again here, after the analytics event, and before any unit
-			// spawns.
-			ec.pm.SimSubtract(TagEnum.GEMS, GetBuyThroughCost());
+			// The cost covers only the queue time that spawning actually removes. Units that stay
+			// queued for lack of capacity are not charged.
+			double queuedTime = GetRemainingTimeInQueuesTilCapacity();
 			SpawnAllQueuedUnits();
+			ec.pm.SimSubtract(TagEnum.GEMS, BuyoutCalculator.ConvertTimeToGems(Math.Max(0.0, queuedTime - GetRemainingTimeInQueuesTilCapacity()), false));
 		}
 		if(ec.GetTagComponent().HasTag(TagEnum.castle))
     {
