@@ -983,9 +983,9 @@ public class TroopHelper
 		m_inSimulation = true;
 		m_attackHelper.OnAddedToSimulation();
 
-		m_preferredTarget = TroopConfig.GetPreferredTarget(ec.entityId, ec.GetNation(), level);
+		m_preferredTarget = TroopConfig.GetPreferredTarget(ec.entityId, ec.GetNation(), upgradeLevel);
 		
-		m_armor = TroopConfig.GetArmor(ec.entityId, ec.GetNation(), level);
+		m_armor = TroopConfig.GetArmor(ec.entityId, ec.GetNation(), upgradeLevel);
 
 		// Faces the unit toward the world origin.
 		ec.isobody.direction = -ec.isobody.position;
