@@ -48,6 +48,7 @@ public class TroopMgr
         m_troops.Clear();
         m_spentTroops.Clear();
         m_broughtTroops.Clear();
+        m_generals.Clear();
 
         // Creates a zeroed entry for every configured troop type, so later indexing by a
         // configured type never throws.
@@ -57,7 +58,7 @@ public class TroopMgr
             m_spentTroops.Add(config.entityId, 0);
             m_broughtTroops.Add(config.entityId, 0);
 
-            // m_generals is never cleared here, so every Init or Reset appends the general again.
+            // m_generals is cleared above, so every Init or Reset lists the general once.
             if (config.entityId == TagEnum.general)
                 m_generals.Add(config.entityId);
 		}
