@@ -49,9 +49,8 @@ public class TweenHandles:MonoBehaviour {
 	}
 
 	public float y{
-		// The getter reads local y but the setter writes world y, so these agree only under an
-		// unmoved parent.
-		get{ return transform.localPosition.y;}
+		// The getter and the setter both use world y.
+		get{ return transform.position.y;}
 		set
 		{
 			Vector3 temp = transform.position;
