@@ -155,8 +155,7 @@ public class UIMarkup
   }
 
   /// <summary>
-  /// Any key not listed falls through to "xp", including BUILDERS, GOLDLARGE and collectible_type2,
-  /// which has no branch here.
+  /// Any key not listed falls through to "xp", including BUILDERS and GOLDLARGE.
   /// </summary>
   public static string GetResourceXmlId(TagEnum resourceKey)
   {
@@ -179,6 +178,10 @@ public class UIMarkup
     else if (resourceKey == TagEnum.collectible_type1)
     {
       return "collectible_type1";
+    }
+    else if (resourceKey == TagEnum.collectible_type2)
+    {
+      return "collectible_type2";
     }
     else if (resourceKey == TagEnum.collectible_type3)
     {
