@@ -26,16 +26,25 @@ public class UpgradeHelper
 		set
 		{
 			this.m_stats.Set(TagEnum.level, value);
-			// Any level change clears the shared market, mill or storehouse level; FinishUpgrade
-			// then raises it again to match.
+			// Any level change raises the shared market, mill or storehouse level to match this
+			// building; it is never lowered here.
 			if(this.ec.GetTagComponent().HasTag(TagEnum.gold_mine))
 			{
-				Main.GetInstance().pm.SubtractNonPersistent(TagEnum.market_level, Main.GetInstance().pm.GetTotalStat(TagEnum.market_level));
+				this.RaiseSharedLevel(TagEnum.market_level, value);
 			}else if(this.ec.GetTagComponent().HasTag(TagEnum.food_storage)){
-				Main.GetInstance().pm.SubtractNonPersistent(TagEnum.mill_level, Main.GetInstance().pm.GetTotalStat(TagEnum.mill_level));
+				this.RaiseSharedLevel(TagEnum.mill_level, value);
 			}else if(this.ec.GetTagComponent().HasTag(TagEnum.trade_good_storage)){
-				Main.GetInstance().pm.SubtractNonPersistent(TagEnum.storehouse_level, Main.GetInstance().pm.GetTotalStat(TagEnum.storehouse_level));
+				this.RaiseSharedLevel(TagEnum.storehouse_level, value);
 			}
+		}
+	}
+
+	private void RaiseSharedLevel(TagEnum tag, int value)
+	{
+		int current = Main.GetInstance().pm.GetTotalStat(tag);
+		if(value > current)
+		{
+			Main.GetInstance().pm.AddNonPersistent(tag, value - current);
 		}
 	}
 
@@ -465,9 +474,9 @@ public class UpgradeHelper
 		
 		if(this.level == 0 && MarketItemConfig.HasRampingCosts(this.ec.entityId))
 		{
-			// The building being cancelled is still counted by tagQuery, so the ramping step used
-			// here is one above the one StartUpgrade charged when the building was added.
-			int tcount = Main.GetInstance().tagQuery.Get(this.type).Count + 1;
+			// The building being cancelled is still counted by tagQuery, so the count already
+			// gives the ramping step StartUpgrade charged when the building was added.
+			int tcount = Main.GetInstance().tagQuery.Get(this.type).Count;
 			refund = new KeyValuePair<TagEnum, int>(MarketItemConfig.GetRampingCost(this.ec.entityId, tcount).tag, 
 			                                        MarketItemConfig.GetRampingCost(this.ec.entityId, tcount).GetAmount() / divider);
 
@@ -742,7 +751,7 @@ public class UpgradeHelper
 			this.m_isTransitionState = true;
 		}
 		// The shared market, mill and storehouse levels only rise to match this building; they are
-		// never lowered here, and the level setter and Reset clear them.
+		// never lowered here, and only Reset clears them.
 		if(this.ec.GetTagComponent().HasTag(TagEnum.gold_mine))
 		{
 			int level = this.ec.GetLevel();
