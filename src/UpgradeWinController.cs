@@ -470,7 +470,7 @@ public class UpgradeWinController : MonoBehaviour
         int missingResourceInGems = BuyoutCalculator.ConvertResourcesToGems(missingResource);
         // The job time is requested with argument 1, the same value UpdateUI and
         // OnInstantButtonClick pass for expansions.
-        int missingTimeInGems = BuyoutCalculator.ConvertTimeToGems(ec.GetJobTimeTotal(1));
+        int missingTimeInGems = BuyoutCalculator.ConvertTimeToGems(ec.GetJobTimeTotal(1), ec.FreeUnderFive());
         int needGems = missingResourceInGems + missingTimeInGems;
         int balance = ec.pm.GetTotalStat(TagEnum.GEMS);
         int balanceMax = 0;
@@ -531,9 +531,9 @@ public class UpgradeWinController : MonoBehaviour
 
     private void StartInstantWonderReplace()
     {
-        // The age used here is read from ec.entityId. StartWonderReplace and UpdateUI read it from
-        // m_type (the new wonder), so the two paths can price from different ages.
-        int age = Util.GetAgeRequirement(ec.entityId, 0, true);
+        // The age used here is read from m_type (the new wonder), the same as StartWonderReplace
+        // and UpdateUI.
+        int age = Util.GetAgeRequirement(m_type, 0, true);
         TagEnum costType = GlobalVars.WONDER_REPLACE_COST_TYPE;
         int fullCost = GlobalVars.GetWonderReplaceCostAmount(age);
         int missingResource = fullCost - ec.pm.GetTotalStat(costType);
@@ -2776,9 +2776,9 @@ public class UpgradeWinController : MonoBehaviour
                 break;
             case TagEnum.wonder_replace:
                 {
-                    // The age is taken from ec.entityId, the same way StartInstantWonderReplace
+                    // The age is taken from m_type, the same way StartInstantWonderReplace
                     // computes it, so the popup price matches the charge.
-                    int age = Util.GetAgeRequirement(ec.entityId, 0, true);
+                    int age = Util.GetAgeRequirement(m_type, 0, true);
                     TagEnum costType = GlobalVars.WONDER_REPLACE_COST_TYPE;
                     int fullCost = GlobalVars.GetWonderReplaceCostAmount(age);
                     int missingResource = (fullCost - ec.pm.GetTotalStat(costType));
