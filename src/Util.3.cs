@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using Pathfinding.Serialization.JsonFx;
 using UnityEngine;
@@ -1008,7 +1009,7 @@ public static partial class Util
         {
             return defaultValue;
         }
-        return (float)Convert.ToDouble(attribute.Value);
+        return (float)Convert.ToDouble(attribute.Value, CultureInfo.InvariantCulture);
     }
     public static double XmlDouble(XmlNode node, string attr)
     {
@@ -1017,7 +1018,7 @@ public static partial class Util
         {
             return 0;
         }
-        return double.Parse(attribute.Value);
+        return double.Parse(attribute.Value, CultureInfo.InvariantCulture);
     }
 	
 	public static TagEnum XmlStatEnum(XmlNode node, string attr)
