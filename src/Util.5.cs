@@ -93,9 +93,9 @@ public static partial class Util
             {
                 if (dConfig.isMax && dConfig.tag == reqTag)
                 {
-                    // This counts matching deltas instead of summing GetAmount, unlike the
-                    // requirement methods. A delta worth 2 levels still adds 1 here.
-                    newLevel++;
+                    // This sums GetAmount, like the requirement methods, so a delta worth
+                    // 2 levels adds 2 here.
+                    newLevel += dConfig.GetAmount();
                 }
             }
             // The break comes after counting, so the entry whose level equals or first passes
