@@ -167,7 +167,6 @@ public static partial class Util
                                                         m_onUnhandledExceptionCalled = false;											
                                                         Main.GetInstance ().SoftReset ();
                                                 }, Main.GetInstance ().miscMessagesMgr.GetWithLoc ("action_try_again"));
-		Application.Quit();
 	}
 	
 	public static void ResetDebugReferenceTracker()
