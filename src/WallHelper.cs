@@ -223,7 +223,7 @@ public class WallHelper
         }
         else if (leftGate) // ne side
         {
-            if (IsWallAt(1, 1) || IsWallAt(-1, 0))
+            if (IsWallAt(1, 1) || IsWallAt(-1, 1))
             {
                 return false;
             }
