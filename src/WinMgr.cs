@@ -365,7 +365,7 @@ public class WinMgr : MonoBehaviour
 				m_registeredControllers.Add(m_battleWin);
 				m_battleWin.Init();
 			}
-			else if (!m_battleWin.IsInitialized() && m_battleWin.IsInitializing())
+			else if (!m_battleWin.IsInitialized() && !m_battleWin.IsInitializing())
 			{
 				m_battleWin.Init();
 			}
@@ -384,7 +384,7 @@ public class WinMgr : MonoBehaviour
 				m_registeredControllers.Add(m_replayHud);
 				m_replayHud.Init();
 			}
-			else if (!m_replayHud.IsInitialized() && m_replayHud.IsInitializing())
+			else if (!m_replayHud.IsInitialized() && !m_replayHud.IsInitializing())
 			{
 				m_replayHud.Init();
 			}
@@ -3278,7 +3278,7 @@ public class WinMgr : MonoBehaviour
 			gemCost = BuyoutCalculator.ConvertResourcesToGems(missingAmount);
 
 			// When missingAmount is 0 or negative, the cost from ConvertResourcesToGems is
-			// compared as is, so the branch below can still run with a non-positive amount.
+			// compared as is, and nothing is charged or added below.
 			if (Main.GetInstance().pm.GetTotalStat(TagEnum.GEMS) < gemCost)
 			{
 				GetInstance().NotEnoughCrowns();
@@ -3287,14 +3287,14 @@ public class WinMgr : MonoBehaviour
 
 			// During an attack the gems are taken from the attacker model, and the missing amount
 			// goes through OnFindNextMatch with a negative sign instead of SimAdd.
-			if (Main.GetInstance().IsInAttackState())
+			if (missingAmount > 0 && Main.GetInstance().IsInAttackState())
 			{
 				// We still want to do simulation of the resource being added in the net event system
 				Main.GetInstance().battleMgr.GetAttackerModel().SimSubtract(TagEnum.GEMS, gemCost);
 
 				Main.GetInstance().pm.OnFindNextMatch(-missingAmount);
 			}
-			else
+			else if (missingAmount > 0)
 			{
 				int currentAmount	= Main.GetInstance().pm.GetTotalStat(TagEnum.GEMS);
 				int maxAmount		= 0;
@@ -3315,8 +3315,8 @@ public class WinMgr : MonoBehaviour
 				Main.GetInstance().SavePlayerState();
 			}
 
-			// The caller's callback runs only after a successful charge. It is skipped whenever
-			// NotEnoughCrowns returns early.
+			// The caller's callback runs once nothing is missing or the charge succeeded. It is
+			// skipped whenever NotEnoughCrowns returns early.
 			if (callback != null)
 			{
 				callback();
