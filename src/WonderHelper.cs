@@ -672,6 +672,7 @@ public class WonderHelper
 
     private void CancelWork()
     {
+        KeyValuePair<TagEnum, int> refund = GetRefund();
         m_stateMachine.nextState = STATE_CONSTRUCTION2;
         Main.GetInstance().citizenManager.StopCitizenJob( ec );
         // The contribution for the cancelled stage is taken back out of the total before the
@@ -680,12 +681,12 @@ public class WonderHelper
         ec.CancelCurrentSpeedUpRequest();
         ec.ResetTends();
 
-        int resourceAmountCurrent = ec.pm.GetTotalStat( GetRefund().Key );
-        int resourceAmountCurrentMax = ec.pm.GetTotalMaxStat( GetRefund().Key );
-        Analytics.Platform.SpendEvent( "start", "building", "wonder", GetRefund().Key, -GetRefund().Value, Tag.GetStringFromTag( ec.entityId ), NumStagesComplete(), -1, resourceAmountCurrent, resourceAmountCurrentMax );
+        int resourceAmountCurrent = ec.pm.GetTotalStat( refund.Key );
+        int resourceAmountCurrentMax = ec.pm.GetTotalMaxStat( refund.Key );
+        Analytics.Platform.SpendEvent( "start", "building", "wonder", refund.Key, -refund.Value, Tag.GetStringFromTag( ec.entityId ), NumStagesComplete(), -1, resourceAmountCurrent, resourceAmountCurrentMax );
         // The refund is added after the analytics event is recorded, and the event reads balances
         // from before the refund.
-        ec.pm.SimAdd( GetRefund().Key, GetRefund().Value );
+        ec.pm.SimAdd( refund.Key, refund.Value );
 
         Main.GetInstance().UpdateEntity( ec );
     }
