@@ -424,23 +424,26 @@ public class World {
         int radiussq = (radius * radius);
 
         List<EntityController> entities = GetEntityList();
-        // The centre cell is yielded here without the tag filter, even when tagtype is set. It is
-        // also yielded only when radius is non-zero.
+        // The centre cell is yielded here with the same tag filter as the rings. It is yielded
+        // only when radius is non-zero.
         if (0 < radiussq)
         {
             // distance zero is the unit at x, y
             entities.AddRange(m_gridData[x, y].Units);
             foreach (EntityController entity in entities)
             {
-                yield return entity;
+                if (tagtype == TagEnum.NULL || entity.GetTagComponent().HasTag(tagtype))
+                {
+                    yield return entity;
+                }
             }
             entities.Clear();
         }
 
-        // Ring d is the square outline d cells from the centre. For d = 0 the top and bottom rows
-        // both land on (x, y), so the centre units are yielded again after the block above. Rings
+        // Ring d is the square outline d cells from the centre. Ring 0 is the centre, already
+        // yielded above, so rings start at 1. Rings
         // stop at radius - 1, so cells exactly radius away along an axis are never reached.
-        for (int d = 0; d < radius; ++d)
+        for (int d = 1; d < radius; ++d)
         {
             // top row
             for (int x1 = x - d; x1 < x + d + 1; ++x1)
@@ -1654,9 +1657,9 @@ public class World {
 
     /// <summary>
     /// Cells keep a reference count, so overlapping zones stay active until every source has
-    /// released them. The code bit and the active list change only on the transitions. With a
-    /// weight above 1, going from 0 to 2 skips the == 1 check, so the cell never becomes active. A
-    /// count that goes negative counts as off.
+    /// released them. The code bit and the active list change only on the transitions. Any
+    /// weight that raises the count from 0 to above 0 makes the cell active. The count does not go
+    /// below 0.
     /// </summary>
     private void SetNoTroopZoneInArea(Vector3 gameCenter, Vector3 size, bool onOff, int weight)
     {
@@ -1673,10 +1676,11 @@ public class World {
 
                 if (onOff)
                 {
+                    int previousCount = m_gridData[i, j].NoTroopZoneCount;
                     m_gridData[i, j].NoTroopZoneCount += weight;
 
-                    // 0 (off) -> 1 (on)
-                    if (m_gridData[i, j].NoTroopZoneCount == 1)
+                    // 0 (off) -> above 0 (on)
+                    if (previousCount <= 0 && m_gridData[i, j].NoTroopZoneCount > 0)
                     {
                         m_activeNoTroopCells.Add(ConvertXYToIndex(i, j));
                         SetCode(i, j, World.GridCode.NoTroopZone, true);
@@ -1684,7 +1688,7 @@ public class World {
                 }
                 else
                 {
-                    m_gridData[i, j].NoTroopZoneCount -= weight;
+                    m_gridData[i, j].NoTroopZoneCount = Math.Max(0, m_gridData[i, j].NoTroopZoneCount - weight);
 
                     // 1 (on) -> 0 (off)
                     if (m_gridData[i, j].NoTroopZoneCount <= 0)
