@@ -47,6 +47,9 @@ public class WorldMapWinController : MonoBehaviour
 		while (Main.GetInstance().pm == null||Main.GetInstance().campaignMgr==null)
 			yield return 0;
 
+		if (!m_isInitializing)
+			yield break;
+
 		m_campaignMgr = Main.GetInstance().campaignMgr;
         
         // Templates are reparented and hidden so they serve only as sources for cloning, not as
