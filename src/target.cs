@@ -24,6 +24,7 @@ public class Target : MonoBehaviour {
 		Sequence mainSeq = new Holoville.HOTween.Sequence (new SequenceParms().OnComplete( delegate() { 
 			GameObjectFactory.AddToSpritePool (circle.name, circle); 
 			HOTween.Kill(th); //Killed after returning to the pool to avoid weird issues in HOT where transform values aren't correct if they're managed by the pool
+			circle = null;
 			GameObject.Destroy(this);
 		}));
 		mainSeq.AppendInterval(1f);
@@ -32,10 +33,11 @@ public class Target : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Runs after the tween too, so the circle can reach AddToSpritePool twice.
+	/// Runs after the tween too; the circle is only returned here if the tween has not already returned it.
 	/// </summary>
 	void OnDestroy() {
-		GameObjectFactory.AddToSpritePool (circle.name, circle);
+		if (circle != null)
+			GameObjectFactory.AddToSpritePool (circle.name, circle);
 	}
 
 }
