@@ -55,7 +55,12 @@ public class TaskHelper : MonoBehaviour
 	#region Coroutines
 	public void StartCoroutine(Coroutine coroutine)
 	{
-		StartCoroutine(coroutine);
+		base.StartCoroutine(WaitForCoroutine(coroutine));
+	}
+
+	private IEnumerator WaitForCoroutine(Coroutine coroutine)
+	{
+		yield return coroutine;
 	}
 
 	private List<string> campaignFileList;
