@@ -65,6 +65,7 @@ public class tk2DAnimMgr : MonoBehaviour
         // dump all cached LRU meshes
         for (int i = 0; i < m_numCacheEntries; ++i)
             RemoveCacheEntry(-1);
+        m_numCacheEntries = 0;
 
         // redo all cached sprites
         foreach (AnimData d in m_animData)
@@ -405,7 +406,7 @@ public class tk2DAnimMgr : MonoBehaviour
                             // A bounce visits the end frames once: 5 frames give a cycle of 8, and
                             // 6 maps to 2.
                             int doublesize = data.sprite.currentClip.frames.Length + data.sprite.currentClip.frames.Length - 2;
-                            int newframe = (int)data.sprite.clipTime % doublesize;
+                            int newframe = doublesize > 0 ? (int)data.sprite.clipTime % doublesize : 0;
                             if (newframe >= data.sprite.currentClip.frames.Length)
                                 newframe = (2 * data.sprite.currentClip.frames.Length) - 2 - newframe;
 
