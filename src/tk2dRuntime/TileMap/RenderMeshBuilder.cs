@@ -93,7 +93,6 @@ namespace tk2dRuntime.TileMap
 						vertices.Add(basePosition + spriteDef.positions[i]);
 						uvs.Add(spriteDef.uvs[i]);
 					}
-					DBG.Assert(false, "");
 
 					var destIndices = chunkIndices[spriteDef.materialId];
 					for (int i = 0; i < spriteDef.indices.Length; ++i) {
