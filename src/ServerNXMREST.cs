@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 
 using System.Security.Cryptography;
@@ -1289,7 +1290,7 @@ public class ServerNXMREST : IServer
 
 		public void BumpMessage(string channelId, string messageType, double oldTime, double newTime, Action<bool> OnComplete)
 		{
-			CTChat.BumpMessage(channelId, messageType, oldTime.ToString(), newTime.ToString(), (bool success) =>
+			CTChat.BumpMessage(channelId, messageType, oldTime.ToString(CultureInfo.InvariantCulture), newTime.ToString(CultureInfo.InvariantCulture), (bool success) =>
 			                   { 
 								OnComplete(success);
 					} );
@@ -1311,7 +1312,7 @@ public class ServerNXMREST : IServer
 				return;
 			}
 			
-			CTChat.DeleteMessage(message.GetMessage().roomId.ToString(), message.GetMessage().type.ToString(), message.GetMessage().time.ToString(), (bool success) =>
+			CTChat.DeleteMessage(message.GetMessage().roomId.ToString(), message.GetMessage().type.ToString(), message.GetMessage().time.ToString(CultureInfo.InvariantCulture), (bool success) =>
 			                     { 
 									OnComplete(); 
 					  } );
@@ -1348,7 +1349,7 @@ public class ServerNXMREST : IServer
 					",\"troopType\":\"" + model.troopModel.troopType.ToString() +"\""+
 					",\"numTroops\":\"" + model.troopModel.numTroops.ToString() + "\"" +"}";
 
-			m_dataTransfer.SendTroopRequestFulfillment(model.requesterId, model.requesterTime.ToString(), pm.GetClanId2(), CoreMessage.Type.TROOP_REQUEST.ToString(), model.troopModel.numTroops, blobData, callbacks);
+			m_dataTransfer.SendTroopRequestFulfillment(model.requesterId, model.requesterTime.ToString(CultureInfo.InvariantCulture), pm.GetClanId2(), CoreMessage.Type.TROOP_REQUEST.ToString(), model.troopModel.numTroops, blobData, callbacks);
 		}
 
 		// More back compat
@@ -1361,7 +1362,7 @@ public class ServerNXMREST : IServer
 				",\"troopType\":\"" + model.troopModel.troopType.ToString() +"\""+
 				",\"numTroops\":\"" + model.troopModel.numTroops.ToString() + "\"" +"}";
 
-			CTChat.AddFulfillment(model.requesterId.ToString(),model.requesterTime.ToString(),pm.GetClanId2().ToString(), CoreMessage.Type.TROOP_REQUEST.ToString(), model.troopModel.numTroops.ToString(), blobData,
+			CTChat.AddFulfillment(model.requesterId.ToString(),model.requesterTime.ToString(CultureInfo.InvariantCulture),pm.GetClanId2().ToString(), CoreMessage.Type.TROOP_REQUEST.ToString(), model.troopModel.numTroops.ToString(), blobData,
 			                      (Dictionary<string, object> requestStatus) =>
 			                      {
 										OnComplete(requestStatus);
@@ -1385,7 +1386,7 @@ public class ServerNXMREST : IServer
 				"\"name\":\"" + model.fulfillerName +"\"" + 
 					",\"entity\":\"" + model.entity + "\"" + "}";
 
-			CTChat.AddFulfillment(model.requesterId.ToString(),model.requesterTime.ToString(),pm.GetClanId2().ToString(), CoreMessage.Type.SPEED_UP_REQUEST.ToString(), 1.ToString(), blobData,
+			CTChat.AddFulfillment(model.requesterId.ToString(),model.requesterTime.ToString(CultureInfo.InvariantCulture),pm.GetClanId2().ToString(), CoreMessage.Type.SPEED_UP_REQUEST.ToString(), 1.ToString(), blobData,
 			                      (Dictionary<string, object> requestStatus) =>
 			                      {
 									OnComplete(requestStatus);
