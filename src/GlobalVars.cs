@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Xml;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -724,7 +725,7 @@ public static class GlobalVars
         allowInitNewWorldMemoryCorrection = Convert.ToBoolean(config.SelectSingleNode("globalVar[@attrib='allowInitNewWorldMemoryCorrection']").Attributes["value"].Value);
         allowResetHelperMemoryCorrection = Convert.ToBoolean(config.SelectSingleNode("globalVar[@attrib='allowResetHelperMemoryCorrection']").Attributes["value"].Value);
         allowSingleLoginMemoryCorrection = Convert.ToBoolean(config.SelectSingleNode("globalVar[@attrib='allowSingleLoginMemoryCorrection']").Attributes["value"].Value);
-        timeSinceLowMemMemoryCorrection = (float)Convert.ToDouble(config.SelectSingleNode("globalVar[@attrib='timeSinceLowMemMemoryCorrection']").Attributes["value"].Value);
+        timeSinceLowMemMemoryCorrection = (float)Convert.ToDouble(config.SelectSingleNode("globalVar[@attrib='timeSinceLowMemMemoryCorrection']").Attributes["value"].Value, CultureInfo.InvariantCulture);
         DEV_ANALYTICS_URL = config.SelectSingleNode("globalVar[@attrib='DEV_ANALYTICS_URL']").Attributes["value"].Value;
         QA_ANALYTICS_URL = config.SelectSingleNode("globalVar[@attrib='QA_ANALYTICS_URL']").Attributes["value"].Value;
         FFBETA_ANALYTICS_URL = config.SelectSingleNode("globalVar[@attrib='FFBETA_ANALYTICS_URL']").Attributes["value"].Value;
@@ -742,13 +743,13 @@ public static class GlobalVars
             bool.Parse(config.SelectSingleNode("globalVar[@attrib='Network_CompressOnLowCPU']").Attributes["value"].Value);
 
         TIME_BEHIND_FOR_ERROR =
-            float.Parse(config.SelectSingleNode("globalVar[@attrib='TIME_BEHIND_FOR_ERROR']").Attributes["value"].Value);
+            float.Parse(config.SelectSingleNode("globalVar[@attrib='TIME_BEHIND_FOR_ERROR']").Attributes["value"].Value, CultureInfo.InvariantCulture);
 
         TIME_BEHIND_FOR_BATTLE_ERROR =
-            float.Parse(config.SelectSingleNode("globalVar[@attrib='TIME_BEHIND_FOR_BATTLE_ERROR']").Attributes["value"].Value);
+            float.Parse(config.SelectSingleNode("globalVar[@attrib='TIME_BEHIND_FOR_BATTLE_ERROR']").Attributes["value"].Value, CultureInfo.InvariantCulture);
 
         AVG_LATENCY_COEFFICIENT =
-            float.Parse(config.SelectSingleNode("globalVar[@attrib='AVG_LATENCY_COEFFICIENT']").Attributes["value"].Value);
+            float.Parse(config.SelectSingleNode("globalVar[@attrib='AVG_LATENCY_COEFFICIENT']").Attributes["value"].Value, CultureInfo.InvariantCulture);
 
         ServerTimeoutTimeSeconds =
             int.Parse(config.SelectSingleNode("globalVar[@attrib='ServerTimeoutTimeSeconds']").Attributes["value"].Value);
@@ -1058,11 +1059,11 @@ public static class GlobalVars
                     ATTACK_LIMITER_MAX_ATTACKERS_RANGE = Util.XmlInt(node, "value");
                     break;
                 case TagEnum.TROOP_CAMP_OFFSET:
-                    // Expects "x,y". Parsing uses the current culture, and a missing second part
+                    // Expects "x,y". Parsing uses the invariant culture, and a missing second part
                     // throws. z is always 0.
                     string[] offset_split = node.Attributes["value"].Value.Split(',');
-                    float x = float.Parse(offset_split[0]);
-                    float y = float.Parse(offset_split[1]);
+                    float x = float.Parse(offset_split[0], CultureInfo.InvariantCulture);
+                    float y = float.Parse(offset_split[1], CultureInfo.InvariantCulture);
                     TROOP_CAMP_OFFSET = new Vector3(x, y, 0);
                     break;
                 case TagEnum.TROOP_CAMP_COLUMN_CUSHION:
