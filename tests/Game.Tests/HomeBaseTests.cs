@@ -125,6 +125,11 @@ public class HomeBaseTests : IDisposable
 			Play(game, s => s.Contains("Market (Level 1)") && s.Contains("action_cancel"), Tap(game, "gold_mine"), "wait 1", "click action_upgrade", "wait 1", "click UpgradeButton", "wait 1");
 			Play(game, s => s.Contains("OkCancelWin/BodyLabel \"Cancel? You get 500 [food] back.\""), "click action_cancel", "wait 1");
 			Play(game, s => s.Contains("Market (Level 1)") && s.Contains("action_upgrade") && s.Contains("BuildersAmount \"2/2\""), "click OKButton", "wait 1");
+			// A second house costs 250 crowns, a third 500: cancelled within the free cancel, the second gives back the 250 paid
+			// (the popup is read once, as past the free cancel it shows half).
+			Play(game, s => s.Contains("CurGemAmount \"247\""), "click AddCitizensButton", "wait 1", "click UIGrid/house", "wait 2", "click ConfirmButton", "wait 1");
+			Assert.Contains("OkCancelWin/BodyLabel \"Cancel? You get 250 [crown] back.\"", Play(game, s => s.Contains("OkCancelWin/BodyLabel"), Tap(game, "house#2"), "wait 1", "click action_cancel", "wait 1"));
+			Play(game, s => s.Contains("CurGemAmount \"497\"") && !s.Contains("  house#2 at "), "click OKButton", "wait 1");
 			Assert.DoesNotContain("Exception:", game.Log);
 		}
 		var saved = Saved(o => Level(o.Single(x => x.id == "food_mine").data) == 2);
