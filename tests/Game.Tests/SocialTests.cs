@@ -53,6 +53,7 @@ public class SocialTests : GameTest
 			alice.WaitFor(s => s.Contains("That name is not allowed."), 10);
 			alice.Do("type NameInput Wolves", "click RightReqButton", "click CreateButton", "wait 2");
 			alice.WaitFor(s => s.Contains("BannerPanel/NameLabel \"Wolves\"") && s.Contains("Members/1/RankLabel \"Leader\""), 20);
+			alice.WaitFor(s => s.Contains("CurGoldAmount \"1,500\""), 10);
 			NoException(alice);
 		}
 		Assert.Equal(100, (int)Social("alliances/1")["ratingRequirement"]);
@@ -64,6 +65,11 @@ public class SocialTests : GameTest
 			bob.Do("click SearchTab", "wait 1", "type SearchInput wol", "wait 2", "click Wolves", "wait 2", "click JoinButton", "wait 2");
 			bob.WaitFor(s => s.Contains("Members/2/NameLabel \"Bob\"") && s.Contains("LeaveButton"), 20);
 			NoException(bob);
+			// A member who creates another alliance is refused by the server (an error, in the automation mode an
+			// exception), and keeps the gold.
+			bob.Do("click CreateTab", "wait 1", "type NameInput Bears", "click CreateButton", "wait 2");
+			Eventually(() => bob.Log.Contains("Error: (E) 1002"), bob);
+			Assert.Contains("CurGoldAmount \"2,500\"", bob.Screen());
 		}
 		using (GameRun alice = Home(1, "alice"))
 		{
