@@ -68,10 +68,12 @@ public class BattleTests : GameTest
 			Shows(game, "FindNewMatchNode/SelectButton", 20);
 			game.Do("click FindNewMatchNode/SelectButton");
 			Shows(game, " Player(" + defender + ")\"", 60);
-			Deploy(game, 2);
+			// The three soldiers of the chosen slot go down; a fourth tap only asks for another troop.
+			Deploy(game, 4);
+			Shows(game, "Choose another troop.", 10);
 			game.Do("wait 3", "click EndBattleButton", "wait 1", "click OKButton");
 			string result = Shows(game, "BattleResultWin/HomeButton", 30);
-			Assert.Contains("BattleResultWin/ArmyPanel/Grid/TroopSlot(Clone)/LostAmount \"2\"", result);
+			Assert.Contains("BattleResultWin/ArmyPanel/Grid/TroopSlot(Clone)/LostAmount \"3\"", result);
 			game.Do("click HomeButton");
 			game.WaitForHome(60);
 			Assert.DoesNotContain("Exception:", game.Log);
