@@ -68,6 +68,9 @@ public class HomeBaseMoreTests : GameTest
 			Assert.Contains("WonderSlot(Clone)/TitleLabel \"Pyramid\"", game.Screen());
 			game.Do("click WonderSlot(Clone)", "wait 2");
 			game.Tap("wonder_pyramid");
+			Assert.Contains("CurGoldAmount \"2,500\"", game.Screen());
+			game.Do("click action_work", "wait 1", "click UpgradeButton", "wait 1", "click action_cancel", "wait 1", "click OKButton", "wait 1");
+			game.WaitFor(s => s.Contains("CurGoldAmount \"2,500\"") && s.Contains("action_work"), 10);
 			for (int stage = 0; stage < 2; stage++)
 				game.Do("click action_work", "wait 1", "click UpgradeButton", "wait 1", "click action_finish", "wait 1");
 			game.Do("click action_work", "wait 1", "click UpgradeButton", "wait 1");
