@@ -107,7 +107,7 @@ public class AllianceGateHelper
 			ad.action = ()=>
 			{
 				// Send a troop request to the alliance
-				if (ec.pm.GetClanId2()==-1)
+				if (ec.pm.GetClanId()==-1)
 				{
 					GlobalMessage.Add(Main.GetInstance().miscMessagesMgr.GetWithLoc("alliance_join_error"));
 				}

@@ -246,7 +246,7 @@ public class AllianceSlotController : MonoBehaviour
         }
         else
         {
-            int allianceId = Main.GetInstance().pm.GetClanId2();
+            int allianceId = Main.GetInstance().pm.GetClanId();
             // Inviting needs the viewer to be in an alliance and ranked ELDER or higher by the
             // enum order; others see the label on a button whose collider is disabled.
             if (allianceId != -1 && Main.GetInstance().pm.GetAllianceRank() >= AllianceRank.ELDER)

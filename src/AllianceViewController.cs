@@ -273,12 +273,12 @@ public class AllianceViewController : MonoBehaviour
 					currentClanGloryRequirement = alliance.info.ratingRequirement;
 					currentClanPrivacy = alliance.info.privacy;
 
-					if (clanId == Main.GetInstance().pm.GetClanId2())
+					if (clanId == Main.GetInstance().pm.GetClanId())
 					{
 						leaveButton.SetActive(true);
 						joinButton.SetActive(false);
 					}
-					else if(!Util.HasRepairedAllianceGate() || Main.GetInstance().pm.GetClanId2() != -1 || Main.GetInstance().psm.rating < currentClanGloryRequirement)
+					else if(!Util.HasRepairedAllianceGate() || Main.GetInstance().pm.GetClanId() != -1 || Main.GetInstance().psm.rating < currentClanGloryRequirement)
 					{
 						leaveButton.SetActive(false);
 						joinButton.SetActive(false);
@@ -366,7 +366,7 @@ public class AllianceViewController : MonoBehaviour
 			GlobalMessage.Add(UIMarkup.errorColor + Main.GetInstance().miscMessagesMgr.GetWithLoc("alliance_need_repair"));
 			return;
 		}
-		if (Main.GetInstance().pm.GetClanId2() != -1)
+		if (Main.GetInstance().pm.GetClanId() != -1)
 		{
 			GlobalMessage.Add(Main.GetInstance().miscMessagesMgr.GetWithLoc("alliance_already_in_alliance"));
 			return;

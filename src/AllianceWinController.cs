@@ -94,7 +94,7 @@ public class AllianceWinController : MonoBehaviour
 
 			if (backToAlliance)
 			{
-				RefreshAllianceView(Main.GetInstance().pm.GetClanId2(), false);
+				RefreshAllianceView(Main.GetInstance().pm.GetClanId(), false);
 			}
 			else
 			{
@@ -110,7 +110,7 @@ public class AllianceWinController : MonoBehaviour
 			// reload of the player's own alliance.
 			bool wasBackAParam = backButton.activeSelf;
 			backButton.SetActive(false);
-			RefreshAllianceView(Main.GetInstance().pm.GetClanId2(), wasBackAParam || allianceDataDirty);
+			RefreshAllianceView(Main.GetInstance().pm.GetClanId(), wasBackAParam || allianceDataDirty);
 			allianceDataDirty = false;
 		};
 
@@ -184,7 +184,7 @@ public class AllianceWinController : MonoBehaviour
 		}
 		else
 		{
-			RefreshAllianceView(Main.GetInstance().pm.GetClanId2(), true);
+			RefreshAllianceView(Main.GetInstance().pm.GetClanId(), true);
 		}
 	}
 
@@ -248,7 +248,7 @@ public class AllianceWinController : MonoBehaviour
 		}
 		
 		
-		int myClanId = Main.GetInstance().pm.GetClanId2();
+		int myClanId = Main.GetInstance().pm.GetClanId();
 		string allianceTabLocKey = "alliance_tab_true";
 		if (myClanId == -1)
 		{
@@ -317,7 +317,7 @@ public class AllianceWinController : MonoBehaviour
 			allianceTabActive.SetActive(true);
 			searchTabActive.SetActive(false);
 		}
-		int myClanId = Main.GetInstance().pm.GetClanId2();
+		int myClanId = Main.GetInstance().pm.GetClanId();
 
 		//Title
 		string allianceTabLocKey = "alliance_tab_false";

@@ -193,7 +193,7 @@ public class ChatWinController : MonoBehaviour
             {
                 GlobalMessage.Add(Main.GetInstance().miscMessagesMgr.GetWithLoc("alliance_donate_repair_gate_error"));
             }
-            else if (Main.GetInstance().pm.GetClanId2() == -1)
+            else if (Main.GetInstance().pm.GetClanId() == -1)
             {
                 GlobalMessage.Add(Main.GetInstance().miscMessagesMgr.GetWithLoc("alliance_join_error"));
             }
@@ -530,7 +530,7 @@ public class ChatWinController : MonoBehaviour
     /// </summary>
     void Update()
     {
-        if (Main.GetInstance().pm.GetClanId2() != -1 && panelShown)
+        if (Main.GetInstance().pm.GetClanId() != -1 && panelShown)
         {
             if (Main.GetInstance().pm.CanTroopRequest())
             {
@@ -606,7 +606,7 @@ public class ChatWinController : MonoBehaviour
 
     public void UpdateUI()
     {
-        if (Main.GetInstance().pm.GetClanId2() == -1)
+        if (Main.GetInstance().pm.GetClanId() == -1)
         {
             // Not in a clan
             allianceTrue.SetActive(false);

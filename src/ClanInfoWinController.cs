@@ -31,7 +31,7 @@ public class ClanInfoWinController : MonoBehaviour
 		// The reply arrives later. A reply that belongs to an earlier opening of the window is
 		// ignored.
 		int requestId = ++m_requestId;
-		Main.GetInstance().GetServer().GetAllianceMembers(Main.GetInstance().pm.GetClanId2(), (alliance) =>
+		Main.GetInstance().GetServer().GetAllianceMembers(Main.GetInstance().pm.GetClanId(), (alliance) =>
 		{
 			if (requestId != m_requestId || alliance == null || alliance.members == null)
 			{

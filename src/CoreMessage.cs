@@ -41,7 +41,7 @@ public class CoreMessage
         newMsg.message = new CoreMessage();
         newMsg.message.id = pm.id.id.ToString() + time.ToString();
         newMsg.message.messangerId = pm.id.id;
-        newMsg.message.roomId = pm.GetClanId2();
+        newMsg.message.roomId = pm.GetClanId();
         newMsg.message.time = time;
         newMsg.message.type = CoreMessage.Type.STANDARD;
         newMsg.messageString = message;
@@ -57,7 +57,7 @@ public class CoreMessage
         newMsg.message = new CoreMessage();
         newMsg.message.id = pm.id.id.ToString() + time.ToString();
         newMsg.message.messangerId = pm.id.id;
-        newMsg.message.roomId = pm.GetClanId2();
+        newMsg.message.roomId = pm.GetClanId();
         newMsg.message.time = time;
         newMsg.message.type = CoreMessage.Type.TROOP_REQUEST;
         // Capacity is the number of troops the request can take; it is used later as the
@@ -74,7 +74,7 @@ public class CoreMessage
         newMsg.message = new CoreMessage();
         newMsg.message.id = pm.id.id.ToString() + time.ToString();
         newMsg.message.messangerId = pm.id.id;
-        newMsg.message.roomId = pm.GetClanId2();
+        newMsg.message.roomId = pm.GetClanId();
         newMsg.message.time = time;
         newMsg.message.type = CoreMessage.Type.SPEED_UP_REQUEST;
         newMsg.capacity = capacity;

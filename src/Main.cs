@@ -611,7 +611,7 @@ public partial class Main : MonoBehaviour
         {
             while(!initChatComplete)
             {
-                if((pm != null) && (pm.GetClanId2() != -1))                        // No chat if no clan.
+                if((pm != null) && (pm.GetClanId() != -1))                        // No chat if no clan.
                 {
                     while(!IsLoggedIn() || !initSimulationComplete || m_isRestarting || !IsAtPeacefulHome() || !GlobalVars.isWorldFinishedPopulating)
                     {

@@ -593,7 +593,7 @@ public class Player
 		// Compares the server's alliance id with the local one; any difference shows one popup and
 		// updates state once.
 		if (Main.GetInstance().IsLoggedIn() && 
-			Main.GetInstance().pm.GetClanId2() != allianceId)
+			Main.GetInstance().pm.GetClanId() != allianceId)
 		{
 			if( allianceId == -1 )
 			{

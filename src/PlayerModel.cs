@@ -472,7 +472,7 @@ public class PlayerModel
 
 	public void StartChatUpdates()
 	{
-		if (GetClanId2() == -1)
+		if (GetClanId() == -1)
 		{
 			return;
 		}
@@ -504,7 +504,7 @@ public class PlayerModel
 		{
 			// Polling is skipped, but the loop keeps ticking during resets, wake-up, away states
 			// or before the world is populated.
-			if (Main.GetInstance().initPlayerComplete && !GlobalVars.isResetting && !GlobalVars.isWakingUp && GetClanId2() != -1 && Main.GetInstance().IsAtPeacefulHome() && GlobalVars.isWorldFinishedPopulating && CTChat.IsInit())
+			if (Main.GetInstance().initPlayerComplete && !GlobalVars.isResetting && !GlobalVars.isWakingUp && GetClanId() != -1 && Main.GetInstance().IsAtPeacefulHome() && GlobalVars.isWorldFinishedPopulating && CTChat.IsInit())
 			{
 				UpdateChat();
 			}
@@ -552,7 +552,7 @@ public class PlayerModel
 			lastMessageSeenTime = Main.getTime() - GlobalVars.OldestChatMessageCheck * 24 * 3600;
 		}
 
-		Main.GetInstance().GetServer().GetMessages(GetClanId2().ToString(), (AllNewMessages allmessages) => {
+		Main.GetInstance().GetServer().GetMessages(GetClanId().ToString(), (AllNewMessages allmessages) => {
 						
 			if (allmessages.messages.Count > 0) {
 				lastMessageSeenTime = allmessages.messages[allmessages.messages.Count-1].GetMessage().time;
@@ -1444,7 +1444,7 @@ public class PlayerModel
 		Analytics.Platform.UserEvent(TagEnum.event_levelup);
 	}
 
-	public int GetClanId2()
+	public int GetClanId()
 	{
 		// A value that is not a number parses to 0 rather than -1, so IsInAlliance reports true
 		// for it.
@@ -1589,7 +1589,7 @@ public class PlayerModel
 
 	public bool IsInAlliance()
 	{
-		return GetClanId2() != -1;
+		return GetClanId() != -1;
 	}
 
     public AllianceRank GetAllianceRank()
@@ -1619,7 +1619,7 @@ public class PlayerModel
 
 	public void LeaveAlliance(System.Action OnComplete)
 	{
-		int allianceId = GetClanId2();
+		int allianceId = GetClanId();
 		int userId = this.GetPlayerID().id;
 
 		PlayerID userIdAsPID = new PlayerID();
@@ -2013,7 +2013,7 @@ public class PlayerModel
 		WinMgr.GetInstance().chatWin.DeleteMessage(message);
 		WinMgr.GetInstance().chatWin.AddMessage(bumpedMessage);
 		
-		Main.GetInstance().GetServer().BumpMessage(GetClanId2().ToString(), CoreMessage.Type.SPEED_UP_REQUEST.ToString(), oldTime, currentTime, (bool success) =>
+		Main.GetInstance().GetServer().BumpMessage(GetClanId().ToString(), CoreMessage.Type.SPEED_UP_REQUEST.ToString(), oldTime, currentTime, (bool success) =>
 		                                           {		
 			if (!success) {
 				WinMgr.GetInstance().chatWin.DeleteMessage(bumpedMessage);
@@ -2049,7 +2049,7 @@ public class PlayerModel
 		WinMgr.GetInstance().chatWin.AddMessage(bumpedMessage);
 		bumpedMessage.SetTroopsDonated(message.GetNumTroopsDonated());
 		
-		Main.GetInstance().GetServer().BumpMessage(GetClanId2().ToString(), CoreMessage.Type.TROOP_REQUEST.ToString(), m_lastTroopRequestTime, currentTime, (bool success) =>
+		Main.GetInstance().GetServer().BumpMessage(GetClanId().ToString(), CoreMessage.Type.TROOP_REQUEST.ToString(), m_lastTroopRequestTime, currentTime, (bool success) =>
 		                                           {
 			if (!success)
 			{

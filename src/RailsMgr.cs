@@ -1868,7 +1868,7 @@ public class RailsMgr : MonoBehaviour
     {
         // This runs once per player. The stat is saved before the chat rail starts, so the rail is
         // not offered again.
-        if (Main.GetInstance().pm.GetClanId2() != -1
+        if (Main.GetInstance().pm.GetClanId() != -1
             && Main.GetInstance().pm.GetTotalStat( TagEnum.STAT_FTUE_ALLIANCE ) < 1 )
         {
             Main.GetInstance().pm.SimAdd( TagEnum.STAT_FTUE_ALLIANCE, 1 );

@@ -1222,7 +1222,7 @@ public class ServerNXMREST : IServer
 			
 			m_dataTransfer.ClearChatAuth();
 
-			CTChat.SetUser(pm.id.id, pm.id.name, (pm.id.id+Main.getTime()).ToString(), pm.GetClanId2().ToString(), "ENGLISH", (List<IMessage> messages) =>
+			CTChat.SetUser(pm.id.id, pm.id.name, (pm.id.id+Main.getTime()).ToString(), pm.GetClanId().ToString(), "ENGLISH", (List<IMessage> messages) =>
 			               { 
 				DBG.Log("OnChatSetUser", DBG.LogSeverity.INFO, DBG.Category.Server);
 				OnComplete(messages); 
@@ -1349,7 +1349,7 @@ public class ServerNXMREST : IServer
 					",\"troopType\":\"" + model.troopModel.troopType.ToString() +"\""+
 					",\"numTroops\":\"" + model.troopModel.numTroops.ToString() + "\"" +"}";
 
-			m_dataTransfer.SendTroopRequestFulfillment(model.requesterId, model.requesterTime.ToString(CultureInfo.InvariantCulture), pm.GetClanId2(), CoreMessage.Type.TROOP_REQUEST.ToString(), model.troopModel.numTroops, blobData, callbacks);
+			m_dataTransfer.SendTroopRequestFulfillment(model.requesterId, model.requesterTime.ToString(CultureInfo.InvariantCulture), pm.GetClanId(), CoreMessage.Type.TROOP_REQUEST.ToString(), model.troopModel.numTroops, blobData, callbacks);
 		}
 
 		// More back compat
@@ -1362,7 +1362,7 @@ public class ServerNXMREST : IServer
 				",\"troopType\":\"" + model.troopModel.troopType.ToString() +"\""+
 				",\"numTroops\":\"" + model.troopModel.numTroops.ToString() + "\"" +"}";
 
-			CTChat.AddFulfillment(model.requesterId.ToString(),model.requesterTime.ToString(CultureInfo.InvariantCulture),pm.GetClanId2().ToString(), CoreMessage.Type.TROOP_REQUEST.ToString(), model.troopModel.numTroops.ToString(), blobData,
+			CTChat.AddFulfillment(model.requesterId.ToString(),model.requesterTime.ToString(CultureInfo.InvariantCulture),pm.GetClanId().ToString(), CoreMessage.Type.TROOP_REQUEST.ToString(), model.troopModel.numTroops.ToString(), blobData,
 			                      (Dictionary<string, object> requestStatus) =>
 			                      {
 										OnComplete(requestStatus);
@@ -1386,7 +1386,7 @@ public class ServerNXMREST : IServer
 				"\"name\":\"" + model.fulfillerName +"\"" + 
 					",\"entity\":\"" + model.entity + "\"" + "}";
 
-			CTChat.AddFulfillment(model.requesterId.ToString(),model.requesterTime.ToString(CultureInfo.InvariantCulture),pm.GetClanId2().ToString(), CoreMessage.Type.SPEED_UP_REQUEST.ToString(), 1.ToString(), blobData,
+			CTChat.AddFulfillment(model.requesterId.ToString(),model.requesterTime.ToString(CultureInfo.InvariantCulture),pm.GetClanId().ToString(), CoreMessage.Type.SPEED_UP_REQUEST.ToString(), 1.ToString(), blobData,
 			                      (Dictionary<string, object> requestStatus) =>
 			                      {
 									OnComplete(requestStatus);
@@ -2221,9 +2221,9 @@ public class ServerNXMREST : IServer
 		public void WipePlayer(PlayerID playerId, PlayerModel pm, Action OnComplete)
 		{
 			int callbackCount = 0;
-			if(pm.GetClanId2() >= 0)
+			if(pm.GetClanId() >= 0)
 			{
-				LeaveAlliance(pm.GetClanId2(), playerId,
+				LeaveAlliance(pm.GetClanId(), playerId,
 					(bool success) =>
 					{
 						if(callbackCount >= 2)

@@ -54,7 +54,7 @@ public class TendHelper {
 			speedUpRequestMessage.message.id = this.m_data.m_currentmessageId;
 			speedUpRequestMessage.message.time = this.m_data.m_lastSpeedUpRequestTime;
 			speedUpRequestMessage.message.type = CoreMessage.Type.SPEED_UP_REQUEST;
-			speedUpRequestMessage.message.roomId = this.ec.pm.GetClanId2();
+			speedUpRequestMessage.message.roomId = this.ec.pm.GetClanId();
 			Main.GetInstance().GetServer().DeleteMessage(speedUpRequestMessage, delegate {});
 		}
 	}

@@ -231,7 +231,7 @@ public class TownHallHelper {
 										// before any clan or cooldown checks.
 										if(gates.Count > 0 && gates[0].GetLevel() < 1)
 											GlobalMessage.Add(Main.GetInstance().miscMessagesMgr.GetWithLoc("alliance_donate_repair_gate_error"));
-										else if(ec.pm.GetClanId2() == -1)
+										else if(ec.pm.GetClanId() == -1)
 											GlobalMessage.Add(Main.GetInstance().miscMessagesMgr.GetWithLoc("alliance_join_error"));
 										else if(Main.GetInstance().pm.CanTroopRequest()) {
 											GlobalMessage.Add(Main.GetInstance().miscMessagesMgr.GetWithLoc("action_requested_troops"));                                     ec.pm.SendOutTroopRequest(); }
