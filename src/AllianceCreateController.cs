@@ -456,7 +456,7 @@ public class AllianceCreateController : MonoBehaviour
             {
                 if (newid != -1)
                 {
-                    Main.GetInstance().pm.SetClanId2(newid);
+                    Main.GetInstance().pm.SetClanId(newid);
                     Main.GetInstance().pm.SetAllianceNameAndCrest(alliance.clanName, alliance.crest);
                     Main.GetInstance().pm.Alliance = alliance;
                     Main.GetInstance().pm.SetAllianceRank(AllianceRank.LEADER);

@@ -423,7 +423,7 @@ public class AllianceViewController : MonoBehaviour
 					{
 						Main.GetInstance().pm.Alliance = clanToJoin;
 
-						Main.GetInstance().pm.SetClanId2(clanIdToJoin);
+						Main.GetInstance().pm.SetClanId(clanIdToJoin);
 						Main.GetInstance().pm.SetAllianceNameAndCrest(clanToJoin.clanName, clanToJoin.crest);
 
                         // Fire Game Event

@@ -136,7 +136,7 @@ public class InboxSlotController : MonoBehaviour
 				{
 					// Local player state and the mail list change only after the server confirms;
 					// on failure the slot stays so the player can retry.
-					Main.GetInstance().pm.SetClanId2(allianceId);
+					Main.GetInstance().pm.SetClanId(allianceId);
 					Main.GetInstance().pm.SetAllianceNameAndCrest(senderClanLabel.text, 0);
 					Analytics.GetEvent<AllianceUserEvent>().Join(allianceId);
 					Main.GetInstance().player.DeleteMail(mailId);

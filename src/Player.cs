@@ -600,7 +600,7 @@ public class Player
 				Util.GenericPopup( Main.GetInstance().miscMessagesMgr.GetWithLoc("alliance_kicked_title"),
 				                  	Main.GetInstance().miscMessagesMgr.GetWithLoc("alliance_kicked"),
 				                  null, null);
-				Main.GetInstance().pm.SetClanId2(-1);
+				Main.GetInstance().pm.SetClanId(-1);
 				if(Cyletix.Chat.CTChat.IsInit())
 				{
 					Main.GetInstance().pm.EndChatUpdates();
@@ -619,7 +619,7 @@ public class Player
 			}
 			else
 			{
-				Main.GetInstance().pm.SetClanId2(allianceId);
+				Main.GetInstance().pm.SetClanId(allianceId);
 				Main.GetInstance().pm.SetAllianceNameAndCrest(allianceName, allianceCrest);
 
 				// createdAlliance is cleared below, so the "created" text is shown only for the

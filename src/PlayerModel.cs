@@ -1581,7 +1581,7 @@ public class PlayerModel
 		this.attribs.attribs[ATTRIB_ALLIANCE_CREST] = crest.ToString();
 	}
 	
-	public void SetClanId2(int clanId)
+	public void SetClanId(int clanId)
 	{
 		attribs.attribs[ATTRIB_ALLIANCE_ID] = clanId.ToString();
 		Main.GetInstance().SavePlayerModel();
@@ -1637,7 +1637,7 @@ public class PlayerModel
 
 		// Local alliance state is cleared before the server call. The callback runs regardless of
 		// success and restarts chat.
-		SetClanId2(-1);
+		SetClanId(-1);
 		this.SetAllianceNameAndCrest(string.Empty, 0);
 
 		this.Alliance = null;
