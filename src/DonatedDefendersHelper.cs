@@ -248,7 +248,7 @@ public class DonatedDefendersHelper
         }
 
         // The list is copied so the coroutine can consume it by removing items.
-        foreach(TroopModel tempModel in ec.pm.GetDonatedTroops2())
+        foreach(TroopModel tempModel in ec.pm.GetDonatedTroops())
         {
             m_defenders.Add(tempModel);
         }

@@ -48,7 +48,7 @@ public class DonatedTroopsMarkerHelper
         if (!m_hasDeployedTroops)
         {
             m_hasDeployedTroops = true;
-            foreach (TroopModel tempTroop in m_ec.pm.GetDonatedTroops2())
+            foreach (TroopModel tempTroop in m_ec.pm.GetDonatedTroops())
             {
                 m_allDonatedTroops.Add(tempTroop);
             }

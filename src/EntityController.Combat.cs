@@ -199,7 +199,7 @@ public partial class EntityController : MonoBehaviour
         }
         else if(m_donatedDefenders != null)
         {
-            return pm.GetDonatedTroops2();
+            return pm.GetDonatedTroops();
         }
 
         // Callers must handle the null.

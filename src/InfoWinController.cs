@@ -683,7 +683,7 @@ public class InfoWinController : MonoBehaviour {
                 this.troopTitle.text = Main.GetInstance().miscMessagesMgr.GetWithLoc("info_window_deploy_donated");
                 Dictionary<string, int> donatedTroopDictionary = new Dictionary<string, int>();
                 Dictionary<string, TroopModel> donatedTroopModelDictionary = new Dictionary<string, TroopModel>();
-                foreach (TroopModel troopModel in Main.GetInstance().pm.GetDonatedTroops2())
+                foreach (TroopModel troopModel in Main.GetInstance().pm.GetDonatedTroops())
                 {
                     // Donated troops are grouped by sprite name, which is built from type, level
                     // and nation, so each count is the number of models in that group. The last
@@ -1054,7 +1054,7 @@ public class InfoWinController : MonoBehaviour {
             troopTitle.text = Main.GetInstance().miscMessagesMgr.GetWithLoc("info_troops");
             Dictionary<string, int> donatedTroopDictionary = new Dictionary<string, int>();
             Dictionary<string, TroopModel> donatedTroopModelDictionary = new Dictionary<string, TroopModel>();
-            foreach (TroopModel troopModel in Main.GetInstance().pm.GetDonatedTroops2())
+            foreach (TroopModel troopModel in Main.GetInstance().pm.GetDonatedTroops())
             {
                 string unitSpriteName = Util.GetUnitSpriteName(troopModel.troopType, troopModel.level, troopModel.nation.ToString().ToLower());
                 if (donatedTroopDictionary.ContainsKey(unitSpriteName))

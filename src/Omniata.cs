@@ -490,7 +490,7 @@ public class Omniata : IAnalyticsPlatform
 		Dictionary<TagEnum, int> troopTypesBroughtCount = new Dictionary<TagEnum, int>();
 		// Donated troops are counted by type only. Example: three donated troops of one type at
 		// different levels give one event with brought = 3.
-		List<TroopModel> donatedTroops = Main.GetInstance().pm.GetDonatedTroops2();
+		List<TroopModel> donatedTroops = Main.GetInstance().pm.GetDonatedTroops();
 		if (donatedTroops != null)
 		{
 			foreach (TroopModel troop in donatedTroops)

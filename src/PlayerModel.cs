@@ -747,7 +747,7 @@ public class PlayerModel
 		m_maxFoodStorageAtHome = GetTotalMaxStat(TagEnum.FOOD);
 
 		m_donatedTroopsAtHome = new List<TroopModel>();
-		m_donatedTroopsAtHome.AddRange(GetDonatedTroops2());
+		m_donatedTroopsAtHome.AddRange(GetDonatedTroops());
 	}
 
 	public string GetClanSpriteID()
@@ -2113,7 +2113,7 @@ public class PlayerModel
 		
 		double currentTime = Main.getTime();
 		int currentTroopDonation = 0;
-		List<TroopModel> troopsOnServer = this.GetDonatedTroops2();
+		List<TroopModel> troopsOnServer = this.GetDonatedTroops();
 		if (troopsOnServer != null)
 		{
 			foreach (TroopModel tm in troopsOnServer)
@@ -2160,7 +2160,7 @@ public class PlayerModel
 		}
 
 		int currentTroopDonation = 0;
-		List<TroopModel> troopsOnServer = this.GetDonatedTroops2();
+		List<TroopModel> troopsOnServer = this.GetDonatedTroops();
 		if (troopsOnServer != null)
 		{
 			foreach (TroopModel tm in troopsOnServer)
@@ -2488,7 +2488,7 @@ public class PlayerModel
 		}
 	}
 	
-	public List<TroopModel> GetDonatedTroops2()
+	public List<TroopModel> GetDonatedTroops()
 	{
 		EntityController townHall = Util.GetCurrentWorldTownHall();
 
@@ -2543,7 +2543,7 @@ public class PlayerModel
 			}
 
 			int maxDonation = 0;
-			List<TroopModel> currentTroops = this.GetDonatedTroops2();
+			List<TroopModel> currentTroops = this.GetDonatedTroops();
 
 			if (currentTroops != null)
 			{
