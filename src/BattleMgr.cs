@@ -663,7 +663,7 @@ public class BattleMgr
 			return true;
 		}
 
-		return (GetAttackerModel().HasDonatedTroops2() && !m_hasDroppedDonatedTroops);
+		return (GetAttackerModel().HasDonatedTroops() && !m_hasDroppedDonatedTroops);
 	}
 
 	public void GotoBattleResultScreen() // resets attacker state

@@ -156,7 +156,7 @@ public class DeployTroopsWinController : MonoBehaviour
 			slotNum++;
 		}
 
-		if(Main.GetInstance().pm.HasDonatedTroops2())
+		if(Main.GetInstance().pm.HasDonatedTroops())
 		{
 			dsc = m_slotControllers[slotNum];
 			dsc.SetCount(1);
@@ -447,7 +447,7 @@ public class DeployTroopsWinController : MonoBehaviour
 			}
 			else if(m_selectedSlot.IsDonatedTroops)
 			{
-				if(!Main.GetInstance().pm.HasDonatedTroops2())
+				if(!Main.GetInstance().pm.HasDonatedTroops())
 				{
 					m_selectedSlot.SetCount(0);
 					instructionLabel.text = Main.GetInstance().miscMessagesMgr.GetWithLoc("deploy_donated_deployed");

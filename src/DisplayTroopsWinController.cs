@@ -113,7 +113,7 @@ public class DisplayTroopsWinController : MonoBehaviour
 			currentlyActive++;
 		}
 		
-		if (Main.GetInstance().pm.HasDonatedTroops2())
+		if (Main.GetInstance().pm.HasDonatedTroops())
 		{
 			var ctrl = GetSlotController(currentlyActive);
 			ctrl.SetCount(1);

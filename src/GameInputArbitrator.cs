@@ -860,7 +860,7 @@ public class GameInputArbitrator {
 		Main.GetInstance().ParticleAttackTap(IsoTransform.iso2Screen(m_onTapIsoPos), 1f);
 
 		if (m_selectedDonatedTroops) {
-			if (Main.GetInstance().pm.HasDonatedTroops2()) {
+			if (Main.GetInstance().pm.HasDonatedTroops()) {
 				// Only one donated marker may exist, whether already placed or waiting to be added
 				// to the simulation.
 				if (Main.GetInstance().tagQuery.Get(TagEnum.donated_troops_marker).Count < 1 && !Main.GetInstance().IsInAddToSimulationQueue(TagEnum.donated_troops_marker)) {

@@ -678,7 +678,7 @@ public class InfoWinController : MonoBehaviour {
         {
             // Town hall and alliance gate show donated troops only when some exist. Otherwise the
             // troop bar stays hidden.
-            if (Main.GetInstance().pm.HasDonatedTroops2())
+            if (Main.GetInstance().pm.HasDonatedTroops())
             {
                 this.troopTitle.text = Main.GetInstance().miscMessagesMgr.GetWithLoc("info_window_deploy_donated");
                 Dictionary<string, int> donatedTroopDictionary = new Dictionary<string, int>();

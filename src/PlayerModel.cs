@@ -2592,7 +2592,7 @@ public class PlayerModel
 		}
 	}
 
-	public bool HasDonatedTroops2()
+	public bool HasDonatedTroops()
 	{
 		if (Main.GetInstance().IsAtPeacefulHome())
 		{
