@@ -214,10 +214,10 @@ public class PlayerModel
 		}
 
 		// Donated troops used while away could not be cleared from the town hall at that time, so
-		// the flag set by ClearDonatedTroops2 is honoured here.
+		// the flag set by ClearDonatedTroops is honoured here.
 		if (battleConsumptionHistory.donatedTroopsConsumed)
 		{
-			ClearDonatedTroops2();
+			ClearDonatedTroops();
 		}
 
 		int foodLooted = this.battleConsumptionHistory.foodLooted;
@@ -2502,7 +2502,7 @@ public class PlayerModel
 		return m_donatedTroopsAtHome;
 	}
 
-	public void ClearDonatedTroops2()
+	public void ClearDonatedTroops()
 	{
 		if (Main.GetInstance().IsAtPeacefulHome())
 		{
@@ -2759,7 +2759,7 @@ public class PlayerModel
 
 	public void DropDonatedTroops(Vector3 pos)
 	{
-		this.ClearDonatedTroops2();
+		this.ClearDonatedTroops();
 		Main.GetInstance().SavePlayerModel();
 	
 		EntityController anEC;
