@@ -589,7 +589,7 @@ public class PlayerModel
 			
 			foreach(TroopRequestFulfillmentModel fm in fullFillments.troopFulfillments)
 			{
-				AddDonatedTroop2(fm.troopModel);
+				AddDonatedTroop(fm.troopModel);
 				
 				GlobalMessage.Add(
 					string.Format(
@@ -2528,7 +2528,7 @@ public class PlayerModel
 		}
 	}
 
-	public void AddDonatedTroop2(TroopModel troopModel)
+	public void AddDonatedTroop(TroopModel troopModel)
 	{
 		if (Main.GetInstance().IsAtPeacefulHome())
 		{
