@@ -73,7 +73,7 @@ public class AttackHistoryData
         saveObject["attackerAllianceName"] = attackerAllianceName;
         saveObject["attackerAllianceCrest"] = attackerAllianceCrest;
         saveObject["attackerMessage"] = attackerMessage;
-        // Several numeric fields are saved as strings. LoadObject2 parses the matching keys with
+        // Several numeric fields are saved as strings. LoadObject parses the matching keys with
         // int.Parse and double.Parse, so the two formats must stay in step.
         saveObject["attackTime"] = attackTime.ToString(CultureInfo.InvariantCulture);
         saveObject["goldStolen"] = goldStolen.ToString();
@@ -109,7 +109,7 @@ public class AttackHistoryData
     /// that, "ahd" is a second JSON string holding the record fields. Any missing required key or
     /// wrong type is caught below and leaves the record partly filled.
     /// </summary>
-    public void LoadObject2(object data)
+    public void LoadObject(object data)
     {
         Dictionary<string, object> parsedDocument = data as Dictionary<string, object>;
         if (parsedDocument == null)

@@ -658,7 +658,7 @@ public class Player
 				{
 					AttackHistoryData ahData = new AttackHistoryData();
 
-					ahData.LoadObject2(attack);
+					ahData.LoadObject(attack);
                     
 					// Only attacks on this player raise the unseen-defense count, and the model is
 					// saved for each one.

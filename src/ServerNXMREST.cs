@@ -1907,7 +1907,7 @@ public class ServerNXMREST : IServer
 						try
 						{
 							AttackHistoryData ahd = new AttackHistoryData();
-							ahd.LoadObject2(attackRow);
+							ahd.LoadObject(attackRow);
 							attacks.Add(ahd);
 						}
 						catch( Exception ex)

@@ -318,7 +318,7 @@ namespace LocalServer
 			});
 		}
 
-		// An attack as the client's AttackHistoryData.LoadObject2 reads it.
+		// An attack as the client's AttackHistoryData.LoadObject reads it.
 		static void WriteAttack(Utf8JsonWriter w, JsonObject attack)
 		{
 			w.WriteStartObject();

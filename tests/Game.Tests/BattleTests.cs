@@ -246,7 +246,7 @@ public class BattleTests : GameTest
 			+ "\"attackerPlayer\":{\"userId\":7,\"name\":\"Ann\"},\"hasClientSeen\":true,\"redeemed\":false,\"revenged\":true,"
 			+ "\"replayDataUrl\":\"http://127.0.0.1/callalio/replays/1\",\"replayDataVersion\":1}";
 		AttackHistoryData read = new AttackHistoryData();
-		read.LoadObject2(JsonReader.Deserialize(document));
+		read.LoadObject(JsonReader.Deserialize(document));
 		Assert.Equal((7, "Ann", 9, "Bob"), (read.attacker.id, read.attacker.name, read.attackee.id, read.attackee.name));
 		Assert.Equal((1234.5, 300, 2, 44, 5, -6), (read.attackTime, read.goldStolen, read.starsWon, read.uniqueId, read.replayId, read.defenderRatingDelta));
 		Assert.Equal((true, false, true, "1797213747003"), (read.seen, read.redeemed, read.revenged, read.timestamp));
