@@ -647,7 +647,7 @@ public partial class EntityController : MonoBehaviour
 	public void ForcePosition(Vector3 position)
 	{
 		PositionChanged(position);
-		isobody.ForcePosition2(position);
+		isobody.ForcePosition(position);
 	}
 	
 	public void ForceDirection(Vector3 direction)

@@ -45,7 +45,7 @@ public class IsoBody : MonoBehaviour
         isBeingMovedByPlayer = false;
         // Snaps display and simulation to the position set before joining the simulation, then
         // records it as safe to save.
-        ForcePosition2(m_nextPosition);
+        ForcePosition(m_nextPosition);
         MarkPositionSafeForPersistence();
         if (speed > 0)
         {
@@ -119,7 +119,7 @@ public class IsoBody : MonoBehaviour
     public float touchExtraCornerRadius{ get { return m_touchExtraCornerRadius; } }
     public float touchUpOffset { get { return m_touchUpOffset; } }
 
-	public void ForcePosition2(Vector3 pos)
+	public void ForcePosition(Vector3 pos)
     {               
         ec.display.ForcePosition(pos);
         // Computed before m_position is overwritten below, so the facing is from the old position
@@ -179,7 +179,7 @@ public class IsoBody : MonoBehaviour
             // or if the unit is being moved by the player, assign it to be the current position.
             // Otherwise, assign it to be the next position, and then when it updates in the next sim update, it will take effect
             // and be interpolated
-            if (speed == 0f || isBeingMovedByPlayer) ForcePosition2(value);
+            if (speed == 0f || isBeingMovedByPlayer) ForcePosition(value);
             else if (Vector3.SqrMagnitude(m_position - value) > 0)
             {
                 m_nextPosition = value;
@@ -197,7 +197,7 @@ public class IsoBody : MonoBehaviour
         if (m_updatePosition)
         {
             // Applies at most one pending move per fixed step; lastUpdateDelay accumulates until
-            // ForcePosition2 resets it to zero.
+            // ForcePosition resets it to zero.
             m_updatePosition = false;
             lastPosition = m_position;
             m_position = m_nextPosition;
