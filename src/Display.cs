@@ -415,7 +415,7 @@ public class Display : MonoBehaviour
         }
     }
 
-    public void DoUpdate2()
+    public void DoUpdate()
     {
         IsoBody body = ec.isobody;
 

@@ -1221,7 +1221,7 @@ public partial class EntityController : MonoBehaviour
 
 		if (currentDisplayAction != TagEnum.NULL)
 		{
-			display.DoUpdate2();
+			display.DoUpdate();
 		}
 
 		if(m_huntable != null)
