@@ -558,8 +558,8 @@ public class HarvestHelper
 		// harvest rate
 		infoBarData = new InfoBarData();
 		
-		infoBarData.max = (float)1f;
-		infoBarData.current = (float)0f;
+		infoBarData.max = 1f;
+		infoBarData.current = 0f;
 		infoBarData.subtitle = Main.GetInstance().miscMessagesMgr.GetWithLoc("action_sub_production_rate");
 		
 		// This line shows the base stat rate. Tech, blessing and wonder bonuses follow as separate
@@ -585,8 +585,8 @@ public class HarvestHelper
 			
 			infoBarData = new InfoBarData();
 			
-			infoBarData.max = (float)1f;
-			infoBarData.current = (float)0f;
+			infoBarData.max = 1f;
+			infoBarData.current = 0f;
 			infoBarData.subtitle = Main.GetInstance().miscMessagesMgr.GetWithLoc("tech_bonus");
 			
 			infoBarData.title = strHarvestRate;
@@ -631,8 +631,8 @@ public class HarvestHelper
 	        
 	        infoBarData = new InfoBarData();
 	        
-	        infoBarData.max = (float)1f;
-	        infoBarData.current = (float)0f;
+	        infoBarData.max = 1f;
+	        infoBarData.current = 0f;
 	        infoBarData.subtitle = Main.GetInstance().miscMessagesMgr.GetWithLoc("blessing_bonus");
 	        
 	        infoBarData.title = strHarvestRate;
