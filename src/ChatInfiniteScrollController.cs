@@ -23,14 +23,14 @@ public class ChatInfiniteScrollController : MonoBehaviour
 	private List<IMessage> m_messages = new List<IMessage>();
 	private Stack<Transform> m_slotPool = new Stack<Transform>();
 	
-	private int m_maxMessages = (int)250; //limit the number of local stored messages to 250
+	private int m_maxMessages = 250; //limit the number of local stored messages to 250
 
 	//The current amount of buffered messages for replenishing
 	private int m_BufferSize;
 	
 	//Range of messages currently shown in the list
-	private int m_messagesTopIndex = (int)0;
-	private int m_messagesBottomIndex = (int)0;
+	private int m_messagesTopIndex = 0;
+	private int m_messagesBottomIndex = 0;
 
 	//Counter to know how many slots we have
 	private int m_maxSlotCount = 0;
@@ -276,7 +276,7 @@ public class ChatInfiniteScrollController : MonoBehaviour
 		}
 		else
 		{
-			startIndex = (int)1;
+			startIndex = 1;
 			endIndex = bufferIncrement;
 		}
 		
