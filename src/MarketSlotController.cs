@@ -584,7 +584,7 @@ public class MarketSlotController : MonoBehaviour {
 					Analytics.GetEvent<DialogEvent>().View("worker_finish_popup", Tag.GetStringFromTag(m_type), 0);
 					WinMgr.GetInstance().ShowWorkerFinishPopup(main.citizenManager.GetNumCitizensAvailable(), m_numCitizensRequired);
 				}				
-                // POE-180 bypass building point weirdness for rails test
+                // bypass building point weirdness for rails test
                 if( RailsMgr.Instance.IsEnabled() ) {
                     return true;
                 } else {
