@@ -103,7 +103,7 @@ public class Omniata : IAnalyticsPlatform
 					// start "0aff".
 					byte[] hash = MD5.ComputeHash(bytes);
 					
-					// step 2, convert byte array to hex string
+					// convert byte array to hex string
 					_userCode = string.Concat(hash.Select(b => b.ToString("x2")).ToArray());
 
 					//save the new analytics code to a file
