@@ -304,7 +304,7 @@ public class GameInputArbitrator {
 				}
 
 				if (actualMove) {
-					DoMove2(gesture.Position);
+					DoMoveToScreenPosition(gesture.Position);
 
 					// An object that cannot be moved still pans the camera while being dragged,
 					// unless god mode is on.
@@ -497,7 +497,7 @@ public class GameInputArbitrator {
 		return IsoTransform.getInstance().screenToIso(MainCamera.ScreenToWorldPoint(new Vector3(vector2.x, vector2.y, 0)));
 	}
 	
-	void DoMove2(Vector2 vector) {
+	void DoMoveToScreenPosition(Vector2 vector) {
 		DoMove(getFirstIsoTouchPoint(vector), false);
 	}
 	public void SetMoveHappened(bool happened) {
