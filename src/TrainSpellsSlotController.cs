@@ -226,8 +226,7 @@ public class TrainSpellsSlotController : MonoBehaviour
 	}
 	
 	public int GetSpellCostAmount() {
-		int cost = m_costAmount;
-		return cost;
+		return m_costAmount;
 	}
 
 	public void BuySpell() {
