@@ -36,7 +36,7 @@ public class Quest
     private double m_startTime;
 
     public QuestConfig config;
-    public int info { get { return QuestMgr.instance.GetCurrentQuests().IndexOf(this); } }
+    public int slot { get { return QuestMgr.instance.GetCurrentQuests().IndexOf(this); } }
 
     public Quest()
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// Quest list with three fixed rows, indexed by quest.info. The button arrays must have at least
+/// Quest list with three fixed rows, indexed by quest.slot. The button arrays must have at least
 /// three entries.
 /// </summary>
 public class QuestWinController : MonoBehaviour
@@ -89,7 +89,7 @@ public class QuestWinController : MonoBehaviour
         dismissButtons[1].SetActive(false);
         dismissButtons[2].SetActive(false);
 
-        // Each button acts on a position in GetCurrentQuests, not on quest.info. The count check
+        // Each button acts on a position in GetCurrentQuests, not on quest.slot. The count check
         // ignores clicks when that position has no quest.
         UIEventListener.Get(claimButtons[0]).onClick += delegate(GameObject go)
         {
@@ -232,16 +232,16 @@ public class QuestWinController : MonoBehaviour
 
                 // Quests whose slot is past the label arrays are skipped but still counted in
                 // index.
-                if ((int)quest.info >= titleLabels.Length) 
+                if ((int)quest.slot >= titleLabels.Length) 
                 {
                     continue;
                 }
 
-                titleLabels[(int)quest.info].text = quest.config.GetDisplayName();
-                bodyLabels[(int)quest.info].alignment = NGUIText.Alignment.Left;
-                bodyLabels[(int)quest.info].text = quest.GetDescription() + " ";
-                rewardLabels[(int)quest.info].text = "";
-                summaryLabels[(int)quest.info].text = quest.GetSummary();
+                titleLabels[(int)quest.slot].text = quest.config.GetDisplayName();
+                bodyLabels[(int)quest.slot].alignment = NGUIText.Alignment.Left;
+                bodyLabels[(int)quest.slot].text = quest.GetDescription() + " ";
+                rewardLabels[(int)quest.slot].text = "";
+                summaryLabels[(int)quest.slot].text = quest.GetSummary();
                 bool dismissQuest = false;
 
                 // Rewards are appended to the body as icons. The flyout keeps only the last non-XP
@@ -253,7 +253,7 @@ public class QuestWinController : MonoBehaviour
                     {
                         if (quest.GetCategory() == TagEnum.timed_quest)
                         {
-                            bodyLabels[(int)quest.info].text += "\n";
+                            bodyLabels[(int)quest.slot].text += "\n";
                         }
 
                         // Only show rewards upto 3.
@@ -261,15 +261,15 @@ public class QuestWinController : MonoBehaviour
                         {
                             for (int i = 0; i < reward.GetAmount(); i++)
                             {
-                                bodyLabels[(int)quest.info].text += UIMarkup.GetResourceTextIcon(reward.tag);
+                                bodyLabels[(int)quest.slot].text += UIMarkup.GetResourceTextIcon(reward.tag);
                             }                   
                         }
                         else
                         {
-                            bodyLabels[(int)quest.info].text += UIMarkup.GetResourceTextIcon(reward.tag) + UIMarkup.goldColor + reward.GetAmount();
+                            bodyLabels[(int)quest.slot].text += UIMarkup.GetResourceTextIcon(reward.tag) + UIMarkup.goldColor + reward.GetAmount();
                         }
 
-                        rewardFlyout[(int)quest.info].text = "+" + reward.GetAmount() + UIMarkup.GetResourceTextIcon(reward.tag);
+                        rewardFlyout[(int)quest.slot].text = "+" + reward.GetAmount() + UIMarkup.GetResourceTextIcon(reward.tag);
                     }
                 }
 
@@ -283,51 +283,51 @@ public class QuestWinController : MonoBehaviour
                         // not completed in time.
                         if (!quest.WasCompletedInTime())
                         {
-                            failureLabels [(int)quest.info].text = quest.GetFailed();
+                            failureLabels [(int)quest.slot].text = quest.GetFailed();
                             dismissQuest = true;
                         }
                     }
                     else
                     {
-                        bodyLabels [(int)quest.info].text += " " + UIMarkup.timedquestblueColor + string.Format (Main.GetInstance ().miscMessagesMgr.GetWithLoc ("timed_quest_ends_in"), UIMarkup.GetTimeString (timeRemaining));
+                        bodyLabels [(int)quest.slot].text += " " + UIMarkup.timedquestblueColor + string.Format (Main.GetInstance ().miscMessagesMgr.GetWithLoc ("timed_quest_ends_in"), UIMarkup.GetTimeString (timeRemaining));
                     }
                 }
 
-                progressLabels [(int)quest.info].gameObject.SetActive (true);
+                progressLabels [(int)quest.slot].gameObject.SetActive (true);
                 // The checks run in this order, so an expired quest shows dismiss even if it could
                 // also be claimed.
                 if (dismissQuest) // This one needs to be clicked to expire 
                 {
-                    titleLabels [(int)quest.info].gameObject.SetActive (true);
-                    claimButtons [(int)quest.info].SetActive (false);
-                    dismissButtons [(int)quest.info].SetActive (true);
-                    dismissLabels[(int)quest.info].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_dismiss");
-                    bodyLabels [(int)quest.info].gameObject.SetActive (false);
-                    progressLabels [(int)quest.info].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_expired");
-                    progressLabels [(int)quest.info].color = new Color (0.96f, 0.35f, 0.25f, 1f);
+                    titleLabels [(int)quest.slot].gameObject.SetActive (true);
+                    claimButtons [(int)quest.slot].SetActive (false);
+                    dismissButtons [(int)quest.slot].SetActive (true);
+                    dismissLabels[(int)quest.slot].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_dismiss");
+                    bodyLabels [(int)quest.slot].gameObject.SetActive (false);
+                    progressLabels [(int)quest.slot].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_expired");
+                    progressLabels [(int)quest.slot].color = new Color (0.96f, 0.35f, 0.25f, 1f);
                 }
                 else if (quest.CanClaimReward ()) // This is just a complete quest awaiting the player to claim it
                 {
-                    titleLabels [(int)quest.info].gameObject.SetActive (true);
-                    claimButtons [(int)quest.info].SetActive (true);
-                    dismissButtons [(int)quest.info].SetActive (false);
-                    bodyLabels [(int)quest.info].gameObject.SetActive (false);
-                    progressLabels [(int)quest.info].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_complete");
-                    progressLabels [(int)quest.info].color = new Color (0.36f, 0.96f, 0.36f, 1f);
+                    titleLabels [(int)quest.slot].gameObject.SetActive (true);
+                    claimButtons [(int)quest.slot].SetActive (true);
+                    dismissButtons [(int)quest.slot].SetActive (false);
+                    bodyLabels [(int)quest.slot].gameObject.SetActive (false);
+                    progressLabels [(int)quest.slot].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_complete");
+                    progressLabels [(int)quest.slot].color = new Color (0.36f, 0.96f, 0.36f, 1f);
                 }
                 else // Default -- just progress
                 {
-                    claimButtons [(int)quest.info].SetActive (false);
-                    dismissButtons [(int)quest.info].SetActive (false);
-                    titleLabels [(int)quest.info].gameObject.SetActive (true);
-                    bodyLabels [(int)quest.info].gameObject.SetActive (true);
+                    claimButtons [(int)quest.slot].SetActive (false);
+                    dismissButtons [(int)quest.slot].SetActive (false);
+                    titleLabels [(int)quest.slot].gameObject.SetActive (true);
+                    bodyLabels [(int)quest.slot].gameObject.SetActive (true);
                     // Progress is capped at the total, so 12 of 10 shows "10 / 10".
-                    progressLabels [(int)quest.info].text = NumericFormatter.ToDelimitedString (quest.GetCurrentAmount () < quest.GetTotalAmount () ? quest.GetCurrentAmount () : quest.GetTotalAmount ()) + " / " + NumericFormatter.ToDelimitedString (quest.GetTotalAmount ());
-                    progressLabels [(int)quest.info].color = new Color (1f, 0.8f, 0f, 1f);
+                    progressLabels [(int)quest.slot].text = NumericFormatter.ToDelimitedString (quest.GetCurrentAmount () < quest.GetTotalAmount () ? quest.GetCurrentAmount () : quest.GetTotalAmount ()) + " / " + NumericFormatter.ToDelimitedString (quest.GetTotalAmount ());
+                    progressLabels [(int)quest.slot].color = new Color (1f, 0.8f, 0f, 1f);
 
                     if (Main.godMode)
                     {
-                        cheatButtons [(int)quest.info].SetActive (true);
+                        cheatButtons [(int)quest.slot].SetActive (true);
                     }
                 }
             }
