@@ -578,7 +578,7 @@ public class AttackHistorySlotController : MonoBehaviour
 
 					Analytics.Platform.ShieldEvent("off", "attack", 0, null);
 
-                    HudWinController hudWinController = (HudWinController)(WinMgr.GetInstance().hudWin);
+                    HudWinController hudWinController = WinMgr.GetInstance().hudWin;
                     hudWinController.SetShieldEndTime(playerPsm.shieldEndTime);
                 }
 
