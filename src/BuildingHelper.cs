@@ -156,7 +156,7 @@ public class BuildingHelper
 			if (!m_dead && !m_onFire && m_health < ec.GetMaxHealth() * (FIRE_HEALTH)
 				&& !ec.GetTagComponent().HasTag(TagEnum.caravan)
 				&& !ec.GetTagComponent().HasTag(TagEnum.toll_collector)
-				&& ((Component)ec).gameObject.activeSelf)
+				&& ec.gameObject.activeSelf)
 			{
 				StartFire();
 			}
@@ -441,7 +441,7 @@ public class BuildingHelper
                 }
                 catch (Exception)
                 {
-                    DBG.Log("No destroyed image for: " + ((Component)ec).gameObject.name, DBG.LogSeverity.SEVERE);
+                    DBG.Log("No destroyed image for: " + ec.gameObject.name, DBG.LogSeverity.SEVERE);
                 }
             }
         });
