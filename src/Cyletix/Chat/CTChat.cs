@@ -348,12 +348,12 @@ namespace Cyletix.Chat {
                     // Int32.MaxValue wrap around.
                     temp.messangerId = (int)(Int64.Parse(values["user"].ToString()));
                     temp.time = Double.Parse(values["time"].ToString());
-                    temp.roomId = (int)System.Int32.Parse(values["channelId"].ToString());
+                    temp.roomId = System.Int32.Parse(values["channelId"].ToString());
                     temp.type = (CoreMessage.Type)System.Enum.Parse(typeof(CoreMessage.Type), values["messageType"].ToString());
                     // The id joins the user id and time with no separator; for example, user 12 at
                     // time 345.5 gives "12345.5".
                     temp.id = temp.messangerId.ToString() + temp.time.ToString();
-                    temp.language = (String)values["language"].ToString();
+                    temp.language = values["language"].ToString();
 
                     switch (temp.type)
                     {
