@@ -196,7 +196,7 @@ namespace Cyletix.Chat
 						Dictionary<string, object> dic = (Dictionary<string, object> )JsonReader.Deserialize(result);
 						// The server-assigned id replaces the stored user id for later requests.
 						this.userId = dic["user_id"].ToString();
-						state.getCallback()((string)this.userId);
+						state.getCallback()(this.userId);
 					}
 					else
 					{
