@@ -182,7 +182,7 @@ public class DebrisHelper
             if(testRoll <= huntableChance)
             {
                 TagEnum huntableToSpawn = GetRandomHuntable();
-                EntityController newAnimal = GameObjectFactory.CreateEntityByConfig(huntableToSpawn, ec.pm as PlayerModel);
+                EntityController newAnimal = GameObjectFactory.CreateEntityByConfig(huntableToSpawn, ec.pm);
                 newAnimal.ForcePosition(ec.isobody.position);
                 newAnimal.isobody.MarkPositionSafeForPersistence();
                 Main.GetInstance().AddToSimulation(newAnimal);
