@@ -59,7 +59,7 @@ public partial class DebrisSpawnerHelper
             {
                 TagEnum chosenDebris = GetRandomDebris();
                 // This local ec hides the field, so the spawner itself is reached through this.ec.
-                EntityController ec = GameObjectFactory.CreateEntityByConfig(chosenDebris, this.ec.pm as PlayerModel);
+                EntityController ec = GameObjectFactory.CreateEntityByConfig(chosenDebris, this.ec.pm);
                 Vector3 pos = Vector3.zero;
                 bool foundLocation = TryToGetDestination(out pos);
                 // If no location is found, the flag stays set and the spawn is retried on the next
