@@ -82,7 +82,7 @@ public class DefenderFactoryHelper {
     m_initBoost = true;
     m_boostAmount = 0;
 
-    Overlay o = ec.GetOverlayComponent() as Overlay;
+    Overlay o = ec.GetOverlayComponent();
     if(o != null) {
       o.SetProgressBarActive(false, TagEnum.progress_bar_defender);
     }
@@ -196,7 +196,7 @@ public class DefenderFactoryHelper {
   }
 
   public void InitOnceOnCreateNew() {
-    Overlay overlay = ec.GetOverlayComponent() as Overlay;
+    Overlay overlay = ec.GetOverlayComponent();
     
     if (overlay != null) {
       overlay.SetProgressBarActive(false, TagEnum.progress_bar_defender);
@@ -306,7 +306,7 @@ public class DefenderFactoryHelper {
       // Update cooldown UI
       double cooldownLeft = cooldownAmount - m_spawnCooldownTimeElapsed;
       if (m_overlayInitialized) {
-        Overlay overlay = ec.GetOverlayComponent() as Overlay;
+        Overlay overlay = ec.GetOverlayComponent();
         if (overlay != null) {
           overlay.SetProgressBarIcon(m_spriteName, "isSpriteSpell");
           if (overlay.progressBar != null) {
@@ -334,7 +334,7 @@ public class DefenderFactoryHelper {
 
         m_lookingForEnemy = false;
 
-        Overlay overlay = ec.GetOverlayComponent() as Overlay;
+        Overlay overlay = ec.GetOverlayComponent();
         if (overlay != null) {
           overlay.SetProgressBarActive(false, TagEnum.progress_bar_defender);
         }
@@ -409,7 +409,7 @@ public class DefenderFactoryHelper {
   /// Boost is a percent cut, e.g. delay 20 with 25 boost gives 15; never below 4 seconds.
   /// </summary>
   double GetInitialDelay() {
-    double initialDelay = (double)Config().initialDelay;
+    double initialDelay = Config().initialDelay;
     float percentFaster = 100.0f - m_boostAmount;
     initialDelay = initialDelay * (percentFaster / 100.0f);
 
