@@ -504,7 +504,7 @@ public partial class EntityController : MonoBehaviour
 		{
 			// Health is reset to the stat value before the entity joins the simulation, so it
 			// starts at the health its stats give.
-			m_building.SetHealth((int)m_stats.Get(TagEnum.HEALTH));
+			m_building.SetHealth(m_stats.Get(TagEnum.HEALTH));
 		}
 	}
 
