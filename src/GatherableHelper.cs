@@ -698,7 +698,7 @@ public class GatherableHelper
 
 	public GatherableHelperConfig Config()
 	{
-		return (GatherableHelperConfig) ec.c.gatherableHelperConfig;
+		return ec.c.gatherableHelperConfig;
 	}
 
 	/// <summary>
@@ -707,27 +707,27 @@ public class GatherableHelper
 	/// </summary>
 	public int m_amount
 	{
-		get { return (int) Config().configsByAge[ec.GetAge()].amount; }
+		get { return Config().configsByAge[ec.GetAge()].amount; }
 	}
 	
 	public int m_numCitizens
 	{
-		get { return (int) Config().configsByAge[ec.GetAge()].numCitizens; }
+		get { return Config().configsByAge[ec.GetAge()].numCitizens; }
 	}
 
 	public TagEnum m_resourceKey
 	{
-		get { return (TagEnum) Config().configsByAge[ec.GetAge()].resourceKey; }
+		get { return Config().configsByAge[ec.GetAge()].resourceKey; }
 	}
 
 	public float m_gatherTime
 	{
-		get { return (float) Config().configsByAge[ec.GetAge()].gatherTime; }
+		get { return Config().configsByAge[ec.GetAge()].gatherTime; }
 	}
 	
 	public double m_regenTime
 	{
-		get { return (double) Config().configsByAge[ec.GetAge()].regenTime; }
+		get { return Config().configsByAge[ec.GetAge()].regenTime; }
 	}
 
 	public void FillInfoBarDataList(List<InfoBarData> infoBarDataList)
