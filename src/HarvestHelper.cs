@@ -301,7 +301,7 @@ public class HarvestHelper
 		if(HasBonus())
 			strHarvested = UIMarkup.bonusColor;
 						
-		strHarvested += NumericFormatter.ToDelimitedString((int)leftover) + UIMarkup.endMarkup +
+		strHarvested += NumericFormatter.ToDelimitedString(leftover) + UIMarkup.endMarkup +
 			UIMarkup.GetResourceTextIcon(Config().resourceKey);
 		
 		ec.AddBubbleText(strHarvested);
