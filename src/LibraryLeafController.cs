@@ -874,7 +874,7 @@ public class LibraryLeafController : MonoBehaviour
 						}
 						else
 						{
-							branchSprites[branchIndex].GetComponent<UISprite>().color = (Color32)new Color32(130,130,130,255);
+							branchSprites[branchIndex].GetComponent<UISprite>().color = new Color32(130,130,130,255);
 						}
 						branchIndex++;
 					}	
