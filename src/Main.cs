@@ -670,7 +670,7 @@ public partial class Main : MonoBehaviour
         // We want to make sure the loading screens there on hard reset if the world 
         // isn't done populating, but we don't need to do this on soft reset. 
         if(!GlobalVars.isWorldFinishedPopulating) {
-            (WinMgr.GetInstance().loadinGlobeWin as LoadingGlobeWinController).OnHardReset();
+            WinMgr.GetInstance().loadinGlobeWin.OnHardReset();
             WinMgr.GetInstance().SetLoadingWinActiveGameStart(true);
             WinMgr.GetInstance().SetLoadingGlobeWinActive(true);
         }  
