@@ -1177,7 +1177,7 @@ public class ServerNXMREST : IServer
 				for (int i = 0; i < leaguePlayerCount; ++i)
 				{
 					Dictionary<string, object> playerData = leaguePlayerData[i];
-					int maxTransferred = (int)eloDataArray[i];
+					int maxTransferred = eloDataArray[i];
 					PlayerStatusModel friend = new PlayerStatusModel();
 					friend.rating_delta[0] = eloDataArray[i * 5 + 0];
 					friend.rating_delta[1] = eloDataArray[i * 5 + 1];
