@@ -92,7 +92,7 @@ public class TollHelper
 		if (rateInfo.current < 1) {
 			rateInfo.max = 1;	
 		} else {
-			rateInfo.max = (int)tollRate;
+			rateInfo.max = tollRate;
 		}
 		rateInfo.subtitle =	Main.GetInstance().miscMessagesMgr.GetWithLoc("action_sub_toll_rate");
 		rateInfo.title = NumericFormatter.ToDelimitedString(tollRate) + " " + Main.GetInstance().miscMessagesMgr.GetWithLoc("action_per_hour");
