@@ -64,7 +64,7 @@ public class TweenHandles:MonoBehaviour {
 			// The UISprite is looked up once and cached on first use.
 			if(m_sprite==null)
 			{
-				m_sprite = (UISprite)GetComponent<UISprite>();
+				m_sprite = GetComponent<UISprite>();
 			}
 			return m_sprite.alpha;
 		}
@@ -72,7 +72,7 @@ public class TweenHandles:MonoBehaviour {
 		{
 			if(m_sprite==null)
 			{
-				m_sprite = (UISprite)GetComponent<UISprite>();	
+				m_sprite = GetComponent<UISprite>();	
 			}
 			m_sprite.alpha = value;
 		}
