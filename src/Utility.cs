@@ -686,7 +686,7 @@ public static partial class Util
         }
         else
             outputString = (int)seconds + "s";
-        return (string)outputString;
+        return outputString;
     }
 
     /// <summary>
