@@ -232,16 +232,16 @@ public class QuestWinController : MonoBehaviour
 
                 // Quests whose slot is past the label arrays are skipped but still counted in
                 // index.
-                if ((int)quest.slot >= titleLabels.Length) 
+                if (quest.slot >= titleLabels.Length) 
                 {
                     continue;
                 }
 
-                titleLabels[(int)quest.slot].text = quest.config.GetDisplayName();
-                bodyLabels[(int)quest.slot].alignment = NGUIText.Alignment.Left;
-                bodyLabels[(int)quest.slot].text = quest.GetDescription() + " ";
-                rewardLabels[(int)quest.slot].text = "";
-                summaryLabels[(int)quest.slot].text = quest.GetSummary();
+                titleLabels[quest.slot].text = quest.config.GetDisplayName();
+                bodyLabels[quest.slot].alignment = NGUIText.Alignment.Left;
+                bodyLabels[quest.slot].text = quest.GetDescription() + " ";
+                rewardLabels[quest.slot].text = "";
+                summaryLabels[quest.slot].text = quest.GetSummary();
                 bool dismissQuest = false;
 
                 // Rewards are appended to the body as icons. The flyout keeps only the last non-XP
@@ -253,7 +253,7 @@ public class QuestWinController : MonoBehaviour
                     {
                         if (quest.GetCategory() == TagEnum.timed_quest)
                         {
-                            bodyLabels[(int)quest.slot].text += "\n";
+                            bodyLabels[quest.slot].text += "\n";
                         }
 
                         // Only show rewards upto 3.
@@ -261,15 +261,15 @@ public class QuestWinController : MonoBehaviour
                         {
                             for (int i = 0; i < reward.GetAmount(); i++)
                             {
-                                bodyLabels[(int)quest.slot].text += UIMarkup.GetResourceTextIcon(reward.tag);
+                                bodyLabels[quest.slot].text += UIMarkup.GetResourceTextIcon(reward.tag);
                             }                   
                         }
                         else
                         {
-                            bodyLabels[(int)quest.slot].text += UIMarkup.GetResourceTextIcon(reward.tag) + UIMarkup.goldColor + reward.GetAmount();
+                            bodyLabels[quest.slot].text += UIMarkup.GetResourceTextIcon(reward.tag) + UIMarkup.goldColor + reward.GetAmount();
                         }
 
-                        rewardFlyout[(int)quest.slot].text = "+" + reward.GetAmount() + UIMarkup.GetResourceTextIcon(reward.tag);
+                        rewardFlyout[quest.slot].text = "+" + reward.GetAmount() + UIMarkup.GetResourceTextIcon(reward.tag);
                     }
                 }
 
@@ -283,51 +283,51 @@ public class QuestWinController : MonoBehaviour
                         // not completed in time.
                         if (!quest.WasCompletedInTime())
                         {
-                            failureLabels [(int)quest.slot].text = quest.GetFailed();
+                            failureLabels [quest.slot].text = quest.GetFailed();
                             dismissQuest = true;
                         }
                     }
                     else
                     {
-                        bodyLabels [(int)quest.slot].text += " " + UIMarkup.timedquestblueColor + string.Format (Main.GetInstance ().miscMessagesMgr.GetWithLoc ("timed_quest_ends_in"), UIMarkup.GetTimeString (timeRemaining));
+                        bodyLabels [quest.slot].text += " " + UIMarkup.timedquestblueColor + string.Format (Main.GetInstance ().miscMessagesMgr.GetWithLoc ("timed_quest_ends_in"), UIMarkup.GetTimeString (timeRemaining));
                     }
                 }
 
-                progressLabels [(int)quest.slot].gameObject.SetActive (true);
+                progressLabels [quest.slot].gameObject.SetActive (true);
                 // The checks run in this order, so an expired quest shows dismiss even if it could
                 // also be claimed.
                 if (dismissQuest) // This one needs to be clicked to expire 
                 {
-                    titleLabels [(int)quest.slot].gameObject.SetActive (true);
-                    claimButtons [(int)quest.slot].SetActive (false);
-                    dismissButtons [(int)quest.slot].SetActive (true);
-                    dismissLabels[(int)quest.slot].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_dismiss");
-                    bodyLabels [(int)quest.slot].gameObject.SetActive (false);
-                    progressLabels [(int)quest.slot].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_expired");
-                    progressLabels [(int)quest.slot].color = new Color (0.96f, 0.35f, 0.25f, 1f);
+                    titleLabels [quest.slot].gameObject.SetActive (true);
+                    claimButtons [quest.slot].SetActive (false);
+                    dismissButtons [quest.slot].SetActive (true);
+                    dismissLabels[quest.slot].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_dismiss");
+                    bodyLabels [quest.slot].gameObject.SetActive (false);
+                    progressLabels [quest.slot].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_expired");
+                    progressLabels [quest.slot].color = new Color (0.96f, 0.35f, 0.25f, 1f);
                 }
                 else if (quest.CanClaimReward ()) // This is just a complete quest awaiting the player to claim it
                 {
-                    titleLabels [(int)quest.slot].gameObject.SetActive (true);
-                    claimButtons [(int)quest.slot].SetActive (true);
-                    dismissButtons [(int)quest.slot].SetActive (false);
-                    bodyLabels [(int)quest.slot].gameObject.SetActive (false);
-                    progressLabels [(int)quest.slot].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_complete");
-                    progressLabels [(int)quest.slot].color = new Color (0.36f, 0.96f, 0.36f, 1f);
+                    titleLabels [quest.slot].gameObject.SetActive (true);
+                    claimButtons [quest.slot].SetActive (true);
+                    dismissButtons [quest.slot].SetActive (false);
+                    bodyLabels [quest.slot].gameObject.SetActive (false);
+                    progressLabels [quest.slot].text = Main.GetInstance ().miscMessagesMgr.GetWithLoc ("quest_complete");
+                    progressLabels [quest.slot].color = new Color (0.36f, 0.96f, 0.36f, 1f);
                 }
                 else // Default -- just progress
                 {
-                    claimButtons [(int)quest.slot].SetActive (false);
-                    dismissButtons [(int)quest.slot].SetActive (false);
-                    titleLabels [(int)quest.slot].gameObject.SetActive (true);
-                    bodyLabels [(int)quest.slot].gameObject.SetActive (true);
+                    claimButtons [quest.slot].SetActive (false);
+                    dismissButtons [quest.slot].SetActive (false);
+                    titleLabels [quest.slot].gameObject.SetActive (true);
+                    bodyLabels [quest.slot].gameObject.SetActive (true);
                     // Progress is capped at the total, so 12 of 10 shows "10 / 10".
-                    progressLabels [(int)quest.slot].text = NumericFormatter.ToDelimitedString (quest.GetCurrentAmount () < quest.GetTotalAmount () ? quest.GetCurrentAmount () : quest.GetTotalAmount ()) + " / " + NumericFormatter.ToDelimitedString (quest.GetTotalAmount ());
-                    progressLabels [(int)quest.slot].color = new Color (1f, 0.8f, 0f, 1f);
+                    progressLabels [quest.slot].text = NumericFormatter.ToDelimitedString (quest.GetCurrentAmount () < quest.GetTotalAmount () ? quest.GetCurrentAmount () : quest.GetTotalAmount ()) + " / " + NumericFormatter.ToDelimitedString (quest.GetTotalAmount ());
+                    progressLabels [quest.slot].color = new Color (1f, 0.8f, 0f, 1f);
 
                     if (Main.godMode)
                     {
-                        cheatButtons [(int)quest.slot].SetActive (true);
+                        cheatButtons [quest.slot].SetActive (true);
                     }
                 }
             }
