@@ -148,8 +148,8 @@ public class BattleResultWinController : MonoBehaviour
 			{
 				trophyText += NumericFormatter.ToDelimitedString(battleMgr.GetRatingPointsWin()) + "[trophylarge]";
 				trophiesPlusMinusLabel.text = "+";
-				trophiesLabel.color = new Color32((byte)(0x5d), (byte)(0xf7), (byte)(0x5d), (byte)(0xFF));
-				trophiesPlusMinusLabel.color = new Color32((byte)(0x5d), (byte)(0xf7), (byte)(0x5d), (byte)(0xFF));
+				trophiesLabel.color = new Color32(0x5d, 0xf7, 0x5d, 0xFF);
+				trophiesPlusMinusLabel.color = new Color32(0x5d, 0xf7, 0x5d, 0xFF);
 				Analytics.Platform.BattleFunnelPvpEvent("victory_screen", battleMgr.GetDefenderModel().id.id);
 			}
 			else
@@ -164,8 +164,8 @@ public class BattleResultWinController : MonoBehaviour
 				}
 				trophyText += NumericFormatter.ToDelimitedString(trophyResult) + "[trophylarge]";
 				trophiesPlusMinusLabel.text = "-";
-				trophiesLabel.color = new Color32((byte)(0xf6), (byte)(0x59), (byte)(0x40), (byte)(0xFF));
-				trophiesPlusMinusLabel.color = new Color32((byte)(0xf6), (byte)(0x59), (byte)(0x40), (byte)(0xFF));
+				trophiesLabel.color = new Color32(0xf6, 0x59, 0x40, 0xFF);
+				trophiesPlusMinusLabel.color = new Color32(0xf6, 0x59, 0x40, 0xFF);
 				Analytics.Platform.BattleFunnelPvpEvent("defeat_screen", battleMgr.GetDefenderModel().id.id);
 			}
 			trophiesPlusMinusLabel.gameObject.SetActive(true);
@@ -500,9 +500,9 @@ public class BattleResultWinController : MonoBehaviour
 			WinMgr.MakePixelPerfectTimesPercent(itemSprite.GetComponent<UISprite>(), 0.5f);
 			
 			// fade the colors to show you cannot collect
-			itemCount.GetComponent<UILabel>().color = new Color32((byte)(0xff), (byte)(0xfc), (byte)(0xd5), (byte)(100));
-			itemPlus.GetComponent<UILabel>().color = new Color32((byte)(0xff), (byte)(0xfc), (byte)(0xd5), (byte)(100));
-			itemSprite.GetComponent<UISprite>().color = new Color32((byte)(0xff), (byte)(0xfc), (byte)(0xd5), (byte)(100));
+			itemCount.GetComponent<UILabel>().color = new Color32(0xff, 0xfc, 0xd5, 100);
+			itemPlus.GetComponent<UILabel>().color = new Color32(0xff, 0xfc, 0xd5, 100);
+			itemSprite.GetComponent<UISprite>().color = new Color32(0xff, 0xfc, 0xd5, 100);
 
 			// add message 
 			string errorText = Main.GetInstance().miscMessagesMgr.GetWithLoc("collectible_at_max");
