@@ -434,7 +434,7 @@ namespace Cyletix.Chat {
             // entity are added.
             return "message=" + FormEncode(theMessage) + "&messageType=" + m.type + "&time=" + m.time.ToString(CultureInfo.InvariantCulture) + "&userId=" + m.messangerId + "&username=" + FormEncode(theUsername) + "&language=" + FormEncode(m.language) + "&channelId=" + m.roomId + "&capacity=" + theCapacity + "&entity=" + theEntity;
         }
-        private static string FormEncode(string value)
+        internal static string FormEncode(string value)
         {
             // Null becomes an empty value instead of throwing.
             return value == null ? "" : Uri.EscapeDataString(value);

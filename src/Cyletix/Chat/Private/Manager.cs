@@ -74,11 +74,6 @@ namespace Cyletix.Chat.Private
 			}
 		}
 		
-		private static string Esc(string value)
-		{
-			return value == null ? "" : Uri.EscapeDataString(value);
-		}
-		
 		internal void SetUser(long userId, string username, string password, string channelId, string language, System.Action<List<IMessage>> callback )
 		{
 			ActionShim<List<IMessage>> action = new ActionShim<List<IMessage> >(callback);
@@ -89,10 +84,10 @@ namespace Cyletix.Chat.Private
 			// Values are escaped before being joined into a form body, so an "&" or "=" inside a
 			// value stays within its field.
 			string data =  "userId=" + userId +
-						 "&username=" + Esc(username) +
-						 "&password=" + Esc(password) +
-						 "&channelId=" + Esc(channelId) +
-						 "&language=" + Esc(language);
+						 "&username=" + CTChat.FormEncode(username) +
+						 "&password=" + CTChat.FormEncode(password) +
+						 "&channelId=" + CTChat.FormEncode(channelId) +
+						 "&language=" + CTChat.FormEncode(language);
 			// The reply for this request is a list of messages, which is why the callback takes
 			// List<IMessage>.
 			_currentSession.NetRequest(Session.RequestType.createUserIfNotExists, "POST", "/chat/users", new System.Action<object>( action.Callback), null, data);
@@ -101,12 +96,12 @@ namespace Cyletix.Chat.Private
 		internal void AddFulfillment( string requesterId, string requesterTime, string channelId, string messageType, string amount, string fulfillment, System.Action<Dictionary<string, object> > callback )
 		{
 			ActionShim<Dictionary<string, object> > action = new ActionShim<Dictionary<string, object> >(callback);
-			string data =  "requesterId=" + Esc(requesterId) +
-						 "&requesterTime=" + Esc(requesterTime) +
-						 "&channelId=" + Esc(channelId) +
-						 "&messageType=" + Esc(messageType) +
-						 "&amount=" + Esc(amount) +
-						 "&fulfillment=" + Esc(fulfillment);
+			string data =  "requesterId=" + CTChat.FormEncode(requesterId) +
+						 "&requesterTime=" + CTChat.FormEncode(requesterTime) +
+						 "&channelId=" + CTChat.FormEncode(channelId) +
+						 "&messageType=" + CTChat.FormEncode(messageType) +
+						 "&amount=" + CTChat.FormEncode(amount) +
+						 "&fulfillment=" + CTChat.FormEncode(fulfillment);
 			_currentSession.NetRequest(Session.RequestType.addFulfillment, "POST", "/chat/fulfillment", new System.Action<object>( action.Callback), null, data);
 		}
 			
