@@ -61,15 +61,7 @@ public class DropDonatedTroopsReplayCommand : IReplayCommand
 		Dictionary<string, object> data = obj as Dictionary<string, object>;
 		//get back a Vector3 start position
 		this.m_pos = new Vector3();
-		this.m_pos.x = ParseFloat(data["posX"] as string);
-		this.m_pos.y = ParseFloat(data["posY"] as string);
-	}
-	
-	private static float ParseFloat(string s)
-	{
-		float value;
-		if (float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
-			return value;
-		return float.Parse(s);
+		this.m_pos.x = Util.ParseSavedFloat(data["posX"] as string);
+		this.m_pos.y = Util.ParseSavedFloat(data["posY"] as string);
 	}
 }

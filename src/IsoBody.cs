@@ -239,16 +239,8 @@ public class IsoBody : MonoBehaviour
         Dictionary<string, object> o = node as Dictionary<string, object>;
         // Goes through the position setter, so a unit with speed may only queue the loaded point
         // until the next FixedUpdate.
-        position = new Vector3(ParseSavedFloat((string)o["positionX"]), ParseSavedFloat((string)o["positionY"]), ParseSavedFloat((string)o["positionZ"]));
+        position = new Vector3(Util.ParseSavedFloat((string)o["positionX"]), Util.ParseSavedFloat((string)o["positionY"]), Util.ParseSavedFloat((string)o["positionZ"]));
         MarkPositionSafeForPersistence();
-    }
-
-    private static float ParseSavedFloat(string s)
-    {
-        float v;
-        if (float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
-            return v;
-        return float.Parse(s);
     }
 
     private void TEMP_AlignPositionWithGrid()

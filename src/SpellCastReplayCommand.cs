@@ -54,16 +54,8 @@ public class SpellCastReplayCommand : IReplayCommand
         m_castSpellConfig = new SpellMgr.CastSpellConfig()
         {
             spellToCast = Tag.GetTagFromString(data["spell"] as string),
-            posX = ParseFloat(data["posX"] as string),
-            posY = ParseFloat(data["posY"] as string)
+            posX = Util.ParseSavedFloat(data["posX"] as string),
+            posY = Util.ParseSavedFloat(data["posY"] as string)
         };
-    }
-
-    private static float ParseFloat(string s)
-    {
-        float value;
-        if (float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
-            return value;
-        return float.Parse(s);
     }
 }

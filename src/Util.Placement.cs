@@ -1020,6 +1020,18 @@ public static partial class Util
         }
         return double.Parse(attribute.Value, CultureInfo.InvariantCulture);
     }
+
+    /// <summary>
+    /// Saved floats are written with the invariant culture; values that older saves wrote in the
+    /// device's culture are still read.
+    /// </summary>
+    public static float ParseSavedFloat(string s)
+    {
+        float value;
+        if (float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+            return value;
+        return float.Parse(s);
+    }
 	
 	public static TagEnum XmlStatEnum(XmlNode node, string attr)
 	{        
