@@ -56,13 +56,13 @@ public class AutomationFPS : MonoBehaviour {
 	}
 
 	void Update(){
-		// Nothing is recorded until the replay attack starts; only the watchdog is checked while
-		// loading.
+		//overall test watchdog, checked while loading too
+		if((DateTime.Now - m_startTime).TotalMilliseconds > TIMEOUTMS){
+			AutomationMaster.LogLine("Timedout perf automation", DBG.LogSeverity.INFO);
+			Application.Quit ();
+		}
+		// Nothing is recorded until the replay attack starts.
 		if(GlobalVars.isLoadingPlayer || !m_replay.HasAttackStarted()) {
-			if((DateTime.Now - m_startTime).TotalMilliseconds > TIMEOUTMS){
-				AutomationMaster.LogLine("Timedout perf automation", DBG.LogSeverity.INFO);
-				Application.Quit ();
-			}
 			return;
 		}
 
@@ -78,11 +78,6 @@ public class AutomationFPS : MonoBehaviour {
 				m_droppedFrames++;
 			}
 			m_totalFrames++;
-		}
-		//overall test watchdog
-		if((DateTime.Now - m_startTime).TotalMilliseconds > TIMEOUTMS){
-			AutomationMaster.LogLine("Timedout perf automation", DBG.LogSeverity.INFO);
-			Application.Quit ();
 		}
 		// Leaving battle ends the test, so the log is written once and the app quits on the same
 		// frame.
