@@ -754,26 +754,11 @@ public class UpgradeHelper
 		// never lowered here, and only Reset clears them.
 		if(this.ec.GetTagComponent().HasTag(TagEnum.gold_mine))
 		{
-			int level = this.ec.GetLevel();
-			int marketLevel = Main.GetInstance().pm.GetTotalStat(TagEnum.market_level);
-			if(level > marketLevel)
-			{
-				Main.GetInstance().pm.AddNonPersistent(TagEnum.market_level, level - marketLevel);
-			}
+			this.RaiseSharedLevel(TagEnum.market_level, this.ec.GetLevel());
 		}else if(this.ec.GetTagComponent().HasTag(TagEnum.food_storage)){
-			int level = this.ec.GetLevel();
-			int millLevel = Main.GetInstance().pm.GetTotalStat(TagEnum.mill_level);
-			if(level > millLevel)
-			{
-				Main.GetInstance().pm.AddNonPersistent(TagEnum.mill_level, level - millLevel);
-			}
+			this.RaiseSharedLevel(TagEnum.mill_level, this.ec.GetLevel());
 		}else if(this.ec.GetTagComponent().HasTag(TagEnum.trade_good_storage)){
-			int level = this.ec.GetLevel();
-			int storehouseLevel = Main.GetInstance().pm.GetTotalStat(TagEnum.storehouse_level);
-			if(level > storehouseLevel)
-			{
-				Main.GetInstance().pm.AddNonPersistent(TagEnum.storehouse_level, level - storehouseLevel);
-			}
+			this.RaiseSharedLevel(TagEnum.storehouse_level, this.ec.GetLevel());
 		}
 		this.m_overlay.SetProgressBarActive(false);
 		Main.GetInstance().citizenManager.StopCitizenJob(this.ec);
