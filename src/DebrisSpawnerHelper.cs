@@ -55,9 +55,9 @@ public partial class DebrisSpawnerHelper
         if (timeSinceLastSpawn > RespawnRate())
         {
             int numDebris = Main.GetInstance().tagQuery.Get(TagEnum.debris).Count;
-            if (numDebris < MaxDebris() && !IsDebrisPoolEmpty())
+            TagEnum chosenDebris = numDebris < MaxDebris() ? GetRandomDebris() : TagEnum.NULL;
+            if (chosenDebris != TagEnum.NULL)
             {
-                TagEnum chosenDebris = GetRandomDebris();
                 // This local ec hides the field, so the spawner itself is reached through this.ec.
                 EntityController ec = GameObjectFactory.CreateEntityByConfig(chosenDebris, this.ec.pm);
                 Vector3 pos = Vector3.zero;
@@ -86,22 +86,8 @@ public partial class DebrisSpawnerHelper
     
     /// <summary>
     /// Only tags still under their own maximum go into the weighted pool; if every tag is at its
-    /// maximum, the pool is empty.
+    /// maximum, the pool is empty and NULL is returned.
     /// </summary>
-    private bool IsDebrisPoolEmpty()
-    {
-        int currIndex = 0;
-        foreach(int debrisWeight in ec.c.debrisSpawnerHelperConfig.debrisWeights)
-        {
-            if(debrisWeight > 0 && Main.GetInstance().tagQuery.Get(ec.c.debrisSpawnerHelperConfig.debrisTags[currIndex]).Count < ec.c.debrisSpawnerHelperConfig.debrisMaximums[currIndex])
-            {
-                return false;
-            }
-            currIndex++;
-        }
-        return true;
-    }
-
     private TagEnum GetRandomDebris()
     {
         List<TagEnum> potentialPool = new List<TagEnum>();
@@ -117,6 +103,10 @@ public partial class DebrisSpawnerHelper
                 }
             }
             currIndex++;
+        }
+        if (potentialPool.Count == 0)
+        {
+            return TagEnum.NULL;
         }
         int chosenIndex = Util.RandomRange(0, potentialPool.Count);
         return potentialPool[chosenIndex];
