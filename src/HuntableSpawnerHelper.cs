@@ -105,11 +105,11 @@ public class HuntableSpawnerHelper
 				// which is three spawns, and the loop is bounded by the room left under MaxAnimals
 				// after the animals already on the map.
 				for (int count = 0; count < Mathf.Min(Mathf.Floor((float)(dif / RespawnRate())), MaxAnimals() - num); count++) {
-				if (!CanSpawnHuntable()) {
-					break;
-				}
 				Vector3 pos = Util.GetRandomPointInExpansionArea();
 				TagEnum huntable = GetRandomHuntable();
+				if (huntable == TagEnum.NULL) {
+					break;
+				}
 				EntityController animal = GameObjectFactory.CreateEntityByConfig(huntable, ec.pm);
 				animal.ForcePosition(pos);
                 animal.isobody.MarkPositionSafeForPersistence();
@@ -189,28 +189,13 @@ public class HuntableSpawnerHelper
 			r++;
 		}
 		
-		// FixedUpdate checks CanSpawnHuntable first, so the pool is not empty here.
+		// With every tag at its maximum the pool is empty, and FixedUpdate stops spawning.
+		if (potentials.Count == 0)
+		{
+			return TagEnum.NULL;
+		}
 		int rand = Util.RandomRange(0, potentials.Count);
 		return potentials[rand];
-	}
-	
-	private bool CanSpawnHuntable()
-	{
-		bool hasBear = ec.GetAge() >= 3;
-		int techbearboarchance = ec.pm.GetTotalStat(TagEnum.TECH_BEAR_BOAR_CHANCE);
-		int r = 0;
-		foreach (int weight in Config().huntableWeights)
-		{
-			TagEnum tag = Config().huntableTags[r];
-			bool boosted = techbearboarchance > 0 && (tag == TagEnum.bear || tag == TagEnum.boar);
-			if ((tag != TagEnum.bear || hasBear) && (weight > 0 || boosted)
-				&& Main.GetInstance().tagQuery.Get(tag).Count < Config().huntableMaximums[r])
-			{
-				return true;
-			}
-			r++;
-		}
-		return false;
 	}
 	
 	public void SetStagTime()
