@@ -13,6 +13,8 @@ using Object = UnityEngine.Object;
 public static class GlobalVars
 {
     public static bool SPLUNK_RETRY_LOGS = false;
+    public static string SPLUNK_USER;
+    public static string SPLUNK_PASSWORD;
     public static float OUT_OF_DISK_SPACE_THRESHOLD_MB = 5.0f; //If we have less than 5mb free on our save device, kick off the out of disk space popup
     public static bool DisableGCForLowMemory = false;
     public static int MAX_BATTERING_RAM_WALL_SEARCH_ATTEMPTS = 100;
@@ -760,6 +762,8 @@ public static class GlobalVars
         Install_ShouldSDPreloadBundles = Util.XmlBool(config.SelectSingleNode("globalVar[@attrib='Install_ShouldSDPreloadBundles']"), "value");
 
         SPLUNK_RETRY_LOGS = Util.XmlBool(config.SelectSingleNode("globalVar[@attrib='SPLUNK_RETRY_LOGS']"), "value");
+        SPLUNK_USER = config.SelectSingleNode("globalVar[@attrib='SPLUNK_USER']/@value")?.Value;
+        SPLUNK_PASSWORD = config.SelectSingleNode("globalVar[@attrib='SPLUNK_PASSWORD']/@value")?.Value;
 
         foreach (XmlNode node in config.SelectNodes("globalVar"))
         {

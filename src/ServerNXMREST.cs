@@ -3440,8 +3440,8 @@ public class ServerNXMREST : IServer
 				
 				// default for unknown device (secondary communication, not attached to an account)
 				UsesCredentials = true,
-				Username = "developer",
-				Password = "PASSWORD_PLACEHOLDER",
+				Username = GlobalVars.SPLUNK_USER,
+				Password = GlobalVars.SPLUNK_PASSWORD,
 				
 				StringData = message,
 				UsesBasicCredentials = true,

@@ -151,7 +151,7 @@ public static partial class Util
 			string str = splunkData.timestamp.ToString("o") + " " + splunkData.log;
 			byte[] postData = System.Text.Encoding.UTF8.GetBytes(str);
 			WebRequest request = WebRequest.Create("http://203.0.113.10:8089/services/receivers/simple?&sourcetype=storm_multi_line");
-			request.Credentials = new NetworkCredential("developer", "SPLUNK_DEV_PASSWORD");
+			request.Credentials = new NetworkCredential(GlobalVars.SPLUNK_USER, GlobalVars.SPLUNK_PASSWORD);
 			request.Method = "POST";
 			request.ContentType = "application/x-www-form-urlencoded";
 			request.ContentLength = postData.Length;
@@ -623,7 +623,7 @@ public static partial class Util
 		
 		SplunkData splunkData = DBG.CreateSplunkLog(logMessage, DBG.LogSeverity.SEVERE, DBG.Category.System); 
 		WebRequest request = WebRequest.Create ("http://203.0.113.10:8089/services/receivers/simple?&sourcetype=storm_multi_line");
-		request.Credentials = new NetworkCredential("admin", "SPLUNK_ADMIN_PASSWORD");
+		request.Credentials = new NetworkCredential(GlobalVars.SPLUNK_USER, GlobalVars.SPLUNK_PASSWORD);
 		request.Method = "POST";
 		string str = splunkData.timestamp.ToString("o") + " " + splunkData.log;
 		byte[] byteArray = System.Text.Encoding.UTF8.GetBytes (str);
