@@ -6,10 +6,10 @@ using UnityEngine;
 
 public class OBBChecker : MonoBehaviour 
 {	
-	private const string TELRILIO_DEV_OBB_SERVER     = "http://obb-dev.example/";
-    private const string CALLALIO_QA_OBB_SERVER        = "http://obb-cdn.example/obb/QA/";
-    private const string CALLALIO_LIVE_OBB_SERVER      = "http://obb-cdn.example/obb/Live/";
-    private const string TELRILIO_OBB_SERVER       = "http://obb-cdn.example/obb/Internal/";
+	private const string TELRILIO_DEV_OBB_SERVER     = "https://obb-dev.example/";
+    private const string CALLALIO_QA_OBB_SERVER        = "https://obb-cdn.example/obb/QA/";
+    private const string CALLALIO_LIVE_OBB_SERVER      = "https://obb-cdn.example/obb/Live/";
+    private const string TELRILIO_OBB_SERVER       = "https://obb-cdn.example/obb/Internal/";
 	
 	
 	[SerializeField] private bool IS_OBB = true;
