@@ -404,9 +404,8 @@ public static class ConfigMgr
 					{
 						foreach (TagEnum direction in directions)
 						{
-							// GetCitizenSpriteConfig checks ContainsKey rather than looking for
-							// null. Since the placeholders already exist, it returns the stored
-							// null and this loop rewrites null.
+							// GetCitizenSpriteConfig builds each null placeholder, and this loop
+							// stores the result.
 							var citizenSpriteConfig = GetCitizenSpriteConfig(gender, level, artset, action, direction);
 							m_citizenSpriteConfigs[gender][level][artset][action][direction] = citizenSpriteConfig;
 						}
@@ -475,9 +474,8 @@ public static class ConfigMgr
 					{
 						foreach (TagEnum direction in directions)
 						{
-							// Because the first pass stored nulls for these keys, the TryGetValue
-							// in GetBarracksTroopSpriteConfig finds them and returns null. This
-							// assignment therefore writes null back over each slot.
+							// GetBarracksTroopSpriteConfig builds each null placeholder, and this
+							// assignment stores the result.
 							m_troopSpriteConfigs[troopType][level][artset][action][direction] = GetBarracksTroopSpriteConfig(troopType, level, artset, action, direction);
 						}
 					}
@@ -984,10 +982,9 @@ public static class ConfigMgr
 			m_troopSpriteConfigs[troopType][level][artset][action] = new Dictionary<TagEnum, SpriteConfig>(TagEnumComparer.Instance);
 		}
 
-		// TryGetValue treats a stored null as a hit. The null placeholders written by
-		// InitTroopSpriteConfigs are therefore returned as-is and never rebuilt; only direction
-		// keys that are truly missing are computed here.
-		if (!m_troopSpriteConfigs[troopType][level][artset][action].TryGetValue(direction, out config))
+		// A stored null (the placeholders written by InitTroopSpriteConfigs) counts as missing, so
+		// it is computed here like a key that is not there.
+		if (!m_troopSpriteConfigs[troopType][level][artset][action].TryGetValue(direction, out config) || config == null)
 		{
 			switch (troopType)
 			{
@@ -1068,7 +1065,7 @@ public static class ConfigMgr
 				}
 			}
 
-			// A troop type not handled by the switch caches null, so later calls also return null.
+			// A troop type not handled by the switch stores null, so later calls also return null.
 			m_troopSpriteConfigs[troopType][level][artset][action][direction] = config;
 		}
 
@@ -1716,8 +1713,8 @@ public static class ConfigMgr
 
 
 	/// <summary>
-	/// Lazy citizen lookup. A slot that exists, even if it holds null, is returned unchanged; only
-	/// missing keys are built and stored.
+	/// Lazy citizen lookup. A slot that exists is returned unchanged; missing keys and slots that
+	/// hold null are built and stored.
 	/// </summary>
 	public static SpriteConfig GetCitizenSpriteConfig(
 		TagEnum gender,
@@ -1748,7 +1745,7 @@ public static class ConfigMgr
 			m_citizenSpriteConfigs[gender][level][artset][action] = new Dictionary<TagEnum, SpriteConfig>();
 		}
 
-		if (!m_citizenSpriteConfigs[gender][level][artset][action].ContainsKey(direction))
+		if (m_citizenSpriteConfigs[gender][level][artset][action].GetValueOrDefault(direction) == null)
 		{
 			string levelPrefix = "1";
 			SpriteConfig spriteConfig = new SpriteConfig
@@ -2074,8 +2071,8 @@ public static class ConfigMgr
 	}
 
 	/// <summary>
-	/// Lazy, cached defender lookup that creates missing dictionary levels. As with troops,
-	/// TryGetValue returns a stored null from the init pass instead of rebuilding it.
+	/// Lazy, cached defender lookup that creates missing dictionary levels. As with troops, a
+	/// stored null from the init pass is rebuilt like a missing key.
 	/// </summary>
 	public static SpriteConfig GetDefenderSpriteConfig(
 		TagEnum troopType,
@@ -2106,7 +2103,7 @@ public static class ConfigMgr
             m_defenderSpriteConfigs[troopType][level][artset][action] = new Dictionary<TagEnum, SpriteConfig>(TagEnumComparer.Instance);
         }
 
-        if (!m_defenderSpriteConfigs[troopType][level][artset][action].TryGetValue(direction, out config))
+        if (!m_defenderSpriteConfigs[troopType][level][artset][action].TryGetValue(direction, out config) || config == null)
         {
 			SpriteConfig spriteConfig = new SpriteConfig
 			{
