@@ -213,10 +213,9 @@ public partial class EntityController : MonoBehaviour
 	
 	public double GetCooldownTimeLeft()
 	{
-		// Returns the same cooldown value as GetCooldownTime, widened to double. Goody camps are
-		// not consulted, so they report 0.
-		if(m_goldMine != null) return m_goldMine.GetCooldownTime();
-		if(m_goodyHut != null) return m_goodyHut.GetCooldownTime();
+		if(m_goldMine != null) return m_goldMine.GetCooldownTimeLeft();
+		if(m_goodyHut != null) return m_goodyHut.GetCooldownTimeLeft();
+		if(m_goodyCamp != null) return m_goodyCamp.GetCooldownTimeLeft();
 		
 		return 0;
 	}
