@@ -111,9 +111,9 @@ public class LocalNotificationCenter
 			if (trap.IsUpgrading() && trap.GetJobTimeLeft() >= SECOND_LIMIT)
 			{
 				LocalNotification notification = trap.GetUpgradeLocalNotification();
-				AddWidgetTimer(trap.entityId, notification.fireDate, trap.GetDisplayName(), (trap.GetLevel() == 0));
 				if (notification != null)
 				{
+					AddWidgetTimer(trap.entityId, notification.fireDate, trap.GetDisplayName(), (trap.GetLevel() == 0));
 					LocalNotificationService.Instance.ScheduleNotification(notification);
 				}
 			}
@@ -124,9 +124,9 @@ public class LocalNotificationCenter
 			if (allyGate.IsUpgrading() && allyGate.GetJobTimeLeft() >= SECOND_LIMIT)
 			{
 				LocalNotification notification = allyGate.GetUpgradeLocalNotification();
-				AddWidgetTimer(allyGate.entityId, notification.fireDate, allyGate.GetDisplayName(), (allyGate.GetLevel() == 0));
 				if (notification != null)
 				{
+					AddWidgetTimer(allyGate.entityId, notification.fireDate, allyGate.GetDisplayName(), (allyGate.GetLevel() == 0));
 					LocalNotificationService.Instance.ScheduleNotification(notification);
 				}
 			}
@@ -144,9 +144,9 @@ public class LocalNotificationCenter
 					if(ct != null)
 					{
 					LocalNotification notification = ct.GetUpgradeLocalNotification();
-					AddWidgetTimer(ct.entityId, notification.fireDate, ct.GetDisplayName(), (ct.GetLevel() == 0));
 					if (notification != null)
 					{
+						AddWidgetTimer(ct.entityId, notification.fireDate, ct.GetDisplayName(), (ct.GetLevel() == 0));
 						LocalNotificationService.Instance.ScheduleNotification(notification);
 							}
 						}
