@@ -363,7 +363,7 @@ public partial class Main : MonoBehaviour
 
     public void StartCoroutine(Coroutine coroutine)
     {
-        StartCoroutine(coroutine);
+        StartCoroutine(new object[] { coroutine }.GetEnumerator());
     }
 
     /// <summary>
