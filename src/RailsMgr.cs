@@ -1133,6 +1133,11 @@ public class RailsMgr : MonoBehaviour
             }
         }
 
+        if (step.config.tags.Contains(TagEnum.checkpoint))
+        {
+            StartCoroutine(OnCheckpointPassed());
+        }
+
         if (step.config.tags.Contains(TagEnum.start_new_rail))
         {
             Go(step.config.GetAttribValue("RAIL_ID"));
@@ -1158,11 +1163,6 @@ public class RailsMgr : MonoBehaviour
                 Main.GetInstance().inputHandler.DoSelect(barracks, false);
                 Go("train");
             }
-        }
-
-        if (step.config.tags.Contains(TagEnum.checkpoint))
-        {
-            StartCoroutine(OnCheckpointPassed());
         }
 
         // The milestone is reported whenever a step ends, including every step that Finish ends.
