@@ -113,10 +113,6 @@ public class TimedQuestMgr
 	/// </summary>
 	public void Init(Dictionary<TagEnum, QuestConfig> configs)
 	{
-		//Reset everything
-		m_easyTimedQuests.Clear();
-		m_mediumTimedQuests.Clear();
-		m_hardTimedQuests.Clear();
 		m_timedQuestCompletedPoints = 0;
 
 		List<TagEnum> easyList = new List<TagEnum>();
