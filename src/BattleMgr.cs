@@ -618,8 +618,8 @@ public class BattleMgr
 				else
 				{
 					double newRating = Main.GetInstance().psm.rating - GetRatingPointsLose();
-					// A loss never drops the rating below PLAYER_STARTING_TROPHIES.
-					Main.GetInstance().psm.rating = Math.Max(GlobalVars.PLAYER_STARTING_TROPHIES, newRating);
+					// A loss never drops the rating below PLAYER_STARTING_TROPHIES, nor raises one already below it.
+					Main.GetInstance().psm.rating = Math.Max(Math.Min(GlobalVars.PLAYER_STARTING_TROPHIES, Main.GetInstance().psm.rating), newRating);
 				}
 
 				// Once the battle is done, increment the number of unseen attack histories for the defender
@@ -980,7 +980,7 @@ public class BattleMgr
 			// 10.
 			if ((m_battleConfig.defenderStatusModel.rating - GetRatingPointsWin()) < GlobalVars.PLAYER_STARTING_TROPHIES)
 			{
-				realDelta = (int)m_battleConfig.defenderStatusModel.rating - GlobalVars.PLAYER_STARTING_TROPHIES;
+				realDelta = Math.Max(0, (int)m_battleConfig.defenderStatusModel.rating - GlobalVars.PLAYER_STARTING_TROPHIES);
 			}
 			ahd.defenderRatingDelta = -(realDelta);
 		}
@@ -992,7 +992,7 @@ public class BattleMgr
 			// start. For example, 1005 with a loss of 16 and a floor of 1000 records -5.
 			if ((m_startingRating - GetRatingPointsLose()) < GlobalVars.PLAYER_STARTING_TROPHIES)
 			{
-				realDelta = m_startingRating - GlobalVars.PLAYER_STARTING_TROPHIES;
+				realDelta = Math.Max(0, m_startingRating - GlobalVars.PLAYER_STARTING_TROPHIES);
 			}
 			ahd.attackerRatingDelta = -(realDelta);
 		}
