@@ -1013,7 +1013,7 @@ public class World {
         Tag entityTag = entity.GetTagComponent();
 
         // Walls are excluded here because only their single cell is cleared below. ClearBuilding
-        // would wipe the whole box, including Unplayable and bits that neighbouring entities own.
+        // would wipe the whole box, including bits that neighbouring entities own.
         if (entityTag != null && entityTag.HasTag(TagEnum.path_blocker) && body != null && !entityTag.HasTag(TagEnum.wall))
         {
             // This is the second unplace on the path from RemoveObjectBuilding. It finds nothing
@@ -1191,9 +1191,6 @@ public class World {
         SetCodesInArea(gameCenter, size, World.GridCode.PartialMask, false);
         SetCodesInArea(gameCenter, size, World.GridCode.Road, false);
         SetCodesInArea(gameCenter, size, World.GridCode.Building, false);
-        // This also clears Unplayable, so removing a blocker that sat in the border zone makes
-        // those cells playable until the next Reset.
-        SetCodesInArea(gameCenter, size, World.GridCode.Unplayable, false);
     }
 
     public bool IsValid(int xpos, int ypos)
