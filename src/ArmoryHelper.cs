@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using GameMessages;
 using UnityEngine;
 using System;
@@ -714,7 +715,7 @@ public class ArmoryHelper
 
 		// The start time is saved as a string; LoadObject only parses the string form and treats
 		// any other form as 0.
-		dictionary["m_researchStartTime"] = m_researchStartTime.ToString();
+		dictionary["m_researchStartTime"] = m_researchStartTime.ToString(CultureInfo.InvariantCulture);
 		dictionary["nextState"]           = m_stateMachine.nextState;
 
 		return dictionary;
@@ -789,7 +790,7 @@ public class ArmoryHelper
 		{
 			if(dictionary["m_researchStartTime"] is string)
 			{
-				m_researchStartTime = double.Parse((string) dictionary["m_researchStartTime"]);
+				m_researchStartTime = Util.ParseSavedDouble((string) dictionary["m_researchStartTime"]);
 			}
 			else
 			{

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 public class BoostHelper
@@ -364,7 +365,7 @@ public class BoostHelper
     {
         var ht = new Dictionary<string, object>();
  
-        ht["m_startTime"] = m_startTime.ToString();
+        ht["m_startTime"] = m_startTime.ToString(CultureInfo.InvariantCulture);
         ht["m_defenseUses"] = m_defenseUses.ToString();
         ht["m_attackUses"] = m_attackUses.ToString();
  
@@ -375,7 +376,7 @@ public class BoostHelper
     {
         var ht = obj as Dictionary<string, object>;
         
-        m_startTime = System.Double.Parse((string)ht["m_startTime"]);
+        m_startTime = Util.ParseSavedDouble((string)ht["m_startTime"]);
      
         if (ht.ContainsKey("m_defenseUses"))
         {

@@ -865,7 +865,7 @@ public class SpellResearchHelper
         }
 
         m_spellBeingResearched = Tag.GetTagFromString((string)state["m_spellBeingResearched"]);
-        m_startTime = Double.Parse((string)state["m_startTime"]);
+        m_startTime = Util.ParseSavedDouble((string)state["m_startTime"]);
         m_stateMachine.nextState = (string)state["nextState"];
 
         // Saves that stored nextState as "empty" would otherwise stay in the reserved
@@ -884,9 +884,7 @@ public class SpellResearchHelper
     {
         Dictionary<string, object> result = new Dictionary<string, object>();
         result["m_spellBeingResearched"] = Tag.GetStringFromTag(m_spellBeingResearched);
-        // This saves with the current culture, while the buckets' timestamp is saved with the
-        // invariant one.
-        result["m_startTime"] = m_startTime.ToString();
+        result["m_startTime"] = m_startTime.ToString(CultureInfo.InvariantCulture);
         result["nextState"] = m_stateMachine.nextState;
 
         return result;

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Wellezo.Analytics;
 
 /// <summary>
@@ -471,14 +472,14 @@ public class DebrisHelper
     }
     
     /// <summary>
-    /// The start time is stored as a string and read back with Double.Parse, so both sides must use
-    /// the same number format.
+    /// The start time is stored as a string in the invariant culture and read back with
+    /// Util.ParseSavedDouble.
     /// </summary>
     public object GetSaveObject()
     {
         var saveObject = new Dictionary<string, object>();
         saveObject["nextState"] = m_stateMachine.nextState;
-        saveObject["m_startTime"] = m_startTime.ToString();
+        saveObject["m_startTime"] = m_startTime.ToString(CultureInfo.InvariantCulture);
         
         return saveObject;
     }
@@ -486,7 +487,7 @@ public class DebrisHelper
     public void LoadObject(object obj)
     {
         var saveObject = obj as Dictionary<string, object>;
-        m_startTime = Double.Parse((string)saveObject["m_startTime"]);
+        m_startTime = Util.ParseSavedDouble((string)saveObject["m_startTime"]);
 
         m_stateMachine.nextState = (string)saveObject["nextState"];
         // A saved "empty" state is mapped to idle.

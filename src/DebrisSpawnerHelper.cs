@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using System.Globalization;
 using System;
 
 public partial class DebrisSpawnerHelper
@@ -133,7 +134,7 @@ public partial class DebrisSpawnerHelper
     public object GetSaveObject()
     {
         var saveObject = new Dictionary<string, object>();
-        saveObject["m_lastSpawnTime"] = m_lastSpawnTime.ToString();
+        saveObject["m_lastSpawnTime"] = m_lastSpawnTime.ToString(CultureInfo.InvariantCulture);
         
         return saveObject;
     }
@@ -141,6 +142,6 @@ public partial class DebrisSpawnerHelper
     public void LoadObject(object obj)
     {
         var saveObject = obj as Dictionary<string, object>;
-        m_lastSpawnTime = Double.Parse((string)saveObject["m_lastSpawnTime"]);
+        m_lastSpawnTime = Util.ParseSavedDouble((string)saveObject["m_lastSpawnTime"]);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Collections;
 using UnityEngine;
 
@@ -298,7 +299,7 @@ public class EmissaryHelper
 		// The guard helper saves none of this.
 		data["m_rewardList"] = m_rewardList; //only for emissary, emissary guard doesn't
 		data["nextState"] = m_stateMachine.nextState;
-		data["m_unpackCooldown"] = m_unpackCooldown.ToString();
+		data["m_unpackCooldown"] = m_unpackCooldown.ToString(CultureInfo.InvariantCulture);
 		data["m_finalDestinationX"] = m_finalDestination.x;
 		data["m_finalDestinationY"] = m_finalDestination.y;
 		return data;
@@ -330,7 +331,7 @@ public class EmissaryHelper
 		m_stateMachine.ReenterCurrentState();
 		
 		// Throws if the key is missing, unlike the reward list and destination.
-		m_unpackCooldown = Convert.ToDouble((string)data["m_unpackCooldown"]);
+		m_unpackCooldown = Util.ParseSavedDouble((string)data["m_unpackCooldown"]);
 		
 		if (data.ContainsKey("m_finalDestinationX"))
 		{

@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using System.Globalization;
 using System;
 
 /// <summary>
@@ -693,7 +694,7 @@ public class ExpansionHelper
 	{
 		Dictionary<string, System.Object> result = new Dictionary<string, System.Object>();
 		result["nextState"] = m_stateMachine.nextState;
-		result["m_startTime"] = m_startTime.ToString();
+		result["m_startTime"] = m_startTime.ToString(CultureInfo.InvariantCulture);
 		result["m_paid"] = m_paid.ToString();
 		result["m_currentExpansions"] = m_currentExpansions.ToString();
 		return result;
@@ -756,7 +757,7 @@ public class ExpansionHelper
 		}
 		// Re-runs enter handlers so the overlay and tap icon match the loaded state.
 		m_stateMachine.ReenterCurrentState();
-		m_startTime = double.Parse((string)dict["m_startTime"]);
+		m_startTime = Util.ParseSavedDouble((string)dict["m_startTime"]);
 
 		// Older saves may lack these keys; m_currentExpansions then keeps its current value.
 		if(dict.ContainsKey("m_paid"))

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 public class GatherableHelper
@@ -824,9 +825,9 @@ public class GatherableHelper
 	public object GetSaveObject() {
 		Dictionary<string, object> dict = new Dictionary<string, object> ();
 		dict ["nextState"] = m_stateMachine.nextState;
-		// The start time is stored as a string and parsed back with double.Parse in LoadObject.
+		// The start time is stored as a string and parsed back with Util.ParseSavedDouble in LoadObject.
 		// Both sides must keep this format.
-		dict ["m_startTime"] = m_startTime.ToString ();
+		dict ["m_startTime"] = m_startTime.ToString (CultureInfo.InvariantCulture);
 		return dict;
 	}
 	
@@ -838,7 +839,7 @@ public class GatherableHelper
 		// nextState is restored, and then the current state is re-entered, so the ON_ENTER
 		// handlers for the loaded state run again and restore the overlay and display.
 		m_stateMachine.nextState = (string) dict ["nextState"];
-		m_startTime = double.Parse ((string) dict ["m_startTime"]);
+		m_startTime = Util.ParseSavedDouble ((string) dict ["m_startTime"]);
 
 		// A saved "empty" state is mapped to ready, so such a save loads as an idle site.
 		if (m_stateMachine.nextState == "empty") // Used to be hash values, very rarely one could get to this version

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 public class GoldMineHelper
@@ -664,7 +665,7 @@ public class GoldMineHelper
 
 	public object GetSaveObject()
 	{
-		// Values are stored as strings, and LoadObject parses them back with double.Parse and
+		// Values are stored as strings, and LoadObject parses them back with Util.ParseSavedDouble and
 		// int.Parse.
 		return new Dictionary<string, object>
 		{
@@ -674,7 +675,7 @@ public class GoldMineHelper
 			},
 			{
 				"m_startTime",
-				this.m_startTime.ToString()
+				this.m_startTime.ToString(CultureInfo.InvariantCulture)
 			},
 			{
 				"m_numUses",
@@ -691,7 +692,7 @@ public class GoldMineHelper
 		// the rampingRewards lookups use the same clamped index. For example, maxUses 5 and a
 		// saved count of 7 load as 4.
 		this.m_stateMachine.nextState = (string)data["nextState"];
-		this.m_startTime = double.Parse((string)data["m_startTime"]);
+		this.m_startTime = Util.ParseSavedDouble((string)data["m_startTime"]);
 		this.m_numUses = int.Parse((string)data["m_numUses"]);
 		if (this.m_numUses >= this.Config().maxUses)
 		{

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 public class GoodyCampHelper
 {
@@ -508,9 +509,9 @@ public class GoodyCampHelper
     {
         Dictionary<string, object> dict = new Dictionary<string, object>();
         dict["nextState"] = m_stateMachine.nextState;
-        // The start time is stored as a string and read back with double.Parse in LoadObject, so
+        // The start time is stored as a string and read back with Util.ParseSavedDouble in LoadObject, so
         // the two must stay paired.
-        dict["m_startTime"] = this.m_startTime.ToString();
+        dict["m_startTime"] = this.m_startTime.ToString(CultureInfo.InvariantCulture);
 
         return dict;
     }
@@ -529,7 +530,7 @@ public class GoodyCampHelper
     {
         Dictionary<string, object> dict = obj as Dictionary<string, object>;
         m_stateMachine.nextState = (string)dict["nextState"];
-        m_startTime = double.Parse((string)dict["m_startTime"]);
+        m_startTime = Util.ParseSavedDouble((string)dict["m_startTime"]);
 
         // A saved state of "empty" is mapped to idle before the state is re-entered.
         if (m_stateMachine.nextState == "empty")

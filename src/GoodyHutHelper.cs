@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Drives an explorable ruin or hut through idle, collecting, cooldown, cleaning up and decoration,
@@ -621,7 +622,7 @@ public class GoodyHutHelper {
   public System.Object GetSaveObject() {
     Dictionary<string, System.Object> dict = new Dictionary<string, System.Object>();
     dict["nextState"] = m_stateMachine.nextState;
-    dict["m_startTime"] = m_startTime.ToString();
+    dict["m_startTime"] = m_startTime.ToString(CultureInfo.InvariantCulture);
     dict["m_numExplorations"] = m_numExplorations.ToString();
     return dict;
   }
@@ -629,7 +630,7 @@ public class GoodyHutHelper {
   public void LoadObject(System.Object obj) {
     Dictionary<string, System.Object> dict = obj as Dictionary<string, System.Object>;
     m_stateMachine.nextState = (string) dict["nextState"];
-    m_startTime = Double.Parse((string) dict["m_startTime"]);
+    m_startTime = Util.ParseSavedDouble((string) dict["m_startTime"]);
     m_numExplorations = Int32.Parse((string) dict["m_numExplorations"]);
     
     // A saved state of "empty" is mapped to idle before re-entering it.

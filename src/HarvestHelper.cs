@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Tracks one building's timed gold or food output. Collectable amount is m_storedResources plus
@@ -772,8 +773,8 @@ public class HarvestHelper
 	public object GetSaveObject()
 	{
 		Dictionary<string, object> root = new Dictionary<string, object>();
-		// The time is saved as text and read back with double.Parse in LoadObject.
-		root["m_lastTimeHarvested"]=m_lastTimeHarvested.ToString();
+		// The time is saved as text and read back with Util.ParseSavedDouble in LoadObject.
+		root["m_lastTimeHarvested"]=m_lastTimeHarvested.ToString(CultureInfo.InvariantCulture);
 		root["m_storedResources"]=m_storedResources;
 		return root;
 	}
@@ -782,7 +783,7 @@ public class HarvestHelper
 	{
 		Dictionary<string, object> root = obj as Dictionary<string, object>;
 
-		m_lastTimeHarvested = double.Parse(root["m_lastTimeHarvested"] as string);
+		m_lastTimeHarvested = Util.ParseSavedDouble(root["m_lastTimeHarvested"] as string);
 
 		// Saves without this key leave m_storedResources unchanged.
 		if(root.ContainsKey("m_storedResources"))

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 /// <summary>
@@ -745,16 +746,16 @@ public class HuntableHelper
 		Dictionary<string,object> state = new Dictionary<string,object>();
 
 		state ["nextState"] = m_stateMachine.nextState;
-		// The time is stored as a string and read back with double.Parse in LoadObject. The two
+		// The time is stored as a string and read back with Util.ParseSavedDouble in LoadObject. The two
 		// formats must stay matched.
-		state ["m_startTime"] = m_startTime.ToString ();
+		state ["m_startTime"] = m_startTime.ToString (CultureInfo.InvariantCulture);
 		return state;
 	}
 	
 	public void LoadObject(object obj) {
 		Dictionary<string,object> state = obj as Dictionary<string,object>;
 		m_stateMachine.nextState = (string)state ["nextState"];
-		m_startTime = double.Parse((string)state ["m_startTime"]);
+		m_startTime = Util.ParseSavedDouble((string)state ["m_startTime"]);
 		// An empty saved state means idle.
 		if (m_stateMachine.nextState == GlobalVars.EMPTY) {
 			m_stateMachine.nextState = STATE_IDLE;

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Spawns huntable animals and stags over time for one owning entity, and keeps the timers it needs
@@ -206,27 +207,27 @@ public class HuntableSpawnerHelper
 	}
 	
 	/// <summary>
-	/// Stores the timers as strings. LoadObject parses them back with double.Parse under the
-	/// current culture.
+	/// Stores the timers as strings in the invariant culture. LoadObject parses them back with
+	/// Util.ParseSavedDouble.
 	/// </summary>
 	public object GetSaveObject()
 	{
 		Dictionary<string, object> data = new Dictionary<string, object>();
-		data["m_lastSpawnTime"] = m_lastSpawnTime.ToString();
-		data["m_lastStagSpawnTime"] = m_lastStagSpawnTime.ToString();
-		data["m_stagRespawnTime"] = m_stagRespawnTime.ToString();
+		data["m_lastSpawnTime"] = m_lastSpawnTime.ToString(CultureInfo.InvariantCulture);
+		data["m_lastStagSpawnTime"] = m_lastStagSpawnTime.ToString(CultureInfo.InvariantCulture);
+		data["m_stagRespawnTime"] = m_stagRespawnTime.ToString(CultureInfo.InvariantCulture);
 		return data;
 	}
 	
 	public void LoadObject(object obj)
 	{
 		Dictionary<string, object> vars = obj as Dictionary<string, object>;
-		m_lastSpawnTime = double.Parse((string)vars["m_lastSpawnTime"]);
+		m_lastSpawnTime = Util.ParseSavedDouble((string)vars["m_lastSpawnTime"]);
 		// The two stag keys are optional so that saves made without them still load.
 		// m_lastSpawnTime is required.
 		if(vars.ContainsKey("m_lastStagSpawnTime"))
-			m_lastStagSpawnTime = double.Parse((string)vars["m_lastStagSpawnTime"]);
+			m_lastStagSpawnTime = Util.ParseSavedDouble((string)vars["m_lastStagSpawnTime"]);
 		if(vars.ContainsKey("m_stagRespawnTime"))
-			m_stagRespawnTime = double.Parse((string)vars["m_stagRespawnTime"]);
+			m_stagRespawnTime = Util.ParseSavedDouble((string)vars["m_stagRespawnTime"]);
 	}
 }

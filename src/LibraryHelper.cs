@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 /// <summary>
@@ -581,7 +582,7 @@ public class LibraryHelper {
     // An empty id marks "none"; LoadObject relies on this.
     if(m_techBeingResearched == null) state["m_techBeingResearched"] = string.Empty;
     else state["m_techBeingResearched"] = m_techBeingResearched.id;
-    state["m_researchStartTime"] = m_researchStartTime.ToString();
+    state["m_researchStartTime"] = m_researchStartTime.ToString(CultureInfo.InvariantCulture);
     state["nextState"] = m_stateMachine.nextState;
     state["m_researchedTechs"] = LibraryTech.GetSaveObjects(m_researchedTechs);
     return state;
@@ -615,7 +616,7 @@ public class LibraryHelper {
       m_techBeingResearched.id = (string)state["m_techBeingResearched"];
     }
     
-    m_researchStartTime = double.Parse((string) state["m_researchStartTime"]);
+    m_researchStartTime = Util.ParseSavedDouble((string) state["m_researchStartTime"]);
     LibraryTech.LoadObjects(m_researchedTechs, state["m_researchedTechs"] as object[]);
   }
 }

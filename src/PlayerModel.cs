@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using Cyletix.Chat;
 
 using JsonFx.Json;
@@ -1715,9 +1716,9 @@ public class PlayerModel
 
 		// The seen times and the troop request time are persisted through attribs as strings.
 		// LoadData parses them back.
-		attribs.attribs[ATTRIB_LAST_MESSAGE_SEEN_TIME] = m_lastMessageSeenTime.ToString();
-		attribs.attribs[ATTRIB_LAST_MAIL_SEEN_TIME] = m_lastMailSeenTime.ToString();
-		attribs.attribs[ATTRIB_LAST_TROOP_REQUEST_TIME] = m_lastTroopRequestTime.ToString();
+		attribs.attribs[ATTRIB_LAST_MESSAGE_SEEN_TIME] = m_lastMessageSeenTime.ToString(CultureInfo.InvariantCulture);
+		attribs.attribs[ATTRIB_LAST_MAIL_SEEN_TIME] = m_lastMailSeenTime.ToString(CultureInfo.InvariantCulture);
+		attribs.attribs[ATTRIB_LAST_TROOP_REQUEST_TIME] = m_lastTroopRequestTime.ToString(CultureInfo.InvariantCulture);
 		
 		obj["name"] = this.id.name;
 		obj["id"] = this.id.id;
@@ -2429,7 +2430,7 @@ public class PlayerModel
 
 		if (attribs.attribs.ContainsKey(ATTRIB_LAST_TROOP_REQUEST_TIME))
 		{
-			this.m_lastTroopRequestTime = double.Parse(attribs.attribs[ATTRIB_LAST_TROOP_REQUEST_TIME]);
+			this.m_lastTroopRequestTime = Util.ParseSavedDouble(attribs.attribs[ATTRIB_LAST_TROOP_REQUEST_TIME]);
 		}
 
 		if (data.ContainsKey("battleConsumptionHistory"))
@@ -2441,12 +2442,12 @@ public class PlayerModel
 
 		if (attribs.attribs.ContainsKey(ATTRIB_LAST_MESSAGE_SEEN_TIME))
 		{
-			this.m_lastMessageSeenTime = double.Parse(attribs.attribs[ATTRIB_LAST_MESSAGE_SEEN_TIME]);
+			this.m_lastMessageSeenTime = Util.ParseSavedDouble(attribs.attribs[ATTRIB_LAST_MESSAGE_SEEN_TIME]);
 		}
 
 		if (attribs.attribs.ContainsKey(ATTRIB_LAST_MAIL_SEEN_TIME))
 		{
-			this.m_lastMailSeenTime = double.Parse(attribs.attribs[ATTRIB_LAST_MAIL_SEEN_TIME]);
+			this.m_lastMailSeenTime = Util.ParseSavedDouble(attribs.attribs[ATTRIB_LAST_MAIL_SEEN_TIME]);
 		}
 		
 		// Older saves without a start time get the current time and a cleared time warp.

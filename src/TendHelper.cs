@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Per-entity tend counter plus the id and time of the one pending speed-up request, kept so that
@@ -72,13 +73,13 @@ public class TendHelper {
 	}
 	
 	/// <summary>
-	/// Values are saved as strings, using the current culture. The id key is left out when there is
+	/// Values are saved as strings, the time in the invariant culture. The id key is left out when there is
 	/// no request, and LoadObject relies on that.
 	/// </summary>
 	public object GetSaveObject() {
 		Dictionary<string, object> dictionary = new Dictionary<string, object>();
 		dictionary["m_numTends"] = this.m_data.m_numTends.ToString();
-		dictionary["m_lastSpeedUpRequestTime"] = this.m_data.m_lastSpeedUpRequestTime.ToString();
+		dictionary["m_lastSpeedUpRequestTime"] = this.m_data.m_lastSpeedUpRequestTime.ToString(CultureInfo.InvariantCulture);
 		if (this.m_data.m_currentmessageId != null) {
 			dictionary["m_currentmessageId"] = this.m_data.m_currentmessageId.ToString();
 		}
@@ -95,7 +96,7 @@ public class TendHelper {
 		this.m_data = new Data();
 		if (dictionary["m_numTends"] is string) {
 			this.m_data.m_numTends = int.Parse((string)dictionary["m_numTends"]);
-			this.m_data.m_lastSpeedUpRequestTime = double.Parse((string)dictionary["m_lastSpeedUpRequestTime"]);
+			this.m_data.m_lastSpeedUpRequestTime = Util.ParseSavedDouble((string)dictionary["m_lastSpeedUpRequestTime"]);
 			object obj2;
 			if (dictionary.TryGetValue("m_currentmessageId", out obj2)) {
 				string text = (string)obj2;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 /// <summary>
@@ -1271,9 +1272,9 @@ public class UpgradeHelper
 		{
 			dictionary["nextState"] = UpgradeHelper.STATE_AGE_READY;
 		}
-		// The start time is stored as a string and read back with double.Parse, so both sides must
+		// The start time is stored as a string and read back with Util.ParseSavedDouble, so both sides must
 		// keep using the same text form.
-		dictionary["m_startTime"] = this.m_startTime.ToString();
+		dictionary["m_startTime"] = this.m_startTime.ToString(CultureInfo.InvariantCulture);
 		return dictionary;
 	}
 
@@ -1301,7 +1302,7 @@ public class UpgradeHelper
 		{
 			this.m_stateMachine.nextState = UpgradeHelper.STATE_AGE_READY2;
 		}
-		this.m_startTime = double.Parse((string)dictionary["m_startTime"]);
+		this.m_startTime = Util.ParseSavedDouble((string)dictionary["m_startTime"]);
 
 		if (dictionary.ContainsKey("m_needsAgeUpConfirmation"))
 		{

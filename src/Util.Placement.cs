@@ -1032,6 +1032,18 @@ public static partial class Util
             return value;
         return float.Parse(s);
     }
+
+    /// <summary>
+    /// Saved doubles (timestamps in seconds) are written with the invariant culture; values that
+    /// older saves wrote in the device's culture are still read.
+    /// </summary>
+    public static double ParseSavedDouble(string s)
+    {
+        double value;
+        if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+            return value;
+        return double.Parse(s);
+    }
 	
 	public static TagEnum XmlStatEnum(XmlNode node, string attr)
 	{        

@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using System.Globalization;
 using Holoville.HOTween;
 using System;
 
@@ -1916,8 +1917,8 @@ public class WonderHelper
         // Values are stored as decoded plain strings. LoadObject parses them back and encodes them
         // again with the same coefficients.
         objDict[ "m_resourcesContributed" ] = m_resourcesContributed.Get( ref contributedCoefficients ).ToString();
-        objDict[ "m_startTime" ] = m_startTime.ToString();
-        objDict[ "m_bonusStartTime" ] = m_bonusStartTime.ToString();
+        objDict[ "m_startTime" ] = m_startTime.ToString(CultureInfo.InvariantCulture);
+        objDict[ "m_bonusStartTime" ] = m_bonusStartTime.ToString(CultureInfo.InvariantCulture);
 
         if ( m_troops != null )
         {
@@ -1964,8 +1965,8 @@ public class WonderHelper
         }
         // Unlike m_resourcesContributed, both times are read without a key check, so saved data
         // must include them.
-        m_startTime = double.Parse( (string)objDict[ "m_startTime" ] );
-        m_bonusStartTime = double.Parse( (string)objDict[ "m_bonusStartTime" ] );
+        m_startTime = Util.ParseSavedDouble( (string)objDict[ "m_startTime" ] );
+        m_bonusStartTime = Util.ParseSavedDouble( (string)objDict[ "m_bonusStartTime" ] );
         if ( objDict.ContainsKey( "m_troops" ) )
         {
             m_troops = new List<TagEnum>();

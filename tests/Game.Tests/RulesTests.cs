@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -56,6 +57,31 @@ public class RulesTests
 		store.SetValue("stone", 3, true);
 		back.LoadObject(RoundTrip(store.GetSaveObject()));
 		Assert.Equal((12.5, 3.0), (back.GetValue("wood"), back.GetValue("stone")));
+	}
+
+	[Fact]
+	public void SavedTimersReadBackUnderACultureWithAnotherDecimalSeparator()
+	{
+		CultureInfo before = CultureInfo.CurrentCulture;
+		try
+		{
+			CultureInfo.CurrentCulture = new CultureInfo("en-US");
+			HuntableSpawnerHelper hunt = new HuntableSpawnerHelper(null), huntBack = new HuntableSpawnerHelper(null);
+			hunt.LoadObject(new Dictionary<string, object> { { "m_lastSpawnTime", "1765000000.5" }, { "m_lastStagSpawnTime", "1765000100.25" }, { "m_stagRespawnTime", "1.5" } });
+			TendHelper tend = new TendHelper(null), tendBack = new TendHelper(null);
+			tend.SetLastSpeedupRequestTime(1765000000.5);
+			object huntSave = RoundTrip(hunt.GetSaveObject()), tendSave = RoundTrip(tend.GetSaveObject());
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			huntBack.LoadObject(huntSave);
+			tendBack.LoadObject(tendSave);
+			Assert.Equal(5400, huntBack.StagRespawnTime());
+			Assert.Equal(huntSave, huntBack.GetSaveObject());
+			Assert.Equal(1765000000.5, tendBack.GetLastSpeedupRequestTime());
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = before;
+		}
 	}
 
 	[Fact]
